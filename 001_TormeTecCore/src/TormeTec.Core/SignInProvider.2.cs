@@ -1,0 +1,7 @@
+namespace TormeTec.Core;
+
+public enum SignInProvider
+{
+    Google,
+    Microsoft,
+}

@@ -1,0 +1,8 @@
+namespace TormeTec.Core;
+
+public enum TalkKey
+{
+    RightCtrl,
+    RightAlt,
+    RightShift,
+}

@@ -1,0 +1,13 @@
+namespace TormeTec.Core;
+
+public enum WindowEdge
+{
+    TopLeft,
+    Top,
+    TopRight,
+    Right,
+    BottomRight,
+    Bottom,
+    BottomLeft,
+    Left,
+}

@@ -1,0 +1,6 @@
+namespace TormeTec.App;
+
+internal interface IOutsideCancel
+{
+    void CancelFromOutside();
+}

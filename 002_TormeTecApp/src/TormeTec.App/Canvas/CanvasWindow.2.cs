@@ -1,0 +1,8 @@
+using System.Windows;
+using TormeTec.App.Talk;
+
+namespace TormeTec.App.Canvas;
+
+internal sealed partial class CanvasWindow : Window, ITalkView
+{
+}
