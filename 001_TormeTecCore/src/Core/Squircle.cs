@@ -5,7 +5,7 @@ namespace TormeTec.Core;
 public static class Squircle
 {
     public enum Op { Move, Line, Cubic, Close }
-    public readonly record struct Step(Op Op, Pt P, Pt C1 = default, Pt C2 = default);
+    public readonly record struct Step(Op Op, Pt P = default, Pt C1 = default, Pt C2 = default);
 
     /// How far along each edge a fully continuous corner reaches, in radii.
     public const double Extent = 1.52866483;

@@ -236,7 +236,7 @@ public sealed record Markup(IReadOnlyList<Shot> Shots, double Unit, IReadOnlyLis
             return shots;
 
         var below = shots.Take(shots.Count - 1).ToList();
-        if (!below.Any(shots[^1].Rect.Intersects))
+        if (!below.Any(s => shots[^1].Rect.Intersects(s.Rect)))
         {
             // It landed clear of them, so it leans on none of them.
             shots[^1] = shots[^1] with { Z = null };

@@ -2,6 +2,19 @@ using System.Collections;
 
 namespace TormeTec.Core;
 
+/// <summary>A point.</summary>
+public readonly record struct Pt(double X, double Y)
+{
+    public static readonly Pt Zero = new(0, 0);
+
+    public static Pt operator +(Pt a, Pt b) => new(a.X + b.X, a.Y + b.Y);
+    public static Pt operator -(Pt a, Pt b) => new(a.X - b.X, a.Y - b.Y);
+    public static Pt operator *(Pt a, double k) => new(a.X * k, a.Y * k);
+
+    /// <summary>Straight-line distance to <paramref name="o"/>.</summary>
+    public double Distance(Pt o) => double.Hypot(X - o.X, Y - o.Y);
+}
+
 /// <summary>A size.</summary>
 public readonly record struct Sz(double Width, double Height)
 {
