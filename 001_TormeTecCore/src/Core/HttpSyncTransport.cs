@@ -16,7 +16,7 @@ public sealed class HttpSyncTransport : ISyncTransport
 
     public HttpSyncTransport(string endpoint = Endpoint) => this.endpoint = endpoint;
 
-    public async Task<(int status, JsonObject body)> Call(JsonObject body)
+    public async Task<(int Status, JsonObject Body)> Call(JsonObject body)
     {
         using var content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));

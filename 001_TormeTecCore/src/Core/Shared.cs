@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -41,7 +42,7 @@ public sealed partial class SharedProjects
             var got = await Task.WhenAll(urls.Select(async p =>
             {
                 await lanes.WaitAsync();
-                try { return (p.Key, Storage.Decompress((await Get(p.Value)).Data)); }
+                try { return (p.Key, Storage.Decompress(await transport.Get(p.Value) ?? throw new HttpRequestException("no such file"))); }
                 finally { lanes.Release(); }
             }));
             foreach (var (k, v) in await Task.Run(() => got.ToList()))
@@ -150,5 +151,21 @@ public sealed partial class SharedProjects
         // (the marker would otherwise sit here forever)
         try { await PushReady(t); }
         finally { inFlight.Clear(); }
+    }
+
+    /// <summary>
+    /// Files as the projects' storage hands them back: one kept gzip-compressed is opened up,
+    /// anything else (a picture, a canvas) is the bytes as they were sent.
+    /// </summary>
+    private static class Storage
+    {
+        public static byte[] Decompress(byte[] data)
+        {
+            if (data.Length < 2 || data[0] != 0x1F || data[1] != 0x8B) return data;
+            using var zipped = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
+            using var plain = new MemoryStream();
+            zipped.CopyTo(plain);
+            return plain.ToArray();
+        }
     }
 }

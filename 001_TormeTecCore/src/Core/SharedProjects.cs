@@ -115,6 +115,21 @@ public sealed partial class SharedProjects
       SaveFresh(o);
    }
 
+   /// <summary>What <see cref="SaveWork"/> wrote, read back: each project's
+   ///  rail filters, how far each was told, the projects that start shots as
+   ///  drafts and the drafts waiting here.</summary>
+   private void LoadWork(JsonObject o)
+   {
+      foreach (var (id, to) in o["filters"] as JsonObject ?? [])
+         if ((string?)to is { } raw) filters[id] = raw;
+      foreach (var (id, acct) in o["who"] as JsonObject ?? [])
+         if ((string?)acct is { } whose) who[id] = whose;
+      Ints(o["told2"], told2);
+      draftsIn.AddRange((o["draftsIn"] as JsonArray ?? []).Select(x => (string?)x).OfType<string>());
+      drafts.AddRange((o["drafts"] as JsonArray ?? []).Select(x => (string?)x).OfType<string>());
+      LoadFresh(o);
+   }
+
    public static readonly IReadOnlySet<string> FeedbackIDs =
       new HashSet<string> { "fbpublic00000000", "fbstaging0000000" };
 

@@ -6,6 +6,8 @@ public sealed partial class SharedProjects
 {
     public sealed partial record Coming
     {
+        readonly DateTime caf = At;
+
         public DateTime At
         {
             get => caf;

@@ -15,7 +15,7 @@ public sealed partial class SharedProjects
         foreach (var p in Projects.Where(p => p.DeletedAt is null).ToList())
         {
             if (!waiting.TryGetValue(p.Id, out var hex)) continue;
-            var canSet = p.Role == Role.Owner || string.IsNullOrEmpty(p.Icon);
+            var canSet = p.Role == SharedMerge.Role.Owner || string.IsNullOrEmpty(p.Icon);
             if (ProjectImageRules.DropPending(p.Icon, canSet))
             { IconSettled(p.Id); continue; }
             byte[] mine;
@@ -182,7 +182,7 @@ public sealed partial class SharedProjects
             all.Add(comment);
             read[entry] = Math.Max(read.GetValueOrDefault(entry), comment.Rev);
             Save();
-            host.Changed(new Repaint<string>(entry));
+            host.Changed([entry], []);
         }
         SayChanged(pid);
     }

@@ -214,7 +214,7 @@ public sealed partial class SharedProjects
         Entries.Remove(id);
         if (name == null || !moving.Remove(name, out var dest)) return;
         if (ProjectById(dest) == null) { names.Remove(name); return; }
-        Add(new AddProject<(string, string)>((id, name)), dest);
+        Add([(id, name)], dest);
     }
 
     private string? Refused(string id)
@@ -322,6 +322,17 @@ public sealed partial class SharedProjects
         everListed.UnionWith(invitations.Select(i => i.Project));
         Listed?.Invoke();
     }
+
+    /// <summary>Which of a project's shots the rail lists by where they stand; Open until another is chosen.</summary>
+    public SharedWork.StatusFilter StatusFilterOf(string project) =>
+        filters.TryGetValue(project, out var raw) && SharedWords.ReadFilter(raw) is { } f ? f : SharedWork.StatusFilter.Open;
+
+    /// <summary>Whose shots of a project the rail lists: one account's, or everyone's for null.</summary>
+    public string? WhoFilter(string project) => who.GetValueOrDefault(project);
+
+    /// <summary>Whether a shot is let through by its project's two rail filters; one not up yet counts as a new shot of yours.</summary>
+    public bool Passes(string name, string project) =>
+        ListedInRail(project)(EntryOfShot(name) is { } id ? Entries[id] : new Entry { Project = project, Name = name });
 
     public Func<Entry, bool> ListedInRail(string project)
     {

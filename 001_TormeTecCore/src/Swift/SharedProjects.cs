@@ -97,6 +97,7 @@ public sealed partial class SharedProjects
 
     private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ActivityItem>> activity = new();
     private readonly List<Notice> toldForTest = new();
+    private SharedContacts? contacts;
 
     public SharedProjects(string stateFile, ISyncTransport transport, IProjectsHost host, Func<string?> token)
     {
@@ -173,6 +174,10 @@ public sealed partial class SharedProjects
     // the project is where it lives — not the device that captured. Not the account's once any
     // more; see told. The mark is the project's id.
     public bool FirstCaptureHere(string project) => !told.Contains(project);
+
+    // Whether a capture into a project starts there as a draft, seen only here until it is shared:
+    // the project's «Start New Screenshots as Drafts».
+    public bool StartsAsDrafts(string project) => draftsIn.Contains(project);
 
     // What told remembers now. One set for everything said about any project.
     // Drafts land in projects one at a time, so only the first gets the line; one that is

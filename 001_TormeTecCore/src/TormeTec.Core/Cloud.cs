@@ -149,6 +149,8 @@ public sealed record PlanInfo {
     public bool IsFreeTrial => IsTrialing && TrialInfo?.Card != true;
     public bool HasSubscription => IsPaying || IsCardTrial;
     public bool IsPaused => Status == "paused";
+    // The projects the plan allows are all made: the service says so, or the count has reached the limit.
+    public bool ProjectsFull => ProjectsLevel is "full" or "over" || LimitProjects is { } lp && UsedProjects >= lp;
     public Price? PriceOf(string plan, string interval)
         => Prices.FirstOrDefault(p => p.Plan == plan && p.Interval == interval);
 

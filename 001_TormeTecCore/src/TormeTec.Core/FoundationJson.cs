@@ -57,12 +57,15 @@ public static class FoundationJson
             case JsonValue v when v.TryGetValue(out bool b):
                 s.Append(b ? "true" : "false");
                 break;
-            case JsonValue v when v.TryGetValue(out long whole):
-                s.Append(whole.ToString(CultureInfo.InvariantCulture));
-                break;
             case JsonValue v:
-                var d = v.GetValue<double>();
-                s.Append(style == NumberStyle.Serialization ? Serialized(d) : Shortest(d));
+                var number = v.ToJsonString();
+                if (long.TryParse(number, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var whole))
+                    s.Append(whole.ToString(CultureInfo.InvariantCulture));
+                else
+                {
+                    var d = double.Parse(number, CultureInfo.InvariantCulture);
+                    s.Append(style == NumberStyle.Serialization ? Serialized(d) : Shortest(d));
+                }
                 break;
         }
     }

@@ -23,7 +23,7 @@ public interface ISyncHost
     void Changed(IReadOnlyList<string> ids);
 
     /// <summary>The share link stored for the shot, keyed by its first shot.</summary>
-    ShareLink Link(string firstShot);
+    ShareLink? Link(string firstShot);
 
     /// <summary>Store a share link under the given first shot, where
     /// <see cref="Link"/> finds it again.</summary>
@@ -33,7 +33,7 @@ public interface ISyncHost
     IReadOnlyList<string> SyncedPrefs { get; }
 
     /// <summary>This window's current value for one of those.</summary>
-    JsonNode GetPref(string key);
+    JsonNode? GetPref(string key);
 
     /// <summary>Set one of those.</summary>
     void SetPref(string key, JsonNode value);

@@ -73,6 +73,9 @@ public static partial class ImportKinds
         : VideoRules.IsVideo(path) ? ImportKind.Video
         : null;
 
+    /// <summary>Whether a file someone chose or dropped imports at all.</summary>
+    public static bool Takes(string path) => Of(path) is not null;
+
     /// <summary>What a dropped set of files is, for the banner's hand-off wording: a PDF wins, then
     /// any document, then video when anything importable is left; an empty set reads as a PDF.</summary>
     public static ImportKind Dragged(IEnumerable<string> files)

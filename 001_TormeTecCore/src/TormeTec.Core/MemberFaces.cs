@@ -1,6 +1,6 @@
 namespace TormeTec.Core;
 
-using SharedProjects;
+using static SharedProjects;
 
 /// <summary>
 /// The people on a shared project: every member but yourself, green-dot ones

@@ -84,6 +84,84 @@ public sealed partial class MemberPhotoCache
         }
     }
 
+    /// <summary>
+    /// The photo kept for <paramref name="picture"/>: from memory, else from the folder, and a
+    /// download started when there is none or it is past the day — meanwhile the day-old one
+    /// stands in. Null while nothing is kept yet (<see cref="Arrived"/> says when to ask again),
+    /// and always for an address that is not https.
+    /// </summary>
+    public byte[]? Get(string picture)
+    {
+        if (Address(picture) is not { } url) return null;
+        var key = picture.Trim();
+        (byte[] Data, DateTime At)? kept;
+        lock (gate) kept = memory.TryGetValue(key, out var held) ? held : null;
+        kept ??= FromDisk(key);
+        if (kept is { } k && !Stale(k.At, Now())) return k.Data;
+        Start(key, url);
+        return kept?.Data;
+    }
+
+    /// <summary>The photo kept on disk for a key, taken into memory; stamped when it was written.</summary>
+    private (byte[] Data, DateTime At)? FromDisk(string key)
+    {
+        try
+        {
+            var file = Path.Combine(folder(), FileName(key));
+            if (!File.Exists(file)) return null;
+            var data = File.ReadAllBytes(file);
+            if (!LooksLikePhoto(data)) return null;
+            var kept = (data, File.GetLastWriteTimeUtc(file));
+            lock (gate) memory[key] = kept;
+            return kept;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// One download: a photo that passes <see cref="LooksLikePhoto"/> is kept in memory and on
+    /// disk, anything else is a failure that keeps quiet for <see cref="RetryAfter"/>. Either
+    /// way <see cref="Arrived"/> names the key.
+    /// </summary>
+    private async Task Run(string key, Uri url)
+    {
+        byte[]? data = null;
+        try
+        {
+            data = await Fetch(url).ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or InvalidOperationException)
+        {
+        }
+        var ok = LooksLikePhoto(data);
+        if (ok)
+        {
+            try
+            {
+                var dir = folder();
+                Directory.CreateDirectory(dir);
+                File.WriteAllBytes(Path.Combine(dir, FileName(key)), data!);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+        lock (gate)
+        {
+            fetching.Remove(key);
+            if (ok)
+            {
+                memory[key] = (data!, Now());
+                failed.Remove(key);
+            }
+            else failed[key] = Now();
+        }
+        Arrived?.Invoke(key);
+    }
+
     /// <summary>One download at a time per key, and a failure keeps quiet ten minutes.</summary>
     private void Start(string key, Uri url)
     {

@@ -1,6 +1,6 @@
 namespace TormeTec.Core;
 
-using SharedWork;
+using static SharedWork;
 
 /// <summary>
 /// Where a mention of your name is told, and the one id the two paths share (PRODUCT §8,
@@ -20,7 +20,7 @@ public static class MentionRoute
     /// <summary>A comment that @-mentions you while the app is in front is raised as a toast there; with alerts refused it gets one regardless. Everything else goes to the system (PRODUCT §8, PRODUCT §12).</summary>
     public static Where Of(EventKind kind, IReadOnlyList<string> mentions, string? me, bool appActive, bool alertsAllowed = true) =>
         !appActive && alertsAllowed != false
-           || kind != EventKind.CommentAdded || me is null || mentions is null || !mentions.Contains(me)
+           || kind != EventKind.Comment || me is null || mentions is null || !mentions.Contains(me)
          ? Where.System : Where.Toast;
 
     /// <summary>The one id both paths share (ARCH Notifications): built from the project, the entry, and the comment's revision.</summary>

@@ -12,6 +12,16 @@ public sealed class ProjectsFailure : Exception
     public string Error { get; } // the machine part; Message is the human one it's written into
     public JsonObject? Answer { get; }
 
+    public ProjectsFailure(int code, string error, JsonObject? answer = null)
+    {
+        Code = code;
+        Error = error;
+        Answer = answer;
+    }
+
+    /// The human one: `Text`, the sentence the machine part is written into.
+    public override string Message => Text;
+
     public long? Limit => LimitWords.Number(Answer?["limit"]);
 
     bool Is(string error) => string.Equals(Error, error, StringComparison.OrdinalIgnoreCase);

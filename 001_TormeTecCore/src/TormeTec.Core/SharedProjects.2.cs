@@ -5,7 +5,11 @@ namespace TormeTec.Core;
 /// <summary>Client-side shared project sync.</summary>
 public sealed partial class SharedProjects
 {
-    public sealed record Comment(string Id, string By, string At, string Text, int Rev, IReadOnlyList<string> Mentions);
+    public sealed record Comment(string Id, string By, string At, string Text, int Rev, IReadOnlyList<string> Mentions)
+    {
+        /// <summary>The author's name as the server's entity block reads back, when it gave one; not kept in the state file.</summary>
+        public string? Who { get; init; }
+    }
     public sealed record Peek(string Name, string Color, int Shots, int People, string Inviter, SharedMerge.Role Role, string Email, string Id);
     public sealed record Invitation(string Project, Peek Peek);
 
@@ -39,7 +43,7 @@ public sealed partial class SharedProjects
     /// <summary>Forces the body's "feedback" flag on every Call this instance makes.</summary>
     private sealed class FeedbackAware(ISyncTransport inner) : ISyncTransport
     {
-        public Task<(int Code, JsonObject Body)> Call(JsonObject body)
+        public Task<(int Status, JsonObject Body)> Call(JsonObject body)
         {
             body["feedback"] = 1;
             return inner.Call(body);

@@ -379,22 +379,22 @@ public sealed partial class SharedProjects
                     .Where(c => (string?)c["id"] != null && Bool(c["deleted"]) != true)
                     .Select(c =>
                     {
-                        var body = c["body"] as string ?? "";
+                        var body = (string?)c["text"] ?? "";
                         // MentionsNoYou-Plan L3: the server's entity block reads back as a name when the
                         // address is set; stored words and substring checks elsewhere still hold the truth.
                         string? who = known.TryGetValue((string?)c["id"] ?? "", out var was) ? was.Who : null;
                         if (who == null && c["eb"] is JsonObject n
                             && ((string?)n["account"] ?? (string?)n["email"]) is { } idc && idc != "")
                         {
-                            contacts ??= new SharedContacts(Paths.Contacts());   // lazy at first block, fast when none
+                            contacts ??= new SharedContacts(Path.Combine(Path.GetDirectoryName(stateFile)!, "contacts.json"));   // lazy at first block, fast when none
                             who = contacts.NameOf(idc);
                         }
                         return new SharedProjects.Comment(
-                            (string?)c["id"] ?? "", (string?)c["eb"] as string,
-                            who,
-                            SyncText.Unjoin(body), SyncText.Unjoin((string?)c["pbody"]),
-                            SyncText.Date((string?)c["at"]) ?? DateTime.UnixEpoch,
-                            SyncText.Date((string?)c["editedAt"]));
+                            (string?)c["id"] ?? "", (string?)c["by"] ?? "",
+                            (string?)c["at"] ?? "",
+                            SyncText.Unjoin(body), Int(c["rev"]) ?? 0,
+                            (c["mentions"] as JsonArray ?? []).Select(m => (string?)m).OfType<string>().ToList())
+                        { Who = who };
                     }).ToList();
                 // Notices within the scope (Messages-Spec.md): other people's comments and edits, newly seen.
                 if (from > 0) CommentNotices(k, comments[k], prior, me, events);
@@ -417,5 +417,73 @@ public sealed partial class SharedProjects
         e.Sby = (string?)r["sby"];
         e.Sat = (string?)r["sat"];
         e.Srev = Int(r["srev"]);
+    }
+
+    // ------------------------------------------------------------------ notices (Messages-Spec.md)
+
+    /// <summary>
+    /// Another person's change to a shot's work, newer than the last pull: its status moved, or it
+    /// was given to someone.  Read before <see cref="ApplyWork"/> puts the new values in.
+    /// </summary>
+    private static void WorkNotices(JsonObject r, string eid, Entry held, int from, string? me, List<Notice> events)
+    {
+        if (from <= 0 || Int(r["srev"]) is not { } srev || srev <= from || srev <= (held.Srev ?? 0)) return;
+        if ((string?)r["sby"] is not { Length: > 0 } by || by == me) return;
+        var status = SharedWork.ReadStatus((string?)r["status"]);
+        if (status != SharedWork.ReadStatus(held.Status))
+            events.Add(new Notice(SharedWork.EventKind.Status, eid, by, srev, status.Title()));
+        if ((string?)r["assignee"] is { Length: > 0 } assignee && assignee != held.Assignee)
+            events.Add(new Notice(SharedWork.EventKind.Assigned, eid, by, srev, "", Assignee: assignee));
+    }
+
+    /// <summary>Other people's comments on one shot that were not here before this pull.</summary>
+    private static void CommentNotices(string entry, List<Comment> now, HashSet<string> prior, string? me, List<Notice> events)
+    {
+        foreach (var c in now.Where(c => !prior.Contains(c.Id) && c.By.Length > 0 && c.By != me))
+            events.Add(new Notice(SharedWork.EventKind.Comment, entry, c.By, c.Rev, c.Text, c.Mentions, Comment: c.Id));
+    }
+
+    /// <summary>Shots other people added since the last pull: rows new to this computer, up to the rev the pull reached.</summary>
+    private static void AddedNotices(JsonArray? entries, int from, int newRev, string? me, HashSet<string> known, List<Notice> events)
+    {
+        foreach (var e in (entries ?? []).OfType<JsonObject>())
+        {
+            if ((string?)e["id"] is not { } id || known.Contains(id) || Bool(e["deleted"]) == true) continue;
+            if ((string?)e["by"] is not { Length: > 0 } by || by == me) continue;
+            if (Int(e["rev"]) is { } rev && rev > from && rev <= newRev)
+                events.Add(new Notice(SharedWork.EventKind.Added, id, by, rev, ""));
+        }
+    }
+
+    /// <summary>
+    /// Tells a pull's notices, each once: only those past what this project was told up to, and
+    /// only within what this person follows there.  The mark moves to the pull's rev either way.
+    /// </summary>
+    private void Tell(List<Notice> events, string pid, int newRev)
+    {
+        var upTo = told2.GetValueOrDefault(pid);
+        if (newRev > upTo) told2[pid] = newRev;
+        if (ProjectById(pid) is not { } p) return;
+        var me = p.You?.Acct;
+        var told = events.Where(n => n.Rev > upTo && InFollow(p, n, me)).ToList();
+        if (told.Count == 0) return;
+        toldForTest.AddRange(told);
+        Log($"projects: {told.Count} notice(s) told");
+        Notices?.Invoke(told, p);
+    }
+
+    /// <summary>
+    /// Whether a notice is within what this person follows in the project: nothing with Nothing;
+    /// a mention of them always; else the shot's own bell when they set one; else everything with
+    /// Everything, and with Mentions and My Shots only the shots they added or that are theirs to work on.
+    /// </summary>
+    private bool InFollow(Project p, Notice n, string? me)
+    {
+        if (p.Follow == SharedWork.Follow.None) return false;
+        if (me != null && n.Mentions?.Contains(me) == true) return true;
+        if (p.Me?.Watch.TryGetValue(n.Entry, out var watch) == true) return watch;
+        if (p.Follow == SharedWork.Follow.All) return true;
+        var e = Entries.GetValueOrDefault(n.Entry);
+        return me != null && (e?.By == me || e?.Assignee == me || n.Assignee == me);
     }
 }

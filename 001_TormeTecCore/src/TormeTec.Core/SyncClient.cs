@@ -228,6 +228,12 @@ public sealed partial class SyncClient
 	public string StatusLine => Stands.StatusLine;
 	public string CardLine => Stands.CardLine;
 
+	/// <summary>Everything the card and the status line show, as it is shown now.</summary>
+	public Standing Stands => new(Shown, ShownProgress, SyncedCount, Machines.Count(m => !IsPhone(m.Id)), ShownWhy, Cloud, OverFreeLine, IdleSince is not null)
+	{
+		AllowanceUsed = Allowance.Used,
+	};
+
 	public const string Pitch = "Back up, sync and share your screenshots";
 	public const string PitchLong = "Back up your screenshots, use them on any computer, and share them with your team";
 	public const string NotSyncedLine = "Not synced · click to switch";
@@ -423,6 +429,73 @@ public sealed partial class SyncClient
 
 	public void FullNext() => fullNext = true;
 
+	/// <summary>
+	/// One round: what is new in the cloud comes down, then what changed here goes up. A round asked
+	/// for while one runs is left to <see cref="AgainSoon"/>; a server that asks for a pause sets
+	/// <see cref="RetrySoon"/>.
+	/// </summary>
+	public async Task Run()
+	{
+		lock (gate)
+		{
+			if (running) { again = true; return; }
+			running = true;
+		}
+		try
+		{
+			var t = token();
+			if (State.Account is null || t is null) { Set(Status.SignedOut); return; }
+			if (!State.Enabled) { Set(Status.Off); return; }
+			RetrySoon = false;
+			if (Pause.Paused) { RetrySoon = true; return; }
+			again = false;
+			Progress = null;
+			Set(Status.Syncing);
+			try
+			{
+				await Pull(t).ConfigureAwait(false);
+				await Push(t).ConfigureAwait(false);
+				Pause.Succeeded();
+				Progress = null;
+				Set(Status.Idle);
+			}
+			catch (SyncException e)
+			{
+				Progress = null;
+				Log($"sync: the round stopped ({e.Message})");
+				if (e.StatusCode == 401)
+				{
+					setToken(null);
+					Set(Status.SignedOut);
+				}
+				else if (e.StatusCode == 507) Set(Status.Failed, "Cloud storage is full. Make room or upgrade to keep syncing");
+				else if (ServerPause.Holds(e.StatusCode))
+				{
+					Pause.Fail(e.RetryAfter);
+					RetrySoon = true;
+					Set(Status.Failed);
+				}
+				else Set(Status.Failed);
+			}
+			catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+			{
+				Progress = null;
+				Log($"sync: offline ({e.GetType().Name})");
+				Set(Status.Offline);
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+			{
+				Progress = null;
+				Log($"sync: a file here could not be read or written ({e.Message})");
+				Set(Status.Failed);
+			}
+		}
+		finally
+		{
+			lock (gate) running = false;
+		}
+	}
+
 	private static void Check(int status, JsonObject? json = null)
 	{
 		if (status is not (200 or 204)) throw new SyncException(status, ServerPause.RetryAfterOf(json));
@@ -527,7 +600,7 @@ public sealed partial class SyncClient
 			if (step == SyncPlan.Step.Download && !here.Contains(remote.Id))
 			{
 				var key = origin ?? "";
-				var was = kept.TryGetValue(key, out var k) ? k : (0, created);
+				var was = kept.TryGetValue(key, out var k) ? k : (Count: 0, Oldest: created);
 				kept[key] = (was.Count + 1, string.CompareOrdinal(created, was.Oldest) < 0 ? created : was.Oldest);
 			}
 			switch (step)
@@ -598,7 +671,7 @@ public sealed partial class SyncClient
 			var origin = State.Entries.GetValueOrDefault(id)?.Origin;
 			var key = origin is not null && origin != MacId ? origin : "";
 			var created = Canvas(id) is { } canvas ? SyncText.Iso(canvas.CreatedUtc) : "";
-			var was = counts.TryGetValue(key, out var c) ? c : (0, created);
+			var was = counts.TryGetValue(key, out var c) ? c : (Count: 0, Oldest: created);
 			counts[key] = (was.Count + 1, string.CompareOrdinal(created, was.Oldest) < 0 ? created : was.Oldest);
 		}
 		return counts;
@@ -649,6 +722,149 @@ public sealed partial class SyncClient
 		for (var at = 0; at < list.Count; at += DownloadBatch)
 			done.AddRange(await DownloadSome(list, at, Math.Min(DownloadBatch, list.Count - at), t).ConfigureAwait(false));
 		if (done.Count > 0) Log($"sync: {done.Count} from other computers");
+		return done;
+	}
+
+	/// <summary>
+	/// Shots <paramref name="at"/> to <paramref name="at"/> + <paramref name="count"/> of the list brought
+	/// down: the files not here already are asked for, fetched and checked against their hashes, then
+	/// put in the history, the canvas last. One marked to replace a copy here has that copy merged
+	/// mark by mark when it changed here too, or put in the Trash first. A shot that cannot come
+	/// whole waits for the next round. The ids that came in.
+	/// </summary>
+	private async Task<List<string>> DownloadSome(List<(SyncPlan.Remote Remote, bool Replace)> list, int at, int count, string t)
+	{
+		var some = list.GetRange(at, count);
+		bool Reusable(string id, string name, string hash) => Hashed(Path.Combine(host.HistoryFolder, id, name)) is { } h && h.Hash == hash;
+		var wanted = some.SelectMany(s => s.Remote.Files.Where(f => !Reusable(s.Remote.Id, f.Key, f.Value)).Select(f => f.Value))
+			.Distinct().ToList();
+
+		var urls = new Dictionary<string, string>();
+		foreach (var chunk in wanted.Chunk(300))
+		{
+			var (status, json) = await transport.Call(new JsonObject
+			{
+				["op"] = "download",
+				["token"] = t,
+				["hashes"] = new JsonArray(chunk.Select(h => (JsonNode?)h).ToArray()),
+			}).ConfigureAwait(false);
+			Check(status, json);
+			foreach (var (hash, url) in json["urls"] as JsonObject ?? new JsonObject())
+				if (url is JsonValue v && v.TryGetValue<string>(out var u)) urls[hash] = u;
+		}
+
+		var fetched = new Dictionary<string, byte[]>();
+		using (var lanes = new SemaphoreSlim(4))
+		{
+			var got = await Task.WhenAll(urls.Select(async p =>
+			{
+				await lanes.WaitAsync().ConfigureAwait(false);
+				try
+				{
+					var data = await transport.Get(p.Value).ConfigureAwait(false);
+					return (Hash: p.Key, Data: data is not null && SyncText.Sha(data) == p.Key ? data : null);
+				}
+				catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+				{
+					return (Hash: p.Key, Data: (byte[]?)null);
+				}
+				finally
+				{
+					lanes.Release();
+				}
+			})).ConfigureAwait(false);
+			foreach (var (hash, data) in got)
+				if (data is not null) fetched[hash] = data;
+		}
+
+		var staging = Path.Combine(Folder, "Incoming");
+		var done = new List<string>();
+		foreach (var (remote, replace) in some)
+		{
+			var id = remote.Id;
+			var dir = Path.Combine(staging, id);
+			var final = Path.Combine(host.HistoryFolder, id);
+			try
+			{
+				if (Directory.Exists(dir)) Directory.Delete(dir, true);
+				Directory.CreateDirectory(dir);
+				var whole = true;
+				foreach (var (name, hash) in remote.Files)
+				{
+					var target = Path.Combine(dir, name);
+					if (fetched.TryGetValue(hash, out var bytes)) await File.WriteAllBytesAsync(target, bytes).ConfigureAwait(false);
+					else if (Reusable(id, name, hash)) File.Copy(Path.Combine(final, name), target, true);
+					else { whole = false; break; }
+				}
+				if (!whole)
+				{
+					Log($"sync: {id} could not come whole this round; trying again next round");
+					Directory.Delete(dir, true);
+					continue;
+				}
+
+				var theirs = File.Exists(Path.Combine(dir, "canvas.json")) ? await File.ReadAllTextAsync(Path.Combine(dir, "canvas.json")).ConfigureAwait(false) : null;
+				var local = State.Entries.GetValueOrDefault(id);
+				var merged = false;
+				if (replace && laterHere.Remove(id))
+				{
+					// Changed here and there: merged mark by mark, and the merge goes up; a shot that will not merge keeps this change, which goes up over the cloud's.
+					merged = MergeMarks(id, theirs, dir);
+					if (!merged)
+					{
+						Directory.Delete(dir, true);
+						if (local is not null) State.Entries[id] = local with { Rev = remote.Rev };
+						continue;
+					}
+				}
+				else if (replace && Directory.Exists(final))
+				{
+					host.Trash(id);
+				}
+
+				Directory.CreateDirectory(final);
+				foreach (var name in remote.Files.Keys.OrderBy(n => n == "canvas.json" ? 1 : 0))
+				{
+					var to = Path.Combine(final, name);
+					File.Move(Path.Combine(dir, name), to, true);
+					hashes.Remove(to);
+				}
+				foreach (var path in Directory.GetFiles(final))
+				{
+					var name = Path.GetFileName(path);
+					if (remote.Files.ContainsKey(name) || !(name is "canvas.json" or "sources.json" || name.EndsWith(".png", StringComparison.OrdinalIgnoreCase))) continue;
+					File.Delete(path);
+					hashes.Remove(path);
+				}
+				Directory.Delete(dir, true);
+				var canvasPath = Path.Combine(final, "canvas.json");
+				if (!merged && SyncText.Date(remote.At) is { } stamp && File.Exists(canvasPath)) File.SetLastWriteTimeUtc(canvasPath, stamp);
+
+				string? key = null;
+				if (theirs is not null)
+				{
+					KeepBase(id, theirs);
+					try { key = ContentKey.Of(theirs); }
+					catch (Exception e) when (e is JsonException or InvalidOperationException) { }
+				}
+				State.Entries[id] = new SyncPlan.Local
+				{
+					Rev = remote.Rev,
+					At = merged ? SyncText.Iso(UtcNow()) : remote.At,
+					Files = remote.Files,
+					Origin = remote.Mac == MacId || remote.Mac.Length == 0 ? local?.Origin : remote.Mac,
+					Content = key,
+					Dirty = merged,
+				};
+				done.Add(id);
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+			{
+				Log($"sync: {id} could not be put in the history this round ({e.GetType().Name})");
+			}
+		}
+		try { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 		return done;
 	}
 
@@ -965,5 +1181,13 @@ public sealed partial class SyncClient
 	{
 		public int StatusCode { get; }
 		public TimeSpan? RetryAfter { get; }
+
+		/// <summary>The server answered <paramref name="statusCode"/>; a pause it asked for comes with it.</summary>
+		public SyncException(int statusCode, TimeSpan? retryAfter)
+			: base($"the server said {statusCode}")
+		{
+			StatusCode = statusCode;
+			RetryAfter = retryAfter;
+		}
 	}
 }

@@ -102,13 +102,13 @@ public sealed partial class SharedProjects
                     uploaded = await Call("upload", new JsonObject
                     {
                         ["project"] = pid,
-                        ["files"] = new JsonArray(all.Select(f => (JsonNode)f.Key!).ToArray()),
+                        ["files"] = new JsonArray(all.Select(f => (JsonNode)new JsonObject { ["hash"] = f.Key }).ToArray()),
                     }, t);
                 }
                 catch (ProjectsFailure e) when (e.Code == 413)
                 {
                     var projectId = pid;
-                    HoldProject(projectId, new Hold(LimitKind.Pictures, e.Limit, (string?)e.Answer?["plan"], (e.Answer?["owner"] as JsonValue)?.TryGetValue<bool>(out var o) == true && o, Now(), RevOf(projectId)));
+                    HoldProject(projectId, new Hold(LimitKind.Storage, e.Limit, (string?)e.Answer?["plan"], (e.Answer?["owner"] as JsonValue)?.TryGetValue<bool>(out var o) == true && o, Now(), RevOf(projectId)));
                     commits.RemoveAll(c => (bool?)c["deleted"] != true);
                     foreach (var id in prepared.Keys) inFlight.Remove(id); // their bytes are back
                     prepared.Clear();
@@ -289,7 +289,7 @@ public sealed partial class SharedProjects
         catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException or NullReferenceException or InvalidCastException) { }
 
         var files = new Dictionary<string, (string sha, byte[]? bytes)>();
-        void Add(string name, byte[] bytes) => files[name] = (Hash.Hex(bytes), bytes);
+        void Add(string name, byte[] bytes) => files[name] = (SyncText.Sha(bytes), bytes);
 
         Add("canvas.json", canvasBytes);
 

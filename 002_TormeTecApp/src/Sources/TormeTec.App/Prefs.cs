@@ -127,7 +127,7 @@ internal static class Prefs
     {
         lock (gate)
         {
-            try { return Data[key]?.GetValue<T>() ?? fallback; }
+            try { return Data[key] is { } node ? node.GetValue<T>() : fallback; }
             catch (Exception e) when (e is InvalidOperationException or FormatException) { return fallback; }
         }
     }

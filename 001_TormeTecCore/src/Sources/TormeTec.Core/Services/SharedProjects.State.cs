@@ -93,6 +93,17 @@ public sealed partial class SharedProjects
 		? new FeedbackInfo(Bool(o["admin"]) ?? false, Int(o["fresh"]) ?? Int(o["unread"]))
 		: null;
 
+	/// <summary>Your own settings on a project as the server keeps them: what you follow, the shots whose bell you set, the digest, how far you have seen and what you have opened. Null when the project came without them.</summary>
+	static ProjectMe? ParseMe(JsonNode? node) => node is JsonObject o
+		? new ProjectMe((string?)o["follow"] ?? "mine",
+			(o["watch"] as JsonObject ?? []).Where(w => Bool(w.Value) is not null).ToDictionary(w => w.Key, w => Bool(w.Value)!.Value),
+			Bool(o["digest"]) ?? true)
+		{
+			Seen = Int(o["seen"]),
+			Opened = (o["opened"] as JsonArray ?? []).Select(x => (string?)x).OfType<string>().ToList(),
+		}
+		: null;
+
 	/// <summary>The feedback project, if we're in one.</summary>
 	public Project? FeedbackProject => Projects.FirstOrDefault(p => p.IsFeedback);
 
@@ -160,6 +171,17 @@ public sealed partial class SharedProjects
 		return SharedWork.FeedbackMentions(by is not null ? As(by) : null, CommentsOf(entry).Select(c => Person(c.By, pid)).OfType<Member>().Select(As).ToList(), track.You?.Acct ?? "", track.Feedback?.Admin ?? false);
 	}
 
+	/// <summary>A project's people as a comment names them: every member, you too.</summary>
+	public List<SharedWork.Person> PeopleIn(string project) =>
+		ProjectById(project)?.Members.Select(m => new SharedWork.Person(m.Acct, m.Name, m.Email, m.Picture)).ToList() ?? [];
+
+	/// <summary>Who added an entry: the member its row names, or you for one that has not gone up yet.</summary>
+	public Member? ByOf(string entry)
+	{
+		if(Entries.GetValueOrDefault(entry) is not { } shot) return null;
+		return shot.By is { } by ? Person(by, shot.Project) : ProjectById(shot.Project)?.You;
+	}
+
 	/// <summary>The feedback team and everyone met only through feedback: the other members of feedback projects and the authors of feedback entries, less anyone on another project. Computed, not saved.</summary>
 	HashSet<string> FeedbackPeople()
 	{
@@ -176,6 +198,14 @@ public sealed partial class SharedProjects
 
 	/// <summary>How many shots in a project are new to you.</summary>
 	public int NewShots(string project) => Entries.Values.Count(e => e.Project == project && !e.Deleted && e.Fresh);
+
+	/// <summary>How many of an entry's comments from other people came after the last one read here.</summary>
+	public int Unread(string entry)
+	{
+		var me = Entries.GetValueOrDefault(entry) is { } shot ? ProjectById(shot.Project)?.You?.Acct : null;
+		var upTo = read.GetValueOrDefault(entry);
+		return (comments.GetValueOrDefault(entry) ?? []).Count(c => c.By != me && c.Rev > upTo);
+	}
 
 	/// <summary>How many entries in a project would show a badge: new or with unread comments, listed in the rail, and let through by <paramref name="shown"/> when one is given.</summary>
 	public int Notifications(string project, Func<string, Entry, bool>? shown = null)
