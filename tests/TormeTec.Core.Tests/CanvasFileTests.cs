@@ -29,3 +29,29 @@ public class CanvasFileTests
         Assert.NotEqual(ContentKey.Of(file.ToJson()), ContentKey.Of((file with { PixelScale = 1 }).ToJson()));
     }
 }
+
+/// <summary>Undo and redo over the markup, as the canvas records each change.</summary>
+public class MarkupHistoryTests
+{
+    [Fact]
+    public void UndoRedoAndNewWorkForgetsTheRedo()
+    {
+        var shot = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(10, 10), new Rct(0, 0, 10, 10));
+        var empty = new Markup([shot], 1, []);
+        var boxed = empty with { Items = [Item.Shape(ItemKind.Box, new Rct(1, 1, 4, 4), 1, 2)] };
+        var history = new History<Markup>();
+
+        history.Record(empty, empty);
+        Assert.False(history.CanUndo);
+        history.Record(empty, boxed);
+        Assert.True(history.TryUndo(boxed, out var undone));
+        Assert.Equal(empty, undone);
+        Assert.True(history.TryRedo(undone, out var redone));
+        Assert.Equal(boxed, redone);
+
+        Assert.True(history.TryUndo(boxed, out _));
+        history.Record(empty, empty with { Unit = 2 });
+        Assert.False(history.CanRedo);
+        Assert.False(new History<Markup>().TryUndo(empty, out _));
+    }
+}
