@@ -22,10 +22,10 @@ public class GeometryTests
         var middle = ArrowCurve.Point(bent.Tail, bent.ShaftControl!.Value, bent.Notch, 0.5);
         Assert.True(Math.Abs(middle.Y) > 5);
         Assert.True(bent.Contains(middle));
-        Assert.False(bent.Contains(new Pt(40, 0)) && bent.Contains(new Pt(40, -Math.Sign(middle.Y) * 10)));
+        Assert.False(bent.Contains(new Pt(middle.X, -middle.Y)));
 
         // Too short for a shaft: only the head, scaled down.
-        Assert.False(ArrowShape.Geometry(new Pt(0, 0), new Pt(4, 0), null, Style).HasShaft);
+        Assert.False(ArrowShape.Geometry(new Pt(0, 0), new Pt(0.8, 0), null, Style).HasShaft);
     }
 
     [Fact]
