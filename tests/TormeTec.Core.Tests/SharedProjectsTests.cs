@@ -64,6 +64,32 @@ public class SharedProjectsTests : IDisposable
         Assert.Equal("Thanks @Dina ", SharedWork.Complete("Thanks @Di", new SharedWork.Person("a", "Dina Levi", "d@x", "")));
     }
 
+    [Fact]
+    public void OnlyAMentionOfYouIsToldInTheApp()
+    {
+        Assert.Equal(MentionRoute.Where.Toast, MentionRoute.Of(SharedWork.EventKind.Comment, ["me"], "me", appActive: true));
+        Assert.Equal(MentionRoute.Where.System, MentionRoute.Of(SharedWork.EventKind.Comment, ["me"], "me", appActive: false));
+        Assert.Equal(MentionRoute.Where.Toast, MentionRoute.Of(SharedWork.EventKind.Comment, ["me"], "me", false, alertsAllowed: false));
+        Assert.Equal(MentionRoute.Where.System, MentionRoute.Of(SharedWork.EventKind.Comment, ["you"], "me", true));
+        Assert.Equal(MentionRoute.Where.System, MentionRoute.Of(SharedWork.EventKind.Status, ["me"], "me", true));
+    }
+
+    [Fact]
+    public void TagsInvitesAndPeopleAreReadFromWhatIsTyped()
+    {
+        Assert.Equal(["@dina", "#bug-42"], CommentTags.Tags("ask @dina about #bug-42. mail a@b.c").Select(t => t.Text));
+        Assert.Equal(["#ui", "@dana"], CommentTags.Common(["#ui @dana", "#UI later"]));
+
+        var parsed = InviteRows.Parse([new("Dina", "DINA@studio.example"), new("", "Dana Levi <dana@x.example>"),
+            new("Dup", "dina@studio.example"), new("Noam", ""), new("", "not-an-email")]);
+        Assert.Equal([new InviteRows.Invitee("Dina", "dina@studio.example"), new InviteRows.Invitee("Dana Levi", "dana@x.example")], parsed.Invitees);
+        Assert.Equal([3, 4], parsed.Problems.Keys.Order());
+
+        var people = new[] { new PeopleMatch.Person("Dina Levi", "dina@studio.example"), new PeopleMatch.Person("Ari", "levi.ari@x.example", Count: 3) };
+        Assert.Equal(["Dina Levi", "Ari"], PeopleMatch.Rank("levi", people).Select(p => p.Name));
+        Assert.Empty(PeopleMatch.Rank("levi", people, new HashSet<string> { "dina@studio.example", "levi.ari@x.example" }));
+    }
+
     public sealed class Host(string root) : IProjectsHost
     {
         public string HistoryFolder => Path.Combine(root, "History");
