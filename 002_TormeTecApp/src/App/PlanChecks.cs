@@ -285,7 +285,7 @@ internal static class PlanChecks
             JsonObject sent = server.Sent.Last();
             return (string)sent["op"] == "cancel" && !sent.ContainsKey("offer")
                 && (confirm.DoneWords?.StartsWith("Cancelled. Pro stays until ", StringComparison.Ordinal) ?? false)
-                && (Planning.Info?.IsCanceling ?? false);
+                && (Planning.Info?.CancelAt is not null);
         });
 
         var card = new PlanNoteCard();

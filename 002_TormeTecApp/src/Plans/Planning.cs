@@ -271,7 +271,7 @@ static class Planning
       case "done":
         var answered = checkingOut;
         checkingOut = null;
-        var stay = await c.AfterCheckout(every: every, answering: answered);
+        var stay = await c.AfterCheckout(every: every, wanted: answered);
         if (stay is not null) { App.Toast(stay, 2.5); }
         break;
       case "portal-done":
@@ -297,8 +297,8 @@ static class Planning
     var json = which switch
     {
       "plan-sample-pro" => PlanSamples.Pro("active"),
-      "plan-sample-full" => PlanSamples.Personal(used: 1d),
-      _ => PlanSamples.Personal(used: 0.92),
+      "plan-sample-full" => PlanSamples.Personal(fraction: 1d),
+      _ => PlanSamples.Personal(fraction: 0.92),
     };
     Stage(json, stand);
     Notes.Forget(); // the note reopens whatever this session had closed
@@ -324,7 +324,7 @@ static class Planning
         return;
       }
     }
-    SettingsWindow.ShowSection("Plan", jump: true);
+    SettingsWindow.ShowSection("Plan", show: true);
   }
 
   /// Back to real answers — a later normal run does not start staged.

@@ -35,7 +35,7 @@ internal sealed class PlanCheckoutWindow : Window
     public const double SheetHeight = 760;
     public const double BarHeight = 48;
 
-    private const string CheckoutUrl = "https://sheet.example/plan/checkout/";
+    private const string CheckoutUrl = CheckoutPage.Home;
 
     private static PlanCheckoutWindow open;
 
@@ -154,15 +154,15 @@ internal sealed class PlanCheckoutWindow : Window
                         e.Cancel = true;
                         Finish(CheckoutOutcome.Paid);
                         break;
-                    case CheckoutPage.Place.Cancelled:
+                    case CheckoutPage.Place.Closed:
                         e.Cancel = true;
                         Finish(CheckoutOutcome.Closed);
                         break;
-                    case CheckoutPage.Place.Outside:
+                    case CheckoutPage.Place.Browser:
                         e.Cancel = true;
                         App.OpenLink(e.Uri);
                         break;
-                    case CheckoutPage.Place.Checkout:
+                    case CheckoutPage.Place.Inside:
                         break;
                     default:
                         e.Cancel = true;

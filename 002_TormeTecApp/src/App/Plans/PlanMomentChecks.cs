@@ -196,11 +196,11 @@ internal static class PlanMomentChecks
             PlanSamples.Pro(), server);
 
         //Paid: the form reports the change, the plans come back on their own, Welcome.
-        answer = CheckoutOutcome.Changed;
+        answer = CheckoutOutcome.Paid;
         Planning.Stage(PlanSamples.Pro(), server);
         server.Replies["checkout"] = (200, Embedded("cs_2"));
         //The server already shows when the new plan renews - what the welcome names.
-        server.Replies["get"] = (200, PlanSamples.Pro("active", current: false));
+        server.Replies["get"] = (200, PlanSamples.Pro("active", trial: false));
         Wait(() => Planning.Checkout("pro", "year", null));
         Until(() => Planning.Moment is PlanMoment.Subscribed);
         var welcome = PlanMomentWords.Celebrate("pro", true, Planning.Info);
@@ -210,12 +210,12 @@ internal static class PlanMomentChecks
                   && welcome.Title == "Welcome to Pro!"
                   && welcome.Next.StartsWith("Renews on " + renews + " ($72 a year)", StringComparison.Ordinal));
         Draw(dir, "53-moment-welcome.png", new PlanMoment.Subscribed("pro"),
-            PlanSamples.Pro(current: false), server);
+            PlanSamples.Pro(trial: false), server);
 
         //------ Closing Stripe's form just after paying says the truth --------------
         answer = CheckoutOutcome.Closed;
         Planning.Stage(PlanSamples.Pro(), server);
-        server.Replies["get"] = (200, PlanSamples.Pro("active", current: false));
+        server.Replies["get"] = (200, PlanSamples.Pro("active", trial: false));
         Planning.Moment = null;
         Wait(() => Planning.Checkout("pro", "year", null));
         Until(() => Planning.Moment != null);
@@ -328,7 +328,7 @@ internal static class PlanMomentChecks
     {
         Planning.ShowsMoments = () => true;
         var titles = new List<string>();
-        var answer = CheckoutOutcome.Changed;
+        var answer = CheckoutOutcome.Paid;
         Planning.PresentForChecks = (_, title) =>
         {
             titles.Add(title);

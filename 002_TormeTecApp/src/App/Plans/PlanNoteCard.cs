@@ -38,7 +38,7 @@ sealed class PlanNoteCard : Border
   /// words, and the two doors it would press.
   public List<string> Lines() => Note is null
     ? new()
-    : [Note.Title, Note.Body, "[" + (shownPrimary ?? Note.Primary.Label) + "]", "[" + Note.Secondary.Label + "]"];
+    : [Note.Title, Note.Body, "[" + (shownPrimary ?? Note.Primary.Item1) + "]", "[" + Note.Secondary.Item1 + "]"];
 
   /// How many lines the note's title takes on screen. A card not shown
   /// says zero.
@@ -95,17 +95,17 @@ sealed class PlanNoteCard : Border
     // The row rebuilds only when the wording it shows changes: the short
     // wording once the full one outgrows the card, the full one again
     // once the card grows past where it fits.
-    var row = Row(note.Primary.Label);
+    var row = Row(note.Primary.Item1);
     row.Margin = new(0, 8, 0, -6);
     stack.Children.Add(row);
-    shownPrimary = note.Primary.Label;
+    shownPrimary = note.Primary.Item1;
     stack.SizeChanged += (_, e) =>
     {
       var width = e.NewSize.Width;
       if (width <= 0) { return; }
       // Two steps: 13px where the bold title fits the card, else 12px.
       title.FontSize = Wide(note.Title, 13) <= width ? 13 : 12;
-      var words = note.PrimaryShort is { } cut && Measure(Row(note.Primary.Label)) > width ? cut : note.Primary.Label;
+      var words = note.PrimaryShort is { } cut && Measure(Row(note.Primary.Item1)) > width ? cut : note.Primary.Item1;
       if (words == shownPrimary) { return; }
       var index = stack.Children.IndexOf(row);
       if (index < 0) { return; }
@@ -119,8 +119,8 @@ sealed class PlanNoteCard : Border
     return stack;
 
     // The wrap row: the pill and the note's second door side by side.
-    WrapPanel Row(string label) => PlanLook.Row(10, NotePill(label, () => Perform(note.Primary.Act, note)),
-      PlanLook.Link(note.Secondary.Label, () => Perform(note.Secondary.Act, note), PlanLook.PurpleDeep, 12));
+    WrapPanel Row(string label) => PlanLook.Row(10, NotePill(label, () => Perform(note.Primary.Item2, note)),
+      PlanLook.Link(note.Secondary.Item1, () => Perform(note.Secondary.Item2, note), PlanLook.PurpleDeep, 12));
 
     // The title's width in bold at a given size.
     double Wide(string text, double size) => new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
@@ -161,7 +161,7 @@ sealed class PlanNoteCard : Border
   {
     switch (action)
     {
-      case PlanNote.Act.Page:
+      case PlanNote.Act.GetPro:
         // Some notes close as their Get Pro opens the plans.
         if (PlanNoteRules.ClosesOnGetPro(note))
         {

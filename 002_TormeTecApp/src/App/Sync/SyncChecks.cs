@@ -2,7 +2,6 @@ using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Log;
 using SkiaSharp;
 using System.IO;
 using System.Net.Http;
@@ -129,7 +128,7 @@ internal static class SyncChecks
         check($"sync: connecting sends this PC's capture up, its share link and a synced setting with it ({pc.StatusLine})", () =>
             server.Entries.ContainsKey(id) && server.Blobs.Count >= 3
             && (string?)server.Entries[id]["meta"]?["share"]?["id"] == link.Id && (string?)server.Entries[id]["origin"] == Syncing.MacId
-            && server.Prefs["style.color"]["v"]!.GetValue<int>() == 2 && pc.Now == SyncClient.Status.Synced);
+            && server.Prefs["style.color"]["v"]!.GetValue<int>() == 2 && pc.Now == SyncClient.Status.Idle);
         // The sync state is kept in the profile's own folder, beside its history.
         check("sync: state.json is kept beside History in the Mac's fields", () =>
             File.Exists(Path.Combine(Recents.ProfileRoot, "Sync", "state.json"))

@@ -41,6 +41,11 @@ static class Syncing
     /// <summary>A round learned a shot was taken away elsewhere (§3) — a window on one is told and asks.</summary>
     public static event Action<IReadOnlyList<string>, string>? ArchivedElsewhere;
 
+    /// <summary>The app's start of sync, called once at launch: the accounts on this computer are read, the
+    /// history points at the one in use, and sync (over <see cref="MakeTransport"/>, with <see cref="SyncHost"/>
+    /// reaching the open windows), shared projects and plans start under it.</summary>
+    public static void Start() => Accounts.Load();
+
     public static void Restart()
     {
         Stop();

@@ -1,7 +1,7 @@
 namespace TormeTec.App.Canvas;
 
 using TormeTec.Core;
-using TormeTec.Core.SyncClient;
+using static TormeTec.Core.SyncClient;
 using System.Windows;
 using System.Windows.Controls;
 using static System.Math;
@@ -35,16 +35,16 @@ internal static class AccountCardChecks
     /// account.</summary>
     static IEnumerable<(string Which, Standing State)> States(int count)
     {
-        yield return ("settled", new(Status.Idle, null, count, 3));
-        yield return ("counting", new(Status.Syncing, null, count, 3));
-        yield return ("syncing", new(Status.Syncing, (11, count), count, 3));
-        yield return ("synced", new(Status.Idle, null, count, 3, Fresh: true));
-        yield return ("offline", new(Status.Offline, null, count, 3));
-        yield return ("off", new(Status.Off, null, count, 3));
-        yield return ("paused", new(Status.Paused, null, count, 3, Note: "Sync paused. Trying again soon."));
-        yield return ("cloud full", new(Status.Paused, null, count, 3, Note: "Cloud storage is full: delete some screenshots"));
-        yield return ("over the free storage", new(Status.Idle, null, count, 3, CloudNote: "1.2 GB in the cloud, over the free 1 GB: time to upgrade"));
-        yield return ("upload allowance used", new(Status.Idle, null, count, 3) { AllowanceUsed = true });
+        yield return ("settled", new(Status.Idle, null, count, 3, null, null, null, false));
+        yield return ("counting", new(Status.Syncing, null, count, 3, null, null, null, false));
+        yield return ("syncing", new(Status.Syncing, (11, count), count, 3, null, null, null, false));
+        yield return ("synced", new(Status.Idle, null, count, 3, null, null, null, Settling: true));
+        yield return ("offline", new(Status.Offline, null, count, 3, null, null, null, false));
+        yield return ("off", new(Status.Off, null, count, 3, null, null, null, false));
+        yield return ("paused", new(Status.Failed, null, count, 3, Why: "Sync paused. Trying again soon.", null, null, false));
+        yield return ("cloud full", new(Status.Failed, null, count, 3, Why: "Cloud storage is full: delete some screenshots", null, null, false));
+        yield return ("over the free storage", new(Status.Idle, null, count, 3, null, null, OverFree: "1.2 GB in the cloud, over the free 1 GB: time to upgrade", false));
+        yield return ("upload allowance used", new(Status.Idle, null, count, 3, null, null, null, false) { AllowanceUsed = true });
     }
 
     /// <summary>Its height, in the width it asks of its parent.</summary>
@@ -69,11 +69,11 @@ internal static class AccountCardChecks
             foreach (var (which, at) in States(count))
             {
                 var view = CardView.Of(at);
-                card.Show(view, animate: false);
+                card.Show(view, panelOpen: false);
                 heights.Add(Height(card));
                 var line = card.LineForTest;
                 Check($"({which}, {count:N0} shots) fits \"{line.Text}\" on one line at 12.5 pt ({line.Size})",
-                    () => line.Text == at.CardLine && line.One && line.Size == 12.5 && !line.Text.Contains('…'));
+                    () => line.Text == at.CardLine && line.Fits && line.Size == 12.5 && !line.Text.Contains('…'));
                 Check($"({which}, {count:N0} shots) its tooltip has the whole sentence ({view.Tip})",
                     () => at.StatusLine == line.Text ? view.Tip == "Your account, sync and other accounts" : view.Tip == at.StatusLine);
             }
@@ -91,7 +91,7 @@ internal static class AccountCardChecks
     {
         SignedInCard.FadeForTest = false;
         var card = new SignedInCard(Me, Theme.Light);
-        card.Show(CardView.Of(new Standing(Status.Syncing, Progress: (1, 3), Count: 3, Signed: 2)), animate: false);
+        card.Show(CardView.Of(new Standing(Status.Syncing, Progress: (1, 3), Count: 3, Computers: 2, null, null, null, false)), panelOpen: false);
         var frame = new Border { Width = 252, BorderThickness = new Thickness(1), Padding = CardPadding(card.BarShown), Child = card.Root };
         frame.Measure(new(frame.Width, double.PositiveInfinity));
         frame.Arrange(new(frame.DesiredSize));
@@ -112,17 +112,17 @@ internal static class AccountCardChecks
     {
         SignedInCard.FadeForTest = true;
         var card = new SignedInCard(Me, Theme.Light);
-        var syncing = new Standing(Status.Syncing, Progress: (11, 742), Count: 742, Signed: 3);
-        card.Show(CardView.Of(syncing), animate: false);
+        var syncing = new Standing(Status.Syncing, Progress: (11, 742), Count: 742, Computers: 3, null, null, null, false);
+        card.Show(CardView.Of(syncing), panelOpen: false);
         var h0 = Height(card);
-        card.Show(CardView.Of(syncing with { Progress = (12, 742) }), animate: false);
+        card.Show(CardView.Of(syncing with { Progress = (12, 742) }), panelOpen: false);
         var fade = card.FadeStateForTest;
         var h1 = Height(card);
-        Check($"a new line fades in over the old in place ({fade.Old} → {fade.Now}, {h0} → {h1})",
-            () => fade is { Old: "Syncing 12 of 742", Now: "Syncing 13 of 742", Running: true } && h0 == h1);
+        Check($"a new line fades in over the old in place ({fade.Entering} → {fade.Showing}, {h0} → {h1})",
+            () => fade is { Entering: "Syncing 12 of 742", Showing: "Syncing 13 of 742", OverOne: true } && h0 == h1);
         SignedInCard.FadeForTest = false;
-        card.Show(CardView.Of(syncing with { Now = Status.Idle, Progress = null }), animate: false);
+        card.Show(CardView.Of(syncing with { Now = Status.Idle, Progress = null }), panelOpen: false);
         Check("with animation effects off the line changes at once, nothing fading",
-            () => card.FadeStateForTest.Old is null && card.LineForTest.Text == "Fully synced");
+            () => card.FadeStateForTest.Entering is null && card.LineForTest.Text == "Fully synced");
     }
 }

@@ -46,8 +46,8 @@ internal static class LimitChecks
         check("limits: today's invitations used says so", () => FailureText(429, "too many invites today", 40) == "You’ve sent today’s 40 invitations. Send more tomorrow, or share the invite link.");
         check("limits: invitations paused says so", () => FailureText(429, "invites paused") == "Invitations by email are paused for a moment. Share the invite link for now.");
         check("limits: a full project cloud says so", () => FailureText(413, "full", 2_000_000_000L) == "This project’s cloud is full (2 GB). New shots stay on your computer.");
-        check("limits: sync paused says so", () => new SyncClient.Standing(SyncClient.Status.Paused, null, 3, 1, "Sync paused. Trying again soon.").StatusLine == "Sync paused. Trying again soon.");
-        var allowance = new SyncClient.Standing(SyncClient.Status.Uploading, null, 3, 1) { AllowanceUsed = true };
+        check("limits: sync paused says so", () => new SyncClient.Standing(SyncClient.Status.Failed, null, 3, 1, "Sync paused. Trying again soon.", null, null, false).StatusLine == "Sync paused. Trying again soon.");
+        var allowance = new SyncClient.Standing(SyncClient.Status.Idle, null, 3, 1, null, null, null, false) { AllowanceUsed = true };
         check("limits: the upload allowance's card line is short", () => allowance.CardLine == "Uploads resume tomorrow");
         check("limits: the upload allowance's long line", () => allowance.StatusLine == "Today’s upload allowance is used. The rest uploads tomorrow.");
         check("limits: a member asks the owner by first name", () => LimitWords.StorageFullMember(LimitWords.FirstName("Dana Levi")) == "Ask Dana to make room or upgrade.");

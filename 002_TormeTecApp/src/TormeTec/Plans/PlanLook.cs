@@ -214,7 +214,7 @@ internal static class PlanLook
     /// <summary>A small spinning arc: the pill's loading state.</summary>
     public static FrameworkElement Spinner(Color color, double size)
     {
-        var arc = new Path
+        var arc = new System.Windows.Shapes.Path
         {
             Width = size, Height = size,
             Stroke = B(color), StrokeThickness = 1.8,

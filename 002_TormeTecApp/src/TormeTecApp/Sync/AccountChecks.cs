@@ -267,7 +267,7 @@ internal static partial class AccountChecks
             Accounts.AddForTest = null;
             DeviceSwitcher.TestDevices = null;
             CommentLayout.People = [];
-            if (Accounts.Active is not null) Accounts.Disconnect(deleteLocal: false).GetAwaiter().GetResult();
+            if (Accounts.Active is not null) Accounts.Disconnect(removeOthers: false).GetAwaiter().GetResult();
             Syncing.MakeTransport = makeTransport;
             Sharing.MakeTransport = makeProjectsTransport;
             Sharing.Token = token;
@@ -365,7 +365,7 @@ internal static partial class AccountChecks
         finally
         {
             Syncing.MakeTransport = realTransport;
-            Accounts.SwitchTo(active, save: false, notify: false);
+            Accounts.SwitchTo(active, say: false);
             Accounts.SetForTest(before, active);
         }
     }
@@ -379,7 +379,7 @@ internal static partial class AccountChecks
         Syncing.Timed = false;
         SyncHost.Inline = true;
         TokenStore.InMemory = true;
-        Accounts.SetForTest([], active: null);
+        Accounts.SetForTest([], activeId: null);
         Recents.ProfileOverride = null;
         var (ok0, json0) = server.For(Syncing.MacId).Call(GoogleAuth.LoginBody(
             "id.token.check", Syncing.MacId, Syncing.MachineName, Syncing.MachineModel)).Result;
@@ -576,7 +576,7 @@ internal static partial class AccountChecks
             && SyncState.Shared.SequenceEqual(["rail", "auto"]));
 
         ShelfStore.Archive([mineShot], false);
-        ShelfStore.RemoveProject(pid, includingShots: false);
+        ShelfStore.RemoveProject(pid, archiving: false);
 
         // Connecting, disconnecting and deleting, with the alerts answered from a queue.
         var answers = new Queue<(int, string)>();
@@ -622,7 +622,7 @@ internal static partial class AccountChecks
     /// account yet adopts the one given.</summary>
     internal static void Login(string? id, GoogleAuth.Account? account)
     {
-        Accounts.SwitchTo(id, save: false, notify: false);
+        Accounts.SwitchTo(id, say: false);
         if (account is not null && Syncing.Client is { State: { Account: null } } client) client.Adopt(account, true);
     }
 

@@ -98,10 +98,10 @@ sealed partial class CanvasWindow : Window, ITalkView
         public static CardView Of(SyncClient c) => Of(c.Stands);
         public static CardView Of(SyncClient.Standing s)
         {
-            bool uploading = s.Now == SyncClient.Status.Uploading;
+            bool uploading = s.Now == SyncClient.Status.Syncing;
             double? moved = uploading && s.Progress is { Item2: > 0 } p
                 ? Math.Clamp((double) p.Item1 / p.Item2, 0, 1) : null;
-            return new(s.CardLine, s.StatusLine, s.Now == SyncClient.Status.Synced,
+            return new(s.CardLine, s.StatusLine, s.Now == SyncClient.Status.Idle,
                 uploading, moved);
         }
 

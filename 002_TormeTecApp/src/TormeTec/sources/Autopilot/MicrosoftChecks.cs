@@ -6,7 +6,6 @@ using System.Windows.Media.Imaging;
 using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using TormeTec.App.Howto;
 using TormeTec.App.Projects.Shared;
 using TormeTec.Core;
 using SkiaSharp;
