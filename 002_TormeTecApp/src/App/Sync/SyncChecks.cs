@@ -98,7 +98,7 @@ internal static class SyncChecks
         canvas.PointerDown(new(800, 150), CanvasController.Mods.None, 4, 1);
         canvas.PointerUp(new(500, 300), CanvasController.Mods.None);
         using SKBitmap bitmap = canvas.Export();
-        return (canvas, Recents.Save(canvas.Markup, canvas.Images, bitmap) ?? "");
+        return (canvas, Recents.Save(canvas.Markup, canvas.Images, bitmap, null) ?? "");
     }
 
     /// <summary>Two computers, one server, one account: the round trip with a Mac, end to end against the stand-in server.</summary>

@@ -85,7 +85,7 @@ internal static class PlansOverlayChecks
     /// <summary>The overlay view fitted to the size and laid out in a grid of the
     /// same size over the brand's sky. It is measured and arranged first, so that
     /// a take-apart and a picture both see the card as it is shown.</summary>
-    internal static (Grid Root, PlansOverlayView View) Lay(double width, double height, bool dark)
+    internal static (Grid Root, PlansOverlayView View) Lay(double width, double height, bool dark = false)
     {
         var view = new PlansOverlayView(dark, () => { });
         view.Fit(width, height);

@@ -388,7 +388,7 @@ internal static partial class AccountChecks
         var pc = Syncing.Client!;
         var w = Window(21);
         windows.Add(w);
-        w.SaveToHistory(force: true);
+        w.SaveToHistory(true);
         var mine = w.EntryId;
         // Each read of the clock moves it on 2 s, so the rounds don't all fall on one moment.
         var tick = DateTime.UtcNow;
@@ -408,7 +408,7 @@ internal static partial class AccountChecks
         Action noteQuiet = () => seenQuiet.Add($"{pc.Now}|{pc.CardLine}|{pc.IdleSince != null}");
         pc.StatusChanged += noteQuiet;
         w.Controller.PasteText("quiet", new Pt(40, 40));
-        w.SaveToHistory(force: true);
+        w.SaveToHistory(true);
         Wait(pc.Run);
         pc.StatusChanged -= noteQuiet;
         pc.UtcNow = () => DateTime.UtcNow;
