@@ -293,7 +293,7 @@ internal sealed partial class SettingsWindow : Window
     {
         ContentControl host = new() { Focusable = false, IsTabStop = false };
         TabItem tab = new TabItem { Header = PlanTitle, Content = new ScrollViewer { Content = host, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
-        PlanPane pane = new PlanPane(true, true);
+        Plans.PlanPane pane = new Plans.PlanPane(true, true);
         host.Content = pane.Root;
         if (TormeTec.App.Plans.Planning.Visible) tabs.Items.Add(tab);
 
@@ -322,7 +322,7 @@ internal sealed partial class SettingsWindow : Window
     {
         SettingsWindow window = new SettingsWindow();
         bool listed = ((TabControl)window.Content).Items.OfType<TabItem>().Any(item => item.Header as string == PlanTitle);
-        PlanPane pane = new PlanPane(true, false);
+        Plans.PlanPane pane = new Plans.PlanPane(true, false);
         window.Close();
         return (pane.Root, listed);
     }
