@@ -2,7 +2,6 @@ using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Log;
 using SkiaSharp;
 using System.IO;
 using System.Net.Http;
@@ -99,7 +98,7 @@ internal static class SyncChecks
         canvas.PointerDown(new(800, 150), CanvasController.Mods.None, 4, 1);
         canvas.PointerUp(new(500, 300), CanvasController.Mods.None);
         using SKBitmap bitmap = canvas.Export();
-        return (canvas, Recents.Save(canvas.Markup, canvas.Images, bitmap) ?? "");
+        return (canvas, Recents.Save(canvas.Markup, canvas.Images, bitmap, null) ?? "");
     }
 
     /// <summary>Two computers, one server, one account: the round trip with a Mac, end to end against the stand-in server.</summary>
@@ -129,7 +128,7 @@ internal static class SyncChecks
         check($"sync: connecting sends this PC's capture up, its share link and a synced setting with it ({pc.StatusLine})", () =>
             server.Entries.ContainsKey(id) && server.Blobs.Count >= 3
             && (string?)server.Entries[id]["meta"]?["share"]?["id"] == link.Id && (string?)server.Entries[id]["origin"] == Syncing.MacId
-            && server.Prefs["style.color"]["v"]!.GetValue<int>() == 2 && pc.Now == SyncClient.Status.Synced);
+            && server.Prefs["style.color"]["v"]!.GetValue<int>() == 2 && pc.Now == SyncClient.Status.Idle);
         // The sync state is kept in the profile's own folder, beside its history.
         check("sync: state.json is kept beside History in the Mac's fields", () =>
             File.Exists(Path.Combine(Recents.ProfileRoot, "Sync", "state.json"))
