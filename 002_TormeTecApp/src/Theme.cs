@@ -113,9 +113,11 @@ internal sealed class Theme
         }
     }
 
-    /// Dress a window to this theme. `mica` asks for the system backdrop too.
-    public static bool Dress(Window window, Theme theme, bool mica)
+    /// Dress a window to this theme, or to the current one when none is given. `mica` asks for the system
+    /// backdrop too.
+    public static bool Dress(Window window, Theme? theme = null, bool mica = true)
     {
+        theme ??= Current;
         var hwnd = new WindowInteropHelper(window).Handle;
         if (hwnd == System.IntPtr.Zero)
             return false;

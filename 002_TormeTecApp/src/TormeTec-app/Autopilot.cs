@@ -5,6 +5,7 @@ using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.App.Native;
 using TormeTec.Core;
+using Selection = TormeTec.App.Capture.Selection;
 
 namespace TormeTec.App;
 

@@ -170,7 +170,7 @@ internal sealed class ButterPopup : Window
             {
                 e.Handled = true;
                 // A new window never opens here; it goes to the browser unless the place is blocked.
-                if (ButterOffer.PlaceOf(e.Uri) != ButterOffer.Place.Blocked) App.OpenLink(e.Uri);
+                if (ButterOffer.PlaceOf(e.Uri) != ButterOffer.Place.Nowhere) App.OpenLink(e.Uri);
             };
             core.NavigationCompleted += (_, e) =>
             {
@@ -194,15 +194,15 @@ internal sealed class ButterPopup : Window
     /// <summary>Whether a navigation may go ahead here, and whether it opens in the browser instead.</summary>
     public static (bool Allowed, bool OpenInBrowser) Decide(string uri) => ButterOffer.PlaceOf(uri) switch
     {
-        ButterOffer.Place.Ours => (true, false),
-        ButterOffer.Place.Payment => (false, true),
+        ButterOffer.Place.Inside => (true, false),
+        ButterOffer.Place.Browser => (false, true),
         _ => (uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase), false),
     };
 
     private void Message(string? source, string json)
     {
         // Nothing but our own page sends the window anything.
-        if (ButterOffer.PlaceOf(source) != ButterOffer.Place.Ours
+        if (ButterOffer.PlaceOf(source) != ButterOffer.Place.Inside
             || !Uri.TryCreate(source, UriKind.Absolute, out var origin)
             || origin.Host != "site.example")
         {

@@ -6,7 +6,7 @@ using TormeTec.Core.Shelves;
 using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Capture;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using SkiaSharp;
 using System.Windows.Threading;
 

@@ -78,7 +78,7 @@ internal static class UpdateChecks
 	// and the foreground window must be the one it was, or at least not the toast's nor another of this process's.
 	static void DevToast(Action<string, Func<bool>> check)
 	{
-		var words = VersionNote.Updated("0.2.30", "abc1234", "0.2.30", "0123abc", forDev: true) ?? "";
+		var words = VersionNote.Updated("0.2.30", "abc1234", "0.2.30", "0123abc", dev: true) ?? "";
 		var quiet = Capsule.Quiet;
 		var start = TormeTec.App.Native.Win32.GetForegroundWindow();
 		Capsule.Quiet = false; // the notice, not another family's silence

@@ -77,8 +77,111 @@ static class FirstRun
         _ = window.Dispatcher.BeginInvoke(async () =>
         {
             await Task.Delay(700);
-            window.StartRailTour(announce: false, settings: true);
+            window.StartRailTour();
         });
+    }
+
+    /// <summary>
+    /// The welcome page and a controller with it as its one shot: a transparent page of
+    /// <see cref="PageSize"/> at 2x, the hint alone in its middle (the capture keys as keycaps, or the tray
+    /// without any), nothing drawn on it. The page comes back as well, the controller keeping a copy.
+    /// </summary>
+    public static (CanvasController Controller, SKBitmap Page) WelcomeController()
+    {
+        var page = HintPage(HotKeys.HintKeys, Theme.Current);
+        var (markup, images) = CaptureSession.Document(new ShotImage(page.Copy(), 2),
+            new TormeTec.Core.Rct(0, 0, PageSize.Width, PageSize.Height));
+        return (new CanvasController(markup, images), page);
+    }
+
+    /// <summary>The hint drawn on a clear page at 2x: the words in <see cref="Ink"/>, each key a cap in the
+    /// theme's key colours, wrapped to the page and set in its middle.</summary>
+    static SKBitmap HintPage(string? keys, Theme theme)
+    {
+        const float scale = 2;
+        var page = new SKBitmap(new SKImageInfo(PageSize.Width * (int)scale, PageSize.Height * (int)scale,
+            SKColorType.Bgra8888, SKAlphaType.Premul));
+        using var canvas = new SKCanvas(page);
+        canvas.Clear(SKColors.Transparent);
+        using var face = SKTypeface.FromFamilyName("Segoe UI", SKFontStyle.Normal) ?? SKTypeface.Default;
+        using var bold = SKTypeface.FromFamilyName("Segoe UI", SKFontStyle.Bold) ?? SKTypeface.Default;
+        var m = new PieceMetrics
+        {
+            font = new SKFont(face, 20 * scale), capFont = new SKFont(bold, 15 * scale),
+            capH = 30 * scale, pad = 9 * scale, gap = 3 * scale,
+        };
+        try
+        {
+            var room = page.Width - 2 * 120 * scale;
+            var (lead, caps, trail) = TormeTec.Core.EmptyHint.Parts(keys);
+            var keycaps = caps.Count > 0 && TormeTec.Core.EmptyHint.Hotkeys;
+            // The pieces of the line, words apart so it can wrap between them; the keys stay together.
+            var pieces = new List<(string Text, bool Cap)>();
+            if (!keycaps)
+                pieces.AddRange(Wrap(TormeTec.Core.EmptyHint.Line(keys), m.font, room).Select(l => (l, false)));
+            else
+            {
+                pieces.AddRange(lead.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => (w + " ", false)));
+                pieces.AddRange(caps.Select(c => (c, true)));
+                pieces.AddRange(trail.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => (" " + w, false)));
+            }
+            var lines = new List<List<(string Text, bool Cap)>> { new() };
+            float width = 0;
+            foreach (var piece in pieces)
+            {
+                var w = PieceWidth(piece, ref m);
+                if (lines[^1].Count > 0 && (width + w > room || !keycaps))
+                {
+                    lines.Add(new());
+                    width = 0;
+                }
+                lines[^1].Add(piece);
+                width += w;
+            }
+
+            var lineHeight = Math.Max(m.capH, m.font.Spacing) + (float)Theme.LineGap * scale;
+            var top = (page.Height - lineHeight * lines.Count) / 2;
+            using var ink = new SKPaint { Color = Ink, IsAntialias = true };
+            using var capFill = new SKPaint { Color = ToSkColor(theme.KeyShade), IsAntialias = true };
+            using var capBase = new SKPaint { Color = ToSkColor(theme.KeyBase), IsAntialias = true };
+            using var capEdge = new SKPaint { Color = ToSkColor(theme.KeyStroke), IsAntialias = true, IsStroke = true, StrokeWidth = scale };
+            using var capInk = new SKPaint { Color = ToSkColor(theme.KeyInk), IsAntialias = true };
+            foreach (var line in lines)
+            {
+                var x = (page.Width - line.Sum(p => PieceWidth(p, ref m))) / 2;
+                var middle = top + lineHeight / 2;
+                foreach (var piece in line)
+                {
+                    var w = PieceWidth(piece, ref m);
+                    if (piece.Cap)
+                    {
+                        var cap = new SKRect(x + m.gap, middle - m.capH / 2, x + w - m.gap, middle + m.capH / 2);
+                        var corner = (float)Theme.KeyCorner * scale;
+                        // The cap's base shows a little under its face, as a key stands on the board.
+                        canvas.DrawRoundRect(new SKRect(cap.Left, cap.Top + scale, cap.Right, cap.Bottom + 2 * scale), corner, corner, capBase);
+                        canvas.DrawRoundRect(cap, corner, corner, capFill);
+                        canvas.DrawRoundRect(cap, corner, corner, capEdge);
+                        var capWidth = m.capFont.MeasureText(piece.Text, capInk);
+                        m.capFont.GetFontMetrics(out var capMetrics);
+                        canvas.DrawText(piece.Text, cap.MidX - capWidth / 2, middle - (capMetrics.Ascent + capMetrics.Descent) / 2,
+                            SKTextAlign.Left, m.capFont, capInk);
+                    }
+                    else
+                    {
+                        m.font.GetFontMetrics(out var metrics);
+                        canvas.DrawText(piece.Text, x, middle - (metrics.Ascent + metrics.Descent) / 2, SKTextAlign.Left, m.font, ink);
+                    }
+                    x += w;
+                }
+                top += lineHeight;
+            }
+        }
+        finally
+        {
+            m.font.Dispose();
+            m.capFont.Dispose();
+        }
+        return page;
     }
 
     /// <summary>The size of the welcome page.</summary>

@@ -9,6 +9,7 @@ using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.Core;
+using Selection = TormeTec.App.Capture.Selection;
 
 /// <summary>Second batch of shell checks: the About window, the Settings page, the shortcuts,
 /// the welcome guide, the tray tip and the canvas rules.</summary>

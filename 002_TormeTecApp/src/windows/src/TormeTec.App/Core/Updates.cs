@@ -185,7 +185,7 @@ namespace TormeTec.App
         internal static bool PushStarted => pushTimer != null;
 
         // Puts the update state in a given shape and returns what puts it back.
-        internal static Action StageForCheck(bool pushAllowed, bool forced, string available, string news)
+        internal static Action StageForCheck(bool pushAllowed, bool forced, string available = null, string news = null)
         {
             var was = (PushAllowed, Forced, Available, AvailableNews);
             (PushAllowed, Forced, Available, AvailableNews) = (pushAllowed, forced, available, news);
