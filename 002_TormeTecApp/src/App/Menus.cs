@@ -113,10 +113,10 @@ internal static class AppMenus
     // from Detail: a name and a combination are not an explanation.
     internal static List<Entry> HotkeysMenu()
     {
-        var menu = new List<Entry> { new("Change Hotkey…", Tip: "Opens Settings, where you set the shortcut for each kind of capture.", Run: () => SettingsWindow.ShowShortcut()) };
+        var menu = new List<Entry> { new("Change Hotkey…", Tip: "Opens Settings, where you set the shortcut for each kind of capture.", Run: () => SettingsWindow.ShowShortcut(null)) };
         var problems = TormeTec.App.Capture.HotKeys.Recordable.Count(
             a => TormeTec.App.Capture.HotKeys.Keys(a).HasValue && !Working(a));
-        if (problems > 0) menu.Add(new(App.ShortcutProblemTitle(problems), Run: () => SettingsWindow.ShowShortcut()));
+        if (problems > 0) menu.Add(new(App.ShortcutProblemTitle(problems), Run: () => SettingsWindow.ShowShortcut(null)));
         menu.Add(Entry.Separator);
         foreach (var action in TormeTec.App.Capture.HotKeys.Recordable)
             menu.Add(new(App.HotkeyLine(TormeTec.App.Capture.HotKeys.Title(action), TormeTec.App.Capture.HotKeys.Keys(action)?.Label, Working(action)), Tip: TormeTec.App.Capture.HotKeys.Detail(action), Run: () => SettingsWindow.ShowShortcut(action)));

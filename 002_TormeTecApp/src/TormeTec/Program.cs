@@ -26,6 +26,8 @@ internal static class Program
                 .OnBeforeUninstallFastCallback(_ => LinkScheme.Hook(false))
                 .Run();
         }
+        // Before the first window: each one is drawn at the scale of the monitor it is on.
+        Dpi.Enable();
         var app = new App();
         app.InitializeComponent();
         return app.Run();

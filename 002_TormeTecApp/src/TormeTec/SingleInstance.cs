@@ -37,6 +37,15 @@ internal static class SingleInstance
         return true;
     }
 
+    /// <summary>Lets the mutex go before this copy exits, for the copy a restart starts.</summary>
+    public static void Release()
+    {
+        if (held is null) return;
+        held.ReleaseMutex();
+        held.Dispose();
+        held = null;
+    }
+
     /// <summary>Listens on <paramref name="pipe"/> until cancelled; every launch that connects hands over its
     /// arguments, and <paramref name="received"/> gets them on the listening thread, in the order sent.</summary>
     public static CancellationTokenSource Serve(Action<string[]> received, string? pipe = null)

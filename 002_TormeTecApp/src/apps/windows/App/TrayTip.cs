@@ -18,7 +18,7 @@ internal sealed class TrayTip : Window
 {
 	readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(60) };
 	readonly Grid root = new();
-	readonly Path point = new();
+	readonly System.Windows.Shapes.Path point = new();
 	readonly Border card;
 	Action? startTour;
 	bool gone;
