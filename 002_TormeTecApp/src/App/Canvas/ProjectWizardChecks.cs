@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using static TormeTec.App.Native.Win32;
+using RECT = TormeTec.App.Native.Win32.RECT;
 using TormeTec.App.Projects.Shared;
 using TormeTec.App.Sync;
 using TormeTec.Core;

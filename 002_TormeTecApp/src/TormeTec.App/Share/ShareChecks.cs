@@ -6,7 +6,7 @@ using SkiaSharp;
 using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using static TormeTec.App.Native.Win32;
+using RECT = TormeTec.App.Native.Win32.RECT;
 using TormeTec.Core;
 
 namespace TormeTec.App.Share;

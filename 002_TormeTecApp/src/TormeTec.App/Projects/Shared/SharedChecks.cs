@@ -6,7 +6,7 @@ using TormeTec.Core.Shelves;
 using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Capture;
-using static TormeTec.App.Native.Win32;
+using RECT = TormeTec.App.Native.Win32.RECT;
 using SkiaSharp;
 using System.Windows.Threading;
 

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows.Input;
 using TormeTec.App.Capture;
-using static TormeTec.App.Native.Win32;
+using RECT = TormeTec.App.Native.Win32.RECT;
 using TormeTec.Core;
 using SkiaSharp;
 

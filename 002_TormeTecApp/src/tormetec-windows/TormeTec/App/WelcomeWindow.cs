@@ -405,7 +405,7 @@ sealed class WelcomeWindow : Window
     {
         Prefs.OnboardingFinished = true;
         AppLog.Write($"guide: done, {State.DoneCount} of {WelcomeGuide.Steps.Count} steps ticked");
-        Close();
+        if (IsVisible) Close();
         if (next) Finished?.Invoke();
     }
 
