@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TormeTec.App.Canvas;
+using Style = System.Windows.Style;
 
 namespace TormeTec.App;
 

@@ -5,6 +5,7 @@ using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.App.Native;
 using TormeTec.Core;
+using Selection = TormeTec.App.Capture.Selection;
 
 namespace TormeTec.App;
 
@@ -321,7 +322,7 @@ internal static class Autopilot
         c.PointerMove(new Pt(700, 420), CanvasController.Mods.Alt);
         c.PointerUp(new Pt(760, 460), CanvasController.Mods.Alt);
         Check("Ctrl-drag draws a box, Alt-drag a redaction",
-            () => c.Markup.Items.Any(i => i.Kind == ItemKind.HollowBox && i.Rect == new Rct(320, 130, 200, 130)) &&
+            () => c.Markup.Items.Any(i => i.Kind == ItemKind.Box && i.Rect == new Rct(320, 130, 200, 130)) &&
                   c.Markup.Items.Any(i => i.Kind == ItemKind.Redaction && i.Rect == new Rct(600, 380, 160, 80)));
         var count = c.Markup.Items.Count;
         c.Undo();
@@ -330,7 +331,7 @@ internal static class Autopilot
         Check("redo brings it again", () => c.Markup.Items.Count == count);
 
         // A press on a box selects it; a drag moves it.
-        var box = c.Markup.Items.First(i => i.Kind == ItemKind.HollowBox);
+        var box = c.Markup.Items.First(i => i.Kind == ItemKind.Box);
         c.PointerDown(new Pt(320, 190), CanvasController.Mods.None, 4);
         c.PointerMove(new Pt(330, 200), CanvasController.Mods.None);
         c.PointerUp(new Pt(340, 210), CanvasController.Mods.None);
@@ -375,7 +376,7 @@ internal static class Autopilot
             () => scene.Outlines.Count >= 0);
 
         // The canvas as the Mac's canvas.json, keyed the same after a round trip.
-        var file = new CanvasFile(c.Markup, 2, new Dictionary<string, double> { [Markup.Uuid(c.Markup.Shots[0].Id)] = 2 }, CanvasFile.ToCreated(DateTime.UtcNow));
+        var file = new CanvasFile(c.Markup, 2, new Dictionary<string, double> { [Markup.Uuid(c.Markup.Shots[0].Id)] = 2 }, CanvasFile.ToCreated(DateTime.UtcNow), null, null);
         Check("the canvas saves as the Mac's canvas.json and reads back the same", () =>
         {
             var json = file.ToJson();
@@ -391,7 +392,7 @@ internal static class Autopilot
     static void HistoryChecks(CanvasController c)
     {
         using var thumb = c.Export();
-        var id = Recents.Save(c.Markup, c.Images, thumb);
+        var id = Recents.Save(c.Markup, c.Images, thumb, null);
         var dir = id is null ? "" : Path.Combine(Recents.Folder, id);
         Check("a capture is kept as the Mac keeps it: " + id,
             () => id is not null && System.Text.RegularExpressions.Regex.IsMatch(id, @"^\d{8}-\d{6}-[0-9A-F]{4}$") &&

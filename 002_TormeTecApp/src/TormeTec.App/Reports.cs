@@ -89,8 +89,8 @@ internal static class Reports
         if (!Telemetry.SendCrashReports) return;   // asking first and nothing kept: nothing to ask
         if (PendingExceptions().Count > 0) Send(Make(TormeTec.Core.ReportKind.Exception,
             "An error was caught while TormeTec kept running"));
-        else if (ending == TormeTec.Core.RunRecord.Ending.Vanished)
-            Send(Make(TormeTec.Core.ReportKind.Vanish, "The last run ended without a normal quit and without a crash report"));
+        else if (ending == TormeTec.Core.RunRecord.Ending.Unexpected)
+            Send(Make(TormeTec.Core.ReportKind.Quit, "The last run ended without a normal quit and without a crash report"));
     }
 
     // ---- an exception just caught -----------------------------------------------------
@@ -420,7 +420,7 @@ internal static class ReportFlow
         {
             case Rescue.SendAndCheck:
                 if (Reports.Pending().Count > 0) Telemetry.SendPending(null, null, false);
-                else Reports.Send(Reports.Make(TormeTec.Core.ReportKind.Vanish, "TormeTec quit at launch several times in a row"));
+                else Reports.Send(Reports.Make(TormeTec.Core.ReportKind.Quit, "TormeTec quit at launch several times in a row"));
                 Updates.CheckAsync();
                 break;
             case Rescue.ResetSettings:

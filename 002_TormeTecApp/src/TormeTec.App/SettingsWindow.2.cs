@@ -81,8 +81,8 @@ internal sealed partial class SettingsWindow : Window
             Prefs.RememberStyle, v => Prefs.RememberStyle = v));
         page.Children.Add(Note("Off: Large Cascadia Mono on every capture. Colour always starts red."));
         page.Children.Add(Switch("Show export outline",
-            Prefs.ShowExportBox, v => App.Current.OpenWindows().OfType<MainWindow>()
-                .ToList().ForEach(w => w.Annotator.ShowExportBox = v)));
+            Prefs.ShowExportBox, v => { Prefs.ShowExportBox = v; System.Windows.Application.Current.Windows.OfType<Canvas.CanvasWindow>()
+                .ToList().ForEach(w => w.InvalidateCanvas()); }));
         page.Children.Add(Note("A dashed line around what the export will include."));
         return page;
     }
@@ -327,6 +327,7 @@ internal sealed partial class SettingsWindow : Window
     private static UIElement AboutPane()
     {
         Palette p = Look;
+        AboutPanel about = new() { p = p, stage = 3 };
         StackPanel stage = new()
         {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -352,6 +353,7 @@ internal sealed partial class SettingsWindow : Window
                 Direction = 270,
             },
         };
+        about.butter = butter;
         System.Windows.Automation.AutomationProperties.SetName(butter, "Butter. Click to melt");
         butter.MouseLeftButtonUp += (_, _) => Melt();
         stage.Children.Add(butter);
@@ -388,6 +390,7 @@ internal sealed partial class SettingsWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new Thickness(0, 18, 0, 0),
         };
+        about.buttons = buttons;
         if (DevBuild.Info == null)
         {
             WrapPanel updates = Row();
@@ -410,5 +413,11 @@ internal sealed partial class SettingsWindow : Window
             "© 2026 GalvaNo Inc. All rights reserved.\nTormeTec™ and the TormeTec logo are trademarks of GalvaNo Inc.",
             11.5, p.Chevron, null, 6));
         return stage;
+
+        // The melt, the lines and the rows of buttons are the About panel's.
+        void Melt() => about.OnButterClick(butter, null!);
+        TextBlock Lettering(string text, double size, System.Windows.Media.Color color, FontWeight? weight, double top)
+            => about.Line(text, size, color, weight, top);
+        WrapPanel Row() => about.ButtonRow();
     }
 }

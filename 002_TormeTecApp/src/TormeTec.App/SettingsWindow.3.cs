@@ -17,7 +17,7 @@ internal sealed partial class SettingsWindow : Window
     /// The colours the settings window draws with, one set for a dark look and
     /// one for a light look.
     /// </summary>
-    internal sealed record Palette(
+    internal sealed partial record Palette(
         bool Dark, Color Window, Color Sidebar, Color Card, Color Hair,
         Color Ink, Color Ink2, Color Chevron, Color Green, Color Red,
         Color RowInk, Color Picked, Color PickedStroke, Color Hover, Color Well,

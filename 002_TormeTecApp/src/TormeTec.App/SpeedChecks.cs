@@ -68,12 +68,12 @@ static class SpeedChecks
     static CanvasController Canvas(FrozenScreen screen, Func<Markup, Markup>? change = null)
     {
         var (m, imgs) = Document(screen, new SKRectI(0, 0, 2400, 1500));
-        var bubble = Item.Arrow(new Pt(300, 500), new Pt(520, 330));
+        var bubble = Item.Arrow(new Pt(300, 500), new Pt(520, 330), 0, 2);
         m = m with { Items = new[] {
-            Item.Shape(ItemKind.Redaction, new Rct(150, 60, 300, 40)),
-            Item.Shape(ItemKind.Spotlight, new Rct(760, 120, 300, 260)),
-            Item.Shape(ItemKind.Ellipse, new Rct(820, 480, 180, 180)),
-            Item.Shape(ItemKind.Rectangle, new Rct(100, 300, 260, 120), 1),
+            Item.Shape(ItemKind.Redaction, new Rct(150, 60, 300, 40), 0, 2),
+            Item.Shape(ItemKind.Spotlight, new Rct(760, 120, 300, 260), 0, 2),
+            Item.Shape(ItemKind.Ellipse, new Rct(820, 480, 180, 180), 0, 2),
+            Item.Shape(ItemKind.Rectangle, new Rct(100, 300, 260, 120), 1, 2),
             bubble, Item.Text(bubble.Tail, TextSide.Right, 220, "Menlo-Bold", 0, 2, bubble.Id) with { String = "the kept layer under it" } } };
         if (change != null) m = change(m);
         var c = new CanvasController(m, imgs);
@@ -239,8 +239,7 @@ static class SpeedChecks
             }
             c.PointerUp(new Pt(760, 470), Mods.None);
             double W = PerfLog.Median(wholes.Skip(2).ToList()), K = PerfLog.Median(keptMs.Skip(2).ToList());
-            Check(FormattableString.Invariant($"canvas render while drawing an arrow, {ViewW}×{ViewH} at {name}: median {W:0.0} ms drawing it all, " +
-                  $"{K:0.0} ms with the kept page (p95 {PerfLog.P95(keptMs.Skip(2).ToList()):0.0})"), () => K < W);
+            Check(FormattableString.Invariant($"canvas render while drawing an arrow, {ViewW}×{ViewH} at {name}: median {W:0.0} ms drawing it all, {K:0.0} ms with the kept page (p95 {PerfLog.P95(keptMs.Skip(2).ToList()):0.0})"), () => K < W);
         }
     }
 
@@ -301,8 +300,7 @@ static class SpeedChecks
             double again = sw.Elapsed.TotalMilliseconds;
             var second = Snapshot();
             var json = Path.Combine(dir, "canvas.json");
-            Check(FormattableString.Invariant($"keeping it again unchanged writes no pictures ({full:0} ms the first time, {again:0.0} ms again) " +
-                  $"and canvas.json's date moves on"), () => first.Keys.ToHashSet().SetEquals(second.Keys)
+            Check(FormattableString.Invariant($"keeping it again unchanged writes no pictures ({full:0} ms the first time, {again:0.0} ms again) and canvas.json's date moves on"), () => first.Keys.ToHashSet().SetEquals(second.Keys)
                   && first.All(f => f.Value.bytes.SequenceEqual(second[f.Key].bytes))
                   && first.Where(f => f.Key != "canvas.json").All(f => f.Value.used == second[f.Key].used)
                   && second["canvas.json"].used > first["canvas.json"].used && again < full);

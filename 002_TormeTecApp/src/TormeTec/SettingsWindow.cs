@@ -79,7 +79,7 @@ internal sealed partial class SettingsWindow : Window
     private static readonly Dictionary<Palette, ResourceDictionary> choiceLooks = new();
 
     /// <summary>Adds a button to a row of actions; a prominent one is the default button.</summary>
-    internal static void bon(WrapPanel line, string title, Action act, bool prominent = false)
+    internal static void AddButton(WrapPanel line, string title, Action act, bool prominent = false)
     {
         var b = new Button { Content = title, FontSize = 13.5, Padding = new Thickness(16, 7, 16, 7), Margin = new Thickness(5, 0, 5, 0), IsDefault = prominent };
         b.Click += (_, _) => act();
@@ -232,12 +232,7 @@ internal sealed partial class SettingsWindow : Window
     }
 
     /// <summary>Every colour of this window, for the light or the dark look.</summary>
-    internal sealed partial record Palette(
-        bool Dark,
-        Color Window, Color Sidebar, Color Card, Color Hair,
-        Color Ink, Color Ink2, Color Chevron, Color Green, Color Red, Color RowInk,
-        Color Picked, Color PickedStroke, Color Hover, Color Well, Color Key, Color KeyStroke,
-        Color Button, Color ButtonHot, Color Accent)
+    internal sealed partial record Palette
     {
         private static Color Rgb(byte r, byte g, byte b) => Color.FromRgb(r, g, b);
         private static Color Argb(byte a, byte r, byte g, byte b) => Color.FromArgb(a, r, g, b);

@@ -68,59 +68,20 @@ sealed partial class SettingsWindow : Window
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 2, 0, 0) };
         row.Children.Add(note);
 
-        // -- local state ------------------------------------------------
-        var recording = false;        // the swallow is only ours while we listen
-        var refusal = (Key?)null;     // the key last refused, naming the winner
-        IReadOnlyList<string> held = [];
-
-        recorder.Click += async (_, _) =>
+        // -- the recorder: its state, its keys and its well are ShortcutRecorder's -----
+        var keys = new ShortcutRecorder
         {
-            if (recording) { Cancel(); return; }
-            recording = true; refusal = null;
-            recorder.Focus();
-            // Now tell TormeTec's own flow to step aside, so the pill recorders
-            // and this one never listen together (two would chase each other's
-            // swallow): silence it, then wait for its await points to die before
-            // installing ours.
-            Hotkeys.Begin();
-            await Hotkeys.Quiesced;
-            if (!recording || !recorder.IsKeyboardFocused) return;  // lost it meanwhile
-            HotKey.Pause();
-            Hotkeys.Swallow = _ => true;
-            SwitchStrokeGuard.Claim();   // the first enter's tail keyup, not yet ours
-            Refresh();
+            action = action, recorder = recorder, main = main, status = status, note = note, held = [],
         };
-
+        recorder.Click += keys.OnClick;
         // Tab away, close, or another window takes the focus: stop listening.
-        recorder.LostKeyboardFocus += (_, _) => { if (recording) Cancel(); };
+        recorder.LostKeyboardFocus += keys.OnLostKeyboardFocus;
+        recorder.PreviewKeyDown += keys.OnPreviewKeyDown;
 
-        recorder.PreviewKeyDown += (_, e) =>
-        {
-            if (!recording) return;
-            e.Handled = true;
-            var key = e.Key == Key.System ? e.SystemKey : e.Key;
-            var mods = System.Windows.Input.Keyboard.Modifiers;
-            if (mods == ModifierKeys.None && key == Key.Escape) { Cancel(); return; }
-            if (mods == ModifierKeys.None && key == Key.Back) { Stop(null); return; }
-            MakeSelection? pick = action.Station() is ({ } bar, { } slot)
-                ? new MakeSelection(bar, slot) : null;
-            if (XKeyDescriptor.Claims(key, mods, action.Open(), pick,
-                Canvas.CanvasWindow.RecordingBars))
-            {
-                refusal = key;
-                Refresh();
-                return;
-            }
-            Stop(new HotKey.KeyChord(key, (uint)mods));
-        };
-
-        rows.Add(Refresh);    // the Shortcuts pane rebuilds from memory
-        RegisterRecorder(action, recorder, () => recording);
-        Refresh();
+        rows.Add(keys.Show);    // the Shortcuts pane rebuilds from memory
+        RegisterRecorder(action, recorder, keys.IsRecording);
+        keys.Show();
         return row;
-
-        void    Cancel()
-        { refusal = null; Refresh(); }
     }
 
     // -- editor settings ------------------------------------------------
@@ -153,7 +114,7 @@ sealed partial class SettingsWindow : Window
         targets.SelectionChanged += (_, _) =>
         {
             var tag = (string?)((ComboBoxItem)targets.SelectedItem!).Tag ?? "";
-            ClaudeSend.Terminal = tag == "" ? ClaudeSend.Shell : tag;
+            ClaudeSend.Terminal = tag == "" ? null : tag;
         };
         page.Children.Add(targets);
         page.Children.Add(Note("The app in front of the others gets the shot, pasted and sent. In a terminal, run Claude Code in it."));
@@ -390,7 +351,7 @@ sealed partial class SettingsWindow : Window
     /// Open Settings on the Shortcuts pane. Without a shortcut this is just the
     /// pane; with one, that shortcut's recorder starts recording.
     /// </summary>
-    public static void ShowShortcut(HotKeys.Action? action, bool show = true)
+    public static void ShowShortcut(HotKeys.Action? action = null, bool show = true)
     {
         // Without show, the window is built but not shown.
         if ((open is null || !open.IsLoaded) && !show) open ??= new SettingsWindow();
