@@ -40,7 +40,7 @@ public sealed partial class SharedProjects
     // the verbs - each one goes up and comes back with the project as it now stands
 
     /// <summary>Invite by email, to edit.</summary>
-    public async Task Invite(string project, IEnumerable<string> emails, string message)
+    public async Task Invite(string project, IEnumerable<string> emails, string message = "")
     {
         var r = await Call("invite", new JsonObject
         {
@@ -59,8 +59,8 @@ public sealed partial class SharedProjects
         Adopt(r["project"]);
     }
 
-    /// <summary>Switch this project's link on, or off, for the given email domain.</summary>
-    public async Task SetLink(string project, bool on, string domain)
+    /// <summary>Switch this project's link on, or off, for the given email domain; without one, the domain stays as it is.</summary>
+    public async Task SetLink(string project, bool on, string? domain = null)
     {
         var r = await Call("setLink", new JsonObject
         {

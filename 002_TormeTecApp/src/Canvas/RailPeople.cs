@@ -8,7 +8,7 @@ using System.Windows.Media;
 using TormeTec.App.Canvas;
 using TormeTec.Core;
 using TormeTec.Core.SharedMerge;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedWork;
 using static TormeTec.Core.SharedProjects;
 using static TormeTec.App.Projects.Shared.Sharing;
 

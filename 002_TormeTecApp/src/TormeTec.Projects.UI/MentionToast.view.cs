@@ -7,6 +7,7 @@ using WinControls = System.Windows.Controls;
 using WinForms = System.Windows.Forms;
 using WinInput = System.Windows.Input;
 using WinMedia = System.Windows.Media;
+using WinWindow = System.Windows.Window;
 
 namespace TormeTec.App.Projects.Shared;
 

@@ -1,4 +1,5 @@
 using System.Windows.Interop;
+using WinWindow = System.Windows.Window;
 
 namespace TormeTec.App.Projects.Shared;
 

@@ -36,7 +36,7 @@ internal sealed class InviteCard : Window
     public System.Windows.Controls.ScrollViewer Middle => scroll;
     static void UseUiFont(FrameworkElement e) => TextElement.SetFontFamily(e, Theme.Ui);
     readonly Color ink, soft, paper, chip, tileFill, edge, accentText;
-    readonly Style buttonStyle, inputStyle;
+    readonly System.Windows.Style buttonStyle, inputStyle;
     readonly TextBlock pillText = new() { FontSize = 12.5, FontWeight = FontWeights.SemiBold,
         Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
     readonly System.Windows.Controls.Border picture = new() { Width = Avatar, Height = Avatar,
@@ -118,7 +118,7 @@ internal sealed class InviteCard : Window
         edge = Color.FromArgb(20, ink.R, ink.G, ink.B);
         accentText = dark ? Color.FromRgb(184, 168, 245) : ButtonFill;
         var look = dark ? SettingsWindow.Palette.DarkLook : SettingsWindow.Palette.LightLook;
-        buttonStyle = (Style)SettingsWindow.ControlLooksFor(look)[typeof(Button)];
+        buttonStyle = (System.Windows.Style)SettingsWindow.ControlLooksFor(look)[typeof(Button)];
         inputStyle = SettingsWindow.InputStyleFor(look, typeof(TextBox));
         // The settings window's input looks, so the fields here match it.
         Resources.MergedDictionaries.Add(SettingsWindow.InputLooksFor(look));

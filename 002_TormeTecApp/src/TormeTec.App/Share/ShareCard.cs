@@ -194,10 +194,10 @@ internal sealed class ShareCard : Border
         : !link.On ? "Off. Anyone who opens the link is told it is turned off."
         : state switch
         {
-            ShareUploader.State.Synced => "Live. Anyone with the link can see this screenshot.",
-            ShareUploader.State.Retrying => "Not uploaded yet. Trying again.",
+            ShareUploader.State.Live => "Live. Anyone with the link can see this screenshot.",
+            ShareUploader.State.Failed => "Not uploaded yet. Trying again.",
             ShareUploader.State.Off => "Off. Anyone who opens the link is told it is turned off.",
-            ShareUploader.State.WaitingOnCloud => "The link will be ready shortly",
+            ShareUploader.State.Later => "The link will be ready shortly",
             _ => "Uploading. The link already works.",
         };
 
@@ -241,8 +241,8 @@ internal sealed class ShareCard : Border
         var s = link?.On == false ? ShareUploader.State.Off : state;
         dot.Fill = Theme.B(s switch
         {
-            ShareUploader.State.Synced => theme.Done,
-            ShareUploader.State.Retrying => Color.FromRgb(255, 59, 48),
+            ShareUploader.State.Live => theme.Done,
+            ShareUploader.State.Failed => Color.FromRgb(255, 59, 48),
             ShareUploader.State.Off => theme.Tertiary,
             _ => Color.FromRgb(255, 149, 0),
         });
@@ -255,5 +255,5 @@ internal sealed class ShareCard : Border
     }
 
     /// <summary>True while the link is on and the upload hasn't settled into a known state; the spinner shows then.</summary>
-    public bool Uploading => link?.On == true && state is not (ShareUploader.State.Synced or ShareUploader.State.Retrying or ShareUploader.State.Off or ShareUploader.State.WaitingOnCloud);
+    public bool Uploading => link?.On == true && state is not (ShareUploader.State.Live or ShareUploader.State.Failed or ShareUploader.State.Off or ShareUploader.State.Later);
 }

@@ -6,7 +6,7 @@ using SkiaSharp;
 using TormeTec.App.Canvas;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using TormeTec.Core;
 
 namespace TormeTec.App.Share;
@@ -96,7 +96,7 @@ internal static class ShareChecks
         check("share: the shot's picture is sent to its link, PNG, then made live (" + string.Join(", ", server.Ops.Take(6)) + ")",
             () => server.Ops.Contains("put " + link.Id) && server.Ops.Contains("done " + link.Id)
                 && (server.Picture.GetValueOrDefault(link.Id)?.StartsWith("image/png") ?? false)
-                && up.StateOf(link.Id) == ShareUploader.State.Uploaded);
+                && up.StateOf(link.Id) == ShareUploader.State.Live);
         check("share: the card says it is live, and the link symbol is back",
             () => card.Status == "Live. Anyone with the link can see this screenshot." && !card.SpinnerShownForTest && card.StatusLineShownForTest);
         int puts = server.Ops.Count(o => o == "put " + link.Id);
@@ -105,7 +105,7 @@ internal static class ShareChecks
         check("share: an unchanged page is not sent again", () => server.Ops.Count(o => o == "put " + link.Id) == puts);
 
         // A change after the editing pause goes up again, without opening the shot again
-        open.PointerDown(new Pt(900, 200), CanvasController.Mods.None);
+        open.PointerDown(new Pt(900, 200), CanvasController.Mods.None, 4);
         open.PointerMove(new Pt(700, 260), CanvasController.Mods.None);
         open.PointerUp(new Pt(600, 300), CanvasController.Mods.None);
         session.Follows(1.2);
@@ -150,7 +150,7 @@ internal static class ShareChecks
         Recents.Trash(otherWritten);
         check("share: deleting a capture deletes its share link",
             () => wasOn.SequenceEqual([goneKey]) && server.Ops.Last() == "delete " + gone.Id
-                && ShareStore.Existing(goneKey)?.On == false && up.StateOf(gone.Id) == ShareUploader.State.Deleted);
+                && ShareStore.Existing(goneKey)?.On == false && up.StateOf(gone.Id) == ShareUploader.State.Off);
         puts = server.Ops.Count(o => o == "put " + gone.Id);
         Recents.Untrash(otherWritten);
         session.Restoring(wasOn, otherWritten);

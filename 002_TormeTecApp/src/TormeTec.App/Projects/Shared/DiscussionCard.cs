@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -94,7 +95,7 @@ internal sealed class DiscussionCard : Border
         // Heading with the bell, which follows this shot's comments.
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
         var on = store.Follows(Entry);
-        var bell = new ToggleButton { IsChecked = on, VerticalAlignment = VerticalAlignment.Center, Style = (Style)SettingsWindow.ChoiceLooksFor(Look)["Toggle"],
+        var bell = new ToggleButton { IsChecked = on, VerticalAlignment = VerticalAlignment.Center, Style = (System.Windows.Style)SettingsWindow.ChoiceLooksFor(Look)["Toggle"],
             Content = new StackPanel { Orientation = Orientation.Horizontal, Children = {
                 // An unticked checkbox would sit as an empty box, so the mark
                 // stays in the drawing and only changes colour with the state.
@@ -168,7 +169,7 @@ internal sealed class DiscussionCard : Border
 
         // An admin sets the status. The sender sees it once it has moved
         // past New.
-        var work = store.WorkOf(Entry) ?? new Shot(Status.New, null, null);
+        var work = store.WorkOf(Entry) ?? new SharedWork.Shot(Status.New, null, null);
         if (admin)
         {
             foot.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(theme.RowStroke), Margin = new Thickness(0, 10, 0, 7) });
@@ -211,8 +212,8 @@ internal sealed class DiscussionCard : Border
     /// the roles that may edit can change them.
     UIElement WorkRows(SharedProjects store, Project p)
     {
-        var work = store.WorkOf(Entry) ?? new Shot(Status.New, null, null);
-        var can = p.Role is SharedMerge.Role.Owner or SharedMerge.Role.Model;
+        var work = store.WorkOf(Entry) ?? new SharedWork.Shot(Status.New, null, null);
+        var can = p.Role is SharedMerge.Role.Owner or SharedMerge.Role.Contributor;
         var grid = new TrackRows { Margin = new Thickness(0, 0, 0, 6) };
         TextBlock Caption(string t) => new() { Text = t, FontSize = 12, Foreground = Secondary, Margin = new Thickness(0, 3, 10, 3) };
 

@@ -4,7 +4,7 @@ using TormeTec.App.History;
 using TormeTec.App.Native;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedWork;
 using SkiaSharp;
 using System.Diagnostics;
 using System.Windows.Controls;
@@ -269,7 +269,7 @@ internal static class MentionChecks
         }
         Pump(Task.Delay(100));
         var notice = store.ToldForTest.Skip(noticesBefore)
-            .LastOrDefault(n => n.Kind == EventKind.CommentMention && n.Mentions is { } m && m.Contains(allon));
+            .LastOrDefault(n => n.Kind == EventKind.Comment && n.Mentions is { } m && m.Contains(allon));
         var came = SharedNotices.Shown.Skip(shownBefore).ToList();
         check($"receiving: Dina's mention reaches this PC (sent {post.Status}"
               + (post.Exception is { } raised ? " " + raised.InnerException?.Message : "") + $"; on the server "
@@ -281,9 +281,9 @@ internal static class MentionChecks
               + $", told up to r{store.ToldUpToForTest(store.Entries.GetValueOrDefault(entry)?.Project ?? "")}, "
               + $"by {store.CommentsOf(entry).LastOrDefault()?.By?[..Math.Min(6, store.CommentsOf(entry).LastOrDefault()?.By?.Length ?? 0)]}, "
               + $"me {store.ProjectById(store.Entries.GetValueOrDefault(entry)?.Project ?? "")?.You?.Acct?[..6]})", () =>
-            notice != null && came.Count >= 1 && came.All(c => !c.Toast));
+            notice != null && came.Count >= 1 && came.All(c => !c.Personal));
         var done = store.ProjectById(pid);
-        var tagged = notice ?? new SharedProjects.Notice(EventKind.CommentMention, entry, dinaAcct, 9000,
+        var tagged = notice ?? new SharedProjects.Notice(EventKind.Comment, entry, dinaAcct, 9000,
             "@Allon please review again", [allon], null, null);
         MentionToast.ForgetForTest();
         SharedNotices.AppActive = () => true;
@@ -301,7 +301,7 @@ internal static class MentionChecks
             && card.Acct == dinaAcct
             && card.Entry == entry
             && said.Count == 1
-            && said[0].Toast);
+            && said[0].Personal);
         // The same tell again is never a second card.
         SharedNotices.Post([tagged], done!);
         check($"receiving: each mention shows once ({MentionToast.Came.Count} cards, {SharedNotices.Shown.Count - shownBefore} told)", () =>
@@ -338,10 +338,10 @@ internal static class MentionChecks
         shownBefore = SharedNotices.Shown.Count;
         SharedNotices.Post([tagged with { Rev = tagged.Rev + 1, Text = "@Allon and the footer" }], done!);
         said = SharedNotices.Shown.Skip(shownBefore).ToList();
-        check($"receiving: behind other apps it is a notification ({string.Join(" | ", said.Select(s => s.Title.Replace("\n", " / ")))})", () =>
+        check($"receiving: behind other apps it is a notification ({string.Join(" | ", said.Select(s => s.Text.Replace("\n", " / ")))})", () =>
             said.Count == 1
-            && !said[0].Toast
-            && said[0].Title == "Dina tagged you\n“@Allon and the footer”"
+            && !said[0].Personal
+            && said[0].Text == "Dina tagged you\n“@Allon and the footer”"
             && MentionToast.Came.Count == 1);
     }
 
@@ -426,7 +426,7 @@ internal static class MentionChecks
             Directory.CreateDirectory(HistoryFolder);
             Directory.Move(dir, at);
         }
-        public byte[]? Burn(byte[] png, Shot shot, Markup markup, double pixelScale) => null;
+        public byte[]? Burn(byte[] png, TormeTec.Core.Shot shot, Markup markup, double pixelScale) => null;
         public void Changed(IReadOnlyList<string> ids, IReadOnlyList<string> closing) { }
     }
 

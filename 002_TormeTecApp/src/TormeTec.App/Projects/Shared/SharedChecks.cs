@@ -2,11 +2,11 @@ using System.IO;
 using TormeTec.App.Canvas;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Capture;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using SkiaSharp;
 using System.Windows.Threading;
 
@@ -197,7 +197,7 @@ internal static class SharedChecks {
         // the invitee checks before joining, the code shows the project without a sign-in
         var peek = Pump(dinaStore.PeekAt(SharedMerge.JoinCode(raw)));
         check($"join: the code shows the project before joining, without a sign-in ({peek?.Name}, from {peek?.Inviter}, for {peek?.Email})", () =>
-            peek != null && peek.Name == "ZuluCheck" && peek.Inviter == "Allon" && peek.People == 1 && peek.Email == "d***@studio.co" && peek.Role == SharedMerge.Role.Editor);
+            peek != null && peek.Name == "ZuluCheck" && peek.Inviter == "Allon" && peek.People == 1 && peek.Email == "d***@studio.co" && peek.Role == SharedMerge.Role.Contributor);
         var joined = Pump(dinaStore.Join(SharedMerge.JoinCode(raw)));
         Pump(store.Run());
         w.RefreshTilesForTest();
@@ -281,8 +281,8 @@ internal static class SharedChecks {
         dinaStore.Saved(id, name);
         Pump(dinaStore.Run()); Pump(store.Run());
         var people = w2.MarksByPersonNow();
-        check("marks by person: her mark reaches this PC's open shot and the sidebar names you both (" + string.Join(", ", people?.Persons.Select(p => $"{p.Name} {p.Marks}") ?? []) + ")", () =>
-            w2.Controller.Markup.Items.Any(i => i.Id == dinasArrow.Id) && people is { Persons: [{ You: true }, { Name: "Dina", Marks: 1 }] }
+        check("marks by person: her mark reaches this PC's open shot and the sidebar names you both (" + string.Join(", ", people?.people.Select(p => $"{p.Name} {p.Marks}") ?? []) + ")", () =>
+            w2.Controller.Markup.Items.Any(i => i.Id == dinasArrow.Id) && people is { people: [{ You: true }, { Name: "Dina", Marks: 1 }] }
             && w2.MarksCardForTest != null);
         Sharing.SetHidden(dinaAcct, true, pid);
         var shown = w2.Controller.Shown.Items.Select(i => i.Id).ToList();
@@ -290,7 +290,7 @@ internal static class SharedChecks {
             !shown.Contains(dinasArrow.Id) && shown.Contains(red.Id)
             && w2.Controller.Markup.Items.Any(i => i.Id == dinasArrow.Id)
             && w2.Controller.Scene(false, true).Markup.Items.Any(i => i.Id == dinasArrow.Id)
-            && w2.MarksByPersonNow()?.Persons[1].Hidden == true);
+            && w2.MarksByPersonNow()?.people[1].Hidden == true);
         Sharing.SetHidden(dinaAcct, false, pid);
 
         // an invitation waiting for this account is offered
@@ -332,7 +332,7 @@ internal static class SharedChecks {
         Directory.CreateDirectory(dFolder);
         var hers = Item.Arrow(new Pt(100, 100), new Pt(300, 200), 3, 2) with { By = server.AcctOf("Rami") };
         var dir = new Markup([new Shot(dShot, Pt.Zero, new(600, 400), new Rct(0, 0, 600, 400))], 1, [hers]);
-        File.WriteAllText(Path.Combine(dFolder, "canvas.json"), new CanvasFile(dir, 1, null, CanvasFile.ToCreated(DateTime.UtcNow)).ToJson());
+        File.WriteAllText(Path.Combine(dFolder, "canvas.json"), new CanvasFile(dir, 1, null, CanvasFile.ToCreated(DateTime.UtcNow), null, null).ToJson());
         using (var px = DemoImage.Make(600, 400, 9)) File.WriteAllBytes(Path.Combine(dFolder, "shot-" + Markup.Uuid(dShot) + ".png"), Exporter.Png(px));
         ramiStore.Add([(dName, Markup.Uuid(dShot))], site.Id);
         Pump(ramiStore.Run()); Pump(store.Run());

@@ -68,7 +68,7 @@ internal sealed class ShareSession
     private static Func<SharePicture?>? Pack(CanvasController c)
     {
         if (c.Images.Values.Any(i => !i.Alive)) return null;
-        var image = Exporter.Render(c.Scene(backdrop: false), c.AnnotationBounds(), 16, inkVisible: false);
+        var image = Exporter.Render(c.Scene(), c.AnnotationBounds(), 16, half: false);
         if (image is null) return null;
         // The picture is encoded at the highest pixel scale of its shots.
         var scale = c.Markup.Shots.Select(s => c.Images.TryGetValue(s.Id, out var i) ? i.PixelScale : 1.0).DefaultIfEmpty(1).Max();

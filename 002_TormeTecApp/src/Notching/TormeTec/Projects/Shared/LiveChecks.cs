@@ -89,7 +89,7 @@ static class LiveChecks
 			// on this one too — joined to the open shot without changing
 			// what can be undone here, and gone when its change to
 			// remove comes.
-			var theirs = Item.Arrow(new Pt(300, 600), new Pt(420, 520), 3);
+			var theirs = Item.Arrow(new Pt(300, 600), new Pt(420, 520), 3, 2);
 			var undoable = c.CanUndo;
 			var steps = c.Markup.Items.Count;
 			other.SendMark(theirs);
@@ -138,7 +138,7 @@ static class LiveChecks
 			stranger.Follow("me:20261126-130000-L1VE");
 			Pump(() => stranger.ReceivedCount >= 1);
 			var count = w.Controller.Markup.Items.Count;
-			stranger.SendMark(Item.Arrow(new Pt(10, 10), new Pt(60, 60)));
+			stranger.SendMark(Item.Arrow(new Pt(10, 10), new Pt(60, 60), 3, 2));
 			stranger.SendPointer(new Pt(10, 10), false);
 			Pump(() => false, 0.4);
 			check("live: another account's room of the same name stays apart",

@@ -190,7 +190,7 @@ namespace TormeTec.App.Projects.Shared
       // Dina takes it on. What follows is told: the status change, the
       // assignment, and the mention.
       int told = SharedNotices.Shown.Count;
-      Pump (dina.SetStatus (id, SharedWork.Status.InProgress, allon));
+      Pump (dina.SetStatus (id, SharedWork.Status.Progress, allon));
       Pump (dina.AddComment (id, "@Allon can you confirm the total?"));
       Pump (store.Run());
       List<(string, string, string, bool)>      shown = SharedNotices.Shown.Skip (told).ToList();
@@ -317,11 +317,11 @@ namespace TormeTec.App.Projects.Shared
           "Email Me What I Missed", "Start New Screenshots as Drafts" }));
 
       // Nothing means nothing is told.
-      Pump (store.Follow (pid, SharedWork.Follow.Silent));
+      Pump (store.Follow (pid, SharedWork.Follow.None));
       int quiet = SharedNotices.Shown.Count;
       Pump (dina.AddComment (id, "@Allon one more thing"));
       Pump (store.Run());
-      check ("notifications: with Nothing, nothing is told", () => SharedNotices.Shown.Count == quiet && store.ProjectById (pid)?.Follow == SharedWork.Follow.Silent);
+      check ("notifications: with Nothing, nothing is told", () => SharedNotices.Shown.Count == quiet && store.ProjectById (pid)?.Follow == SharedWork.Follow.None);
       Pump (store.Follow (pid, SharedWork.Follow.All));
 
       // ----- drafts -----

@@ -17,7 +17,7 @@ internal static class Burner
         var pixels = decoded.Copy();                      // never draw onto the decoded source
         try
         {
-            using var image = new Canvas.ShotImage(decoded, px);
+            var image = new Canvas.ShotImage(decoded, px);
             using (var surface = new SKCanvas(pixels))
             {
                 surface.Scale((float)px);

@@ -1,8 +1,9 @@
+using System.Net.Http;
 using System.Windows.Media.Imaging;
 using TormeTec.App.Canvas;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.SharedProjects;
+using static TormeTec.Core.SharedProjects;
 namespace TormeTec.App.Projects.Shared;
 
 // A project's picture, kept in memory once loaded and on the disk until it changes.

@@ -1,5 +1,5 @@
 using TormeTec.Core;
-using TormeTec.Core.SharedProjects;
+using static TormeTec.Core.SharedProjects;
 namespace TormeTec.App.Projects.Shared;
 
 // Puts notices from shared projects on screen.
@@ -21,7 +21,7 @@ internal static class SharedNotices
         var bubbled = new List<Notice>();
         foreach (var n in notices)
         {
-            if (MentionRoute.Of(n.Kind, n.Mentions, me, shown, hushed) != MentionRoute.Where.Alert)
+            if (MentionRoute.Of(n.Kind, n.Mentions, me, shown, hushed) != MentionRoute.Where.Toast)
             { bubbled.Add(n); continue; }
             var (line, sub) = Lines(n, p, true);
             var who = Sharing.Store?.Person(n.By, p.Id);

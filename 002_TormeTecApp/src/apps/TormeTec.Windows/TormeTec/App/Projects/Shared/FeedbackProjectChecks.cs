@@ -110,7 +110,7 @@ internal static class FeedbackProjectChecks
                 ShelfStore.Current = "fbstaging0000000";
                 var window = Window(team ? 47 : 46);
                 windows.Add(window);
-                var want = FeedbackWords.EmptyCard(controlsOpen: true, outlinesOn: true, team, HotKeys.HintKeys);
+                var want = FeedbackWords.EmptyCard(signedIn: true, listed: true, team, HotKeys.HintKeys);
                 var wantWords = new[] { want.Headline, want.Body, want.StartBefore.Trim(), want.StartAfter.Trim(), want.Note }
                     .Where(words => words.Length > 0).ToList();
                 // A sender's card carries no for-the-team line, for either theme.
@@ -129,7 +129,7 @@ internal static class FeedbackProjectChecks
                     Lay(window, RailGrid.Narrowest, 1200, 760);
                     if (!dark) check($"feedback empty, {who}: before, the one line (\"{window.RailEmptyText}\")",
                         () => window.RailCardForTest == null &&
-                              window.RailEmptyText == FeedbackWords.EmptyLine(controlsOpen: true, outlinesOn: true, team));
+                              window.RailEmptyText == FeedbackWords.EmptyLine(signedIn: true, listed: true, team));
                     SaveRail(window, Path.Combine(folder, $"feedback-empty-before-{who}-{themeName}.png"), oldTheme);
                     CanvasWindow.OldEmptyLineForTest = false;
                     // — The card: its words in order, the keycaps on their own row, the butter
@@ -199,7 +199,7 @@ internal static class FeedbackProjectChecks
     // and the wrapped card's height only settle after the first layout pass.
     static void Lay(CanvasWindow window, double railWide, double width, double height)
     {
-        window.SetRailForTest(railWide, thumbEdge: 96, width);
+        window.SetRailForTest(railWide, thumb: 96, width);
         window.RefreshTilesForTest();
         window.LayoutForTest(width, height);
         window.LayoutForTest(width, height);
@@ -274,7 +274,7 @@ internal static class FeedbackProjectChecks
             if (changed)
             {
                 // A new person: each window saves and shows its empty page, and the old store finishes.
-                foreach (var other in windows) { other.SaveToHistory(negotiate: true); other.ShowEmptyPage(); }
+                foreach (var other in windows) { other.SaveToHistory(true); other.ShowEmptyPage(); }
                 if (Sharing.Store is { } gone) Pump(gone.Run());
             }
             Recents.ProfileOverride = Path.Combine(Recents.Root, "profiles", who);
@@ -323,7 +323,7 @@ internal static class FeedbackProjectChecks
             () => w.RailTitleText.StartsWith("TormeTec Feedback", StringComparison.Ordinal)
                   && w.RailEmptyText == null
                   && w.RailCardForTest?.Words?.Spoken == FeedbackWords.EmptyCard(
-                      controlsOpen: true, outlinesOn: true, team: false, HotKeys.HintKeys).Spoken);
+                      signedIn: true, listed: true, team: false, HotKeys.HintKeys).Spoken);
         check("feedback: the header says who sees, no faces, no count (" +
               string.Join(" | ", w.RailPeopleForTest.Lines()) + ")",
             () => w.RailPeopleForTest.Lines().SequenceEqual([FeedbackWords.Header(team: false)]));
@@ -333,7 +333,7 @@ internal static class FeedbackProjectChecks
         FeedbackConfirm.ChooseForTest = list => { places = list; return FeedbackConfirm.Place.None; };
         AnswerWith(FeedbackConfirm.Answer.Move);
         asking = w;
-        w.SaveToHistory(negotiate: true);
+        w.SaveToHistory(true);
         Until(() => asked.Count == 1, seconds: 3);
         var moved = w.EntryId;
         var movedName = moved == null ? null : Recents.ShelfName(moved);
@@ -354,7 +354,7 @@ internal static class FeedbackProjectChecks
         windows.Add(w2);
         asking = w2;
         AnswerWith(FeedbackConfirm.Answer.Send);
-        w2.SaveToHistory(negotiate: true);
+        w2.SaveToHistory(true);
         Until(() => asked.Count == 2, seconds: 3);
         Pump(store.Run());
         var sentId = w2.EntryId;
@@ -377,7 +377,7 @@ internal static class FeedbackProjectChecks
         asking = w3;
         FeedbackConfirm.ChooseForTest = _ => null;
         AnswerWith(FeedbackConfirm.Answer.Move);
-        w3.SaveToHistory(negotiate: true);
+        w3.SaveToHistory(true);
         Until(() => asked.Count == 3, seconds: 3);
         check($"feedback: cancelled, it waits as a draft with its own bar ({w3.SharedBarText} | {string.Join(", ", w3.SharedBarButtons)})",
             () => w3.SharedBarText == "Not sent yet: only you see it" &&
@@ -406,7 +406,7 @@ internal static class FeedbackProjectChecks
         ShelfStore.Current = null;
         var own = Window(44);
         windows.Add(own);
-        own.SaveToHistory(negotiate: true);
+        own.SaveToHistory(true);
         ShelfStore.Current = "fbstaging0000000";
         AnswerWith(FeedbackConfirm.Answer.Cancel);
         w.DropOnTile([own.EntryId!], "fbstaging0000000", ShelfStore.View.Shots);
@@ -421,7 +421,7 @@ internal static class FeedbackProjectChecks
         var card = w2.DiscussionForTest;
         check("feedback: the sender's Replies card (" + string.Join(" | ", card?.Lines() ?? []) + ")",
             () => card != null && card.Lines() is var cardLines
-                  && cardLines.Take(2).SequenceEqual(["Replies", FeedbackWords.RepliesLine(team: false)])
+                  && cardLines.Take(2).SequenceEqual(["Replies", FeedbackWords.RepliesLine(team: false, null)])
                   && cardLines.Contains(FeedbackWords.NoRepliesTitle(team: false))
                   && !cardLines.Contains("Following") && !cardLines.Contains("Tracking")
                   && !cardLines.Contains("Assigned to")
@@ -433,7 +433,7 @@ internal static class FeedbackProjectChecks
             .Select(x => $"{x.Key} name {x.Value.Name ?? "?"} rev {x.Value.Rev}{(x.Value.Dirty ? " dirty" : "")}")
             .OrderBy(x => x));
         var beforeSweep = SweepShape();
-        SidebarCardsChecks.Sweep(check, folder, w2, teamSeat: false, replying: false);
+        SidebarCardsChecks.Sweep(check, folder, w2, team: false, replies: false);
         Pump(store.Run());
         var afterSweep = SweepShape();
         check($"feedback: the sidebar sweep sends nothing (before: {beforeSweep}; after: {afterSweep})",
@@ -512,7 +512,7 @@ internal static class FeedbackProjectChecks
                   && !teamLines.Contains("Assigned to") && !teamLines.Contains("Following")
                   && card.Placeholder == "Reply to Dina…");
         // The sidebar's cards sweep, from the team's seat.
-        SidebarCardsChecks.Sweep(check, folder, team3, teamSeat: true, replying: false);
+        SidebarCardsChecks.Sweep(check, folder, team3, team: true, replies: false);
         // Typing @ offers the shot's sender first, and never the other sender.
         card = team3.DiscussionForTest;
         card.Reply = "Thanks @";
@@ -527,7 +527,7 @@ internal static class FeedbackProjectChecks
         check("feedback: the reply mentions the sender",
             () => store.CommentsOf(dinaShot).LastOrDefault() is { } mentioned && mentioned.Mentions.SequenceEqual([dina]));
         team3.RefreshDiscussForTest();
-        SidebarCardsChecks.Sweep(check, folder, team3, teamSeat: true, replying: true);
+        SidebarCardsChecks.Sweep(check, folder, team3, team: true, replies: true);
         // Seeing the project clears the team's red number.
         store.MarkSeen("fbstaging0000000");
         _ = Pump(store.Ping());
@@ -580,7 +580,7 @@ internal static class FeedbackProjectChecks
         }
         check("feedback: a sender's window shows the answered shot's Replies", () => answered != null);
         if (answered != null)
-            SidebarCardsChecks.Sweep(check, folder, answered, teamSeat: false, replying: true);
+            SidebarCardsChecks.Sweep(check, folder, answered, team: false, replies: true);
         store.MarkRead(mine);
         check("feedback: read, it goes", () => Sharing.FeedbackBadge() == 0);
 
