@@ -238,7 +238,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
             };
             Controller.Changed += ControllerChanged;
             SharedControllerHooked();
-            share?.Follows(safety: 1.2);
+            share?.Follows(1.2);
             Refresh();
             AppLog.Write("sync: the open capture changed on another computer, read again");
         }
