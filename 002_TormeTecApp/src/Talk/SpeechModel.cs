@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Runtime.ExceptionServices;
 
 namespace TormeTec.App.Talk;

@@ -10,6 +10,8 @@ using FontFamily = System.Windows.Media.FontFamily;
 
 namespace TormeTec.App.Talk;
 
+using Canvas = System.Windows.Controls.Canvas;
+
 /// <summary>
 /// What listening looks like: a microphone and bars beside it that move with the voice, so
 /// speaking visibly does something.

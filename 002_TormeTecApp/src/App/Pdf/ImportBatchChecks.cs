@@ -109,7 +109,7 @@ internal static class ImportBatchChecks
 				ImportLayoutChoice.Close();
 				PdfImportOverlay.Close(null);
 			}
-			PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Powerpoint, null, () => { });
+			PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Slides, null, () => { });
 			if (PdfImportOverlay.Reading is { } reading)
 				NotItsCaptions("the reading card", reading);
 			PdfImportOverlay.CloseReading();
@@ -260,9 +260,9 @@ internal static class ImportBatchChecks
 			() => !ImportLayoutChoice.IsOpen && got is { Pages: [6], OneCanvas: false });
 
 		// …and the rejection drawings, as flows with pictured choices too.
-		foreach (var noun in new[] { ImportKind.Powerpoint, ImportKind.Word })
+		foreach (var noun in new[] { ImportKind.Slides, ImportKind.Document })
 		{
-			var pad = new LayoutChoiceView(noun, 4, noun == ImportKind.Powerpoint);
+			var pad = new LayoutChoiceView(noun, 4, noun == ImportKind.Slides);
 			pad.FillWindow(1280, 800, 8);
 			var root = new System.Windows.Controls.Grid
 				{ Background = new SolidColorBrush(PdfImportView.Deep), Children = { pad } };

@@ -91,12 +91,12 @@ internal static class DocumentImportChecks
         DocumentPages.OwnReadersOnly = true;
         Want[] cases =
         [
-            new("Report.docx", ImportKind.Writing, 3, 3, false),
+            new("Report.docx", ImportKind.Document, 3, 3, false),
             new("Deck.pptx", ImportKind.Slides, 4, 4, true),
             new("Budget.xlsx", ImportKind.Sheets, 2, 4, null),
-            new("Letter.rtf", ImportKind.Writing, 1, 3, false),
-            new("Note.odt", ImportKind.Writing, 1, 1, false),
-            new("Pages.pages", ImportKind.Writing, 1, 1, null),
+            new("Letter.rtf", ImportKind.Document, 1, 3, false),
+            new("Note.odt", ImportKind.Document, 1, 1, false),
+            new("Pages.pages", ImportKind.Document, 1, 1, null),
             new("Slides.key", ImportKind.Slides, 1, 1, true),
         ];
         foreach (var want in cases)
@@ -165,7 +165,7 @@ internal static class DocumentImportChecks
             PdfImportChecks.Wait(async () => word = await DocumentPages.MakeAsync(legacy, CancellationToken.None), 90);
             check("document import: Word is installed: Legacy.doc is read by Word as a PDF (" +
                   $"{word?.Kind.Count(word.Count) ?? "nothing"}, via {DocumentPages.LastRoute}, {alsoWith.ElapsedMilliseconds} ms)",
-                () => word != null && word!.Count >= 1 && word!.Kind == ImportKind.Writing &&
+                () => word != null && word!.Count >= 1 && word!.Kind == ImportKind.Document &&
                       DocumentPages.LastRoute == "Word");
             word?.Dispose();
         }
@@ -173,7 +173,7 @@ internal static class DocumentImportChecks
         {
             var none = default(IImportPages);
             PdfImportChecks.Wait(async () => none = await DocumentPages.MakeAsync(legacy, CancellationToken.None), 30);
-            var said = PdfImport.UnreadableMessage(legacy, ImportKind.Writing);
+            var said = PdfImport.UnreadableMessage(legacy, ImportKind.Document);
             check($"document import: no Office on this PC: Legacy.doc gives no pages and says what to do (\"{said}\")",
                 () => none == null && said == "TormeTec™ can’t open “Legacy.doc”, an older Word file. Save it as .docx or PDF, then drop it here again.");
             none?.Dispose();
@@ -197,8 +197,8 @@ internal static class DocumentImportChecks
         File.WriteAllText(junk, "this is not a Word file");
         var bad = default(IImportPages);
         PdfImportChecks.Wait(async () => bad = await DocumentPages.MakeAsync(junk, CancellationToken.None), 15);
-        check($"document import: a file that only looks like a document gives no pages, and the overlay says it can't read it (\"{PdfImport.UnreadableMessage(junk, ImportKind.Writing)}\")",
-            () => bad == null && PdfImport.UnreadableMessage(junk, ImportKind.Writing) == "TormeTec™ can’t read “not really.docx”");
+        check($"document import: a file that only looks like a document gives no pages, and the overlay says it can't read it (\"{PdfImport.UnreadableMessage(junk, ImportKind.Document)}\")",
+            () => bad == null && PdfImport.UnreadableMessage(junk, ImportKind.Document) == "TormeTec™ can’t read “not really.docx”");
         bad?.Dispose();
         try { File.Delete(junk); } catch (IOException) { }
 

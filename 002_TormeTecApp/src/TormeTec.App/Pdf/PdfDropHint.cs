@@ -11,6 +11,8 @@ using TormeTec.Core;
 
 namespace TormeTec.App.Pdf;
 
+using Path = System.Windows.Shapes.Path;
+
 /// <summary>
 /// The drag target shown when a file arrives — drawn ON TOP of whatever the window holds, in its own
 /// adorner layer, so taking it away puts the content back exactly as it was.
@@ -147,7 +149,7 @@ internal static class PdfDropHint
         grid.Children.Add(new Rectangle { Margin = new Thickness(26), RadiusX = 28, RadiusY = 28, StrokeThickness = 4, StrokeDashArray = [4, 3], Stroke = new SolidColorBrush(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF)) });
         var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(60) };
         var mark = new Grid { Width = 92, Height = 100, HorizontalAlignment = HorizontalAlignment.Left == HorizontalAlignment.Left ? HorizontalAlignment.Center : HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 18) };
-        if (kind == ImportKind.Media)
+        if (kind == ImportKind.Video)
         {
             // A film frame with sprocket holes down both sides.
             mark.Children.Add(new Path { Data = Geometry.Parse("M8,14 H72 Q78,14 78,20 V78 Q78,84 72,84 H8 Q2,84 2,78 V20 Q2,14 8,14 Z M20,14 V84 M60,14 V84"),
@@ -156,7 +158,7 @@ internal static class PdfDropHint
                 foreach (var across in new double[] { 7, 66 })
                     mark.Children.Add(new Rectangle { Width = 7, Height = 8, RadiusX = 1.5, RadiusY = 1.5, Fill = Brushes.White, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(across, over, 0, 0) });
         }
-        else if (kind == ImportKind.Words)
+        else if (kind == ImportKind.Document)
         {
             // Two sheets, one behind the other.
             mark.Children.Add(new Path { Data = Geometry.Parse("M14,18 H78 Q84,18 84,24 V62 M8,30 H66 Q72,30 72,36 V78 Q72,84 66,84 H8 Q2,84 2,78 V36 Q2,30 8,30 Z"),

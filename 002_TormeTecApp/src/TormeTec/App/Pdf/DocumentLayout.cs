@@ -7,6 +7,8 @@ using TormeTec.Core;
 
 namespace TormeTec.App.Pdf
 {
+    using Canvas = System.Windows.Controls.Canvas;
+
     /// <summary>Renders the shared document/sheet/slide models back into WPF
     /// documents. This is the only layout code: the PDF is a print of these.</summary>
     static class DocumentLayout

@@ -50,8 +50,8 @@ internal static class DocumentPages {
     }
 
     static Task<FlowPages> Own(string path, string reader, string name, ImportKind kind, CancellationToken cancel) =>
-        FlowPages.Make(name, reader == "xlsx" ? ImportKind.Sheet
-            : reader is "docx" or "odt" or "rtf" ? ImportKind.Prose : kind, token => {
+        FlowPages.Make(name, reader == "xlsx" ? ImportKind.Sheets
+            : reader is "docx" or "odt" or "rtf" ? ImportKind.Document : kind, token => {
                 // the reading runs on the background thread
                 switch (reader) {
                 case "rtf": {
@@ -80,7 +80,7 @@ internal static class DocumentPages {
                         if (pages.Count >= 300) break;
                         var (sheetFlow, landscape) = DocumentLayout.Sheet(sheet);
                         var pagesOut = landscape
-                            ? DocumentLayout.Paginate(sheetFlow, token, letterWidth: 792, letterHeight: 612)
+                            ? DocumentLayout.Paginate(sheetFlow, token, width: 792, height: 612)
                             : DocumentLayout.Paginate(sheetFlow, token);
                         // each page is labelled after its sheet
                         var labels = DocumentRules.SheetLabels(sheet.Name, pagesOut.Count).ToList();

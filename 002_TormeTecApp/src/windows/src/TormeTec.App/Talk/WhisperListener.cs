@@ -21,11 +21,11 @@ internal sealed class WhisperListener : ISpeechListening
     /// <summary>Recorded speech, read instead of the microphone.</summary>
     public float[]? Recording { get; init; }
     /// <summary>The language whisper is asked for.</summary>
-    public string? Language { get; init; }
+    public string? Language { get; init; } = Prefs.TalkLanguage is { Length: > 0 } chosen ? chosen : null;
     /// <summary>The languages one pass chooses between.</summary>
-    public IReadOnlyList<string>? Candidates { get; init; }
+    public IReadOnlyList<string>? Candidates { get; init; } = AutomaticCandidates();
     /// <summary>The speech model to use.</summary>
-    public TalkModel? Model { get; init; }
+    public TalkModel? Model { get; init; } = Prefs.TalkModel;
 
     private readonly SynchronizationContext? ui = SynchronizationContext.Current;
     private readonly object gate = new();
@@ -48,7 +48,7 @@ internal sealed class WhisperListener : ISpeechListening
         if (!SpeechModel.IsPresent(Model))
         {
             Later(new TalkProblem(SpeechModel.Downloading == Model
-                    ? TalkProblem.Kinds.ModelLoading : TalkProblem.Kinds.NoModel,
+                    ? TalkProblem.Kinds.GettingModel : TalkProblem.Kinds.NeedsModel,
                 $"{(int)(SpeechModel.Progress * 100)}%"));
             return;
         }
