@@ -15,7 +15,7 @@ internal interface IImportPages : IDisposable
 
     ImportKind Kind { get; }
 
-    IReadOnlyList<(double, double)> Sizes { get; }
+    IReadOnlyList<(double Width, double Height)> Sizes { get; }
 
     BitmapSource Made(int index, bool sharp = false);
 

@@ -56,6 +56,9 @@ internal sealed class OnnxPictureClassifier : IPictureClassifier, IDisposable
         }
     }
 
+    /// <summary>Whether the model is bundled here and loads; asking loads it, once.</summary>
+    public bool Available => model.Value is not null;
+
     public IReadOnlyList<(string Label, float Confidence)> Classify(SKBitmap picture)
     {
         if (model.Value is not var (session, input, labels) || picture.Width < 8 || picture.Height < 8) return [];

@@ -2,7 +2,7 @@ using SkiaSharp;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 using TormeTec.Core;
 using Windows.Media.Editing;
 using Windows.Media.MediaProperties;
@@ -106,7 +106,7 @@ sealed class VideoFrames : IImportPages, IDisposable
 
     public IReadOnlyList<double> Times { get { lock (sync) return times.ToArray(); } }
     public int Count { get { lock (sync) return times.Count; } }
-    public IReadOnlyList<(double W, double H)> Sizes => Enumerable.Repeat((FrameSize.Width, FrameSize.Height), Count).ToList();
+    public IReadOnlyList<(double Width, double Height)> Sizes => Enumerable.Repeat((FrameSize.Width, FrameSize.Height), Count).ToList();
     double TimeAt(int index) { lock (sync) return index >= 0 && index < times.Count ? times[index] : -1; }
 
     public void Start()

@@ -6,7 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 using TormeTec.App.Help;
 using TormeTec.App.History;
 using TormeTec.App.Projects.Shared;
@@ -79,7 +79,7 @@ internal static class DocumentImportChecks
         // A document dragged over the window.
         var drag = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(documents, "Deck.pptx") });
         check($"document import: a .pptx dragged over the window is one the overlay takes, and the hint names it ({PdfDropHint.Carried(drag)})", () =>
-            PdfDropHint.Carries(drag) && PdfDropHint.Carried(drag) == ImportKind.Slides);
+            PdfDropHint.Carried(drag) is not null && PdfDropHint.Carried(drag) == ImportKind.Slides);
         check("document import: Open Image… and Open with list the document types", () =>
             PdfImport.Imports("C:\\x\\link.odp") &&
             WindowsDefaults.Media().Any(k => k.EndsWith("\\.docx\\shell\\TormeTec", StringComparison.Ordinal)));
@@ -204,7 +204,7 @@ internal static class DocumentImportChecks
 
         // The reading card: its words, a spinner, and a Cancel that stops it.
         var cancelled = false;
-        PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Slides, cancel: () => cancelled = true);
+        PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Slides, null, () => cancelled = true);
         var reading = PdfImportOverlay.Reading?.View;
         check($"document import: dropped, the overlay answers at once: \"{reading?.Words.Text}\" with Cancel", () =>
             PdfImportOverlay.IsReading && reading?.Words.Text == "Getting your slides ready…" &&
@@ -230,8 +230,8 @@ internal static class DocumentImportChecks
 
         var view = default(PdfImportView);
         var peer = default(AutomationPeer);
-        PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Slides, cancel: () => { });
-        PdfImportOverlay.Show(deck, project.Id, placed: (p, place, _) => answer = (p, place));
+        PdfImportOverlay.ShowReading("Deck.pptx", ImportKind.Slides, null, () => { });
+        PdfImportOverlay.Show(deck, project.Id, null, (p, place, _) => answer = (p, place));
         var overlay = PdfImportOverlay.Showing;
         if (overlay == null)
         {
@@ -295,7 +295,7 @@ internal static class DocumentImportChecks
         {
             // A workbook names its tabs: open it and the defaults are the sheets, labelled, with the
             // notes as their own last page. Not imported — this only checks the answering page.
-            PdfImportOverlay.Show(budget, project.Id, placed: (_, _, _) => { });
+            PdfImportOverlay.Show(budget, project.Id, null, (_, _, _) => { });
             var sheets = PdfImportOverlay.Showing;
             if (sheets != null)
             {

@@ -25,6 +25,13 @@ internal static class PdfImport
     /// <summary>The paths among these that can be imported.</summary>
     public static List<string> Pdfs(IEnumerable<string> files) => files.Where(ImportKinds.Takes).ToList();
 
+    /// <summary>The picture files Open Image… lists beside the documents.</summary>
+    private static readonly HashSet<string> pictures = new(StringComparer.OrdinalIgnoreCase)
+        { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp", ".ico", ".tif", ".tiff", ".heic", ".avif" };
+
+    /// <summary>Whether Open Image… and Open with take this file: a picture, or a file that imports as pages.</summary>
+    public static bool Imports(string path) => pictures.Contains(Path.GetExtension(path)) || ImportKinds.Takes(path);
+
     /// <summary>The importable files on the clipboard, or nothing when there are none.</summary>
     public static List<string>? Pasted()
     {

@@ -21,7 +21,7 @@ internal sealed class PdfPages : DrawnPages {
     private volatile bool closed;
     public string Path { get; }
     public override int Count { get => map.Count; }
-    public override IReadOnlyList<(double W, double H)> Sizes => sizes;
+    public override IReadOnlyList<(double Width, double Height)> Sizes => sizes;
 
     // One render at a time; Dispose queues behind it.
     private readonly SemaphoreSlim engine = new(1);

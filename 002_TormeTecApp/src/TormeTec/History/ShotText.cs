@@ -330,7 +330,7 @@ static class ShotTexts
                 if (opened is { } open)
                 {
                     var shot = open.Markup.Shots.FirstOrDefault(s => s.Id == shotId);
-                    if (shot is not null && open.Shots.TryGetValue(shotId, out var image))
+                    if (shot is not null && open.Images.TryGetValue(shotId, out var image))
                     {
                         if (needsText)
                         {
@@ -348,7 +348,7 @@ static class ShotTexts
                         // save whatever was read even so — the other words, labels and colors are complete
                         // without the latin lines
                     }
-                    foreach (var read in open.Shots.Values)
+                    foreach (var read in open.Images.Values)
                         read.Image.Dispose();
                 }
 

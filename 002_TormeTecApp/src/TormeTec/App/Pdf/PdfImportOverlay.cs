@@ -185,7 +185,7 @@ internal static class PdfImportOverlay {
     /// Closes the panel and hands the result to the caller.
     /// <paramref name="picked"/> is null on cancel.
     /// </summary>
-    public static void Close(List<int>? picked) {
+    public static void Close(List<int>? picked = null) {
         ImportLayoutChoice.Close();
         var window = Showing;
         Showing = null;

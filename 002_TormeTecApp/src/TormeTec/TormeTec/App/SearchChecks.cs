@@ -106,7 +106,7 @@ internal static class SearchChecks
         try
         {
             var start = Stopwatch.StartNew();
-            bool done = ShotTexts.Index(id, shot.Id, highQuality: true)
+            bool done = ShotTexts.Index(id, shot.Id, first: true)
                 .Wait(TimeSpan.FromSeconds(120));
             var words = ShotTexts.More(shot.Id, ["heb"]) ?? [];
             check($"a shot's Hebrew is read by bs-ocr in {start.ElapsedMilliseconds} ms: "
@@ -234,7 +234,7 @@ internal static class SearchChecks
                 [new ShotText.Word("Main", new Rct(30, 70, 100, 40)),
                  new ShotText.Word("Street", new Rct(140, 70, 160, 40))])]);
 
-            bool done = ShotTexts.Index(id, shot.Id, highQuality: true).Wait(TimeSpan.FromSeconds(30));
+            bool done = ShotTexts.Index(id, shot.Id, first: true).Wait(TimeSpan.FromSeconds(30));
             var colors = ShotTexts.Colors(shot.Id) ?? [];
             check("a kept shot's colours are worked out in the same pass as its text: "
                     + string.Join(" ", colors),
@@ -426,7 +426,7 @@ internal static class SearchChecks
 
         if (available)
         {
-            bool read = ShotTexts.Index(invoice.folder, invoice.id, highQuality: true).Wait(TimeSpan.FromSeconds(30));
+            bool read = ShotTexts.Index(invoice.folder, invoice.id, first: true).Wait(TimeSpan.FromSeconds(30));
             var lines = ShotTexts.Lines(invoice.id) ?? Array.Empty<ShotText.Line>();
             check("a kept shot's text is read: \"" + string.Join(" / ", lines.Select(l => l.Text)) + "\"",
                 () => read && lines.Any(l => l.Text.Contains("4821")) && lines.All(l => l.Words is { Count: > 0 }));
@@ -470,14 +470,14 @@ internal static class SearchChecks
         var tasks = new[]
         {
             // What the catch-up pass wants done first of all.
-            ShotTexts.Index(backlog.folder, backlog.id, highQuality: false),
+            ShotTexts.Index(backlog.folder, backlog.id, first: false),
             // What opening the canvas asks for last: it goes to the front.
-            ShotTexts.Index(open.folder, open.id, highQuality: true),
+            ShotTexts.Index(open.folder, open.id, first: true),
             // A second shot opened while that one is still queued.
-            ShotTexts.Index(later.folder, later.id, highQuality: true),
+            ShotTexts.Index(later.folder, later.id, first: true),
             // Opening it again asks the same way: one queued read, not two,
             // its place kept.
-            ShotTexts.Index(open.folder, open.id, highQuality: true),
+            ShotTexts.Index(open.folder, open.id, first: true),
         };
         ShotTexts.ReleaseForTest();
         bool done = Task.WhenAll(tasks).Wait(TimeSpan.FromSeconds(120));
@@ -584,8 +584,8 @@ internal static class SearchChecks
             var sea = Keep("Holiday", ocean: true);
             var plain = Keep("Settings panel");
 
-            bool seen = ShotTexts.Index(sea.folder, sea.id, highQuality: true).Wait(TimeSpan.FromSeconds(30));
-            seen &= ShotTexts.Index(plain.folder, plain.id, highQuality: true).Wait(TimeSpan.FromSeconds(30));
+            bool seen = ShotTexts.Index(sea.folder, sea.id, first: true).Wait(TimeSpan.FromSeconds(30));
+            seen &= ShotTexts.Index(plain.folder, plain.id, first: true).Wait(TimeSpan.FromSeconds(30));
             var words = ShotTexts.Labels(sea.id) ?? [];
             check("a shot's picture is seen in the same pass as its text: \""
                     + string.Join(" ", words) + "\"",
@@ -668,7 +668,7 @@ internal static class SearchChecks
                 var scores = model.Classify(bitmap);
                 var words = ShotLabels.Words(scores);
                 if (words.Contains("wallpaper")) scenic++;
-                lines.Add($"{file}\t{string.Join("; ", scores.Select(x => $"{x.label.Split(',')[0]}={x.confidence:0.000}"))}\t{string.Join(",", words)}");
+                lines.Add($"{file}\t{string.Join("; ", scores.Select(x => $"{x.Label.Split(',')[0]}={x.Confidence:0.000}"))}\t{string.Join(",", words)}");
             }
         }
         try { File.WriteAllLines(Path.Combine(AppLog.Folder, "labels-real.txt"), lines); }
