@@ -1,3 +1,5 @@
+using TormeTec.Core;
+
 namespace TormeTec.App.Canvas;
 
 /// <summary>

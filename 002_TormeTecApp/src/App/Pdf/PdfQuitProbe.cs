@@ -1,5 +1,5 @@
 using System.Windows;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 
 namespace TormeTec.App.Pdf;
 

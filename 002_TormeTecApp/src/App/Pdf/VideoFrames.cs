@@ -2,7 +2,7 @@ using SkiaSharp;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 using TormeTec.Core;
 using Windows.Media.Editing;
 using Windows.Media.MediaProperties;

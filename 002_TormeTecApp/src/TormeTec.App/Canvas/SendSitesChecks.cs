@@ -88,7 +88,7 @@ internal static class SendSitesChecks {
 			foreach (SendSites.Site site in SendSites.Known.Where(s => s.Host is "claude.ai" or "chatgpt.com" or "lovable.dev")) {
 				if (Favicons.Icon(site.Address) != null) continue;
 				using var dot = Plain(site.Color);
-				Favicons.KeepForTest(Favicon.Origin(site.Address), Exporter.Png(dot, transparent: false));
+				Favicons.KeepForTest(Favicon.Origin(site.Address), Exporter.Png(dot));
 			}
 
 			Paste.Choice = new SendTo(SendTo.Kind.Browser, browser);
@@ -118,7 +118,7 @@ internal static class SendSitesChecks {
 				SiteHistory.Set(browser, history);
 				window.RefreshSendButton();
 				window.LayoutForTest(1200, 760);
-				pills.Add((Picture(window.BarButtonsForTest.Send), window.SendPillForTest));
+				pills.Add((Picture(window.BarButtonsForTest.Item7), window.SendPillForTest));
 			}
 			check("send sites: no site, then Claude, ChatGPT and Lovable on the pill (" + string.Join(", ", pills.Select(p => p.Name)) + ")",
 				() => pills.Skip(1).Select(p => p.Name).SequenceEqual(new[] { "Claude", "ChatGPT", "Lovable" })

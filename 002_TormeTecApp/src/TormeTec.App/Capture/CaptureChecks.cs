@@ -3,7 +3,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TormeTec.App.Canvas;
 using TormeTec.App.History;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using TormeTec.Core;
 using Microsoft.Win32;
 using SkiaSharp;

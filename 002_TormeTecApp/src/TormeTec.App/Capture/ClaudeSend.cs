@@ -16,7 +16,7 @@ namespace TormeTec.App.Capture;
 /// (<b>Alt+V</b> in a terminal, Ctrl+V elsewhere), wait for the send button where there is one, and press Enter.
 /// Words the person already had in the box are left alone: the picture then goes in beside them and nothing is sent.
 /// </summary>
-internal static class ClaudeSend
+internal static partial class ClaudeSend
 {
     /// <summary>The longest edge of a picture put on the clipboard for a send that is not into a chat; a larger shot is reduced to it.</summary>
     public const int AiLongestEdge = 1568;
@@ -93,9 +93,9 @@ internal static class ClaudeSend
             ? File.Exists(text) ? text
             : KnownApps.Moved(text) is { } moved && File.Exists(moved) ? moved : null
             : null;
-        var running = how.How == SendTo.Kind.LastWindow && previous != IntPtr.Zero && Win32.IsWindow(previous)
+        var running = how.How == SendTo.Kind.PreviousApp && previous != IntPtr.Zero && Win32.IsWindow(previous)
             ? Paste.ExeOf(previous) : null;
-        var installed = how.How == SendTo.Kind.LastWindow ? KnownApps.Installed() : [];
+        var installed = how.How == SendTo.Kind.PreviousApp ? KnownApps.Installed() : [];
         var target = ImmediateSubmitRules.Target(how, source, running,
             e => installed.Any(k => string.Equals(k.Exe, e, StringComparison.OrdinalIgnoreCase)));
         return target is not null && !IsClaude(target) ? target : "";
@@ -359,8 +359,8 @@ internal static class ClaudeSend
             for (var wait = 0; ; wait++)
             {
                 var c = ClaudeSendRules.AfterPaste(await Ask(() => Enabled(sendButton), false), wasReady, wait);
-                if (c == ClaudeSendRules.Attach.Sendable) { AppLog.Write($"claude: attached, Send on, {Since}"); await Task.Delay(30); break; } // settled before Enter
-                if (c == ClaudeSendRules.Attach.GaveUp) return Stop("Pasted into Claude. Press Enter to send it.", "Send never came on");
+                if (c == ClaudeSendRules.Attach.Submit) { AppLog.Write($"claude: attached, Send on, {Since}"); await Task.Delay(30); break; } // settled before Enter
+                if (c == ClaudeSendRules.Attach.GiveUp) return Stop("Pasted into Claude. Press Enter to send it.", "Send never came on");
                 await Task.Delay(20);
             }
         }

@@ -6,7 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 using TormeTec.App.Help;
 using TormeTec.App.History;
 using TormeTec.App.Projects.Shared;

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Windows.Media.Imaging;
-using TormeTec.App.Capture.Importer;
+using static TormeTec.App.Capture.Importer;
 using TormeTec.Core;
 using SkiaSharp;
 

@@ -52,13 +52,11 @@ internal static class Freezer
         try
         {
             Win32.BitBlt(memDc, 0, 0, r.Width, r.Height, screenDc, r.Left, r.Top, 0x40CC0020u); // SRCCOPY | CAPTUREBLT
-            unsafe
-            {
-                var bmp = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(r.Width, r.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul));
-                int bytes = r.Width * r.Height * 4;
-                Buffer.MemoryCopy((void*)bits, (void*)bmp.GetPixels(), bytes, bytes);
-                return new FrozenScreen(r, m.Scale, bmp, m.Device);
-            }
+            // The DIB's pixels, one copy into a bitmap of their own (the project builds without unsafe code).
+            using var dibPixels = new SkiaSharp.SKBitmap();
+            dibPixels.InstallPixels(new SkiaSharp.SKImageInfo(r.Width, r.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul), bits, r.Width * 4);
+            var bmp = dibPixels.Copy();
+            return new FrozenScreen(r, m.Scale, bmp, m.Device);
         }
         finally
         {

@@ -16,7 +16,7 @@ using Cursor = System.Windows.Forms.Cursor;
 // what is selected is the same frame you look at.
 namespace TormeTec.App.Capture;
 
-internal sealed class CaptureSession
+internal sealed partial class CaptureSession
 {
     public enum Mode
     {
@@ -262,7 +262,7 @@ internal sealed class CaptureSession
         Dispose(own ? null : selection.Screen);
         if (target is not null)
         {
-            target.JoinShot(image, crop, newest: true);
+            target.JoinShot(image, crop, copy: true);
             target.KeepSoon();
             target.CaptureTiming = LastTiming;
             AttachSource(selection, target,
@@ -584,7 +584,7 @@ internal sealed class CaptureSession
     private bool FinishHidden(Selection selection, ShotImage image, Rct crop, bool own)
     {
         var (markup, images) = Document(image, crop);
-        var exported = Exporter.Render(new Scene(markup, images));
+        var exported = Exporter.Render(new Scene(markup, images), []);
         try
         {
             if (toClaude)
@@ -600,7 +600,7 @@ internal sealed class CaptureSession
                 }
             }
             string? filed = null;
-            try { filed = Recents.Save(markup, images, exported); }
+            try { filed = Recents.Save(markup, images, exported, null); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             { AppLog.Write("history: could not save (" + ex.GetType().Name + ")"); }
             // When a Claude send was made it already wrote its copy, so the clipboard

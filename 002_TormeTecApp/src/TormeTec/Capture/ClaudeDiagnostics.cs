@@ -20,11 +20,12 @@ internal static class ClaudeDiagnostics
 
     public static void SendNow()
     {
-        var r = Reports.Make(ReportKind.ClaudeFix, "Send to Claude diagnostics");
+        var r = Reports.Make(ReportKind.Feedback, "Send to Claude diagnostics");
         r.Comment = "Send to Claude diagnostics";
-        r.Diagnostics = Collect();
+        var diagnostics = Collect();
+        r.State["diagnostics"] = string.Join("\n", diagnostics);
         Reports.Send(r);
-        AppLog.Write($"claude: diagnostics sent ({r.Diagnostics.Count} lines)");
+        AppLog.Write($"claude: diagnostics sent ({diagnostics.Count} lines)");
         App.Toast("Sent. Thank you: this shows us why Send to Claude didn't work here.", 3);
     }
 

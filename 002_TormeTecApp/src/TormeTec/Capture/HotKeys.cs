@@ -13,7 +13,7 @@ internal sealed class HotKeys : IDisposable {
         AddToCanvas, FullScreenToCanvas, AreaToClaude
     }
 
-    private const int WM_HOTKEY = 0x0312;
+    internal const int WM_HOTKEY = 0x0312;
     private const int MOD_NOREPEAT = 0x4000;
     private const int VK_SNAPSHOT = 0x2C;
     private const nint HWND_MESSAGE = -3;

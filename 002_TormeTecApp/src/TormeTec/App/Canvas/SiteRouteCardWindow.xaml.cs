@@ -13,7 +13,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using TormeTec.App.Capture;
 using TormeTec.Core;
-using TormeTec.Core.SharedProjects;
+using static TormeTec.Core.SharedProjects;
 using Microsoft.Web.WebView2.Wpf;
 using SkiaSharp;
 using static Theme;

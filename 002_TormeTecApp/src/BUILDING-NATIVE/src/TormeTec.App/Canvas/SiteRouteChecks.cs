@@ -11,8 +11,9 @@ using TormeTec.App.Projects.Shared;
 using TormeTec.App.Shell;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using static TormeTec.Core.SiteRoute;
+using Key = System.Windows.Input.Key;
 
 namespace TormeTec.App.Canvas;
 
