@@ -70,7 +70,7 @@ internal static class RailComingChecks
 
     static CanvasWindow Round(string folder)
     {
-        var (project, file) = CaptureSession.Document(new(new() { Left = 0, Top = 0, Right = 1200, Bottom = 800 }, 1, DemoImage.Make(1200, 800, 71), "coming"), new(200, 150, 1000, 650));
+        var (project, file) = CaptureSession.Document(new FrozenScreen(new() { Left = 0, Top = 0, Right = 1200, Bottom = 800 }, 1, DemoImage.Make(1200, 800, 71), "coming"), new(200, 150, 1000, 650));
         var m = new CanvasController(project, files: file) { Visible = new Rct(0, 0, 1400, 900) };
         var win = new CanvasWindow(m, project.Shots[0].Rect, 1);
         win.Show();
@@ -143,7 +143,7 @@ internal static class RailComingChecks
 
         Check($"and none stays past {RailComing.Longest.TotalSeconds:0} s whatever happens", () => RailComing.Longest <= TimeSpan.FromSeconds(30));
         // A capture kept while a window is open belongs in it too: its own write, not the first window's queue.
-        var (other, otherimages) = CaptureSession.Document(new(new() { Left = 0, Top = 0, Right = 600, Bottom = 400 }, 1, DemoImage.Make(600, 400, 9), "coming"), new(0, 0, 600, 400));
+        var (other, otherimages) = CaptureSession.Document(new FrozenScreen(new() { Left = 0, Top = 0, Right = 600, Bottom = 400 }, 1, DemoImage.Make(600, 400, 9), "coming"), new(0, 0, 600, 400));
         var bitmap = DemoImage.Make(600, 400, 9);
         var theirs = Recents.Save(other, otherimages, bitmap);
         Until(() => win.RailForTest.Ids.Take(3).Contains(theirs), 3);

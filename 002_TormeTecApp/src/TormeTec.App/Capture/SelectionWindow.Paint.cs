@@ -61,7 +61,7 @@ internal sealed partial class SelectionWindow
             canvas.DrawRect(new SKRect(r.Left + inset, r.Top + inset, r.Right - inset, r.Bottom - inset), edge);
             if (dragging) DrawSize(canvas, r);
         }
-        if (pointerSeen && !spaceHeld) DrawPointer(canvas);
+        if (pointerSeen) DrawPointer(canvas);
         canvas.Restore();
     }
 }
