@@ -7,8 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TormeTec.App.Canvas;
 using TormeTec.Core;
-using TormeTec.Core.SharedMerge;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedMerge;
+using static TormeTec.Core.SharedWork;
 using static TormeTec.Core.SharedProjects;
 using static TormeTec.App.Projects.Shared.Sharing;
 
@@ -55,12 +55,12 @@ sealed class RailPeople : StackPanel
             faces.Children.Add(Face(m.Acct, m.Name, m.Email, 18, i == 0 ? 0 : -5));
         people.Children.Add(faces);
         // A moderator gets a badge after the faces.
-        if (p.Role == Role.Moderator)
+        if (p.Role == Role.Owner)
             people.Children.Add(new Border { Width = 18, Height = 18, CornerRadius = new(9), Background = new SolidColorBrush(Color.FromRgb(10, 132, 255)), Margin = new(0, 0, 5, 0),
                 Child = new TextBlock { Text = "\uE710", FontFamily = Theme.Icons, FontSize = 9, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
         people.Children.Add(new TextBlock { Text = p.Members.Count == 1 ? "Just you" : $"{p.Members.Count} people", FontSize = 11.5, Foreground = gray, VerticalAlignment = VerticalAlignment.Center });
         // The whole row is a button that opens the people panel.
-        var share = new Button { Content = people, Background = Brushes.Transparent, BorderThickness = new(0), Template = Sidebar.HoverTemplate(), Padding = new(0), FocusVisualStyle = KeyboardReach.Ring(6), HorizontalAlignment = HorizontalAlignment.Left, ToolTip = p.Role == Role.Moderator ? "Share " + p.Name : "People in " + p.Name };
+        var share = new Button { Content = people, Background = Brushes.Transparent, BorderThickness = new(0), Template = Sidebar.HoverTemplate(), Padding = new(0), FocusVisualStyle = KeyboardReach.Ring(6), HorizontalAlignment = HorizontalAlignment.Left, ToolTip = p.Role == Role.Owner ? "Share " + p.Name : "People in " + p.Name };
         var pid = p.Id; share.Click += (_, _) => PeopleAsked?.Invoke(pid);
         row.Children.Add(share);
         Children.Add(row);

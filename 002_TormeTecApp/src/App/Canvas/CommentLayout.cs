@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text;
 using TormeTec.App.Projects.Shared;
 using TormeTec.Core;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedWork;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
 

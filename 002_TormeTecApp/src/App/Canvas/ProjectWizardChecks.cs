@@ -605,7 +605,7 @@ internal static class ProjectWizardChecks
             check("join: a project just joined goes to the top of the list",
                 () => ProjectStrip.Order.FirstOrDefault() == pid);
             check($"join: the joiner is in the project, and the rail shows it ({joiner.ProjectById(pid)?.Role})",
-                () => joiner.ProjectById(pid) is { Role: SharedMerge.Role.Editor }
+                () => joiner.ProjectById(pid) is { Role: SharedMerge.Role.Contributor }
                       && ShelfStore.Current == pid);
 
             // A project the joiner is already in says so, and opens instead of going in again.
@@ -942,7 +942,7 @@ internal static class ProjectWizardChecks
 
         // Create or Join, and the join page's words.
         var invite = new TormeTec.Core.SharedProjects.Peek(
-            "Checkout redesign", null, 24, 3, "Dana Levi", SharedMerge.Role.Editor, null, null);
+            "Checkout redesign", null, 24, 3, "Dana Levi", SharedMerge.Role.Contributor, null, null);
         var opened = new (string name, Func<ProjectWizardModel> make, Action<ProjectWizardModel> setup)[]
         {
             ("0-choice", () => Wizard(ProjectWizardModel.Start.Choice), _ => { }),

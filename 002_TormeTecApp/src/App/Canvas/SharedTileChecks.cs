@@ -158,7 +158,7 @@ internal static class SharedTileChecks
         Pump(store.Accept(pid));
         Pump(store.Run());
         check($"shared tiles: the shots there before this PC joined are not new ({store.NewShots(pid)} new; {State()})",
-            () => store.ProjectOfShot(d1.shotId) == pid && store.NewShots(pid) == 0 && store.ProjectById(pid)?.Role == SharedMerge.Role.Member);
+            () => store.ProjectOfShot(d1.shotId) == pid && store.NewShots(pid) == 0 && store.ProjectById(pid)?.Role == SharedMerge.Role.Contributor);
 
         var d2 = Hers(dinaHost, 2);
         var d3 = Hers(dinaHost, 3);
@@ -325,7 +325,7 @@ internal static class SharedTileChecks
             () => handled && share.Escaped && server.Mail.All(m => m.Item1 != "typed@tormetec.example"));
         share.Close();
 
-        var join = JoinSheet.ForTest("code", new SharedProjects.Peek("Studio", null, 2, 2, "Dina", SharedMerge.Role.Member, null, pid), null, _ => { });
+        var join = JoinSheet.ForTest("code", new SharedProjects.Peek("Studio", null, 2, 2, "Dina", SharedMerge.Role.Contributor, null, pid), null, _ => { });
         check("shared tiles: the Join sheet draws (join-sheet.png)",
             () => WindowShots.Save(join, Path.Combine(folder, "join-sheet.png")));
         check("shared tiles: the Join sheet's top is the invitation page's wallpaper photo with the Invitation chip, not a purple band (Mac bc45678)",

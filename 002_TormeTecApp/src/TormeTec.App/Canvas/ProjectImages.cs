@@ -94,7 +94,7 @@ internal static class ProjectImages
         if (!Sharing.IsShared(id))
             return ShelfStore.Projects.Any(p => p.Id == id);
         var shared = Sharing.Store?.ProjectById(id);
-        return shared != null && (shared.Role == SharedMerge.Role.Admin || string.IsNullOrEmpty(shared.Icon));
+        return shared != null && (shared.Role == SharedMerge.Role.Owner || string.IsNullOrEmpty(shared.Icon));
     }
 
     /// <summary>Tells listeners a shared project's picture changed, the way SetMade does for ours</summary>

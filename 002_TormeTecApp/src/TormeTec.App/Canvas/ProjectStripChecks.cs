@@ -9,7 +9,7 @@ using System.Windows.Shapes;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.SyncClient;
+using static TormeTec.Core.SyncClient;
 using SkiaSharp;
 using Path = System.Windows.Shapes.Path;
 

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using SkiaSharp;
 using TormeTec.Core;
-using TormeTec.Core.DraftTiles;
+using static TormeTec.Core.DraftTiles;
 using Image = System.Windows.Controls.Image;
 using Rectangle = System.Windows.Shapes.Rectangle;
 

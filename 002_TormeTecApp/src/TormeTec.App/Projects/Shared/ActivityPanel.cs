@@ -10,7 +10,7 @@ using TormeTec.App.History;
 using TormeTec.Core;
 using static TormeTec.Core.SharedProjects;
 using static TormeTec.Core.SharedWords;
-using static TormeTec.App.Projects.Rail.RailPeople;
+using static TormeTec.App.Projects.Shared.RailPeople;
 
 namespace TormeTec.App.Projects.Shared;
 

@@ -4,7 +4,7 @@ using TormeTec.App.History;
 using TormeTec.App.Native;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedWork;
 using SkiaSharp;
 using System.Diagnostics;
 using System.Windows.Controls;

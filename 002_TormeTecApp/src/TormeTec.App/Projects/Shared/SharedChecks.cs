@@ -197,7 +197,7 @@ internal static class SharedChecks {
         // the invitee checks before joining, the code shows the project without a sign-in
         var peek = Pump(dinaStore.PeekAt(SharedMerge.JoinCode(raw)));
         check($"join: the code shows the project before joining, without a sign-in ({peek?.Name}, from {peek?.Inviter}, for {peek?.Email})", () =>
-            peek != null && peek.Name == "ZuluCheck" && peek.Inviter == "Allon" && peek.People == 1 && peek.Email == "d***@studio.co" && peek.Role == SharedMerge.Role.Editor);
+            peek != null && peek.Name == "ZuluCheck" && peek.Inviter == "Allon" && peek.People == 1 && peek.Email == "d***@studio.co" && peek.Role == SharedMerge.Role.Contributor);
         var joined = Pump(dinaStore.Join(SharedMerge.JoinCode(raw)));
         Pump(store.Run());
         w.RefreshTilesForTest();

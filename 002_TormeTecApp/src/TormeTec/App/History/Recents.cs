@@ -47,7 +47,7 @@ internal static partial class Recents
     /// shot's canvas file.
     /// </summary>
     public static string? Save(Markup markup, IReadOnlyDictionary<Guid, ShotImage> images, SKBitmap? preview,
-        string? existing, DateTime? created = null, string? group = null, int? order = null, bool announce = true)
+        string? existing = null, DateTime? created = null, string? group = null, int? order = null, bool announce = true)
     {
         // A shot taken while the Pause History toggle is on is never written down.
         if (existing is null && Prefs.HistoryPaused) return null;

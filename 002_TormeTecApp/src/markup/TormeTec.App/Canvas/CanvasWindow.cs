@@ -324,9 +324,9 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         };
         if (first)
         {
-            buttons.Children.Add(BarButton("Keep private", KeepPrivate, false));
-            buttons.Children.Add(BarButton("Delete  Ctrl+Z", UndoShared, false));
-            buttons.Children.Add(BarButton("Got it", () =>
+            buttons.Children.Add(PillButton("Keep private", KeepPrivate, false));
+            buttons.Children.Add(PillButton("Delete  Ctrl+Z", UndoShared, false));
+            buttons.Children.Add(PillButton("Got it", () =>
             {
                 TormeTec.App.Projects.Shared.Sharing.Store?.ToldAbout(p.Id);
                 HideSharedBar();
@@ -334,8 +334,8 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         }
         else
         {
-            buttons.Children.Add(BarButton("Undo  Ctrl+Z", UndoShared, true));
-            buttons.Children.Add(BarButton("Keep private", KeepPrivate, false));
+            buttons.Children.Add(PillButton("Undo  Ctrl+Z", UndoShared, true));
+            buttons.Children.Add(PillButton("Keep private", KeepPrivate, false));
         }
         var row = new DockPanel();
         DockPanel.SetDock(buttons, Dock.Right);
