@@ -286,6 +286,7 @@ internal sealed partial class CanvasWindow
 
     private void WireOrganising()
     {
+        WireRail();
         rail.Archive += (ids, on) => { ShelfStore.Archive(Names(ids), on); Organised(); };
         rail.FileInto += FileRows;
         // Open the wizard for the shots on the rail, and file them the moment the

@@ -1,0 +1,94 @@
+using System.Windows;
+using System.Windows.Controls;
+using TormeTec.App.History;
+using TormeTec.App.Projects.Shared;
+using TormeTec.Core;
+
+namespace TormeTec.App.Canvas;
+
+/// <summary>The canvas window's side of the rail, the project strip and the sidebar: what each of
+/// the stores it watches says when it changes, and the rail's own joins to the page.</summary>
+internal sealed partial class CanvasWindow
+{
+    /// <summary>The placeholder at the head of the rail for the capture this window opened with,
+    /// until the capture is kept; see <see cref="RailComing"/>.</summary>
+    public string? ComingKey { get; set; }
+
+    /// <summary>The rail opens the shot clicked, and its Delete puts the picks in the Trash the
+    /// way the page does, moving the page to a neighbour when the open one goes.</summary>
+    private void WireRail()
+    {
+        rail.Open += OpenEntry;
+        rail.Delete += ids => TrashEntries(ids);
+        RailComing.Changed += ShowComing;
+        Closed += (_, _) => RailComing.Changed -= ShowComing;
+    }
+
+    /// <summary>The placeholders at the head of the rail: the user's own captures being kept, and
+    /// members' captures on their way into the shared project on show.</summary>
+    private void ShowComing()
+    {
+        railComing.Children.Clear();
+        if (ShelfStore.Showing != ShelfStore.View.Shots || rail.Query.Length > 0) return;
+        var thumb = rail.Shape.Thumb;
+        foreach (var tile in RailComing.Tiles(thumb)) railComing.Children.Add(tile);
+        if (ShelfStore.Current is { } project && Sharing.IsShared(project) && Sharing.Store is { } store)
+            foreach (var tile in RailComing.MemberTiles(thumb, store.ComingShots(project))) railComing.Children.Add(tile);
+        railComing.Margin = railComing.Children.Count > 0
+            ? new Thickness(RailGrid.PanelInset + RailGrid.ThumbInset, RailGrid.ThumbInset, 0, 0) : new Thickness(0);
+    }
+
+    /// <summary>Where Send goes: an app, the app you were in, the clipboard, or one window of a
+    /// terminal that has several.</summary>
+    private void PickSend(SendTo choice, TerminalWindows.Window? window)
+    {
+        Paste.Choice = choice;
+        if (window is not null) PreviousApp = window.Handle;
+        AppLog.Write($"send: now to {choice.Kind}{(window is null ? "" : " (one window of it)")}");
+        RefreshSendButton();
+    }
+
+    // What each store this window watches says when it changes. Stores may say so from another
+    // thread, so each hands its work to the window's own.
+
+    /// <summary>The shelves changed: the rail and the tiles follow, a moment later.</summary>
+    private void OrganisingChanged() => OnUi(RestartOrganise);
+
+    /// <summary>The past shots changed: the open shots are read again, the rail and tiles follow.</summary>
+    private void RecentsChanged() => OnUi(ReindexAndOrganise);
+
+    /// <summary>A shot's source was learned: the source strip shows it when the shot is open here.</summary>
+    private void ShotSourceChanged(Guid shot) => OnUi(() => ShowSourcesIfOpen(shot));
+
+    /// <summary>Another project was picked: the people row under the title follows it.</summary>
+    private void ShelfsChanged() => OnUi(() => railPeople.Show(ShelfStore.Current ?? ""));
+
+    /// <summary>Who is here changed: the rail's faces follow, a moment later.</summary>
+    private void PresenceChanged() => OnUi(PresenceSoon);
+
+    /// <summary>The projects changed: the strip is drawn again.</summary>
+    private void ProjectsChanged() => OnProjectsChanged();
+
+    /// <summary>The plan changed: the project limit card says so.</summary>
+    private void PlansChanged() => OnPlanChanged();
+
+    /// <summary>The sync state changed: the account card shows it.</summary>
+    private void OnSyncChanged() => OnUi(FillAccountCard);
+
+    /// <summary>An update is ready, or the check said there is none.</summary>
+    private void OnUpdateChange() => OnUpdateReady();
+
+    /// <summary>The cards in the sidebar's corner: Invite sits closer to the ad slot while it shows.</summary>
+    private void ShowCornerCards() => PlaceInvite();
+
+    /// <summary>A shot came back out of the Trash: its share card comes back with it.</summary>
+    private void OnEntryUntrashed(string id) => RestoreIfTrashedSoon(id);
+
+    private void OnSharingChanged(IReadOnlyList<string> ids) => OnUi(() => SharedProjectsChanged(ids));
+
+    private void OnInvited(SharedProjects.Invitation invitation) => OnUi(() => InvitationArrived(invitation));
+
+    private void OnHiddenChanged() => OnUi(PeopleShownChanged);
+
+    private void OnFeedbackShownChanged() => OnUi(FeedbackShownChanged);
+}
