@@ -44,7 +44,7 @@ internal sealed partial class CanvasWindow
     {
         Paste.Choice = choice;
         if (window is not null) PreviousApp = window.Handle;
-        AppLog.Write($"send: now to {choice.Kind}{(window is null ? "" : " (one window of it)")}");
+        AppLog.Write($"send: now to {choice}{(window is null ? "" : " (one window of it)")}");
         RefreshSendButton();
     }
 
@@ -91,4 +91,46 @@ internal sealed partial class CanvasWindow
     private void OnHiddenChanged() => OnUi(PeopleShownChanged);
 
     private void OnFeedbackShownChanged() => OnUi(FeedbackShownChanged);
+
+    // The hands-on tour's pieces that point at the rail and the bar.
+
+    /// <summary>What the rail's tour step points at: the first shot listed, else the rail.</summary>
+    private UIElement RailShotsAim() => FirstRailRow();
+
+    /// <summary>A tour step that tries one tool on the practice shot: pick it in the bar, then
+    /// draw with it. Done once a mark of its kind is drawn (or any mark, drawn another way).</summary>
+    private TourStep HandsOnToolStep(CanvasTool tool, ItemKind kind, string title, string pick, string draw)
+    {
+        var key = "tool." + tool.ToString().ToLowerInvariant();
+        UIElement Button() => toolButtons.TryGetValue(tool.ToString(), out var b) ? b : view;
+        return new TourStep(title, pick)
+        {
+            Key = key,
+            Above = true,
+            Aim = Button,
+            OnEnter = () =>
+            {
+                tourBase[key] = Base(key) <= Picks(tool) ? 0 : Base(key);
+                tourBase["marks"] = PracticeMarks();
+                tourBase["count"] = PracticeCount(kind);
+                Opened(key);
+            },
+            Task =
+            [
+                new(pick, Button, () => Picks(tool) > Base(key) || Controller.Armed == tool),
+                new(draw, () => view, () => PracticeCount(kind) > Base("count") || AnnotatedInstead(tool, Base("marks"))),
+            ],
+        };
+    }
+
+    /// <summary>A tour step with one thing to do: what it says, what it points at, what it sets up
+    /// on the way in, and when it is done.</summary>
+    private TourStep HandsOnTaskStep(UIElement target, string key, string title, string body, Action onEnter, Func<bool> done) =>
+        new(title, body)
+        {
+            Key = key,
+            Aim = () => target,
+            OnEnter = () => { Opened(key); onEnter(); },
+            Task = [new(body, () => target, done)],
+        };
 }

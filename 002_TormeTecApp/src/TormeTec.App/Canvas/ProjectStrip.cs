@@ -555,6 +555,17 @@ internal sealed class ProjectStrip : DockPanel
         }
     }
 
+    /// <summary>Close any tile's tip that is showing, as a menu opens over it.</summary>
+    public void HideTipsNow()
+    {
+        foreach (var tile in tiles)
+        {
+            var tip = tile.ToolTip;
+            tile.ToolTip = null;   // taking the tip away closes it if it is open
+            tile.ToolTip = tip;
+        }
+    }
+
     public void DropOnPlusForTest(IReadOnlyList<string> ids) => DroppedOnPlus?.Invoke(ids);
 
     /// <summary>Where a project's tile is, its middle, down the strip.</summary>

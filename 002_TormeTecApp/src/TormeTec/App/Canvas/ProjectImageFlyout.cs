@@ -40,7 +40,7 @@ internal sealed class ProjectImageFlyout
     private readonly TextBox wordsBox = new()
     {
         Padding = new Thickness(8, 5, 8, 5), VerticalContentAlignment = VerticalAlignment.Center,
-        Style = Looks[typeof(TextBox)] as Style
+        Style = Looks[typeof(TextBox)] as System.Windows.Style
     };
     private readonly TextBlock placeholder = new()
     {
@@ -209,7 +209,7 @@ internal sealed class ProjectImageFlyout
     private static Button Small(string text) => new()
     {
         Content = text, Padding = new Thickness(12, 4, 12, 4), FontSize = 12, MinWidth = 0,
-        Style = Looks[typeof(Button)] as Style
+        Style = Looks[typeof(Button)] as System.Windows.Style
     };
 
     public static ProjectImageFlyout Show(string project, FrameworkElement tile)

@@ -1,3 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using SkiaSharp;
+using TormeTec.Core;
+using TormeTec.App.History;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
 namespace TormeTec.App.Canvas;
 
 /// <summary>

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Threading = System.Windows.Threading;
 
 namespace TormeTec.App.Canvas;

@@ -25,7 +25,7 @@ internal sealed partial class CanvasWindow
                 "Now drag across the practice shot, from where the note goes to what it points at."),
             new("Write a comment", "Click Aa in the bar.")
             {
-                Key = "tool.text", Above = true, Aim = () => toolBar.TextBox, OnEnter = () =>
+                Key = "tool.text", Above = true, Aim = () => toolButtons[nameof(CanvasTool.Text)], OnEnter = () =>
                 {
                     tourBase["tool.text"] = Base("tool.text") <= Picks(CanvasTool.Text) ? 0 : Base("tool.text");
                     tourBase["marks"] = PracticeMarks();
@@ -33,7 +33,7 @@ internal sealed partial class CanvasWindow
                     Opened("tool.text");
                     lastWords = "";
                 },
-                Task = [new("Click Aa in the bar.", () => toolBar.TextBox, () => Picks(CanvasTool.Text) > Base("tool.text")),
+                Task = [new("Click Aa in the bar.", () => toolButtons[nameof(CanvasTool.Text)], () => Picks(CanvasTool.Text) > Base("tool.text")),
                         new("Click anywhere on the practice shot and type a note, any words you like.",
                             () => editor, () =>
                         {
@@ -72,16 +72,16 @@ internal sealed partial class CanvasWindow
                 Key = "sidebar.strip", Aim = () => sidebarRows, OnEnter = () =>
                 {
                     Opened("sidebar.strip"); Opened("sidebar.rail");
-                    tourBase["strip"] = ShotPane.ColumnWidth;
+                    tourBase["strip"] = projectStrip.Width;
                     tourBase["pane"] = sidebarRows.Width;
                 },
                 Task =
                 [
                     new("Click the arrow at the top left to fold the project sidebar away.",
-                        () => toolbarStrip.Handle, () => ShotPane.StripCollapsed),
+                        () => projectStrip, () => !projectStrip.Expanded),
                     new("Now click it again to open it out. Your projects live here: make one with + and drag shots onto it. "
                         + "Drag the edge of the rail or of the right sidebar to make either wider or narrower.",
-                        () => sidebarRows, () => ShotPane.StripCollapsed || Recents.Paged),
+                        () => sidebarRows, () => !projectStrip.Expanded || Recents.Paged),
                 ]
             },
         };
