@@ -15,7 +15,7 @@ using TormeTec.App.Native.Win32;
 using TormeTec.App.Projects.Shared;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using SkiaSharp;
 using static TormeTec.Core.ProjectWizardText;
 using Shot = TormeTec.Core.Shot;

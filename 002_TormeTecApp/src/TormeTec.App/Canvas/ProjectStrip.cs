@@ -336,6 +336,19 @@ internal sealed class ProjectStrip : DockPanel
 
     public FrameworkElement? TileOf(string id) => byId.GetValueOrDefault(id);
 
+    /// <summary>The projects on the strip, by id, top to bottom.</summary>
+    public List<string> ProjectIdsShown =>
+        tiles.Select(t => (string)t.Tag).Where(id => id is not ("+" or "All" or "Archive" or "Trash") && id != FeedbackId).ToList();
+
+    /// <summary>What each tile reads as on the folded strip, top to bottom: +, All, each project's
+    /// letters, Archive and Trash.</summary>
+    public List<string> TileNames =>
+        tiles.Select(t => (string)t.Tag switch
+        {
+            "+" or "All" or "Archive" or "Trash" => (string)t.Tag,
+            var id => Shelves.Initials(Rail.ProjectName(id)),
+        }).ToList();
+
     /// <summary>What the All tile's circle says.</summary>
     public string? AllBadge => TileOf("All") is { } all ? CountOfForTest(all)?.Text : null;
 

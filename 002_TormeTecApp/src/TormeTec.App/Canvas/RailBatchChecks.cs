@@ -4,7 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using SkiaSharp;
 
 namespace TormeTec.App.Canvas;

@@ -64,10 +64,10 @@ internal static class SidebarEdgeChecks
 
             // The edge raises it (#55, #57): dragged left it widens, and past its narrowest it
             // holds there until it is let go short of the snap, where it folds away.
-            w.DragSidebarForTest(308, letGo: false);
+            w.DragSidebarForTest(308, done: false);
             w.LayoutForTest(1440, 900);
             Check($"dragged left it widens ({bar.ActualWidth})", () => bar.ActualWidth == 308);
-            w.DragSidebarForTest(148, letGo: false);
+            w.DragSidebarForTest(148, done: false);
             w.LayoutForTest(1440, 900);
             Check($"past its narrowest it holds there, short of the snap ({bar.ActualWidth})",
                 () => bar.ActualWidth == 196 && bar.Visibility == Visibility.Visible);
@@ -78,35 +78,35 @@ internal static class SidebarEdgeChecks
             var cut = SidebarPolishChecks.Cut(bar, w.SidebarPanelForTest);
             var prompt = w.SuggestForTest.PromptForTest;
             var sug = w.SuggestForTest;
-            var openH = sug.FitForTest(open: true);
-            var shutH = sug.FitForTest(open: false);
+            var openH = sug.FitForTest(focused: true);
+            var shutH = sug.FitForTest(focused: false);
             sug.Field.Text = string.Concat(System.Linq.Enumerable.Repeat("a longer idea that goes on and on ", 14));
             w.LayoutForTest(1440, 900);
-            var longH = sug.FitForTest(open: false);
+            var longH = sug.FitForTest(focused: false);
             sug.Field.Text = ""; w.LayoutForTest(1440, 900);
-            var backH = sug.FitForTest(open: false);
+            var backH = sug.FitForTest(focused: false);
             Check($"the suggest box: half as tall again with the keyboard in it ({openH})," +
                   $" as it came without ({shutH}), with long words up to its tallest ({longH})," +
                   $" empty again as it came ({backH})",
                 () => openH == 81 && shutH == 54 && longH == 135 && backH == 54);
             Check($"at its narrowest \"suggest feature / report bug\" sits inside its box " +
-                  $"with room either side ({prompt.left:0}..{prompt.right:0} of {prompt.width:0})",
-                () => prompt.width > 0 && prompt.left >= 7.5 && prompt.right <= prompt.width - 7.5);
+                  $"with room either side ({prompt.Left:0}..{prompt.Right:0} of {prompt.Box:0})",
+                () => prompt.Box > 0 && prompt.Left >= 7.5 && prompt.Right <= prompt.Box - 7.5);
             Check("at its narrowest no text in the sidebar is cut or clipped"
                   + (cut.Count > 0 ? ": " + string.Join("; ", cut) : ""),
                 () => cut.Count == 0);
-            w.DragSidebarForTest(138, letGo: false);
+            w.DragSidebarForTest(138, done: false);
             w.LayoutForTest(1440, 900);
             Check($"on past the snap it folds away, the edge keeping the drag ({bar.ActualWidth})",
                 () => bar.ActualWidth == 0 && bar.Visibility == Visibility.Visible);
-            w.DragSidebarForTest(260, letGo: false);
+            w.DragSidebarForTest(260, done: false);
             w.LayoutForTest(1440, 900);
             Check($"dragged back out before letting go it comes back ({bar.ActualWidth})",
                 () => bar.ActualWidth == 260);
 
             // Letting go while it is away folds it away, keeping the width the drag began at,
             // and remembers the folding flag - and CTRL+SHIFT+S shows it again as wide as it was.
-            w.DragSidebarForTest(10, letGo: true);
+            w.DragSidebarForTest(10, done: true);
             w.LayoutForTest(1440, 900);
             Check($"let go folded: away, and it keeps the width the drag began at ({w.SidebarKeptForTest})",
                 () => w.SidebarCollapsedForTest && bar.Visibility == Visibility.Collapsed
@@ -116,8 +116,8 @@ internal static class SidebarEdgeChecks
                 () => !w.SidebarCollapsedForTest && bar.ActualWidth == 228);
 
             // Opening a collapsed sidebar from the key comes back as wide as it was let go at.
-            w.DragSidebarForTest(288, letGo: false);
-            w.DragSidebarForTest(300, letGo: true);
+            w.DragSidebarForTest(288, done: false);
+            w.DragSidebarForTest(300, done: true);
             w.ToggleSidebar(); w.ToggleSidebar(); w.LayoutForTest(1440, 900);
             Check($"a width let go at is the width it opens to, and is remembered ({bar.ActualWidth})",
                 () => bar.ActualWidth == 300 && Prefs.Number("canvas.sidebarWidth") == 300);
@@ -125,10 +125,10 @@ internal static class SidebarEdgeChecks
             // While it is away, a short pull leaves it away and a longer one brings it back out;
             // the tab is clicked to fold it and dragged like the edge (#57).
             w.ToggleSidebar(); w.LayoutForTest(1440, 900);
-            w.DragSidebarForTest(40, letGo: false); w.LayoutForTest(1440, 900);
+            w.DragSidebarForTest(40, done: false); w.LayoutForTest(1440, 900);
             Check($"away, a short pull on the tab leaves it away ({bar.Visibility})",
                 () => w.SidebarCollapsedForTest && bar.ActualWidth == 0);
-            w.DragSidebarForTest(280, letGo: true); w.LayoutForTest(1440, 900);
+            w.DragSidebarForTest(280, done: true); w.LayoutForTest(1440, 900);
             Check($"pulled out from the window's edge it comes out under the pointer ({bar.ActualWidth})",
                 () => !w.SidebarCollapsedForTest && bar.Visibility == Visibility.Visible
                       && bar.ActualWidth == 280 && !Prefs.Flag("canvas.sidebarCollapsed", true));
@@ -153,7 +153,7 @@ internal static class SidebarEdgeChecks
             w.LayoutForTest(1440, 900);
             Check($"dragged by the tab, the open sidebar widens with it ({bar.ActualWidth})",
                 () => bar.ActualWidth == 340);
-            w.DragSidebarForTest(9000, letGo: true); w.LayoutForTest(1440, 900);
+            w.DragSidebarForTest(9000, done: true); w.LayoutForTest(1440, 900);
             Check($"never wider than its widest ({bar.ActualWidth})",
                 () => bar.ActualWidth <= 440 && bar.ActualWidth > 228);
             w.Close();

@@ -66,6 +66,13 @@ internal static class ShelfStore
         }
     }
 
+    /// <summary>A project's name: a shelf's own, a shared project's, or TormeTec Feedback's;
+    /// null for an id nothing knows.</summary>
+    public static string? Name(string id) =>
+        Projects.FirstOrDefault(p => p.Id == id)?.Name
+        ?? Sharing.Store?.ProjectById(id)?.Name
+        ?? (SharedProjects.IsFeedback(id) ? "TormeTec Feedback" : null);
+
     /// <summary>Tells the listeners the shots want redrawing. The lists
     /// themselves don't change.</summary>
     public static void Announce() => Changed?.Invoke();

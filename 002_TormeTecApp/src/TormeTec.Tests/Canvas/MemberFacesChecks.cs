@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TormeTec.App.History;
-using TormeTec.Core.MemberFaces;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.MemberFaces;
+using static TormeTec.Core.Shelves;
 
 namespace TormeTec.App.Canvas;
 

@@ -4,7 +4,7 @@ using TormeTec.App.Canvas;
 using TormeTec.App.History;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using Forms = System.Windows.Forms;
 
 namespace TormeTec.App.Projects.Shared;

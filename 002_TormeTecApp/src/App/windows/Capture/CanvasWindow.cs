@@ -12,7 +12,7 @@ using TormeTec.App.Plans;
 using TormeTec.App.Capture;
 using TormeTec.App.Share;
 using TormeTec.App.Projects.Shared;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using TormeTec.App.History;
 
 namespace TormeTec.App.Canvas;

@@ -8,7 +8,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using TormeTec.App.Canvas;
 using TormeTec.Core;
-using TormeTec.Core.PeopleMatch;
+using static TormeTec.Core.PeopleMatch;
 using TextBox = System.Windows.Controls.TextBox;
 using Application = System.Windows.Application;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;

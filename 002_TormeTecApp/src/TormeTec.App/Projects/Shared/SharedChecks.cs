@@ -2,7 +2,7 @@ using System.IO;
 using TormeTec.App.Canvas;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Capture;

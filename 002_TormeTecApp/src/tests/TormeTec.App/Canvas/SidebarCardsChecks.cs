@@ -62,7 +62,7 @@ internal static class SidebarCardsChecks
                         Planning.Notes.Forget();
                         Planning.Stage(PlanSamples.Personal(onNote ? 0.83 : 0.2, needsReview: false, comments: 0, connected: true, started: true), standIn, visible: true);
                         note.Refresh();
-                        w.DragSidebarForTest(sidebarWidth, commit: true);
+                        w.DragSidebarForTest(sidebarWidth, done: true);
                         w.LayoutForTest(WindowWidth, WindowHeight);
                         layouts++;
 
@@ -100,7 +100,7 @@ internal static class SidebarCardsChecks
             note.Refresh();
             Planning.Unstage();
             w.ApplyTheme(theme);
-            w.DragSidebarForTest(width, commit: true);
+            w.DragSidebarForTest(width, done: true);
             if (card is not null)
             {
                 card.Link = link;

@@ -11,7 +11,7 @@ using TormeTec.App.Projects.Shared;
 using TormeTec.App.Shell;
 using TormeTec.App.Sync;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using static TormeTec.Core.SiteRoute;
 
 namespace TormeTec.App.Canvas;

@@ -17,7 +17,7 @@ using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Talk;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 
 
 namespace TormeTec.App.Canvas;

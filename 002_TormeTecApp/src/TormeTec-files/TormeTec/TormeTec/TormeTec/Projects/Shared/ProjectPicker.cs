@@ -10,7 +10,7 @@ using TormeTec.App.Canvas;
 using TormeTec.App.Dock;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using ControlTemplate = System.Windows.Controls.ControlTemplate;
 using Cursors = System.Windows.Input.Cursors;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
