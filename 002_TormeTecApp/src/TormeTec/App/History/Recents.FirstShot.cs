@@ -1,28 +1,22 @@
-using System.IO;
+using TormeTec.Core;
 
 namespace TormeTec.App.History;
 
 internal static partial class Recents
 {
-    /// <summary>
-    /// An entry's first shot, read from its canvas file and kept with the file's write time, so the
-    /// shelves can name the entry without reading the file again until it changes. Null when the entry
-    /// has no readable canvas or no shot.
-    /// </summary>
-    static Guid? FirstShot(string id)
+    /// <summary>A past shot's first shot, as its canvas file names it, or null when the folder or
+    /// its file is gone or unreadable. Each file is read once for each time it is written: the
+    /// answer is kept with the write time it was read at.</summary>
+    public static Guid? FirstShot(string id)
     {
         var path = Path.Combine(Folder, id, "canvas.json");
-        DateTime modified;
-        try
-        {
-            if (!File.Exists(path)) return null;
-            modified = File.GetLastWriteTimeUtc(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+        var info = new FileInfo(path);
+        if (!info.Exists) return null;
+        var modified = info.LastWriteTimeUtc;
         lock (firstShots)
             if (firstShots.TryGetValue(path, out var known) && known.Modified == modified)
                 return known.Shot;
-        Guid? shot = Load(id)?.Markup.Shots.FirstOrDefault()?.Id;
+        var shot = Load(id)?.Markup.Shots.FirstOrDefault()?.Id;
         lock (firstShots) firstShots[path] = (modified, shot);
         return shot;
     }
