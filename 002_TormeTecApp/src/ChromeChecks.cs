@@ -91,10 +91,10 @@ internal static class ChromeChecks
     Shot first = c.Markup.Shots[0], second = c.Markup.Shots[1];
 
     // A comment's own chrome.
-    c.BeginText(new Pt(first.Rect.MinX + 60, first.Rect.MinY + 60), TextSide.Under, null, "");
+    c.BeginText(new Pt(first.Rect.MinX + 60, first.Rect.MinY + 60), TextSide.Below, null, "");
     c.SetEditText("Make this bigger");
     c.FinishText();
-    Guid comment = c.Markup.Items.Last(i => i.Kind == ItemKind.Comment).Id;
+    Guid comment = c.Markup.Items.Last(i => i.Kind == ItemKind.Text).Id;
     Rect box = c.ControlsBox(comment).Value;
     c.Hover(Mid(box), 6, false, true);
     var layout = c.ControlsLayout(comment).Value;
@@ -285,8 +285,8 @@ internal static class ChromeChecks
     CanvasWindow window = new(Canvas(false), new Rect(0, 0, 400, 250), 2);
     double was = window.WindowScale;
     window.ScaleWindow(was >= 1.5 ? 1 : 1.25);
-    Check($"a canvas toast is the capsule ({Capsule.Last?.Msg})",
-      () => Capsule.Last?.Msg.StartsWith("Size ", StringComparison.Ordinal) == true && window.ToastForTest == Capsule.Last?.Msg);
+    Check($"a canvas toast is the capsule ({Capsule.Last?.Text})",
+      () => Capsule.Last?.Text.StartsWith("Size ", StringComparison.Ordinal) == true && window.ToastForTest == Capsule.Last?.Text);
     window.ScaleWindow(was);
     // The capsule drawn on the surfaces it shows over, light and dark.
     Render(Capsule.Make("Copied  1280 × 800", Theme.Light), "chrome-toast-light.png", Color.FromRgb(0xE9, 0xEC, 0xF1));

@@ -6,7 +6,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Controller = TormeTec.App.Capture.CanvasController;
+using Controller = TormeTec.App.Canvas.CanvasController;
 using Key = System.Windows.Input.Key;
 using Sharing = TormeTec.App.Projects.Shared.Sharing;
 using Window = System.Windows.Window;
@@ -258,7 +258,7 @@ sealed partial class CanvasWindow : Window, Talk.ITalkView
         if (rail.Picked.Count > 1) { Controller.FinishText(); SendRows(rail.Picked); return; }
         if (!Copy()) return;
         (nint window, string? exe) = Paste.Target(Paste.Choice, PreviousApp);
-        if (RouteFor(window, exe) == Core.SubmitAfterPaste.Route.PasteAndSend)
+        if (RouteFor(window, exe) == Core.SubmitAfterPaste.Route.PasteAndSubmit)
         {
             SendAndSubmit(TargetExe(window, exe)!);
             return;

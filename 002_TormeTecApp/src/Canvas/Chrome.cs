@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
-using TormeTec.App.Markup;
 using SkiaSharp;
 
 namespace TormeTec.App.Canvas;
@@ -73,7 +72,7 @@ internal sealed class MacSegmented : Border
     {
         Background = Theme.B(look.Button);
         BorderBrush = Theme.B(look.Hair);
-        var style = (Style)SettingsWindow.ChoiceLooksFor(look)["Segment"];
+        var style = (System.Windows.Style)SettingsWindow.ChoiceLooksFor(look)["Segment"];
         foreach (var segment in segments) segment.Style = style;
     }
 }

@@ -78,7 +78,7 @@ internal sealed class MacStepper : StackPanel
         box.Background = Theme.B(look.Card.A < 128 ? look.Window : look.Card);
         box.BorderBrush = Theme.B(look.Hair);
         middle.Background = Theme.B(look.Hair);
-        var style = (Style)SettingsWindow.ChoiceLooksFor(look)["StepperHalf"];
+        var style = (System.Windows.Style)SettingsWindow.ChoiceLooksFor(look)["StepperHalf"];
         More.Style = Fewer.Style = style;
     }
 }

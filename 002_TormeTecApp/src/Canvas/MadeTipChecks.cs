@@ -7,7 +7,6 @@ using TormeTec.Core;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.App.Shelves;
-using TormeTec.App.Markup;
 using TormeTec.App.Native;
 using SkiaSharp;
 

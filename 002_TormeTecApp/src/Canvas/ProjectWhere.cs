@@ -102,9 +102,9 @@ internal static class SiteRouting
         FeedbackDecided[shot] = decision;
         switch (decision)
         {
-            case SiteRoute.OwnApp.Decision.NotOurs:
+            case SiteRoute.OwnApp.Decision.None:
                 return SiteRoute.OwnApp.IsTormeTec(source.Bundle, source.App);
-            case SiteRoute.OwnApp.Decision.Send:
+            case SiteRoute.OwnApp.Decision.Draft:
                 AppLog.Write("site route: a screenshot of TormeTec into Feedback as a draft (Always)");
                 IntoFeedback(shot, current!, target!);
                 return true;
@@ -199,10 +199,10 @@ internal static class SiteRouting
         Decided[shot] = d;
         switch (d.Kind)
         {
-            case SiteRoute.Kinds.Keep:
+            case SiteRoute.Kinds.None:
                 return;
-            case SiteRoute.Kinds.Move:
-                AppLog.Write($"site route: a shot filed by {(d.Why == SiteRoute.Why.SiteRule ? "its rule" : "the last answer")}");
+            case SiteRoute.Kinds.File:
+                AppLog.Write($"site route: a shot filed by {(d.Why == SiteRoute.Why.Rule ? "its rule" : "the last answer")}");
                 Move(shot, current, d.Project!);
                 ShowSaved(shot, d.Project!, current);
                 return;

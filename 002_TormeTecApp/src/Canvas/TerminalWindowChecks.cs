@@ -1,3 +1,5 @@
+using TormeTec.Core;
+
 namespace TormeTec.App.Canvas;
 
 /// <summary>
@@ -39,7 +41,7 @@ internal static class TerminalWindowChecks
         string cmdName = Paste.NameOfApp(Cmd);
         TerminalWindows.ListForTest = new(StringComparer.OrdinalIgnoreCase) { [Cmd] = new() { shell, claude, notes } };
         TerminalWindows.Pick(null);
-        Paste.Choice = new(TormeTec.Core.SendTo.Kind.Window, Cmd);
+        Paste.Choice = new(TormeTec.Core.SendTo.Kind.App, Cmd);
 
         List<SendPicker.Tile> tiles = w.SendTiles();
         var names = tiles.Select(t => t.Name).ToList();
@@ -78,7 +80,7 @@ internal static class TerminalWindowChecks
         tiles = w.SendTiles();
         (TerminalWindows.Window? pick, bool pickFront) = TerminalWindows.Target(Cmd);
         check($"send card: a window picked is kept, ticked and named on the pill, and is where Ctrl+Enter pastes ({string.Join(", ", tiles.Where(t => t.Chosen).Select(t => t.Name))} / {PillWords(w)})", () =>
-            Paste.Choice == new TormeTec.Core.SendTo(TormeTec.Core.SendTo.Kind.Window, Cmd) && tiles.Where(t => t.Chosen).Select(t => t.Name).SequenceEqual(new[] { shell.Name })
+            Paste.Choice == new TormeTec.Core.SendTo(TormeTec.Core.SendTo.Kind.App, Cmd) && tiles.Where(t => t.Chosen).Select(t => t.Name).SequenceEqual(new[] { shell.Name })
             && PillWords(w) == shell.Name && pick == shell && !pickFront && Paste.Target(Paste.Choice, System.IntPtr.Zero).handle == shell.Handle);
 
         TerminalWindows.ListForTest[Cmd] = new() { claude, notes };

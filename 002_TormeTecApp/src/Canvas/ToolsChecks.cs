@@ -356,7 +356,7 @@ internal static class ToolsChecks
         c.Selected.Add(line.Id);
         c.SetColor(1);                                                  // orange: the mark, not the bar, changes
         Check("pencil: a colour picked recolours it", () => c.Find(line.Id)!.Color == 1);
-        var lit = Pixel(c, [Core.Item.Pencil([new(280, 300), new(300, 303), new(320, 300)], color: 1, width: 2.0)], new Core.Pt(300, 302.5));
+        var lit = Pixel(c, [Core.Item.Pencil([new(280, 300), new(300, 303), new(320, 300)], color: 1, size: 2)], new Core.Pt(300, 302.5));
         var want = Style.Palette[1];
         Check($"pencil: the line is in the picture, in its colour ({lit})",
             () => Math.Abs(lit.Red - want.Red) <= 2 && Math.Abs(lit.Green - want.Green) <= 2 && Math.Abs(lit.Blue - want.Blue) <= 2);
@@ -377,7 +377,7 @@ internal static class ToolsChecks
             canvas.Clear(SKColors.White);
             canvas.Scale(2);                                            // the picture is in artwork points, as the export is
             canvas.Translate((float)-shot.Rect.X, (float)-shot.Rect.Y);
-            Renderer.Draw(canvas, new Scene(markup, c.Images), includeContent: true);
+            Renderer.Draw(canvas, new Scene(markup, c.Images), sharpShots: true);
         }
         return bitmap.GetPixel((int)((at.X - shot.Rect.X) * 2), (int)((at.Y - shot.Rect.Y) * 2));
     }
@@ -421,14 +421,14 @@ internal static class ToolsChecks
         // In the picture: over the artwork where the screenshot is, so the multiply shows against something.
         var at = new Core.Pt(300, 300);
         var there = Pixel(c, [], at);
-        var wide = Core.Item.Highlight([new(290, 300), new(300, 300), new(310, 300)], color: 0, width: 2.0);
+        var wide = Core.Item.Highlight([new(290, 300), new(300, 300), new(310, 300)], color: 0, size: 2);
         var turned = wide with { Points = new Core.Pts([new(290, 300), new(310, 300), new(291, 300), new(309, 300)]) };  // back and forth over the same part
         var lit = Pixel(c, [wide], at);
         var again = Pixel(c, [turned], at);
         Check($"a highlight in the picture is multiplied over the shot ({there} -> {lit})",
             () => lit.Red <= there.Red + 1 && lit.Green <= there.Green + 1 && lit.Blue <= there.Blue + 1 && lit != there);
         Check($"and where it crosses itself it is no darker ({lit} vs {again})", () => lit == again);
-        var fill = Core.Item.Shape(Core.ItemKind.Box, new Core.Rct(280, 280, 60, 40), color: 4, width: 2.0) with { Filled = true };
+        var fill = Core.Item.Shape(Core.ItemKind.Box, new Core.Rct(280, 280, 60, 40), color: 4, size: 2) with { Filled = true };
         var covered = Pixel(c, [fill], at);                         // 300,300 is inside it
         var ink = Style.Palette[4];
         Check($"a filled box covers the shot's pixels in the picture ({covered})",

@@ -321,7 +321,7 @@ internal static class Autopilot
         c.PointerMove(new Pt(700, 420), CanvasController.Mods.Alt);
         c.PointerUp(new Pt(760, 460), CanvasController.Mods.Alt);
         Check("Ctrl-drag draws a box, Alt-drag a redaction",
-            () => c.Markup.Items.Any(i => i.Kind == ItemKind.HollowBox && i.Rect == new Rct(320, 130, 200, 130)) &&
+            () => c.Markup.Items.Any(i => i.Kind == ItemKind.Box && i.Rect == new Rct(320, 130, 200, 130)) &&
                   c.Markup.Items.Any(i => i.Kind == ItemKind.Redaction && i.Rect == new Rct(600, 380, 160, 80)));
         var count = c.Markup.Items.Count;
         c.Undo();
@@ -330,7 +330,7 @@ internal static class Autopilot
         Check("redo brings it again", () => c.Markup.Items.Count == count);
 
         // A press on a box selects it; a drag moves it.
-        var box = c.Markup.Items.First(i => i.Kind == ItemKind.HollowBox);
+        var box = c.Markup.Items.First(i => i.Kind == ItemKind.Box);
         c.PointerDown(new Pt(320, 190), CanvasController.Mods.None, 4);
         c.PointerMove(new Pt(330, 200), CanvasController.Mods.None);
         c.PointerUp(new Pt(340, 210), CanvasController.Mods.None);

@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using TormeTec.App.Canvas;
+using Style = System.Windows.Style;
 
 namespace TormeTec.App;
 

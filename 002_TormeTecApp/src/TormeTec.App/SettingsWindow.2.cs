@@ -388,6 +388,17 @@ internal sealed partial class SettingsWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new Thickness(0, 18, 0, 0),
         };
+        // One centred line of buttons, under the lines before it.
+        WrapPanel Row()
+        {
+            WrapPanel line = new()
+            {
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Margin = new Thickness(0, 0, 0, 8),
+            };
+            buttons.Children.Add(line);
+            return line;
+        }
         if (DevBuild.Info == null)
         {
             WrapPanel updates = Row();

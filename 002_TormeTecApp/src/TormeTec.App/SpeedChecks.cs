@@ -72,8 +72,8 @@ static class SpeedChecks
         m = m with { Items = new[] {
             Item.Shape(ItemKind.Redaction, new Rct(150, 60, 300, 40)),
             Item.Shape(ItemKind.Spotlight, new Rct(760, 120, 300, 260)),
-            Item.Shape(ItemKind.Ellipse, new Rct(820, 480, 180, 180)),
-            Item.Shape(ItemKind.Rectangle, new Rct(100, 300, 260, 120), 1),
+            Item.Shape(ItemKind.Magnifier, new Rct(820, 480, 180, 180)),
+            Item.Shape(ItemKind.Box, new Rct(100, 300, 260, 120), 1),
             bubble, Item.Text(bubble.Tail, TextSide.Right, 220, "Menlo-Bold", 0, 2, bubble.Id) with { String = "the kept layer under it" } } };
         if (change != null) m = change(m);
         var c = new CanvasController(m, imgs);
@@ -210,7 +210,7 @@ static class SpeedChecks
             using var layer = new CanvasLayer();
             Kept(kept, layer, c, FitZoom, FitPan); Kept(kept, layer, c, FitZoom, FitPan);
             var moved = new CanvasController(c.Markup with {
-                Items = c.Markup.Items.Where(i => i.Kind != ItemKind.Rectangle).ToArray() }, c.Images);
+                Items = c.Markup.Items.Where(i => i.Kind != ItemKind.Box).ToArray() }, c.Images);
             int before = layer.Hits;
             Kept(kept, layer, moved, FitZoom, FitPan);
             Whole(whole, moved, FitZoom, FitPan);

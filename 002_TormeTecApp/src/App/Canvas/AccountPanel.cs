@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Automation;
 
-using TormeTec.App.Library;
 using TormeTec.App.Sync;
 using TormeTec.Core;
 
@@ -503,13 +502,13 @@ sealed class AccountPanel
         AutomationProperties.SetName(reach, "Sync now");
         DockPanel.SetDock(reach, Dock.Right);
         status.Children.Add(reach);
-        if (c.Shown == SyncClient.Status.Happy)
+        if (c.Shown == SyncClient.Status.Idle)
         {
             var tick = SyncedTick(14);
             DockPanel.SetDock(tick, Dock.Left);
             status.Children.Add(tick);
         }
-        else if (c.Shown == SyncClient.Status.Working)
+        else if (c.Shown == SyncClient.Status.Syncing)
         {
             var spin = Spinner(13, theme.Accent);
             DockPanel.SetDock(spin, Dock.Left);

@@ -519,7 +519,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         else
         {
             AppLog.Write("projects: invite friends & team, no project open: New Project");
-            NewProjectFor();
+            NewProjectFor([]);
         }
     }
 

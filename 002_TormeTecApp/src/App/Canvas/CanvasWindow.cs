@@ -127,7 +127,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     // Dress the window frame, then repaint on whatever backdrop it got.
     private void DressWindow()
     {
-        micaOn = Theme.Dress(this, theme);
+        micaOn = Theme.Dress(this, theme, UseMica);
         ApplyTheme(theme);
     }
 
@@ -192,7 +192,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         RefreshToolbar();
 
         // Copy to clipboard flashes while the copy holds, and is plain otherwise.
-        if (copied) copyRow.Flash(CopiedFresh, persistent: true);
+        if (copied) copyRow.Flash(CopiedFresh, hold: true);
         else copyRow.Unflash();
 
         // The floating pill shows only while there is a message.
@@ -410,7 +410,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
 
     internal IReadOnlyList<RadioButton> SizeButtonsForTest => sizeButtons;
 
-    internal (Button, Button, Button, Button, Button, Button, Button, Button) BarButtonsForTest =>
+    internal (Button Undo, Button Redo, Button Colour, Button Size, Button More, Button Copy, Button Share, Button Zoom) BarButtonsForTest =>
         (undoButton, redoButton, wellButton, styleButton, moreButton, copyPillButton, sendPillButton, zoomButton);
 
     internal FrameworkElement ToolbarForTest => toolbar;

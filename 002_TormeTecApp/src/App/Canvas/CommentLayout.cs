@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text;
 using TormeTec.App.Projects.Shared;
 using TormeTec.Core;
-using TormeTec.Core.SharedWork;
+using static TormeTec.Core.SharedWork;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
 
@@ -56,13 +56,13 @@ internal sealed class CommentLayout {
 			left = item.Side switch {
 				TextSide.Right => item.Anchor.X + gap,
 				TextSide.Left => item.Anchor.X - gap - width,
-				TextSide.Up or TextSide.Down => Math.Round(item.Anchor.X - Math.Min(Style.TailInset(k), width / 2)),
+				TextSide.Above or TextSide.Below => Math.Round(item.Anchor.X - Math.Min(Style.TailInset(k), width / 2)),
 				_ => item.Anchor.X
 			},
 			top = item.Side switch {
 				TextSide.Right or TextSide.Left => item.Anchor.Y - LineHeight / 2,
-				TextSide.Up => item.Anchor.Y - gap - height,
-				TextSide.Down => item.Anchor.Y + gap,
+				TextSide.Above => item.Anchor.Y - gap - height,
+				TextSide.Below => item.Anchor.Y + gap,
 				_ => item.Anchor.Y - height
 			};
 		// a box left of its anchor, and every right-to-left line, ends at the box's right edge

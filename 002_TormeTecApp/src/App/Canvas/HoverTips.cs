@@ -42,9 +42,9 @@ internal sealed class HoverTips
     private FrameworkElement? shownFor;
     private DateTime hiddenAt = DateTime.MinValue;
 
-    public HoverTips(Func<Theme> theme)
+    public HoverTips(Func<Theme>? theme = null)
     {
-        this.theme = theme;
+        this.theme = theme ?? (() => Theme.Current);
         wait.Tick += (_, _) =>
         {
             wait.Stop();

@@ -284,7 +284,7 @@ static class LookChecks
             .Concat(rows.Select(r => ((string Title, UIElement Element))(r.Title, r)))
             .Concat(w.SwatchesForTest.Select(s => ((string Title, UIElement Element))("swatch", s)));
         var missing = controls.Where(a => a.Element is FrameworkElement e && string.IsNullOrEmpty(tips.TipFor(e))).ToList();
-        Check("every control has a hover tip" + (missing.Count > 0 ? ": not " + string.Join(", ", missing.Select(a => a.Title)) : ""),
+        Check("every control has a hover tip" + (missing.Count > 0 ? ": not " + string.Join(", ", missing.Select(a => a.Item1)) : ""),
             () => missing.Count == 0);
         tips.Show(buttons.Undo);
         Check($"Undo's tip is its name with Ctrl+Z big beside it ({tips.Shown})",
@@ -453,7 +453,7 @@ static class LookChecks
             var face = FontMap.Fallback(primary, char.ConvertToUtf32(text, 0), text);
             var probe = new Item
             {
-                Id = Guid.NewGuid(), Kind = ItemKind.Comment, Color = 0, Size = 2,
+                Id = Guid.NewGuid(), Kind = ItemKind.Text, Color = 0, Size = 2,
                 Anchor = new Pt(20, top), Side = TextSide.Right, Width = 520, Font = "Menlo-Bold",
                 String = script + ": " + text,
             };

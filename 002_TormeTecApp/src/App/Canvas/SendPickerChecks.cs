@@ -162,12 +162,12 @@ internal static class SendPickerChecks
             check("send card: Ctrl+Enter only pastes, into Claude too", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero,
                     @"C:\Program Files\WindowsApps\Claude_1.0.0_x64__pzs8sxrjxfjjc\app\claude.exe") ==
-                SubmitAfterPaste.Route.PasteOnly);
+                SubmitAfterPaste.Route.Paste);
             // A saved per-app answer counts only when the feature is on.
             Prefs.SubmitAfterPaste = [SubmitAfterPaste.AppKey(notepad) + "|1"];
             check("send card: a saved per-app choice is ignored", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero, notepad) ==
-                SubmitAfterPaste.Route.PasteOnly);
+                SubmitAfterPaste.Route.Paste);
 
             // With the feature off, the card ends with the tiles.
             foreach (var dark in new[] { false, true })
@@ -247,20 +247,20 @@ internal static class SendPickerChecks
             // with it off, only the paste; with nowhere to paste, a copy.
             check("send card: Ctrl+Enter with it on pastes and submits", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero, notepad) ==
-                SubmitAfterPaste.Route.Submit);
+                SubmitAfterPaste.Route.PasteAndSubmit);
             check("send card: Ctrl+Enter with it off only pastes", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero,
                     @"C:\Program Files\WindowsApps\Claude_1.0.0_x64__pzs8sxrjxfjjc\app\claude.exe") ==
-                SubmitAfterPaste.Route.PasteOnly);
+                SubmitAfterPaste.Route.Paste);
             check("send card: Ctrl+Enter with nowhere to paste copies", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero, null) ==
-                SubmitAfterPaste.Route.NoTarget);
+                SubmitAfterPaste.Route.Copy);
             // Before anything is flipped, Claude pastes and submits.
             Prefs.SubmitAfterPaste = [];
             check("send card: Ctrl+Enter into Claude pastes and submits by default", () =>
                 CanvasWindow.RouteFor(System.IntPtr.Zero,
                     @"C:\Program Files\WindowsApps\Claude_1.0.0_x64__pzs8sxrjxfjjc\app\claude.exe") ==
-                SubmitAfterPaste.Route.Submit);
+                SubmitAfterPaste.Route.PasteAndSubmit);
 
             // A long app name on a card of three tiles, both themes: the
             // words wrap whole over several lines, clear of the switch.

@@ -1,4 +1,3 @@
-using TormeTec.App.Centre;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -90,7 +89,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         var scene = Controller.Scene();
         PaintUnder(canvas, e.Info, scene,
             Math.Abs(zoom * dpi - 1) < 0.01);
-        Renderer.DrawOver(canvas, scene, Controller.Layouts(), live: true);
+        Renderer.DrawOver(canvas, scene, Controller.Layouts(), leadingEdgesDrawn: true);
         DrawChipTyping(canvas, scene);
         DrawFound(canvas);
         DrawSourceHover(canvas);
@@ -114,19 +113,19 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         {
             var it = Controller.Find(id);
             if (it == null) continue;
-            var r = Renderer.DrawnBounds(it, Controller.Scale(it),
+            var r = Renderer.DrawnBounds(it, Controller.Scale(it), false,
                 layout: layouts.GetValueOrDefault(id)).Inset(-4 / zoom, -4 / zoom);
             c.DrawRoundRect(Renderer.R(r), (float)(4 / zoom), (float)(4 / zoom), grip);
             if (Controller.Selected.Count > 1) continue;
-            if (it.Kind == ItemKind.Line)
+            if (it.Kind == ItemKind.Arrow)
             {
                 var mid = Renderer.P(CanvasController.CurveMiddle(it));
                 c.DrawCircle(mid, (float)(4 * uiScale / zoom), fill);
                 c.DrawCircle(mid, (float)(4 * uiScale / zoom), grip);
             }
-            var ends = it.Kind == ItemKind.Line
+            var ends = it.Kind == ItemKind.Arrow
                 ? [it.Tail, it.Head]
-                : it.Kind is ItemKind.Rect or ItemKind.Text or ItemKind.SmartText or ItemKind.SmartImage
+                : it.Kind is ItemKind.Box or ItemKind.Redaction or ItemKind.Spotlight or ItemKind.Magnifier
                 ? [new Pt(it.Rect.Standardized.MinX, it.Rect.Standardized.MinY),
                    new Pt(it.Rect.Standardized.MaxX, it.Rect.Standardized.MinY),
                    new Pt(it.Rect.Standardized.MaxX, it.Rect.Standardized.MaxY),
@@ -269,7 +268,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         e.Handled = true;
     }
 
-    void Key(object sender, KeyEventArgs e)
+    void OnKey(object sender, KeyEventArgs e)
     {
         OfferGivesWay(e);
         if (editor.IsKeyboardFocusWithin || OrganisingHasKey(e) || SuggestHasKey()) return;

@@ -156,7 +156,7 @@ internal static class SyncChecks
 
         // The Mac adds a rectangle to the capture.
         var shot = CanvasFile.Parse(File.ReadAllText(macCanvas));
-        var box = Item.Shape(ItemKind.Rect, new(320, 140, 120, 60), 4, 2);
+        var box = Item.Shape(ItemKind.Box, new(320, 140, 120, 60), 4, 2);
         File.WriteAllText(macCanvas, (shot with { Markup = shot.Markup with { Items = [.. shot.Markup.Items, box] } }).ToJson());
         mac.Saved(id);                                                         // the editing half's job: record that there is something for the client side to send
         macHost.Prefs["style.color"] = 4;                                      // a setting changed on the Mac

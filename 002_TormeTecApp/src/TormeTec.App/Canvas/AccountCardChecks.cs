@@ -1,7 +1,7 @@
 namespace TormeTec.App.Canvas;
 
 using TormeTec.Core;
-using TormeTec.Core.SyncClient;
+using static TormeTec.Core.SyncClient;
 using System.Windows;
 using System.Windows.Controls;
 using static System.Math;

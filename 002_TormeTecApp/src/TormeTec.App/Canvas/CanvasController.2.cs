@@ -1,4 +1,4 @@
-using TormeTec.App.Services;
+using SystemInformation = System.Windows.Forms.SystemInformation;
 using TormeTec.Core;
 
 namespace TormeTec.App.Canvas;
@@ -181,17 +181,17 @@ internal sealed partial class CanvasController
         // A note against a text edge starts half a line down and a text gap to the left of its corner.
         var start = note.Corner;
         double width = Math.Max(note.Width, 20);
-        if (note.Side == TextSide.TextEdge)
+        if (note.Side == TextSide.Right)
         {
             var probe = new CommentLayout(
-                new Item { Kind = ItemKind.Comment, Font = Font, Width = width,
+                new Item { Kind = ItemKind.Text, Font = Font, Width = width,
                     String = "" }, k);
             start = new Pt(note.Corner.X - Style.TextGap(k), note.Corner.Y + probe.LineHeight / 2);
         }
         Item item = new()
         {
             Id = Guid.NewGuid(),
-            Kind = ItemKind.Comment,
+            Kind = ItemKind.Text,
             Color = Color,
             Size = Size,
             Anchor = start,
@@ -274,10 +274,9 @@ internal sealed partial class CanvasController
             if (held.Contains(item.Id)) return false;
             int at = Markup.Items.ToList().FindIndex(x => x.Id == item.Id);
             if (at >= 0 && Markup.Items[at].Equals(item)) return false;
-            var kept = Markup with { };
-            kept.Items = at >= 0
+            var kept = Markup with { Items = at >= 0
                 ? [.. Markup.Items.Select(x => x.Id == item.Id ? item : x)]
-                : [.. Markup.Items, item];
+                : [.. Markup.Items, item] };
             Markup = kept;
         }
         else if (gone is { } id && !held.Contains(id) && Find(id) is not null)

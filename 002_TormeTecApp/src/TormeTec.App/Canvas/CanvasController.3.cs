@@ -83,9 +83,9 @@ internal sealed partial class CanvasController
     /// <summary>The modifiers a gesture sees: the key held to talk is left out.</summary>
     private Mods Gesture(Mods mods) => TalkHeld switch
     {
-        TalkKey.Shift => mods & ~Mods.Shift,
-        TalkKey.Ctrl => mods & ~Mods.Ctrl,
-        TalkKey.Alt => mods & ~Mods.Alt,
+        TalkKey.RightShift => mods & ~Mods.Shift,
+        TalkKey.RightCtrl => mods & ~Mods.Ctrl,
+        TalkKey.RightAlt => mods & ~Mods.Alt,
         _ => mods,
     };
 
@@ -248,7 +248,7 @@ internal sealed partial class CanvasController
 
     /// <summary>Where talking is shown: the comment being spoken into, else the pointer, else the
     /// comment being edited. The flag is set when the point is a comment's corner.</summary>
-    public (Pt Point, bool Pointed)? TalkAnchor()
+    public (Pt At, bool After)? TalkAnchor()
     {
         System.Nullable<Rct> Box(Guid id) => Find(id) is not { } v ? null
             : new CommentLayout(v with { String = EditText }, Scale(v)).Words;
@@ -270,12 +270,12 @@ internal sealed partial class CanvasController
     {
         ItemKind.Text => CanvasTool.Text, ItemKind.Box => CanvasTool.Box, ItemKind.Redaction => CanvasTool.Redaction,
         ItemKind.Spotlight => CanvasTool.Spotlight, ItemKind.Magnifier => CanvasTool.Magnifier,
-        ItemKind.Highlighter => CanvasTool.Highlighter, ItemKind.Pencil => CanvasTool.Pencil,
+        ItemKind.Highlight => CanvasTool.Highlighter, ItemKind.Pencil => CanvasTool.Pencil,
         _ => CanvasTool.Arrow,
     };
 
     private static ItemKind? KindOf(CanvasTool t) =>
-        t switch { CanvasTool.Text => ItemKind.Text, CanvasTool.Box => ItemKind.Box, CanvasTool.Redaction => ItemKind.Redaction, CanvasTool.Spotlight => ItemKind.Spotlight, CanvasTool.Magnifier => ItemKind.Magnifier, CanvasTool.Highlighter => ItemKind.Highlighter, CanvasTool.Pencil => ItemKind.Pencil, _ => null };
+        t switch { CanvasTool.Text => ItemKind.Text, CanvasTool.Box => ItemKind.Box, CanvasTool.Redaction => ItemKind.Redaction, CanvasTool.Spotlight => ItemKind.Spotlight, CanvasTool.Magnifier => ItemKind.Magnifier, CanvasTool.Highlighter => ItemKind.Highlight, CanvasTool.Pencil => ItemKind.Pencil, _ => null };
 
     private void SetArmed(CanvasTool t) { tool = KindOf(t); Selecting = t == CanvasTool.Select; ToolStays = false; }
 
@@ -292,9 +292,9 @@ internal sealed partial class CanvasController
     }
 
     /// <summary>Every pick of a tool that can stay keeps it armed.</summary>
-    public bool KeepToolsOn { get; init; }
+    public bool KeepToolsOn { get; set; }
 
-    public bool OutlineBoxes { get; init; }
+    public bool OutlineBoxes { get; set; }
 
     /// <summary>Whether a tool can be held for many marks at all.</summary>
     private static bool Stays(CanvasTool t) =>

@@ -94,7 +94,7 @@ internal sealed partial class CanvasController
 			if (this.Editing.HasValue)
 					return false;
 			List<Item> list = this.Markup.Items.Where(i => this.Selected.Contains(i.Id)).ToList();
-			return list.Count > 0 ? list.All(i => i.Kind == TormeTec.Core.ItemKind.Highlight) : (this.Tool ?? TormeTec.Core.ItemKind.Rect) == TormeTec.Core.ItemKind.Highlight;
+			return list.Count > 0 ? list.All(i => i.Kind == TormeTec.Core.ItemKind.Highlight) : (this.Tool ?? TormeTec.Core.ItemKind.Box) == TormeTec.Core.ItemKind.Highlight;
 		}
 	}
 
@@ -110,9 +110,9 @@ internal sealed partial class CanvasController
 			if (this.Editing.HasValue)
 				return null;
 			List<Item> source = (from i in this.Markup.Items
-								 where this.Selected.Contains(i.Id) && i.Kind == TormeTec.Core.ItemKind.Rect
+								 where this.Selected.Contains(i.Id) && i.Kind == TormeTec.Core.ItemKind.Box
 								 select i).ToList();
-			return source.Count > 0 ? source.All(i => i.IsFilled) : this.Selected.Count == 0 && this.Tool == TormeTec.Core.ItemKind.Rect ? Prefs.BoxFill && !this.OutlineBoxes : null;
+			return source.Count > 0 ? source.All(i => i.IsFilled) : this.Selected.Count == 0 && this.Tool == TormeTec.Core.ItemKind.Box ? Prefs.BoxFill && !this.OutlineBoxes : null;
 		}
 	}
 
@@ -120,7 +120,7 @@ internal sealed partial class CanvasController
 	public void SetBoxFill(bool on)
 	{
 		Prefs.BoxFill = on;
-		this.Restyle(i => i.Kind == TormeTec.Core.ItemKind.Rect ? (i with{Filled=on}) : i);
+		this.Restyle(i => i.Kind == TormeTec.Core.ItemKind.Box ? (i with{Filled=on}) : i);
 	}
 
 	/// <summary>
@@ -237,7 +237,7 @@ internal sealed partial class CanvasController
 			List<Rct> taken = this.Markup.Items.Select(i => this.Bounds(i, layouts)).Where(r => !r.IsNull).ToList();
 			Pt at = Markup.PlaceBeside(extent.Size, gap, area, taken);
 			Pt offset = new Pt(Math.Round(at.X - extent.MinX), Math.Round(at.Y - extent.MinY));
-			this.Markup = Markup.Absorb(part, offset, ref map);
+			this.Markup = Markup.Absorb(part, offset, out map);
 			foreach (KeyValuePair<Guid, Guid> pair in map)
 			{
 				Guid original = pair.Key;
@@ -245,7 +245,7 @@ internal sealed partial class CanvasController
 				if (this.Images.TryGetValue(original, out ShotImage image))
 				{
 					this.Images[copy] = image;
-					this.samplers[copy] = this.SamplerFor(image.Image);
+					this.samplers[copy] = SamplerFor(image.Image);
 					ShotSource source = ShotSources.Source(original);
 					if (source is not null)
 							ShotSources.Set(copy, source);
@@ -452,7 +452,7 @@ internal sealed partial class CanvasController
 			Size = size,
 			Rect = rect
 		};
-		if (kind == TormeTec.Core.ItemKind.Cutout)
+		if (kind == TormeTec.Core.ItemKind.Spotlight)
 		{
 			(double, double) spotlight = Lights.Settings(this.Markup);
 			item = item with
@@ -461,18 +461,18 @@ internal sealed partial class CanvasController
 				Blur = spotlight.Item2
 			};
 		}
-		if (kind == TormeTec.Core.ItemKind.Circle)
+		if (kind == TormeTec.Core.ItemKind.Magnifier)
 				item = item with{Zoom=(double?)Lights.Zoom(this.Markup)};
-		if (kind == TormeTec.Core.ItemKind.Rect && Prefs.BoxFill && !this.OutlineBoxes)
+		if (kind == TormeTec.Core.ItemKind.Box && Prefs.BoxFill && !this.OutlineBoxes)
 				item = item with{Filled=new bool?(true)};
-		if (kind is TormeTec.Core.ItemKind.Cutout or TormeTec.Core.ItemKind.Circle)
+		if (kind is TormeTec.Core.ItemKind.Spotlight or TormeTec.Core.ItemKind.Magnifier)
 				item = item with{Rect=CanvasController.ShapeRect(kind, this.pressAt, this.lastAt, false)};
 		return item;
 	}
 
 	private static Rct ShapeRect(TormeTec.Core.ItemKind kind, Pt start, Pt p, bool square)
 	{
-			if (kind == TormeTec.Core.ItemKind.Circle)
+			if (kind == TormeTec.Core.ItemKind.Magnifier)
 					return Selection.Rect(start, p, true, true);
 			return Selection.Rect(start, p, square, false);
 		}
@@ -482,7 +482,7 @@ internal sealed partial class CanvasController
 	/// flat would be an oval.</summary>
 	private static Rct Resized(Item item, Rct r)
 	{
-			if (item.Kind != TormeTec.Core.ItemKind.Circle)
+			if (item.Kind != TormeTec.Core.ItemKind.Magnifier)
 					return r;
 				double d = Math.Max(r.Width, r.Height);
 				return new Rct(r.MidX - d / 2.0, r.MidY - d / 2.0, d, d);
@@ -491,7 +491,7 @@ internal sealed partial class CanvasController
 	private bool HitsLight(Item item, Pt p, double slack)
 	{
 		Rct r = item.Rect.Standardized;
-		if (item.Kind == TormeTec.Core.ItemKind.Circle)
+		if (item.Kind == TormeTec.Core.ItemKind.Magnifier)
 		{
 			double num = r.Width / 2.0 + slack;
 			double num1 = r.Height / 2.0 + slack;
@@ -505,9 +505,9 @@ internal sealed partial class CanvasController
 		return r.Inset(-num4, -num4).Contains(p) && !r.Inset(num4, num4).Contains(p);
 	}
 
-	public bool HasSpotlight => this.Markup.Items.Any(i => i.Kind == TormeTec.Core.ItemKind.Cutout);
+	public bool HasSpotlight => this.Markup.Items.Any(i => i.Kind == TormeTec.Core.ItemKind.Spotlight);
 
-	public bool HasMagnifier => this.Markup.Items.Any(i => i.Kind == TormeTec.Core.ItemKind.Circle);
+	public bool HasMagnifier => this.Markup.Items.Any(i => i.Kind == TormeTec.Core.ItemKind.Magnifier);
 
 	/// <summary>
 	/// Sets the spotlights' dim and blur from the slider; a slide is one undo
@@ -517,7 +517,7 @@ internal sealed partial class CanvasController
 	{
 		if (this.sliderBefore is null)
 				this.sliderBefore = this.Markup;
-		this.Markup = TormeTec.Core.Lights.WithSpotlight(this.Markup, dim, blur);
+		this.Markup = Lights.WithSpotlight(this.Markup, dim, blur);
 		if (ended)
 		{
 			Markup markup = this.sliderBefore;
@@ -535,7 +535,7 @@ internal sealed partial class CanvasController
 	{
 		if (this.sliderBefore is null)
 				this.sliderBefore = this.Markup;
-		this.Markup = TormeTec.Core.Lights.WithZoom(this.Markup, zoom);
+		this.Markup = Lights.WithZoom(this.Markup, zoom);
 		if (ended)
 		{
 			Markup markup = this.sliderBefore;

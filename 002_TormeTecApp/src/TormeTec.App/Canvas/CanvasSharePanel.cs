@@ -35,7 +35,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         openAfterIcon.Content = CaptureSession.OpenAfter ? WindowIcon(theme.Label) : Sidebar.Glyph("\uED1A", theme.Label, 16);
     }
 
-    private static UIElement WindowIcon(Color ink) => new Path
+    private static UIElement WindowIcon(Color ink) => new System.Windows.Shapes.Path
     {
         Data = System.Windows.Media.Geometry.Parse("M3.5,3.5 H14.5 A2,2 0 0 1 16.5,5.5 V13.5 A2,2 0 0 1 14.5,15.5 H3.5 A2,2 0 0 1 1.5,13.5 V5.5 A2,2 0 0 1 3.5,3.5 Z M1.5,7 H16.5"),
         Stroke = Theme.B(ink),

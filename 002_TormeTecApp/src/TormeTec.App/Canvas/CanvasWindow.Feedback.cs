@@ -27,7 +27,7 @@ internal sealed partial class CanvasWindow
         if (s is null || names.Count == 0) return;
         if (closedForFeedback) return;
         if (OpenName is { } open && names.Contains(open) && EntryId is not null) SaveToHistory(false);
-        if (FeedbackConfirm.Ask(this, names.Count, false) == FeedbackConfirm.Choice.Send)
+        if (FeedbackConfirm.Ask(this, names.Count, false) == FeedbackConfirm.Answer.Send)
         {
             foreach (var n in names) s.ShareDraft(n);
             Sharing.Nudge(0.3);

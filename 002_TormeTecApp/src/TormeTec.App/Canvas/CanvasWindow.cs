@@ -232,7 +232,6 @@ internal sealed partial class CanvasWindow : Window, ITalkView
                 () =>
                 {
                     Prefs.TalkLanguage = code;
-                    TormeTec.Core.PreferencesStore.Current = Prefs;
                     RefreshTalk();
                 }));
         }

@@ -18,7 +18,7 @@ internal static class Lens
 
     public static void DrawAll(SKCanvas c, Scene scene)
     {
-        foreach (var lens in scene.Markup.Items.Where(i => i.Kind == ItemKind.Lens))
+        foreach (var lens in scene.Markup.Items.Where(i => i.Kind == ItemKind.Magnifier))
         {
             var plate = Render(lens, scene.Markup, scene.Images);
             if (plate != null)
@@ -38,7 +38,7 @@ internal static class Lens
             if (images.TryGetValue(s.Id, out var img)) h.Add(RuntimeHelpers.GetHashCode(img.Image));
         }
         foreach (var i in m.Items)
-            if (i.Kind == ItemKind.Redact && i.Rect.Intersects(rect)) h.Add(i.Rect);
+            if (i.Kind == ItemKind.Redaction && i.Rect.Intersects(rect)) h.Add(i.Rect);
         return h.ToHashCode();
     }
 
@@ -86,7 +86,7 @@ internal static class Lens
                 new SKSamplingOptions(SKCubicResampler.Mitchell), null);
             c.Restore();
         }
-        foreach (var red in m.Items.Where(i => i.Kind == ItemKind.Redact && i.Rect.Intersects(rect)))
+        foreach (var red in m.Items.Where(i => i.Kind == ItemKind.Redaction && i.Rect.Intersects(rect)))
             foreach (var (s, part) in m.RedactionParts(red))
                 if (images.TryGetValue(s.Id, out var img)) Renderer.DrawMosaic(c, img, s, part);
         c.Flush();
@@ -176,7 +176,7 @@ internal static class Lens
     /// occlusion line.</summary>
     private static SKImage Finish(SKBitmap glass, Rct rect, double px)
     {
-        var frame = Lights.LensFrame(new Item { Kind = ItemKind.Lens, Rect = rect });
+        var frame = Lights.LensFrame(new Item { Kind = ItemKind.Magnifier, Rect = rect });
         var w = Math.Max(1, (int)Math.Round(frame.Width * px));
         var h = Math.Max(1, (int)Math.Round(frame.Height * px));
         using var surface = SKSurface.Create(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Premul));

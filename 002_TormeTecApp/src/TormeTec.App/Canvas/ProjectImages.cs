@@ -62,7 +62,7 @@ internal static class ProjectImages
     public static BitmapSource? Image(string id)
     {
         if (Sharing.IsShared(id) && ProjectImageRules.ShownFor(Sharing.Store?.ProjectById(id)?.Icon,
-                Stored.ContainsKey(id)) != ProjectImageRules.Shown.None)
+                Stored.ContainsKey(id)) != ProjectImageRules.Shown.Letters)
             return SharedIcons.Image(id);
         if (!Stored.TryGetValue(id, out var encoded)) { decoded.Remove(id); return null; }
         if (decoded.TryGetValue(id, out var hit) && hit.Encoded == encoded) return hit.Source;

@@ -9,7 +9,7 @@ using System.Windows.Shapes;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
 using TormeTec.Core;
-using TormeTec.Core.SyncClient;
+using static TormeTec.Core.SyncClient;
 using SkiaSharp;
 using Path = System.Windows.Shapes.Path;
 
@@ -302,7 +302,7 @@ internal static class ProjectStripChecks
             using var bmp = new SKBitmap(new SKImageInfo(120, 80, SKColorType.Bgra8888, SKAlphaType.Premul));
             bmp.Erase(SKColors.White);
             var s = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(60, 40), new Rct(0, 0, 60, 40));
-            var note = new Item { Id = Guid.NewGuid(), Kind = ItemKind.Note, String = comment, Anchor = new Pt(10, 10) };
+            var note = new Item { Id = Guid.NewGuid(), Kind = ItemKind.Text, String = comment, Anchor = new Pt(10, 10) };
             return Recents.Save(new Markup([s], 1, [note]), new Dictionary<Guid, ShotImage> { [s.Id] = new(bmp.Copy(), 2) }, bmp)!;
         }
         var ids = new[]

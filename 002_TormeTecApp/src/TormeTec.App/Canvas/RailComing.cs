@@ -94,7 +94,7 @@ internal static class RailComing
         var info = new SKImageInfo(Math.Max(1, (int)Math.Round(area.Width * scale)), Math.Max(1, (int)Math.Round(area.Height * scale)), SKColorType.Bgra8888, SKAlphaType.Premul);
         using var small = new SKBitmap(info);
         using (var canvas = new SKCanvas(small)) using (var image = SKImage.FromBitmap(piece))
-            canvas.DrawImage(image, new SKRect(0, 0, info.Width, info.Height), new(SKFilterMode.Linear, SKMipmapMode.Linear));
+            canvas.DrawImage(image, new SKRect(0, 0, info.Width, info.Height), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
         BitmapSource pixels = BitmapSource.Create(info.Width, info.Height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null,
             small.GetPixels(), small.ByteCount, small.RowBytes);
         pixels.Freeze();

@@ -71,7 +71,7 @@ internal static class RailComingChecks
     static CanvasWindow Round(string folder)
     {
         var (project, file) = CaptureSession.Document(new(new() { Left = 0, Top = 0, Right = 1200, Bottom = 800 }, 1, DemoImage.Make(1200, 800, 71), "coming"), new(200, 150, 1000, 650));
-        var m = new CanvasController(project, files: file) { Visible = new Rct(0, 0, 1400, 900) };
+        var m = new CanvasController(project, images: file) { Visible = new Rct(0, 0, 1400, 900) };
         var win = new CanvasWindow(m, project.Shots[0].Rect, 1);
         win.Show();
         win.SaveToHistory(flow: true);

@@ -30,7 +30,7 @@ internal static class SendSitesChecks {
 			unpicked = Prefs.SendTo;
 			expected = SendTo.DefaultTarget(KnownApps.Installed().Select(f => f.Exe));
 			// A pick made after that is kept.
-			Paste.Choice = new SendTo(SendTo.Kind.Browser, notepad);
+			Paste.Choice = new SendTo(SendTo.Kind.App, notepad);
 			check(
 				$"send default: unpicked, Ctrl+Enter goes to Claude, else ChatGPT, else the app you were in ({SendTo.NameOf(unpicked)}); a pick is kept",
 				() => unpicked == expected && Prefs.SendToPicked && Paste.Choice.App == notepad);
@@ -91,7 +91,7 @@ internal static class SendSitesChecks {
 				Favicons.KeepForTest(Favicon.Origin(site.Address), Exporter.Png(dot, transparent: false));
 			}
 
-			Paste.Choice = new SendTo(SendTo.Kind.Browser, browser);
+			Paste.Choice = new SendTo(SendTo.Kind.App, browser);
 			window.LayoutForTest(1200, 760);
 
 			// A browser whose pastes mostly go to Claude.
@@ -118,7 +118,7 @@ internal static class SendSitesChecks {
 				SiteHistory.Set(browser, history);
 				window.RefreshSendButton();
 				window.LayoutForTest(1200, 760);
-				pills.Add((Picture(window.BarButtonsForTest.Send), window.SendPillForTest));
+				pills.Add((Picture(window.BarButtonsForTest.Share), window.SendPillForTest));
 			}
 			check("send sites: no site, then Claude, ChatGPT and Lovable on the pill (" + string.Join(", ", pills.Select(p => p.Name)) + ")",
 				() => pills.Skip(1).Select(p => p.Name).SequenceEqual(new[] { "Claude", "ChatGPT", "Lovable" })

@@ -90,8 +90,8 @@ internal static class SidebarEdgeChecks
                   $" empty again as it came ({backH})",
                 () => openH == 81 && shutH == 54 && longH == 135 && backH == 54);
             Check($"at its narrowest \"suggest feature / report bug\" sits inside its box " +
-                  $"with room either side ({prompt.left:0}..{prompt.right:0} of {prompt.width:0})",
-                () => prompt.width > 0 && prompt.left >= 7.5 && prompt.right <= prompt.width - 7.5);
+                  $"with room either side ({prompt.Left:0}..{prompt.Right:0} of {prompt.Box:0})",
+                () => prompt.Box > 0 && prompt.Left >= 7.5 && prompt.Right <= prompt.Box - 7.5);
             Check("at its narrowest no text in the sidebar is cut or clipped"
                   + (cut.Count > 0 ? ": " + string.Join("; ", cut) : ""),
                 () => cut.Count == 0);

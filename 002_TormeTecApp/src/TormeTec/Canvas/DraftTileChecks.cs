@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using SkiaSharp;
 using TormeTec.Core;
-using TormeTec.Core.DraftTiles;
+using static TormeTec.Core.DraftTiles;
 using Image = System.Windows.Controls.Image;
 using Rectangle = System.Windows.Shapes.Rectangle;
 
@@ -80,7 +80,7 @@ internal static class DraftTileChecks
 			new(right, new(440, 0), new(400, 260), new(440, 0, 400, 260)),
 		};
 		var items = marked
-			? new List<Item> { new() { Id = Guid.NewGuid(), Kind = ItemKind.Rect, Rect = new(500, 40, 120, 80), Side = TextSide.BelowRight } }
+			? new List<Item> { new() { Id = Guid.NewGuid(), Kind = ItemKind.Box, Rect = new(500, 40, 120, 80), Side = TextSide.Below } }
 			: new List<Item>();
 		var combined = DemoImage.Make(840, 260, seed);
 		var images = new Dictionary<Guid, ShotImage>

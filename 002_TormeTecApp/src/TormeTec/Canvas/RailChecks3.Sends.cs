@@ -73,7 +73,7 @@ internal static partial class RailChecks3
                 { [terminal] = new() {
                     new TerminalWindows.Window(terminal, (System.IntPtr)0x7F0001, @"C:\WINDOWS\system32\cmd.exe - claude", 0),
                     new TerminalWindows.Window(terminal, (System.IntPtr)0x7F0002, @"C:\WINDOWS\system32\cmd.exe", 1) } };
-            Paste.Choice = new SendTo(SendTo.Kind.Application, terminal);
+            Paste.Choice = new SendTo(SendTo.Kind.App, terminal);
 
             var files = window.SendRows(picked.Take(2).ToList());
             var data = CanvasWindow.LastFilesForTest;
@@ -84,7 +84,7 @@ internal static partial class RailChecks3
                     && data?.GetDataPresent(System.Windows.DataFormats.FileDrop) == false);
 
             // Another app still gets the PNG files.
-            Paste.Choice = new SendTo(SendTo.Kind.Application, @"C:\Program Files\WindowsApps\Claude_1.0.0_x64__pzs8sxrjxfjjc\app\claude.exe");
+            Paste.Choice = new SendTo(SendTo.Kind.App, @"C:\Program Files\WindowsApps\Claude_1.0.0_x64__pzs8sxrjxfjjc\app\claude.exe");
             var toClaude = window.SendRows(picked.Take(2).ToList());
             var drop = CanvasWindow.LastFilesForTest?.GetFileDropList();
             check($"rail3: and to another app (Claude) they go as the PNG files, as before ({drop?.Count ?? -1})",

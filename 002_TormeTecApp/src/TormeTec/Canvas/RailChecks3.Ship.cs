@@ -119,7 +119,7 @@ internal static partial class RailChecks3
         c2.PointerMove(new Pt(900, 200), CanvasController.Mods.None);
         c2.PointerUp(new Pt(900, 200), CanvasController.Mods.None);
         check($"rail3: a drag drops it and draws an arrow ({string.Join(",", c2.Markup.Items.Select(i => i.Kind))})",
-            () => !c2.WaitingToType && c2.Markup.Items.Single().Kind == ItemKind.Line);
+            () => !c2.WaitingToType && c2.Markup.Items.Single().Kind == ItemKind.Arrow);
         // Typing after the arrow adds its comment.
         c2.Type("from the tail");
         check("rail3: and typing then hangs from the arrow's tail",

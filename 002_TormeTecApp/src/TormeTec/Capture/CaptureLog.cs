@@ -9,4 +9,23 @@ internal static class CaptureLog
     public static string? FileOverride { get; set; }
 
     public static string FilePath => FileOverride ?? Path.Combine(AppLog.Folder, "capture.log");
+
+    /// <summary>One capture's line: when, how long the freeze and the overlay took, and the displays.
+    /// A log that cannot be written is left as it is; the capture goes on.</summary>
+    public static void Record(double freezeMs, double overlayMs, IReadOnlyList<(int Width, int Height)> screens)
+    {
+        var line = TormeTec.Core.CaptureLogLine.Format(DateTime.UtcNow, freezeMs, overlayMs, screens);
+        lock (gate)
+        {
+            try
+            {
+                if (Path.GetDirectoryName(FilePath) is { Length: > 0 } folder) Directory.CreateDirectory(folder);
+                File.AppendAllText(FilePath, line + Environment.NewLine);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                AppLog.Write($"capture log: not written ({e.GetType().Name})");
+            }
+        }
+    }
 }

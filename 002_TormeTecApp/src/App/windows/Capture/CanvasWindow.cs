@@ -12,7 +12,7 @@ using TormeTec.App.Plans;
 using TormeTec.App.Capture;
 using TormeTec.App.Share;
 using TormeTec.App.Projects.Shared;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 using TormeTec.App.History;
 
 namespace TormeTec.App.Canvas;
@@ -109,7 +109,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         var pdfs = Pdf.PdfImport.Pdfs(files);
         var rest = files.Except(pdfs).ToList();
         if (rest.Count > 0) DropFiles(rest);
-        if (pdfs.Count > 0) Pdf.PdfImport.Ask(pdfs, owner: this);
+        if (pdfs.Count > 0) Pdf.PdfImport.Ask(pdfs, over: this);
     }
 
     internal bool TourRingShownForTest => TourRing.Shown;
@@ -238,7 +238,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
             };
             Controller.Changed += ControllerChanged;
             SharedControllerHooked();
-            share?.Follows(safety: 1.2);
+            share?.Follows(delay: 1.2);
             Refresh();
             AppLog.Write("sync: the open capture changed on another computer, read again");
         }
@@ -343,11 +343,11 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
 
             limitNote?.Refresh();
         };
-        Sharing.Changed += SharedChanged;
+        Sharing.Changed += SharedProjectsChanged;
         ShelfStore.Changed += ProjectsChanged;
         Closed += (_, _) =>
         {
-            Sharing.Changed -= SharedChanged;
+            Sharing.Changed -= SharedProjectsChanged;
             ShelfStore.Changed -= ProjectsChanged;
         };
         planNote.Refreshed = () =>

@@ -69,7 +69,7 @@ internal static class RailChecks4
     static List<string> Titles(Rail rail, IReadOnlyList<string> ids) =>
         Rail.MenuTitles(rail.MenuFor(ids)).Select(t => t.title).ToList();
 
-    static string? Said => Capsule.Last?.text;
+    static string? Said => Capsule.Last?.Text;
 
     // A project's tile counts only the shots still here.
     static string Name(string id) => Recents.ShelfName(id);
@@ -201,7 +201,7 @@ internal static class RailChecks4
         var dinaHost = new FolderHost(other);
         var dina = new SharedProjects(Path.Combine(other, "Projects", "state.json"),
             server.For(dinaToken), dinaHost, () => dinaToken) { Now = () => DateTime.UtcNow };
-        Pump(dina.Join(SharedMerge.JoinCode(server.Mail.Last(m => m.to == "dina@studio.example").code)));
+        Pump(dina.Join(SharedMerge.JoinCode(server.Mail.Last(m => m.email == "dina@studio.example").url)));
         string hersId = "20261126-130000-D1D1";
         var hersShot = Guid.NewGuid();
         Directory.CreateDirectory(Path.Combine(dinaHost.HistoryFolder, hersId));
@@ -348,7 +348,7 @@ internal static class RailChecks4
         finally
         {
             Prefs.ForgetShortcuts();
-            foreach (var (action, was) in before) if (was.had) Prefs.RecordShortcut(action, was.shortcut);
+            foreach (var (action, was) in before) if (was.recorded) Prefs.RecordShortcut(action, was.keys);
             Prefs.OnboardingFinished = finished0; Prefs.CanvasesOpened = canvases0;
             Prefs.SetFlag("capture.clipboardKeysKept", kept0);
         }

@@ -320,7 +320,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
 
     private void SetUpAccountCard()
     {
-        if (!App.Sync.Accounts.Available || IsWelcome) return;
+        if (!Sync.Accounts.Available || IsWelcome) return;
 
         // PressBorder is the one remaining tile whose chrome is not UiButton: its width animates while the
         // sidebar is in transit, and a width change means a fresh template, so the phase clock would
@@ -340,8 +340,8 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         accountCard.MouseLeftButtonUp += (_, e) => { e.Handled = true; CardClicked(); };
         KeyboardReach.Press(accountCard, CardClicked, "Account", CardName);
 
-        App.Sync.Syncing.Changed += SyncChanged;
-        Closed += (_, _) => App.Sync.Syncing.Changed -= SyncChanged;
+        Sync.Syncing.Changed += RefillAccountCard;
+        Closed += (_, _) => Sync.Syncing.Changed -= RefillAccountCard;
 
         // Signing in happens in the browser, not in this window, so the account can appear while the
         // window is open. Looking again every time it takes the front is enough for that — there is no
@@ -349,12 +349,12 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         Activated += (_, _) => FillAccountCard();
         tips.Add(accountCard, () =>
         {
-            if (App.Sync.Accounts.ActiveProfile != null)
+            if (Sync.Accounts.ActiveProfile != null)
             {
-                var client = App.Sync.Syncing.Client;
+                var client = Sync.Syncing.Client;
                 return client is { IsSignedIn: true } ? CardView.Of(client).Tip : SignedInTip;
             }
-            return (App.Sync.Accounts.MicrosoftAvailable ? "Sign in with Google or Microsoft. " : "Sign in with Google. ")
+            return (Sync.Accounts.MicrosoftAvailable ? "Sign in with Google or Microsoft. " : "Sign in with Google. ")
                    + "Back up your screenshots, use them on any computer, and share them with your team";
         }, HoverTips.Side.Left);
         FillAccountCard();
@@ -370,31 +370,31 @@ internal sealed partial class CanvasWindow : Window, ITalkView
             return;
         }
         AppLog.Write("account card: connect pressed");
-        App.Sync.SignInChooser.Choose(accountCard, provider => ConnectWith(provider));
+        Sync.SignInChooser.Choose(accountCard, provider => ConnectWith(provider));
     }
 
     internal AccountPanel? AccountPanelForTest => accountPanel;
 
     /// <summary>True when the card holds an account that is signed in or accounts that are locally signed out — not a never-used machine.</summary>
     private bool HasAccountPanel =>
-        (App.Sync.Accounts.ActiveProfile != null && App.Sync.Syncing.Client is { IsSignedIn: true })
-        || (App.Sync.Accounts.Active == null && App.Sync.Accounts.Profiles.Count > 0);
+        (Sync.Accounts.ActiveProfile != null && Sync.Syncing.Client is { IsSignedIn: true })
+        || (Sync.Accounts.Active == null && Sync.Accounts.Profiles.Count > 0);
 
     internal void OpenAccountPanel()
     {
         if (accountCard == null) return;
         accountPanel?.CloseNow();
         accountPanel = new AccountPanel(accountCard, theme, new AccountPanel.Actions(
-            id => { if (id != App.Sync.Accounts.Active) App.Sync.Accounts.SwitchTo(id, true, false); FillAccountCard(); },
+            id => { if (id != Sync.Accounts.Active) Sync.Accounts.SwitchTo(id, true, false); FillAccountCard(); },
             provider => ConnectWith(provider),
             on =>
             {
-                App.Sync.Syncing.Client?.SetEnabled(on);
-                if (on) App.Sync.Syncing.Nudge(0.2);
+                Sync.Syncing.Client?.SetEnabled(on);
+                if (on) Sync.Syncing.Nudge(0.2);
             },
-            () => { App.Sync.Syncing.Client?.FullNext(); App.Sync.Syncing.Nudge(0); },
-            async () => { await App.Sync.Accounts.AskDisconnect(this); FillAccountCard(); },
-            async () => { await App.Sync.Accounts.AskWipe(this); FillAccountCard(); }),
+            () => { Sync.Syncing.Client?.FullNext(); Sync.Syncing.Nudge(0); },
+            async () => { await Sync.Accounts.AskDisconnect(this); FillAccountCard(); },
+            async () => { await Sync.Accounts.AskWipe(this); FillAccountCard(); }),
             () => (CardAvatarRect(), !projectStrip.Expanded));
         accountPanel.OpenChanged += open => { accountPanelOpen = open; FillAccountCard(); };
         accountPanel.Open();
@@ -425,7 +425,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         FillAccountCard();
         try
         {
-            await App.Sync.Accounts.Connect(this, provider);
+            await Sync.Accounts.Connect(this, provider);
         }
         finally
         {
@@ -449,7 +449,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         if (accountCard == null) return;
         accountPanel?.Refresh();
-        var client = App.Sync.Syncing.Client;
+        var client = Sync.Syncing.Client;
 
         if (!projectStrip.Expanded)
         {
@@ -472,12 +472,12 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         // Who it is decides the styles. IsSignedIn needs both held values and is taken next to Client above;
         // Active alone stays set through the window between SignedOut clearing them, which built a second
         // account's face off the same profile and put it where the logged-out card was about to go.
-        var profile = App.Sync.Accounts.ActiveProfile;
+        var profile = Sync.Accounts.ActiveProfile;
         if (profile == null || client == null || !client.IsSignedIn)
         {
             signedIn = null;
             card.Padding = new Thickness(CardInset);
-            var key = $"out|{connecting}|{LocalWithAccounts}|{App.Sync.Accounts.MicrosoftAvailable}|{theme.Dark}";
+            var key = $"out|{connecting}|{LocalWithAccounts}|{Sync.Accounts.MicrosoftAvailable}|{theme.Dark}";
             if (key == cardKey) return;
             cardKey = key;
             card.Child = SignedOutCard();
@@ -522,7 +522,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     }
 
     private static bool LocalWithAccounts =>
-        App.Sync.Accounts.Active == null && App.Sync.Accounts.Profiles.Count > 0;
+        Sync.Accounts.Active == null && Sync.Accounts.Profiles.Count > 0;
 
     /// <summary>Sign in — plain text now rather than a block that looked like another row of tiles under Shares.</summary>
     private FrameworkElement SignedOutCard()
@@ -547,9 +547,9 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var icons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        foreach (var provider in SignInWords.Choices(App.Sync.Accounts.MicrosoftAvailable))
+        foreach (var provider in SignInWords.Choices(Sync.Accounts.MicrosoftAvailable))
         {
-            var mark = App.Sync.SignInChooser.Mark(provider);
+            var mark = Sync.SignInChooser.Mark(provider);
             if (mark == null) continue;
             icons.Children.Add(new Image { Source = mark, Width = provider == SignInProvider.Google ? 17 : 22, Height = provider == SignInProvider.Google ? 17 : 22, Margin = new Thickness(icons.Children.Count > 0 ? 7 : 0, 0, 0, 0) });
         }
@@ -569,7 +569,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
 
         var wrench = new TextBlock
         {
-            Text = SignInWords.CardTitle(App.Sync.Accounts.MicrosoftAvailable), FontFamily = Theme.Ui,
+            Text = SignInWords.CardTitle(Sync.Accounts.MicrosoftAvailable), FontFamily = Theme.Ui,
             FontSize = CardName, FontWeight = FontWeights.SemiBold, Foreground = label,
             VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap,
         };

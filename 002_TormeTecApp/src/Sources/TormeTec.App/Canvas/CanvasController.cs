@@ -114,7 +114,7 @@ internal sealed partial class CanvasController
         Commit(before);
 
         AppLog.Write("canvas: a click by a shot's crop handle or border, a comment there");
-        BeginText(at, TextSide.Top, null);
+        BeginText(at, TextSide.Above, null);
         JustDrawn = null;
         Changed?.Invoke();
         return true;
@@ -130,12 +130,12 @@ internal sealed partial class CanvasController
         Selected.Clear();
         ForgetShot();
         drag = DragKind.None;
-        if (Hit(p, slack) is { Kind: ItemKind.Comment } comment)
+        if (Hit(p, slack) is { Kind: ItemKind.Text } comment)
             EditComment(comment.Id, p);
         else if (Hit(p, slack) is { Kind: ItemKind.Arrow } a
             && CommentOf(a.Id) is { } sticky)
             EditComment(sticky.Id);
-        else BeginText(p, TextSide.Top, null);
+        else BeginText(p, TextSide.Above, null);
         Changed?.Invoke();
         return true;
     }
@@ -158,7 +158,7 @@ internal sealed partial class CanvasController
         if (ControlsBox(id) is not { } box
             || !box.Inset(-ControlStay, -ControlStay).Contains(p))
             return false;
-        return item.Kind == ItemKind.Comment;
+        return item.Kind == ItemKind.Text;
     }
 
     public Markup Markup { get; private set; }
@@ -300,11 +300,11 @@ internal sealed partial class CanvasController
     private void Add(Item item) =>
         Markup = Markup with { Items = [.. Markup.Items, item] };
 
-    private void Remove(ISet<Guid> ids) =>
+    private void Remove(IEnumerable<Guid> ids) =>
         Markup = Markup with { Items = Markup.Items.Where(i => !ids.Contains(i.Id)).ToList() };
 
     public Item? CommentOf(Guid arrowId) =>
-        Markup.Items.FirstOrDefault(i => i.Kind == ItemKind.Comment && i.ArrowId == arrowId);
+        Markup.Items.FirstOrDefault(i => i.Kind == ItemKind.Text && i.ArrowId == arrowId);
 
     public event Action? Changed;
 
@@ -314,7 +314,7 @@ internal sealed partial class CanvasController
     public Dictionary<Guid, CommentLayout> Layouts()
     {
         var layouts = new Dictionary<Guid, CommentLayout>();
-        foreach (var c in Markup.Items.Where(i => i.Kind == ItemKind.Comment))
+        foreach (var c in Markup.Items.Where(i => i.Kind == ItemKind.Text))
         {
             var subject = c.Id == Editing ? c with { String = EditText } : c;
             layouts[c.Id] = CommentLayouts.Of(subject, Scale(c));
@@ -350,7 +350,7 @@ internal sealed partial class CanvasController
                         scene.Outlines[item.Id] = FromRgb(b);
                     break;
                 }
-                case ItemKind.Comment:
+                case ItemKind.Text:
                     var cl = CommentLayouts.Of(item, Scale(item));
                     if (geom.Plate(color, cl.Words) is { } p)
                         scene.Plates[item.Id] = FromRgb(p);
@@ -368,7 +368,7 @@ internal sealed partial class CanvasController
         var scene = Scene(hideEditing: false);
         var layouts = Layouts();
         return Markup.Items
-            .Where(i => i.Kind != ItemKind.Comment || !string.IsNullOrEmpty(i.Id == Editing ? EditText : i.String))
+            .Where(i => i.Kind != ItemKind.Text || !string.IsNullOrEmpty(i.Id == Editing ? EditText : i.String))
             .Select(i => Renderer.DrawnBounds(i, Scale(i),
                 scene.Outlines.ContainsKey(i.Id), layouts.GetValueOrDefault(i.Id)))
             .ToList();
@@ -376,7 +376,7 @@ internal sealed partial class CanvasController
 
     /// The topmost annotation under a point, in canvas points. [slack] is how
     /// near the pointer may miss a visible part.
-    public Item? Hit(Pt p, double slack)
+    public Item? Hit(Pt p, double slack = 4)
     {
         var layouts = Layouts();
         foreach (var i in Markup.Items.AsEnumerable().Reverse())
@@ -386,7 +386,7 @@ internal sealed partial class CanvasController
             var scale = Scale(i);
             switch (i.Kind)
             {
-                case ItemKind.Comment:
+                case ItemKind.Text:
                     if (!layouts.TryGetValue(i.Id, out var l))
                         continue;
                     var words = l.Words.Inset(-slack, -slack);
@@ -420,7 +420,7 @@ internal sealed partial class CanvasController
                         if (ink.Contains((float)p.X, (float)p.Y))
                             return i;
                         break;
-                case ItemKind.Line:
+                case ItemKind.Highlight:
                     // The band itself grows by how far the pointer may miss it, not by
                     // the box around it: otherwise the empty corner of the box would
                     // still hold the mark, where nothing has been pointed.
@@ -443,12 +443,12 @@ internal sealed partial class CanvasController
                         }
                         break;
                     }
-                case ItemKind.Emphasis:
+                case ItemKind.Redaction:
                     if (!i.Rect.Standardized.Inset(-slack, -slack).Contains(p))
                         break;
                     return i;
-                case ItemKind.Step:
-                case ItemKind.Focus:
+                case ItemKind.Spotlight:
+                case ItemKind.Magnifier:
                     if (!HitsLight(i, p, slack))
                         break;
                     return i;
@@ -468,7 +468,7 @@ internal sealed partial class CanvasController
 
     /// Finds where to start dragging — an endpoint or a box's corner of the
     /// selected annotation, if the press is on the handle.
-    private (DragKind, int)? HandleAt(Pt p, double slack)
+    private (DragKind Kind, int Edges)? HandleAt(Pt p, double slack)
     {
         if (Selected.Count != 1
             || Find(Selected.First()) is not { } item)
@@ -491,7 +491,7 @@ internal sealed partial class CanvasController
             if (best != null)
                 return best;
         }
-        if (item.Kind is ItemKind.Box or ItemKind.Emphasis or ItemKind.Step or ItemKind.Focus)
+        if (item.Kind is ItemKind.Box or ItemKind.Redaction or ItemKind.Spotlight or ItemKind.Magnifier)
         {
             var r = item.Rect.Standardized;
             var corners = new[]
@@ -506,7 +506,7 @@ internal sealed partial class CanvasController
         return null;
     }
 
-    private (Guid, int)? CropEdgeAt(Pt p, double slack)
+    private (Guid Id, int Edges)? CropEdgeAt(Pt p, double slack)
     {
         foreach (var shot in Markup.DrawOrder.Reverse())
         {

@@ -244,7 +244,7 @@ internal static class CanvasChecks
         using (var canvas = new SKCanvas(bitmap))
         {
             canvas.Clear(SKColors.White);
-            Renderer.DrawMark(canvas, box, bar);
+            Renderer.DrawMark(canvas, box, bar, null);
         }
         Save(bitmap, "edit-box-corners.png");
     }

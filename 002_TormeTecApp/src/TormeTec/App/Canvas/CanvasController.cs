@@ -29,7 +29,7 @@ internal sealed partial class CanvasController
 
     #region Pointer
 
-    public void PointerDown(Pt p, Mods mods, double slack, int clicks = 1)
+    public void PointerDown(Pt p, Mods mods = Mods.None, double slack = 4, int clicks = 1)
     {
         mods = Gesture(mods);
         ClickTypeReset();
@@ -91,7 +91,7 @@ internal sealed partial class CanvasController
         drag = DragKind.Pending;
         Changed?.Invoke();
     }
-    public void PointerMove(Pt p, Mods mods)
+    public void PointerMove(Pt p, Mods mods = Mods.None)
     {
         using var span = Perf.Begin("drag");
         mods = Gesture(mods);
@@ -118,7 +118,7 @@ internal sealed partial class CanvasController
             {
                 ItemKind.Box => DragKind.Box,
                 ItemKind.Redaction => DragKind.Redaction,
-                ItemKind.Ellipse or ItemKind.Star => DragKind.Shape,
+                ItemKind.Magnifier or ItemKind.Spotlight => DragKind.Shape,
                 ItemKind.Highlight or ItemKind.Pencil => DragKind.Highlight,
                 _ => DragKind.Arrow
             };
@@ -196,7 +196,7 @@ internal sealed partial class CanvasController
         Changed?.Invoke();
     }
 
-    public void PointerUp(Pt p, Mods mods)
+    public void PointerUp(Pt p, Mods mods = Mods.None)
     {
         mods = Gesture(mods);
         if (ClickTypeUp(p)) return;
@@ -348,7 +348,7 @@ internal sealed partial class CanvasController
         double width = side switch
         {
             // Above or below, the note is as wide as the shot under it, within what is visible.
-            TextSide.Top or TextSide.Bottom => Math.Min(Math.Max(ShotWidthUnder(arrowId), minimum * 1.5),
+            TextSide.Above or TextSide.Below => Math.Min(Math.Max(ShotWidthUnder(arrowId), minimum * 1.5),
                 Math.Max(Visible.MaxX - (cursor.X - Style.TailInset(unit)), minimum)),
             TextSide.Left => Math.Min(Math.Max(cursor.X - gap - Visible.MinX, minimum), widest),
             TextSide.Right => Math.Min(Math.Max(Visible.MaxX - (cursor.X + gap), minimum), widest),

@@ -117,7 +117,7 @@ internal sealed class CanvasLayer : IDisposable
                 unit = m.Unit, leading = Renderer.LeadingEdges(m), shots = [.. m.DrawOrder],
                 images = [.. m.DrawOrder.Select(s => scene.Images.TryGetValue(s.Id, out var si)
                                                           ? (si.Image, si.Alive) : ((SKBitmap?)null, false))],
-                items = [.. m.Items.Where(i => i.Kind is > ItemKind.Shot and not ItemKind.Display)],
+                items = [.. m.Items.Where(i => i.Kind is ItemKind.Redaction or ItemKind.Spotlight or ItemKind.Magnifier)],
             };
         }
 

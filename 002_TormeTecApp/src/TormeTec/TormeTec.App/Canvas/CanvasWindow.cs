@@ -7,24 +7,9 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using TormeTec.App.Common;
-using TormeTec.App.Design;
 using TormeTec.App.History;
-using TormeTec.App.Images;
-using TormeTec.App.Modes;
-using TormeTec.App.Platform;
-using TormeTec.App.Pulse;
-using TormeTec.App.Recover;
-using TormeTec.App.Scroll;
 using TormeTec.App.Shell;
-using TormeTec.App.Stats;
-using TormeTec.App.Styles;
 using TormeTec.App.Talk;
-using TormeTec.App.Tools;
-using TormeTec.App.Windows;
-using Icons = TormeTec.App.Windows.Icons;
-using Svg = TormeTec.App.Windows.Svg;
-using Ocr = TormeTec.App.Languages.Ocr;
 using TormeTec.Core;
 using SkiaSharp;
 
@@ -197,7 +182,7 @@ sealed partial class CanvasWindow : Window, ITalkView
         private bool Fade => FadeForTest ?? (SystemParameters.ClientAreaAnimation && Root.IsVisible);
 
         /// <summary>A test reads back the same numbers the screen does.</summary>
-        internal (string Text, double Size, bool Fits) LineForTest
+        internal (string Text, double Size, bool One) LineForTest
         {
             get
             {
@@ -207,7 +192,7 @@ sealed partial class CanvasWindow : Window, ITalkView
                     && shown.Text.TextWrapping == TextWrapping.NoWrap);
             }
         }
-        internal (string? Entering, string Showing, bool OverOne) FadeStateForTest
+        internal (string? Old, string Now, bool Running) FadeStateForTest
             => (other.Panel.Visibility == Visibility.Visible && other.Panel.HasAnimatedProperties
                 ? other.Text.Text : null, shown.Text.Text,
                 Grid.GetRow(other.Panel) == Grid.GetRow(shown.Panel) && other.Panel.Margin == shown.Panel.Margin);

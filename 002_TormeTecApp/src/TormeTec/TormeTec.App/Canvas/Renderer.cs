@@ -176,13 +176,13 @@ internal static class Renderer
                 Rct r = item.Rect.Standardized;
                 return new Rct(r.X - outline, r.Y - outline, r.Width + 2 * outline, r.Height + 2 * outline);
             }
-            case ShapeKind.Comment:
+            case ShapeKind.Text:
                 // The layout's own box of the words.
                 return layout?.Words ?? item.Rect;
             // A light's OWN frame, never the rectangle it is dragged out over.
-            case ShapeKind.Lights:
+            case ShapeKind.Spotlight:
                 return Lights.EdgeFrame(item, k);
-            case ShapeKind.Lens:
+            case ShapeKind.Magnifier:
                 return Lights.LensFrame(item);
             case ShapeKind.Highlight:
             {
@@ -223,7 +223,7 @@ internal static class Renderer
         Markup m = scene.Markup;
         foreach (Shot shot in m.DrawOrder)
             DrawShot(c, shot, scene, sharpShots);
-        foreach (Item region in m.Items.Where(i => i.Kind == ShapeKind.Blur))
+        foreach (Item region in m.Items.Where(i => i.Kind == ShapeKind.Redaction))
             foreach ((Shot shot, Rct part) in m.RedactionParts(region))
                 if (scene.Images.TryGetValue(shot.Id, out ShotImage? img))
                     DrawMosaic(c, img, shot, part);
@@ -241,14 +241,14 @@ internal static class Renderer
     /// </summary>
     private static IEnumerable<Item> Marks(Markup m) =>
         m.Items.Where(i => i.Kind is ShapeKind.Arrow or ShapeKind.Box
-            or ShapeKind.Lights or ShapeKind.Pencil);
+            or ShapeKind.Spotlight or ShapeKind.Pencil);
 
     /// <summary>
     /// How many lights lead the marks; none when the markup has a highlight.
     /// </summary>
     public static int LeadingEdges(Markup m) =>
         m.Items.Any(i => i.Kind == ShapeKind.Highlight) ? 0
-        : Marks(m).TakeWhile(i => i.Kind == ShapeKind.Lights).Count();
+        : Marks(m).TakeWhile(i => i.Kind == ShapeKind.Spotlight).Count();
 
     public static void DrawOver(SKCanvas c, Scene scene, Dictionary<Guid, CommentLayout>? layouts = null, bool leadingEdgesDrawn = false)
     {
@@ -257,7 +257,7 @@ internal static class Renderer
         // Every mark, skipping the leading ones when DrawUnder already drew them.
         foreach (Item item in leadingEdgesDrawn ? Marks(m).Skip(LeadingEdges(m)) : Marks(m))
             DrawMark(c, item, m.ScaleOf(item), scene.Outlines.TryGetValue(item.Id, out SKColor outline) ? outline : null);
-        foreach (Item comment in m.Items.Where(i => i.Kind == ShapeKind.Comment))
+        foreach (Item comment in m.Items.Where(i => i.Kind == ShapeKind.Text))
             if (scene.Hidden != comment.Id && !String.IsNullOrEmpty(comment.String))
             {
                 double k = m.ScaleOf(comment);
@@ -371,7 +371,7 @@ internal static class Renderer
                 c.DrawPath(path, paint);
                 break;
             }
-            case ShapeKind.Lights:
+            case ShapeKind.Spotlight:
             {
                 Spotlight.DrawEdge(c, item, k);
                 break;

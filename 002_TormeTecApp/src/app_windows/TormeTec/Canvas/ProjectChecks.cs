@@ -1,3 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using SkiaSharp;
+using TormeTec.App.History;
+using TormeTec.Core;
+
 namespace TormeTec.App.Canvas;
 
 /// <summary>

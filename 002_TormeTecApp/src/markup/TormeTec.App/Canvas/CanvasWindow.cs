@@ -236,7 +236,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
             || SharedGate() is not (var self, _, var reporter)
             || TormeTec.App.Projects.Shared.Sharing.ProjectOfShot(OpenName) is not { } pid) return null;
         var counts = new Dictionary<string, int>();   // marks per account
-        foreach (var i in Controller.Markup.Items.Where(i => i.Kind != ItemKind.Blur))
+        foreach (var i in Controller.Markup.Items.Where(i => i.Kind != ItemKind.Redaction))
         {
             var who = i.By ?? reporter;
             counts[who] = counts.GetValueOrDefault(who) + 1;
@@ -278,7 +278,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
             TormeTec.App.Projects.Shared.Sharing.Store.IsDraft(shelf), TormeTec.Core.CaptureBar.CapturedBar);
         if (TormeTec.Core.CaptureBar.TellNow(shows, first)) TormeTec.App.Projects.Shared.Sharing.Store.ToldAbout(project.Id);
         // No bar for this capture: only logged.
-        if (shows == TormeTec.Core.CaptureBar.Shows.No) { AppLog.Write($"shared: captured into a shared project, no bar (d9dc1d6)"); return; }
+        if (shows == TormeTec.Core.CaptureBar.Shows.Nothing) { AppLog.Write($"shared: captured into a shared project, no bar (d9dc1d6)"); return; }
         ShowSharedBar(shelf, project, first);
     }
     // The bar over the shot: which shared project it landed in, how many people see it, and a way

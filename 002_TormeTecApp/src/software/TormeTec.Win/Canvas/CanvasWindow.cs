@@ -28,7 +28,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         if (IsWelcome) { if (top.Count > 0) OpenEntry(top[0]); return; }
         var id = EntryId;
         if (id is null || top.Contains(id) || rail.MatchingIds.Contains(id)) return;
-        if (top.Count == 0) { SaveToHistory(reload: true); ShowEmptyPage(); return; }
+        if (top.Count == 0) { SaveToHistory(true); ShowEmptyPage(); return; }
         OpenEntry(top[0]);
     }
     internal void ShowViewForTest() { Organised(); OpenTopIfGone(); }
@@ -86,7 +86,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         ShelfStore.Move(free, project);
         if (came.Count > 0)
         {
-            SaveToHistory(reload: true);
+            SaveToHistory(true);
             var gone = store!.TakeOut(came, null, true);
             AppLog.Write($"rail: {came.Count} shot(s) taken out of a shared project");
             _ = Gone(gone);
@@ -210,7 +210,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         {
             case TalkProblem.Kinds.NeedsModel: OfferModel(); break;
             case TalkProblem.Kinds.GettingModel: ShowProgress(); break;
-            default: HideNote(); Toast(problem.Message(Prefs.TalkKey), seconds: 3.2); break;
+            default: HideNote(); Toast(problem.Message(Prefs.TalkKey), lasting: 3.2); break;
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows.Input;
-using TormeTec.App.Toolbar;
 using TormeTec.Core;
 
 namespace TormeTec.App.Canvas;
@@ -38,7 +37,7 @@ internal sealed partial class CanvasWindow
                             () => editor, () =>
                         {
                             if (AnnotatedInstead(CanvasTool.Text, Base("marks"))) return true;
-                            if (Prefs.CopyGroup.Text != lastWords) { lastWords = Prefs.CopyGroup.Text; wordsSince = DateTime.UtcNow; }
+                            if (editor.Text != lastWords) { lastWords = editor.Text; wordsSince = DateTime.UtcNow; }
                             return PracticeCount(ItemKind.Text) > Base("count");
                         })],
                 WaitsForNext = true, Again = "Write another if you like, then click Next."},
@@ -48,7 +47,7 @@ internal sealed partial class CanvasWindow
             HandsOnToolStep(CanvasTool.Redaction, ItemKind.Redaction, "Hide something private",
                 "Click Redact, the chequered square, or press R.",
                 "Drag over a bit of the practice shot to pixelate it, as you would a password or an email."),
-            HandsOnToolStep(CanvasTool.Highlighter, ItemKind.Highlighter, "Highlight a line",
+            HandsOnToolStep(CanvasTool.Highlighter, ItemKind.Highlight, "Highlight a line",
                 "Click the highlighter, or press H.",
                 "Drag along a line of the practice shot, like a marker pen on paper."),
             HandsOnToolStep(CanvasTool.Pencil, ItemKind.Pencil, "Scribble with the pencil",

@@ -99,7 +99,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
     {
         // Only once, only while no tour is playing, and only when the feedback tile is shown.
         if (tour is not null || !IsVisible || projectStrip.FeedbackTileForTest is null
-            || Prefs.Flag(FeedbackTourKey)) return;
+            || Prefs.Flag(FeedbackTourKey, false)) return;
         Prefs.SetFlag(FeedbackTourKey, true);
         AppLog.Write("first run: the Feedback step for one who took the tour before");
         BeginTour([FeedbackStep]);
@@ -366,7 +366,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
             // Bare Shift and Ctrl presses stay with the card too; every other key goes to the canvas.
             if (key is System.Windows.Input.Key.LeftShift or System.Windows.Input.Key.RightShift
                     or System.Windows.Input.Key.LeftCtrl or System.Windows.Input.Key.RightCtrl) return;
-            System.Windows.Input.Keyboard.Focus(view); Key(this, e);
+            System.Windows.Input.Keyboard.Focus(view); OnKey(this, e);
         };
         TourNext = upNow ? skip : next;
         AutomationProperties.SetName(card,

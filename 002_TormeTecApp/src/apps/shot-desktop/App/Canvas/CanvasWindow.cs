@@ -51,7 +51,7 @@ internal sealed partial class CanvasWindow
     public bool TakeOffOpenShot()
     {
         Controller.FinishText();                        // the box a word was being written in goes with the word
-        SaveToHistory(keepRedo: true);
+        SaveToHistory(false);
         if (EntryId is not { } id) { System.Media.SystemSounds.Beep.Play(); return false; }
         int before = History.Recents.Entries().Count;
         rail.TrashPicked([id]);                         // the rail's own trashing
@@ -78,7 +78,7 @@ internal sealed partial class CanvasWindow
     internal void PointedAtShot(Pt? p)
     {
         Shot? hit = p is { } pt && sourceStrip.IsMulti ? Controller.Markup.ShotAt(pt) : null;
-        sourceStrip.Lit = hit == null ? [] : [hit.Id];
+        sourceStrip.Lit = hit == null ? new HashSet<Guid>() : new HashSet<Guid> { hit.Id };
     }
 
     /// <summary>The shots the page's own line lights up, for the page read test; nothing
@@ -142,7 +142,7 @@ internal sealed partial class CanvasWindow
         if (Controller.Editing != null || Controller.Selected.Count > 0) return Controller.DuplicateSelection();
         if (RailInCharge && History.ShelfStore.Showing != History.ShelfStore.View.Trash)
             return DuplicateRows(rail.Picked.Count > 0 ? rail.Picked
-                : EntryId is { } id ? [id] : []) > 0;   // no pick: the shot that is open, if there is one
+                : EntryId is { } id ? new List<string> { id } : new List<string>()) > 0;   // no pick: the shot that is open, if there is one
         return false;
     }
 
@@ -154,7 +154,7 @@ internal sealed partial class CanvasWindow
     public int DuplicateRows(IReadOnlyList<string> ids)
     {
         Controller.FinishText();
-        SaveToHistory(keepRedo: true);  // before anything lands, so undo's screenshot is of this instant, not of the previous one
+        SaveToHistory(false);  // before anything lands, so undo's screenshot is of this instant, not of the previous one
         var order = rail.Ids;
         var origs = ids.Distinct().OrderByDescending(id => order.IndexOf(id)).ToList();
         DateTime newest = RailReveal.After(History.Recents.Entries().Select(e => e.Id), DateTime.Now);
@@ -163,7 +163,7 @@ internal sealed partial class CanvasWindow
             var opened = History.Recents.Open(orig);
             if (opened is not ({ Shots.Count: > 0 } markup, var images)) continue;
             var map = new Dictionary<Guid, Guid>();
-            markup = new Markup([], markup.Unit, []).Absorb(markup, Pt.Zero, ref map);   // one shot, copied exactly: the same ends up written
+            markup = new Markup([], markup.Unit, []).Absorb(markup, Pt.Zero, out map);   // one shot, copied exactly: the same ends up written
             var imgs = new Dictionary<Guid, ShotImage>();
             foreach (var (oldId, copyId) in map) {
                 if (images.TryGetValue(oldId, out var picture)) imgs[copyId] = picture;
@@ -214,7 +214,7 @@ internal sealed partial class CanvasWindow
     public int CombineRows(IReadOnlyList<string> ids)
     {
         Controller.FinishText();
-        SaveToHistory(keepRedo: true);
+        SaveToHistory(false);
         var order = rail.Ids;
         var cp = ids.Distinct().OrderBy(id => { int i = order.IndexOf(id); return i < 0 ? int.MaxValue : i; }).Take(30).ToList();
         var used = new List<string>();
@@ -232,7 +232,7 @@ internal sealed partial class CanvasWindow
                 : merged.PlaceBeside(picture.Size, gap, area, placed);          // nothing being dragged around: it finds the most ink-free side that fits in the visible area
             var shift = new Pt(System.Math.Round(free.X - picture.MinX), System.Math.Round(free.Y - picture.MinY));  // whole pixels, corners on exact edges
             var map = new Dictionary<Guid, Guid>();
-            merged = merged.Absorb(markup, shift, ref map);   // keeps each one's stack, attachments and arrow ends; lanes part when one is in the way
+            merged = merged.Absorb(markup, shift, out map);   // keeps each one's stack, attachments and arrow ends; lanes part when one is in the way
             foreach (var (oldId, copyId) in map) {
                 if (images.TryGetValue(oldId, out var picture2)) imgs[copyId] = picture2;
                 if (History.ShotSources.Source(oldId) is { } source) History.ShotSources.Set(copyId, source);

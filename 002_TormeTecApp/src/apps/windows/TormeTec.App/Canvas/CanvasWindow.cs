@@ -17,7 +17,7 @@ using TormeTec.App.Share;
 using TormeTec.App.Sync;
 using TormeTec.App.Talk;
 using TormeTec.Core;
-using TormeTec.Core.Shelves;
+using static TormeTec.Core.Shelves;
 
 
 namespace TormeTec.App.Canvas;
@@ -102,10 +102,10 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         var asked = "projects.dropAsked." + p.Id;
         if (p.IsFeedback)
         {
-            if (FeedbackConfirm.Ask(this, safe.Count, withMe: true) != default)
+            if (FeedbackConfirm.Ask(this, safe.Count, dropping: true) != default)
                 return true;
         }
-        else if (!Prefs.Flag(asked))
+        else if (!Prefs.Flag(asked, false))
         {
             var what = safe.Count == 1 ? "it" : "them";
             var people = p.Members.Count == 1
@@ -426,7 +426,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         var source = PresentationSource.FromVisual(this);
         if (source == null) return;
-        Key(this, new System.Windows.Input.KeyEventArgs(
+        OnKey(this, new System.Windows.Input.KeyEventArgs(
             System.Windows.Input.Keyboard.PrimaryDevice, source, 0, key)
         {
             RoutedEvent = System.Windows.Input.Keyboard.KeyDownEvent,

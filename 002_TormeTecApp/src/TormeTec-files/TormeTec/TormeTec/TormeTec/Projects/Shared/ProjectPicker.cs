@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.IO;
+using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
