@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using TormeTec.Core;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using TormeTec.App.Shelves;
 using TormeTec.App.Native;
 using SkiaSharp;
 

@@ -264,7 +264,7 @@ internal sealed partial class SourceStrip : Border
             });
             return box;
         }
-        var icon = s.Url is { } url ? Favicons.Icon(url) : null;
+        ImageSource? icon = s.Url is { } url ? Favicons.Icon(url) : null;
         icon ??= AppIcon(s.Bundle);
         if (icon != null)
         {

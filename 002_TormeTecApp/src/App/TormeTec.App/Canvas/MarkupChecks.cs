@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.Json.Nodes;
 using TormeTec.App.Capture;
 using TormeTec.App.Native;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using TormeTec.Core;
 using SkiaSharp;
 

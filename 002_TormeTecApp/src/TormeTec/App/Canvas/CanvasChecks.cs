@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows.Input;
 using TormeTec.App.Capture;
-using TormeTec.App.Native.Win32;
+using static TormeTec.App.Native.Win32;
 using TormeTec.Core;
 using SkiaSharp;
 

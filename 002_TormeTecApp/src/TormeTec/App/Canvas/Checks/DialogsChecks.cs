@@ -99,7 +99,7 @@ static class DialogsChecks
     // A wizard with its rows, for the picture and every check.
     private static ProjectWizardModel People(params Row[] rows)
     {
-        ProjectWizardModel model = new(create: true, ProjectWizardModel.Start.Create)
+        ProjectWizardModel model = new(true, ProjectWizardModel.Start.Create)
         {
             SignedInOverride = true,
             Name = "Checkout redesign"
