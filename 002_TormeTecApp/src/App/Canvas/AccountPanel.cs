@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Automation;
 
-using TormeTec.App.Library;
 using TormeTec.App.Sync;
 using TormeTec.Core;
 

@@ -109,7 +109,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         var pdfs = Pdf.PdfImport.Pdfs(files);
         var rest = files.Except(pdfs).ToList();
         if (rest.Count > 0) DropFiles(rest);
-        if (pdfs.Count > 0) Pdf.PdfImport.Ask(pdfs, owner: this);
+        if (pdfs.Count > 0) Pdf.PdfImport.Ask(pdfs, over: this);
     }
 
     internal bool TourRingShownForTest => TourRing.Shown;
@@ -343,11 +343,11 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
 
             limitNote?.Refresh();
         };
-        Sharing.Changed += SharedChanged;
+        Sharing.Changed += SharedProjectsChanged;
         ShelfStore.Changed += ProjectsChanged;
         Closed += (_, _) =>
         {
-            Sharing.Changed -= SharedChanged;
+            Sharing.Changed -= SharedProjectsChanged;
             ShelfStore.Changed -= ProjectsChanged;
         };
         planNote.Refreshed = () =>
