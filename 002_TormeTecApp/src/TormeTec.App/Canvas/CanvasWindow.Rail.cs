@@ -10,10 +10,6 @@ namespace TormeTec.App.Canvas;
 /// the stores it watches says when it changes, and the rail's own joins to the page.</summary>
 internal sealed partial class CanvasWindow
 {
-    /// <summary>The placeholder at the head of the rail for the capture this window opened with,
-    /// until the capture is kept; see <see cref="RailComing"/>.</summary>
-    public string? ComingKey { get; set; }
-
     /// <summary>The rail opens the shot clicked, and its Delete puts the picks in the Trash the
     /// way the page does, moving the page to a neighbour when the open one goes.</summary>
     private void WireRail()
