@@ -296,7 +296,6 @@ public partial class App : Application
     /// <summary>A line on the capsule for a moment: what was just done.</summary>
     internal static void Say(string text, double? seconds = null)
     {
-        LastSaid = text;
         Capsule.Show(text, seconds);
     }
 
