@@ -73,7 +73,7 @@ internal static class MemberFacesChecks
             var strip = new ProjectStrip { MembersForTest = id => members.GetValueOrDefault(id) ?? [] };
             strip.Apply(dark ? Theme.DarkTheme : Theme.Light);
             strip.SetExpandedForTest(true);
-            strip.Refresh(backlogs);
+            strip.Refresh(backlogs, 0, 0);
             Lay(strip, 272);
 
             if (!dark)
@@ -117,7 +117,7 @@ internal static class MemberFacesChecks
 
                 // Someone in that project comes online: their ring turns green without remaking the tiles.
                 ShelfStore.Current = null;
-                strip.Refresh(backlogs);
+                strip.Refresh(backlogs, 0, 0);
                 Lay(strip, 272);
                 var soloTile = strip.TileOf(solo);
                 var pairTile = strip.TileOf(pair);
@@ -135,7 +135,7 @@ internal static class MemberFacesChecks
 
             // Closed, the project has no faces and a green dot when someone in it is online.
             strip.SetExpandedForTest(false);
-            strip.Refresh(backlogs);
+            strip.Refresh(backlogs, 0, 0);
             Lay(strip, 92);
             if (!dark)
             {
