@@ -220,52 +220,11 @@ public partial class App
         Run(action);
     }
 
-    /// <summary>What a shortcut, or its menu entry, does.</summary>
+    /// <summary>What a shortcut, or its menu entry, does: the capture it names (<see cref="CaptureSession.Run"/>).</summary>
     static void Run(HotKeys.Action action)
     {
         Updates.Used();
-        switch (action)
-        {
-            case HotKeys.Action.AreaToCanvas or HotKeys.Action.PrintScreen:
-                CaptureSession.Start(CaptureSession.Mode.Canvas);
-                break;
-            case HotKeys.Action.AddToCanvas:
-                CaptureSession.Start(CaptureSession.Mode.Canvas, join: true);
-                break;
-            case HotKeys.Action.FullScreenToCanvas:
-                CaptureSession.Start(CaptureSession.Mode.Canvas, fullScreen: true);
-                break;
-            case HotKeys.Action.AreaToClipboard:
-                CaptureSession.Start(CaptureSession.Mode.Clipboard);
-                break;
-            case HotKeys.Action.RepeatLastArea:
-                CaptureSession.Start(CaptureSession.Mode.Canvas, lastArea: true);
-                break;
-            case HotKeys.Action.AreaToClaude:
-                CaptureSession.Start(CaptureSession.Mode.Canvas, toClaude: true);
-                break;
-            case HotKeys.Action.ReopenLast:
-                if (Recents.Entries().FirstOrDefault() is { } last) OpenRecent(last.Id);
-                else Say("No captures yet");
-                break;
-            case HotKeys.Action.MarkUpClipboard:
-                MarkUpClipboard();
-                break;
-        }
-    }
-
-    /// <summary>The image on the clipboard, on a canvas of its own.</summary>
-    static void MarkUpClipboard()
-    {
-        if (Importer.FromClipboard() is not { } picture)
-        {
-            Say("No image on the clipboard");
-            return;
-        }
-        var (markup, images) = CaptureSession.Document(new ShotImage(picture.Image, picture.PixelScale),
-            new Rct(0, 0, picture.Size.Width, picture.Size.Height));
-        CaptureSession.OpenOnPointerScreen(markup, images);
-        AppLog.Write($"capture: clipboard image {picture.Image.Width}×{picture.Image.Height} opened");
+        CaptureSession.Run(action);
     }
 
     // ---- the menus' entries --------------------------------------------------------------------
