@@ -90,6 +90,7 @@ public partial class App : Application
         StartHotKeys();
         StartTray();
         StartUpdates();
+        Sync.Syncing.Start();
         RestoreAfterUpdate();
         if (UpdateNote(Version, DevBuild.Info?.Commit, DevBuild.Info is not null) is { } note)
             Toast(note, VersionNote.DevToastLasting);
@@ -231,18 +232,7 @@ public partial class App : Application
             Run(HotKeys.Action.AreaToClaude);
             return;
         }
-        if (Importer.FromFile(picture) is not { } found)
-        {
-            Say("TormeTec™ cannot read that image");
-            return;
-        }
-        var saved = ClaudeSend.SaveClipboard();
-        if (!ClaudeSend.CopyForSending(found.Image, ""))
-        {
-            Toast(ClaudeSendRules.NoClipboard, 3);
-            return;
-        }
-        _ = ClaudeSend.Send(saved, "");
+        _ = ClaudeSend.FromExplorer([picture]);
     }
 
     // ---- the app's own windows -----------------------------------------------------------------
