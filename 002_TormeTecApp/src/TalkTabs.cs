@@ -53,15 +53,15 @@ sealed partial class CanvasWindow : Window, Talk.ITalkView
     void UpdateRailTitle()
     {
         int visible = rail.MatchingIds.Count;
-        railTitle.Text = $"{Core.RailTitles.Title(History.ShelfStore.Showing, History.ShelfStore.Current is { } c ? History.ShelfStore.Name(c) : null)} ({visible})";
+        railTitle.Text = $"{Core.RailTitles.Title((Core.RailTitles.Showing)History.ShelfStore.Showing, History.ShelfStore.Current is { } c ? History.ShelfStore.Name(c) : null)} ({visible})";
         string? empty = visible > 0 ? null : Core.RailTitles.Empty(
             rail.Query,
-            History.ShelfStore.Showing,
+            (Core.RailTitles.Showing)History.ShelfStore.Showing,
             History.ShelfStore.Current is { } cur ? History.ShelfStore.Name(cur) : null,
             Controller.Markup.Shots.Count == 0
                 && History.Recents.Entries().Count == 0
                 && !Core.SharedProjects.IsFeedback(History.ShelfStore.Current),
-            Controller.Markup.Shots.Count,
+            Core.TrashList.Days,
             Capture.HotKeys.HintKeys,
             History.ShelfStore.Current is { } shelf ? Sharing.EmptyLine(shelf) : null);
         emptyTrashButton.Visibility = History.ShelfStore.Showing == History.ShelfStore.View.Trash

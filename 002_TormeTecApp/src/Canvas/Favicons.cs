@@ -50,7 +50,7 @@ internal static class Favicons
             if (loaded != null) { known[origin] = loaded; return loaded; }
         }
         if (Offline || !asked.Add(origin)) return null;
-        var miss = Path.Combine(Folder, Favicon.FileName(origin, none: true));
+        var miss = Path.Combine(Folder, Favicon.FileName(origin, missing: true));
         if (File.Exists(miss) && DateTime.UtcNow - File.GetLastWriteTimeUtc(miss) < Favicon.RetryAfter) return null;
         var dispatcher = Application.Current?.Dispatcher;
         _ = Task.Run(async () =>

@@ -290,14 +290,14 @@ internal static class SiteRouting
             {
                 // Another shared project: out of this one (still in the library), into that one
                 ShelfStore.Move([name], null);
-                var moved = store.TakeOut([name], target, local: true);
+                var moved = store.TakeOut([name], target);
                 Sharing.Nudge(0.5);
-                if (moved.Count > 0) CanvasWindow.Gone(moved, undoable: false);
+                if (moved.Count > 0) CanvasWindow.Gone(moved, keep: false);
             }
             else
             {
                 ShelfStore.Move([name], target);
-                CanvasWindow.Gone(store.TakeOut([name], null, local: true), undoable: true);
+                CanvasWindow.Gone(store.TakeOut([name], null), keep: true);
             }
         }
         else if (store != null && targetShared)

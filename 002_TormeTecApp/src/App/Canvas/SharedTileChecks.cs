@@ -67,7 +67,7 @@ internal static class SharedTileChecks
         Directory.CreateDirectory(dir);
         var markup = new Markup(new[] { new Shot(sid, Pt.Zero, new Sz(200, 140), new Rct(0, 0, 200, 140)) }, 1, Array.Empty<Item>());
         File.WriteAllText(Path.Combine(dir, "canvas.json"),
-            new CanvasFile(markup, 1, null, CanvasFile.ToCreated(DateTime.UtcNow)).ToJson());
+            new CanvasFile(markup, 1, null, CanvasFile.ToCreated(DateTime.UtcNow), null, null).ToJson());
         using (var one = new SkiaSharp.SKBitmap(200, 140, false))
         {
             one.Erase(new SkiaSharp.SKColor((byte)(n * 40 % 256), 200, 80));
@@ -340,8 +340,8 @@ internal static class SharedTileChecks
     private sealed class Flaky(ISyncTransport real) : ISyncTransport
     {
         public bool FailGets;
-        public Task<(int status, System.Text.Json.Nodes.JsonObject json)> Call(System.Text.Json.Nodes.JsonObject body) => real.Call(body);
-        public Task<byte[]> Get(string url) => FailGets ? Task.FromException<byte[]>(new HttpRequestException("lost")) : real.Get(url);
+        public Task<(int Status, System.Text.Json.Nodes.JsonObject? Body)> Call(System.Text.Json.Nodes.JsonObject body) => real.Call(body);
+        public Task<byte[]> Get(string url) => FailGets ? Task.FromException<byte[]>(new System.Net.Http.HttpRequestException("lost")) : real.Get(url);
         public Task<int> Put(string url, IReadOnlyDictionary<string, string> headers, byte[] data) => real.Put(url, headers, data);
     }
 

@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TormeTec.Core;
-using static TormeTec.App.Window.Ui;
 
 namespace TormeTec.App.Canvas;
 

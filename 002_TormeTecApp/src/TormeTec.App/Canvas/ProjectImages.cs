@@ -151,7 +151,7 @@ internal static class ProjectImages
         var box = trim ? ProjectImageRules.ContentBox(first.Bytes, 256, 256) : null;
         var (left, top, side) = ProjectImageRules.Square(box, picture.Width, picture.Height, 256);
         using var normalized = Draw(picture, 256, new SKRect(left, top, left + side, top + side));
-        var png = Exporter.Png(normalized, redact: false);
+        var png = Exporter.Png(normalized);
         if (png.Length <= 120_000) return png;
         using var rgb = new SKBitmap(new SKImageInfo(256, 256, SKColorType.Rgba8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(rgb))

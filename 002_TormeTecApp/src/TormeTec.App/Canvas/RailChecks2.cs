@@ -47,7 +47,7 @@ internal static class RailChecks2
         var bitmap = new SKBitmap(new SKImageInfo(240, 160, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var sk = new SKCanvas(bitmap)) sk.Clear(new SKColor((byte)(n * 37 % 256), (byte)(n * 91 % 256), 200));
         var shot = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(240, 160), new Rct(0, 0, 240, 160));
-        var markup = new Markup(new[] { shot }, 1, new[] { Item.Arrow(new Pt(20, 20), new Pt(120, 90)) });
+        var markup = new Markup(new[] { shot }, 1, new[] { Item.Arrow(new Pt(20, 20), new Pt(120, 90), 0, 2) });
         return Recents.Save(markup, new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(bitmap, 1) },
             bitmap, null, null, null, null, true)!;
     }
@@ -117,7 +117,7 @@ internal static class RailChecks2
         var source = new ShotSource { App = "Notepad", Bundle = "notepad.exe", Taken = CanvasFile.ToCreated(DateTime.UtcNow) };
         ShotSources.Set(shot.Id, source);
         var controller = new CanvasController(
-            new Markup(new[] { shot }, 1, new[] { Item.Arrow(new Pt(100, 100), new Pt(220, 180)) }),
+            new Markup(new[] { shot }, 1, new[] { Item.Arrow(new Pt(100, 100), new Pt(220, 180), 0, 2) }),
             new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(bitmap, 2) })
         {
             Visible = new Rct(0, 0, 1400, 900), ViewArea = new Rct(0, 0, 1400, 900), ViewZoom = 1

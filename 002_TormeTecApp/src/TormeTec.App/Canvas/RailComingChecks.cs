@@ -74,7 +74,7 @@ internal static class RailComingChecks
         var m = new CanvasController(project, images: file) { Visible = new Rct(0, 0, 1400, 900) };
         var win = new CanvasWindow(m, project.Shots[0].Rect, 1);
         win.Show();
-        win.SaveToHistory(flow: true);
+        win.SaveToHistory(true);
         var first = win.EntryId!;
         Until(() => win.RailForTest.Ids.Count > 0, 3);
 

@@ -91,10 +91,10 @@ static class RailGlideChecks
         var shot = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(240, 160), new Rct(0, 0, 240, 160));
         // Each shot gets its own time, a second apart, so the six names differ.
         var markup = new Markup(new List<Shot> { shot }, 1,
-            new List<Item> { Item.Arrow(new Pt(20, 20), new Pt(120, 90)) });
+            new List<Item> { Item.Arrow(new Pt(20, 20), new Pt(120, 90), 0, 2) });
         string name = Recents.NewId(new DateTime(2026, 11, 27, 12, 0, 0).AddSeconds(n));
         return Recents.Save(markup,
-            new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(pixels, 1) }, pixels, name, isSample: true);
+            new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(pixels, 1) }, pixels, name, announce: false);
     }
 
     static void Until(Func<bool> done, double seconds)

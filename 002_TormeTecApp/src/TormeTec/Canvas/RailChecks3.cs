@@ -58,9 +58,9 @@ internal static partial class RailChecks3
         var tile = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(tile)) canvas.Clear(new SKColor((byte)(n * 37 % 256), (byte)(n * 91 % 256), 200));
         var shot = new Shot(System.Guid.NewGuid(), Pt.Zero, new Sz(width, height), new Rct(0, 0, width, height));
-        var save = new Markup([shot], 1.0, [Item.Arrow(new Pt(20, 20), new Pt(120, 90))]);
+        var save = new Markup([shot], 1.0, [Item.Arrow(new Pt(20, 20), new Pt(120, 90), 0, 2)]);
         var entry = Recents.NewId(new System.DateTime(2026, 11, 20, 10, 0, 0).AddSeconds(n));
-        return Recents.Save(save, new() { [shot.Id] = new ShotImage(tile, 2.0) }, tile, entry);
+        return Recents.Save(save, new Dictionary<System.Guid, ShotImage> { [shot.Id] = new ShotImage(tile, 2.0) }, tile, entry);
     }
 
     static CanvasWindow Window() => new(

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using TormeTec.App.Canvas;
+using Style = System.Windows.Style;
 
 namespace TormeTec.App;
 

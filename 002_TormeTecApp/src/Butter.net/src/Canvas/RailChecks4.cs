@@ -57,9 +57,9 @@ internal static class RailChecks4
         using (var cv = new SKCanvas(png))
             cv.Clear(new SKColor((byte)(n * 53 % 256), 120, (byte)(n * 29 % 256)));
         var shot = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(200, 140), new Rct(0, 0, 200, 140));
-        var markup = new Markup([shot], 1, [Item.Arrow(new Pt(20, 20), new Pt(120, 90))]);
+        var markup = new Markup([shot], 1, [Item.Arrow(new Pt(20, 20), new Pt(120, 90), 0, 2)]);
         return Recents.Save(markup, new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(png, 2) },
-            png, Recents.NewId(new DateTime(2026, 11, 26, 12, 0, 0).AddSeconds(n)), createdUtc: null);
+            png, Recents.NewId(new DateTime(2026, 11, 26, 12, 0, 0).AddSeconds(n)), created: null);
     }
 
     static CanvasWindow Window() => new(new CanvasController(
@@ -132,13 +132,13 @@ internal static class RailChecks4
             window.DropOnTile([a], null, ShelfStore.View.Shots);
             check($"rail4: dropped on All shots, a shot leaves its project: \"{Said}\"",
                 () => !ShelfStore.Filed.ContainsKey(Name(a)) && ShelfStore.Filed.GetValueOrDefault(Name(b)) == project.Id && Said == "Out of its project");
-            ShelfStore.RemoveProject(project.Id, archiveShots: false);
+            ShelfStore.RemoveProject(project.Id, archiving: false);
 
             // "Archive shots" archives them now instead of leaving them in All shots.
             var kept = ShelfStore.AddProject("Archive on delete", null);
             ShelfStore.File([Name(c)], kept.Id);
             var inIt = ShelfStore.ShotNames(kept.Id);
-            ShelfStore.RemoveProject(kept.Id, archiveShots: true);
+            ShelfStore.RemoveProject(kept.Id, archiving: true);
             check($"rail4: deleting a project with Archive Shots archives its shots ({inIt.Count})",
                 () => inIt.SequenceEqual([Name(c)]) && ShelfStore.Archived.Contains(Name(c))
                       && !ShelfStore.Filed.ContainsKey(Name(c)) && ShelfStore.Projects.All(x => x.Id != kept.Id));
@@ -168,7 +168,7 @@ internal static class RailChecks4
                 () => ShelfStore.Archived.Contains(Name(c)));
 
             ShelfStore.File([Name(c)], null);
-            ShelfStore.RemoveProject(banana.Id, archiveShots: false);
+            ShelfStore.RemoveProject(banana.Id, archiving: false);
             ShelfStore.Showing = ShelfStore.View.Shots; ShelfStore.Archive([Name(c)], false);
         }
         finally { window.Close(); }
@@ -207,7 +207,7 @@ internal static class RailChecks4
         Directory.CreateDirectory(Path.Combine(dinaHost.HistoryFolder, hersId));
         var hersMarkup = new Markup([new Shot(hersShot, Pt.Zero, new Sz(200, 140), new Rct(0, 0, 200, 140))], 1, []);
         File.WriteAllText(Path.Combine(dinaHost.HistoryFolder, hersId, "canvas.json"),
-            new CanvasFile(hersMarkup, 1, null, CanvasFile.ToCreated(DateTime.UtcNow)).ToJson());
+            new CanvasFile(hersMarkup, 1, null, CanvasFile.ToCreated(DateTime.UtcNow), null, null).ToJson());
         using (var png = new SKBitmap(200, 140, false))
             File.WriteAllBytes(Path.Combine(dinaHost.HistoryFolder, hersId, "shot-" + Markup.Uuid(hersShot) + ".png"),
                 png.Encode(SKEncodedImageFormat.Png, 100).ToArray());
@@ -319,7 +319,7 @@ internal static class RailChecks4
         var before = Enum.GetValues<HotKeys.Action>().ToDictionary(a => a, Prefs.RecordedShortcut);
         bool finished0 = Prefs.OnboardingFinished;
         int canvases0 = Prefs.CanvasesOpened;
-        bool kept0 = Prefs.Flag("capture.clipboardKeysKept");
+        bool kept0 = Prefs.Flag("capture.clipboardKeysKept", false);
         try
         {
             Prefs.ForgetShortcuts();

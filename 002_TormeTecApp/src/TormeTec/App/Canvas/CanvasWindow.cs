@@ -155,6 +155,7 @@ sealed partial class CanvasWindow : Window, ITalkView
     public bool Copy()
     {
         Copies++;               // counted whatever the outcome
+        Capture.CaptureSession.CopyWasPressed = true;
         // Several picked shots copy as rows.
         if (rail.Picked.Count > 1)
         {

@@ -173,7 +173,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         // button look, Move the filled default with its 0.25 glow.
         var palette = dark ? SettingsWindow.Palette.DarkLook : SettingsWindow.Palette.LightLook;
         var keep = KeepTitle = feedback ? "Keep here" : SiteRoute.KeepTitle(current == null ? null : CurrentName);
-        KeepButton = new Button { Style = (Style)SettingsWindow.ControlLooksFor(palette)[typeof(Button)], Content = new TextBlock { Text = keep, TextTrimming = TextTrimming.CharacterEllipsis },
+        KeepButton = new Button { Style = (System.Windows.Style)SettingsWindow.ControlLooksFor(palette)[typeof(Button)], Content = new TextBlock { Text = keep, TextTrimming = TextTrimming.CharacterEllipsis },
             Height = 36, Padding = new Thickness(20, 0, 20, 0), FontSize = 14 };
         AutomationProperties.SetName(KeepButton, keep);
         AutomationProperties.SetHelpText(KeepButton, "Leaves this screenshot where it is");
@@ -220,7 +220,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         if (feedback)
         {
             var any = new System.Windows.Controls.CheckBox { Margin = new Thickness(0, 14, 0, 0), Foreground = Theme.B(sub),
-                Cursor = System.Windows.Input.Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Left, Style = (Style)SettingsWindow.InputLooksFor(palette)[typeof(System.Windows.Controls.CheckBox)],
+                Cursor = System.Windows.Input.Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Left, Style = (System.Windows.Style)SettingsWindow.InputLooksFor(palette)[typeof(System.Windows.Controls.CheckBox)],
                 Content = new TextBlock { Text = "Don’t ask me again", FontFamily = Theme.Ui, FontSize = 13, Foreground = Theme.B(sub), TextWrapping = TextWrapping.Wrap },
                 ToolTip = "Screenshots of TormeTec™ stay where you take them. Settings, General turns the question back on." };
             QuietBox = any; AutomationProperties.SetName(QuietBox, "Don’t ask me again"); AutomationProperties.SetHelpText(QuietBox, "Screenshots of TormeTec™ stay where you take them. Settings, General turns the question back on.");

@@ -182,7 +182,7 @@ sealed partial class CanvasWindow : Window, ITalkView
         private bool Fade => FadeForTest ?? (SystemParameters.ClientAreaAnimation && Root.IsVisible);
 
         /// <summary>A test reads back the same numbers the screen does.</summary>
-        internal (string Text, double Size, bool One) LineForTest
+        internal (string Text, double Size, bool Fits) LineForTest
         {
             get
             {
@@ -192,7 +192,7 @@ sealed partial class CanvasWindow : Window, ITalkView
                     && shown.Text.TextWrapping == TextWrapping.NoWrap);
             }
         }
-        internal (string? Old, string Now, bool Running) FadeStateForTest
+        internal (string? Entering, string Showing, bool OverOne) FadeStateForTest
             => (other.Panel.Visibility == Visibility.Visible && other.Panel.HasAnimatedProperties
                 ? other.Text.Text : null, shown.Text.Text,
                 Grid.GetRow(other.Panel) == Grid.GetRow(shown.Panel) && other.Panel.Margin == shown.Panel.Margin);

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
+using TormeTec.App.History;
 using TormeTec.Core;
 
 namespace TormeTec.App.Canvas;
@@ -61,7 +62,7 @@ internal sealed partial class CanvasWindow
                     TormeTec.App.Capture.CaptureSession.CopyWasPressedChanged += Ask;
                     Closed += (_, _) => TormeTec.App.Capture.CaptureSession.CopyWasPressedChanged -= Ask;
                     return;
-                    void Ask() { if (TormeTec.App.Capture.CaptureSession.CopyWasPressed) Go(); }
+                    void Ask() { if (TormeTec.App.Capture.CaptureSession.CopyWasPressed) CheckTourStep(); }
                 },
                 () => TormeTec.App.Capture.CaptureSession.CopyWasPressed),
             new TourStep(

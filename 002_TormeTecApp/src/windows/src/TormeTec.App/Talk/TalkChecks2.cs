@@ -114,7 +114,7 @@ internal static class TalkChecks2
             new DevBuildInfo("9f1e2d3", false, "windows", when),
             DevBuildInfo.ParseNewest(log), DevBuildReport.ParseLog(log), when);
         check($"devbuild: on the newest code the card says \"{newest.Title}\" and offers no how-to",
-              () => newest.State == DevBuildInfo.State.Current && newest.HowTo == null);
+              () => newest.State == DevBuildInfo.State.Latest && newest.HowTo == null);
 
         check("devbuild: this build is " + (DevBuild.Info == null
                   ? "a release: no card"
