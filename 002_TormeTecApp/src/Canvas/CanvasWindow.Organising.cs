@@ -465,16 +465,16 @@ internal sealed partial class CanvasWindow
         string? planTip = PlanNoteRules.PlusTip(Planning.Info, Planning.Visible);
         ProjectWizard.Show(this, theme.Dark,
             made => ProjectMade(made, []), start: ProjectWizardModel.Start.Choice,
-            planTip: planTip,
-            onRefreshPlan: planTip is null ? null : () => ProjectLimit.Allows(projectStrip.PlusTile),
-            onJoin: Joined, onJoinLink: OpenSharedProject);
+            createNote: planTip,
+            createBlocked: planTip is null ? null : () => ProjectLimit.Allows(projectStrip.PlusTile),
+            joined: Joined, opened: OpenSharedProject);
     }
 
     /// <summary>Show the join-a-project page directly, with the link filled in when
     /// there is one.</summary>
     public void JoinInWizard(string? link = null) =>
         ProjectWizard.Show(this, theme.Dark, _ => { }, start: ProjectWizardModel.Start.Join,
-            joinLink: link, onJoin: Joined, onJoinLink: OpenSharedProject);
+            link: link, joined: Joined, opened: OpenSharedProject);
 
     internal void NewProjectForTest(IReadOnlyList<string> ids)
     {

@@ -309,7 +309,7 @@ internal static class ProjectWizardChecks
             () => ProjectImages.Stored.ContainsKey(m.Id) && ProjectAddresses.Of(m.Id) == $"https://{Site}");
         check($"wizard: the toast (\"{w.ToastForTest}\")",
             () => w.ToastForTest == "New shots go into Wizard private while it is chosen");
-        ShelfStore.RemoveProject(m.Id, unfile: false);
+        ShelfStore.RemoveProject(m.Id, archiving: false);
         ProjectAddresses.Set(null, m.Id);
     }
 
@@ -467,7 +467,7 @@ internal static class ProjectWizardChecks
         card.Press(Key.Return, shift: false);   // From the name to the URL, empty and skipped;
         card.Press(Key.Return, shift: false);   // to the people page, three invitees in.
         m.SetRows([new("Ann", "ann@x.io"), new("Bo", "bo@x.io"), new("Cy", "cy@x.io")], null);
-        m.MoveTo(ProjectWizardModel.Focus.RowEmail(0), inform: true);
+        m.MoveTo(ProjectWizardModel.Focus.RowEmail(0), ask: true);
 
         // Tab past the email leads to the row's ⊖ before the next row's name, and Return acts on it.
         card.Press(Key.Tab);
@@ -483,7 +483,7 @@ internal static class ProjectWizardChecks
             () => m.Rows.Select(r => r.Name).SequenceEqual(["Bo", "Cy"]) && Buttoned(ProjectWizardModel.Focus.RowName(0)));
 
         // Space on the last row's ⊖ removes it, and the Tab order follows.
-        m.MoveTo(ProjectWizardModel.Focus.RowEmail(1), inform: true);
+        m.MoveTo(ProjectWizardModel.Focus.RowEmail(1), ask: true);
         card.Press(Key.Tab);
         card.Press(Key.Space);
         check($"remove: Space on the last row's ⊖ removes it, and Add another has the keyboard ({string.Join(" ", m.Rows.Select(r => r.Name))}, {At2()})",
@@ -652,7 +652,7 @@ internal static class ProjectWizardChecks
             // At the plan's limit the Create card carries the Pro badge and refuses.
             var blocked = false;
             ProjectWizard.Show(w, false, _ => { }, ProjectWizardModel.Start.Choice,
-                blocked: "3 of 3 projects. Pro has as many as you like.", revealBlocked: () => blocked = true);
+                createNote: "3 of 3 projects. Pro has as many as you like.", createBlocked: () => blocked = true);
             card = ProjectWizard.Showing;
             if (card is not null)
             {
@@ -764,7 +764,7 @@ internal static class ProjectWizardChecks
         finally
         {
             ProjectWizard.Close();
-            if (project is not null) ShelfStore.RemoveProject(project, unfile: false);
+            if (project is not null) ShelfStore.RemoveProject(project, archiving: false);
             if (entryId is not null) Recents.Discard(entryId);
             ShelfStore.Current = priorCurrent;
             ShelfStore.Showing = priorShowing;

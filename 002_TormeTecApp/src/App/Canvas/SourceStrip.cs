@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TormeTec.Core;
-using static TormeTec.App.Window.Ui;
 
 namespace TormeTec.App.Canvas;
 
@@ -264,7 +263,7 @@ internal sealed partial class SourceStrip : Border
             });
             return box;
         }
-        var icon = s.Url is { } url ? Favicons.Icon(url) : null;
+        ImageSource? icon = s.Url is { } url ? Favicons.Icon(url) : null;
         icon ??= AppIcon(s.Bundle);
         if (icon != null)
         {

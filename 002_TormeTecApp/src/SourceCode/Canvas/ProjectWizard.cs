@@ -41,7 +41,7 @@ internal static class ProjectWizard
         }
 
         AppLog.Write($"projects: wizard shown ({start})");
-        var model = new ProjectWizardModel(dark: false, start: start, link: link ?? JoinLinkOnClipboard()) { CreateNote = createNote, Moving = moving };
+        var model = new ProjectWizardModel(forPictures: false, start: start, link: link ?? JoinLinkOnClipboard()) { CreateNote = createNote, Moving = moving };
         if (createBlocked is not null)
             model.CreateBlocked = () => { Close(); createBlocked(); };
         model.JoinedProject += id => { Close(); joined?.Invoke(id); };

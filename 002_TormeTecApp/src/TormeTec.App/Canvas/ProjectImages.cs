@@ -62,7 +62,7 @@ internal static class ProjectImages
     public static BitmapSource? Image(string id)
     {
         if (Sharing.IsShared(id) && ProjectImageRules.ShownFor(Sharing.Store?.ProjectById(id)?.Icon,
-                Stored.ContainsKey(id)) != ProjectImageRules.Shown.None)
+                Stored.ContainsKey(id)) == ProjectImageRules.Shown.Server)
             return SharedIcons.Image(id);
         if (!Stored.TryGetValue(id, out var encoded)) { decoded.Remove(id); return null; }
         if (decoded.TryGetValue(id, out var hit) && hit.Encoded == encoded) return hit.Source;
@@ -151,7 +151,7 @@ internal static class ProjectImages
         var box = trim ? ProjectImageRules.ContentBox(first.Bytes, 256, 256) : null;
         var (left, top, side) = ProjectImageRules.Square(box, picture.Width, picture.Height, 256);
         using var normalized = Draw(picture, 256, new SKRect(left, top, left + side, top + side));
-        var png = Exporter.Png(normalized, redact: false);
+        var png = Exporter.Png(normalized, fast: false);
         if (png.Length <= 120_000) return png;
         using var rgb = new SKBitmap(new SKImageInfo(256, 256, SKColorType.Rgba8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(rgb))

@@ -1,14 +1,18 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
 using SkiaSharp;
 using TormeTec.App.History;
 using TormeTec.App.Projects.Shared;
 using TormeTec.Core;
 using Image = System.Windows.Controls.Image;
+using Path = System.Windows.Shapes.Path;
 
 namespace TormeTec.App.Canvas;
 
@@ -16,13 +20,16 @@ namespace TormeTec.App.Canvas;
 /// The column of project tiles beside the rail: + to make or join one, All shots, each project in
 /// the order the user dragged them into, TormeTec Feedback while it is shown, the Archive and the
 /// Trash. A click shows that shelf on the rail, shots dragged from the rail drop onto a tile, and
-/// the strip folds to tiles or opens out to show each one's name and count.
+/// the strip folds to tiles or opens out to show each one's name, its people and its count.
 /// </summary>
-internal sealed class ProjectStrip : DockPanel
+internal sealed partial class ProjectStrip : DockPanel
 {
     public const double ClosedWidth = 92, OpenWidth = 272;
-    const double Tile = 52, Step = 64;
+    const double Tile = 52, Step = 69;
     const string ExpandedKey = "rail.stripExpanded", FeedbackHiddenKey = "rail.feedbackHidden";
+
+    /// <summary>The key the picker gives its All shots row.</summary>
+    public const string AllKey = "*all";
 
     readonly StackPanel column = new() { Margin = new Thickness(0, 4, 0, 12) };
     readonly ScrollViewer scroll;
@@ -30,7 +37,9 @@ internal sealed class ProjectStrip : DockPanel
     readonly Border accountSlot = new();
     readonly List<FrameworkElement> tiles = [];
     readonly Dictionary<string, FrameworkElement> byId = new(StringComparer.Ordinal);
+    readonly Dictionary<string, TileParts> parts = new(StringComparer.Ordinal);
     readonly Action<string>? picking;     // a picker answers with the project picked instead of showing it
+    Action? cancelling;                   // and Esc or its cancel says no project
     Dictionary<string, int> counts = new();
     int archivedCount, trashCount;
     Theme theme = Theme.Current;
@@ -42,6 +51,7 @@ internal sealed class ProjectStrip : DockPanel
     public event Action? Add;
     public event Action<IReadOnlyList<string>>? DroppedOnPlus;
     public event Action<string>? RenameAsked;
+    /// <summary>A project's people, or its Share card, were asked for.</summary>
     public event Action<string>? ShareAsked;
     public event Action<string>? CopyLinkAsked;
     public event Action? EmptyTrash;
@@ -50,12 +60,18 @@ internal sealed class ProjectStrip : DockPanel
     public event Action? ExpandedChanged;
     /// <summary>Shots dropped on a tile: their ids, the project and the shelf it stands for.</summary>
     public event Action<IReadOnlyList<string>, string, ShelfStore.View>? Dropped;
-    /// <summary>In a picker, the pick moved to another project.</summary>
+    /// <summary>In a picker, the pick moved to another row: its project, or null for All shots.</summary>
     public event Action<string>? PickMoved;
     /// <summary>TormeTec Feedback was shown or hidden.</summary>
     public static event Action? FeedbackShownChanged;
 
     public bool Expanded { get; private set; }
+
+    /// <summary>The look the strip is drawn in.</summary>
+    public Theme Look => theme;
+
+    /// <summary>The counts the tiles show now, by project id (<c>*all</c> for All shots).</summary>
+    public IReadOnlyDictionary<string, int> CountsNow => counts;
 
     public ProjectStrip() : this(null) { }
 
@@ -80,16 +96,33 @@ internal sealed class ProjectStrip : DockPanel
         Children.Add(scroll);
         ProjectImages.Changed += Redrawn;
         ShelfStore.Changed += Redraw;
-        Unloaded += (_, _) => { ProjectImages.Changed -= Redrawn; ShelfStore.Changed -= Redraw; };
+        MemberPhotos.Arrived += FacesLater;
+        Sharing.Live.PresenceChanged += FacesLater;
+        Unloaded += (_, _) => Unhook();
         Loaded += (_, _) =>
         {
-            ProjectImages.Changed -= Redrawn; ProjectImages.Changed += Redrawn;
-            ShelfStore.Changed -= Redraw; ShelfStore.Changed += Redraw;
+            Unhook();
+            ProjectImages.Changed += Redrawn;
+            ShelfStore.Changed += Redraw;
+            MemberPhotos.Arrived += FacesLater;
+            Sharing.Live.PresenceChanged += FacesLater;
         };
         Redraw();
     }
 
+    void Unhook()
+    {
+        ProjectImages.Changed -= Redrawn;
+        ShelfStore.Changed -= Redraw;
+        MemberPhotos.Arrived -= FacesLater;
+        Sharing.Live.PresenceChanged -= FacesLater;
+    }
+
     void Redrawn(string _) => Dispatcher.BeginInvoke(Redraw);
+
+    /// <summary>Who is online changed, or a face's photo came: the faces follow on the window's
+    /// own thread, the tiles left as they are.</summary>
+    void FacesLater() => Dispatcher.BeginInvoke(RefreshFaces);
 
     // ---- The order, the feedback tile, the faces: shared with the rest of the app ----
 
@@ -170,7 +203,11 @@ internal sealed class ProjectStrip : DockPanel
 
     static Color Argb(uint c) => Color.FromArgb((byte)(c >> 24 == 0 ? 255 : c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c);
 
-    /// <summary>Dress a square as a project's face: its picture, or its initials on its colour.</summary>
+    /// <summary>How much of the square a project's letters may take, across and down.</summary>
+    const double LettersShare = 0.85;
+
+    /// <summary>Dress a square as a project's face: its picture, or its initials on its colour,
+    /// shrunk to fit the square whatever letters they are.</summary>
     public static void Face(Border square, string id, string name, ImageSource? image, double corner)
     {
         square.CornerRadius = new CornerRadius(corner);
@@ -182,12 +219,17 @@ internal sealed class ProjectStrip : DockPanel
             return;
         }
         var (panel, glyph) = Shelves.Colors(id);
+        var side = double.IsNaN(square.Width) ? Tile : square.Width;
         square.Background = Theme.B(Argb(panel));
-        square.Child = new TextBlock
+        square.Child = new Viewbox
         {
-            Text = Shelves.Initials(name), FontFamily = Theme.Ui, FontWeight = FontWeights.SemiBold,
-            FontSize = Math.Max(9, (double.IsNaN(square.Width) ? 52 : square.Width) * 0.38),
-            Foreground = Theme.B(Argb(glyph)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            StretchDirection = StretchDirection.DownOnly, MaxWidth = side * LettersShare, MaxHeight = side * LettersShare,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            Child = new TextBlock
+            {
+                Tag = "letters", Text = Shelves.Initials(name), FontFamily = Theme.Ui, FontWeight = FontWeights.SemiBold,
+                FontSize = Math.Max(9, side * 0.38), Foreground = Theme.B(Argb(glyph)),
+            },
         };
     }
 
@@ -200,21 +242,57 @@ internal sealed class ProjectStrip : DockPanel
         AutomationProperties.SetName(square, "TormeTec Feedback");
     }
 
-    /// <summary>A strip used as a list to pick a project from: one row per project, picked with a click.</summary>
+    /// <summary>A glyph drawn heavier than the font draws it, the Mac's weight: its outline filled
+    /// and stroked in one ink. The glyph's own text stays underneath, unseen, and the ink follows
+    /// its colour, so whatever colours the text colours the drawing.</summary>
+    static Grid HeavyGlyph(string glyph, Color ink, double size)
+    {
+        var words = new TextBlock
+        {
+            Text = glyph, FontFamily = Theme.Icons, FontSize = size, Foreground = Theme.B(ink), Opacity = 0,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+        };
+        var typeface = new Typeface(Theme.Icons, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+        var shape = new FormattedText(glyph, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, size, Brushes.Black, 1.0)
+            .BuildGeometry(new Point(0, 0));
+        var path = new Path
+        {
+            Data = shape, StrokeThickness = 0.7, StrokeLineJoin = PenLineJoin.Round,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            Stretch = Stretch.None, IsHitTestVisible = false,
+        };
+        path.SetBinding(Shape.FillProperty, new Binding(nameof(TextBlock.Foreground)) { Source = words });
+        path.SetBinding(Shape.StrokeProperty, new Binding(nameof(TextBlock.Foreground)) { Source = words });
+        return new Grid { Children = { words, path } };
+    }
+
+    /// <summary>The ink of a strip glyph nobody is pointing at: the Mac's secondary label.</summary>
+    static Color Quiet(Theme t) => t.Dark ? Color.FromArgb(140, 255, 255, 255) : Color.FromArgb(127, 0, 0, 0);
+
+    /// <summary>A strip used as a list to pick a project from: All shots, then one row per
+    /// project, picked with a click, or with the arrows and Return.</summary>
     public static ProjectStrip MakePicker(Theme look, IReadOnlyDictionary<string, int> counts, double width,
         Action<string> pick, Action cancel)
     {
         var strip = new ProjectStrip(pick) { Width = width };
+        strip.cancelling = cancel;
         strip.counts = counts.ToDictionary(p => p.Key, p => p.Value);
         strip.theme = look;
         strip.Expanded = true;
-        strip.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { cancel(); e.Handled = true; } };
+        KeyboardNavigation.SetTabNavigation(strip, KeyboardNavigationMode.Once);
+        KeyboardNavigation.SetDirectionalNavigation(strip, KeyboardNavigationMode.None);
+        strip.PreviewKeyDown += (_, e) =>
+        {
+            if (Keyboard.Modifiers != ModifierKeys.None) return;
+            if (e.Key is Key.Up or Key.Down or Key.Home or Key.End or Key.Enter or Key.Escape)
+            {
+                strip.PickKey(e.Key);
+                e.Handled = true;
+            }
+        };
         strip.Redraw();
         return strip;
     }
-
-    /// <summary>In a picker: answer with the row picked.</summary>
-    public void PickPicked() { if (picked?.Tag is string id) picking?.Invoke(id); }
 
     /// <summary>The count circle of a tile.</summary>
     public static TextBlock? CountOfForTest(FrameworkElement tile) => Find<TextBlock>(tile, "count");
@@ -281,9 +359,15 @@ internal sealed class ProjectStrip : DockPanel
     /// <summary>Take the tiles' counts afresh: each project's, the Archive's and the Trash's.</summary>
     public void Refresh(Dictionary<string, int> counts, int archived, int trash)
     {
-        this.counts = counts;
         archivedCount = archived;
         trashCount = trash;
+        Refresh(counts);
+    }
+
+    /// <summary>Take the projects' counts afresh, the Archive's and the Trash's as they were.</summary>
+    public void Refresh(Dictionary<string, int> counts)
+    {
+        this.counts = counts;
         Redraw();
     }
 
@@ -296,9 +380,13 @@ internal sealed class ProjectStrip : DockPanel
     /// <summary>Build every tile again from the shelves, the shared projects and the counts.</summary>
     public void Redraw()
     {
+        var pickedKey = (picked?.Tag as string) ?? "";
         tiles.Clear();
         byId.Clear();
+        parts.Clear();
         column.Children.Clear();
+        picked = null;
+        if (picking is null) Background = Theme.B(RailLook.Window(theme));
         toggle.Width = Expanded ? 50 : 36;
         toggle.Content = new StackPanel
         {
@@ -308,20 +396,24 @@ internal sealed class ProjectStrip : DockPanel
         var current = ShelfStore.Current;
         var view = ShelfStore.Showing;
         if (picking is null)
-        {
             PlusTile = MakeTile("+", "New project", null, ProjectStripDrop.Tile.Plus, null, false);
-            MakeTile("All", "All shots", counts.GetValueOrDefault("*all"), ProjectStripDrop.Tile.All, ProjectStripCount.Row.All,
-                current is null && view == ShelfStore.View.Shots);
-        }
+        MakeTile("All", "All shots", counts.GetValueOrDefault(AllKey), ProjectStripDrop.Tile.All, ProjectStripCount.Row.All,
+            picking is null && current is null && view == ShelfStore.View.Shots);
         foreach (var p in OrderedProjects())
         {
             var shared = Sharing.Store?.ProjectById(p.Id);
             MakeTile(p.Id, p.Name, counts.GetValueOrDefault(p.Id), ProjectStripDrop.Tile.Project, ProjectStripCount.Row.Project,
-                current == p.Id && view == ShelfStore.View.Shots, shared?.Members.Count);
+                picking is null && current == p.Id && view == ShelfStore.View.Shots,
+                shared is not null && Sharing.IsShared(p.Id) ? shared.Members.Count : null);
         }
-        if (picking is not null) return;
+        if (picking is not null)
+        {
+            var again = tiles.FirstOrDefault(t => t.Tag as string == pickedKey) ?? tiles.FirstOrDefault();
+            if (again is not null) SetPicked(again, tell: false);
+            return;
+        }
         if (FeedbackShown && FeedbackId is { } feedback)
-            FeedbackTileForTest = MakeTile(feedback, "TormeTec Feedback", counts.GetValueOrDefault(feedback), ProjectStripDrop.Tile.Project,
+            FeedbackTileForTest = MakeTile(feedback, FeedbackWords.Title, counts.GetValueOrDefault(feedback), ProjectStripDrop.Tile.Project,
                 ProjectStripCount.Row.Feedback, current == feedback && view == ShelfStore.View.Shots);
         else FeedbackTileForTest = null;
         MakeTile("Archive", "Archive", archivedCount, ProjectStripDrop.Tile.Archive, ProjectStripCount.Row.Archive, view == ShelfStore.View.Archive);
@@ -338,21 +430,59 @@ internal sealed class ProjectStrip : DockPanel
 
     /// <summary>The projects on the strip, by id, top to bottom.</summary>
     public List<string> ProjectIdsShown =>
-        tiles.Select(t => (string)t.Tag).Where(id => id is not ("+" or "All" or "Archive" or "Trash") && id != FeedbackId).ToList();
+        tiles.Select(t => (string)t.Tag).Where(id => id is not ("+" or "All" or AllKey or "Archive" or "Trash") && id != FeedbackId).ToList();
 
     /// <summary>What each tile reads as on the folded strip, top to bottom: +, All, each project's
-    /// letters, Archive and Trash.</summary>
+    /// letters, Feedback, Archive and Trash.</summary>
     public List<string> TileNames =>
         tiles.Select(t => (string)t.Tag switch
         {
             "+" or "All" or "Archive" or "Trash" => (string)t.Tag,
+            AllKey => "All",
+            var id when parts.GetValueOrDefault(id)?.Row == ProjectStripCount.Row.Feedback => "Feedback",
             var id => Shelves.Initials(Rail.ProjectName(id)),
         }).ToList();
+
+    /// <summary>Whether TormeTec Feedback's tile sits right above the Archive's.</summary>
+    public bool FeedbackPinnedAboveArchive =>
+        FeedbackTileForTest is { } feedback && TileOf("Archive") is { } archive
+        && tiles.IndexOf(feedback) >= 0 && tiles.IndexOf(feedback) == tiles.IndexOf(archive) - 1;
 
     /// <summary>What the All tile's circle says.</summary>
     public string? AllBadge => TileOf("All") is { } all ? CountOfForTest(all)?.Text : null;
 
+    /// <summary>What a tile's count says, on its circle when folded or beside its name when open.</summary>
+    public string? BadgeOf(string id) => TileOf(id) is { } tile ? CountOfForTest(tile)?.Text : null;
+
+    /// <summary>The red number on a tile: the shared project's new shots and unread comments, or
+    /// null when it has none.</summary>
+    public string? NewOf(string id) => parts.GetValueOrDefault(id)?.Fresh is { Visibility: Visibility.Visible, Child: TextBlock words }
+        ? words.Text : null;
+
+    /// <summary>The red number on TormeTec Feedback's tile, or null.</summary>
+    public string? FeedbackBadgeForTest => FeedbackId is { } id && FeedbackTileForTest is not null ? NewOf(id) : null;
+
+    /// <summary>Whether a project's tile shows its picture rather than its letters.</summary>
+    public bool ShowsPicture(string id) => parts.GetValueOrDefault(id)?.Face.Background is ImageBrush;
+
+    /// <summary>A project's letters as drawn, and the square they sit in: the letters fit inside
+    /// whatever they are. Null for a tile that shows no letters.</summary>
+    public (Size Letters, Size Tile)? LettersOf(string id)
+    {
+        if (parts.GetValueOrDefault(id)?.Face is not { Child: Viewbox { Child: TextBlock letters } } face) return null;
+        var side = double.IsNaN(face.Width) ? Tile : face.Width;
+        letters.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        var natural = letters.DesiredSize;
+        if (natural.Width <= 0 || natural.Height <= 0) return null;
+        var scale = Math.Min(1, Math.Min(side * LettersShare / natural.Width, side * LettersShare / natural.Height));
+        return (new Size(natural.Width * scale, natural.Height * scale), new Size(side, side));
+    }
+
     public string? TipForTest(string name) => TileOf(name)?.ToolTip as string;
+
+    /// <summary>A project tile's tip, as it reads: its whole name, and its shots under it.</summary>
+    public (string Title, string Detail)? TipOf(string id) =>
+        TileOf(id)?.ToolTip is ToolTip { Content: TileTip tip } ? (tip.Title, tip.Detail) : null;
 
     /// <summary>The rows as they read: each one's name, its count and how many lines the name takes.</summary>
     public List<(string Name, string? Count, int Lines)> RowNamesForTest() =>
@@ -360,25 +490,69 @@ internal sealed class ProjectStrip : DockPanel
             ? (name.Text, CountOfForTest(t)?.Text, name.ActualHeight > 0 ? Math.Max(1, (int)Math.Round(name.ActualHeight / (name.FontSize * 1.33))) : 1)
             : ("", CountOfForTest(t)?.Text, 0)).Where(r => r.Item1.Length > 0).ToList();
 
-    public List<string> MenuOf(string id) =>
-        TileOf(id)?.ContextMenu?.Items.OfType<MenuItem>().Select(i => i.Header as string ?? "").ToList() ?? [];
+    /// <summary>Where an open row's name and its count are on the strip; empty where it has none.</summary>
+    public (Rect Name, Rect Count) RowBoxesForTest(string id)
+    {
+        if (TileOf(id) is not { } tile) return (Rect.Empty, Rect.Empty);
+        return (Box(Find<TextBlock>(tile, "name")), Box(CountOfForTest(tile)));
+    }
 
-    public List<string> FeedbackMenuForTest => FeedbackId is { } id ? MenuOf(id) : [];
+    Rect Box(FrameworkElement? e) =>
+        e is null || e.ActualWidth <= 0 || !IsAncestorOf(e) ? Rect.Empty
+            : new Rect(e.TranslatePoint(new Point(0, 0), this), new Size(e.ActualWidth, e.ActualHeight));
 
     /// <summary>Show the shelf a tile stands for, as a click on it would.</summary>
     public void ShowForTest(ShelfStore.View view) =>
         Pick(view == ShelfStore.View.Shots ? null : view.ToString(), view);
 
+    /// <summary>A click on the row of a project, away from its faces: it picks the project.</summary>
+    public void ClickRowForTest(string id)
+    {
+        if (parts.GetValueOrDefault(id) is not { } tile) return;
+        UIElement at = tile.Name ?? (UIElement)tile.Face;
+        at.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left)
+            { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
+    }
+
+    /// <summary>What a tile is made of, kept so its faces, dot and red number can change in place.</summary>
+    sealed class TileParts
+    {
+        public required string Id;
+        public required ProjectStripDrop.Tile Kind;
+        public ProjectStripCount.Row? Row;
+        public required Border Tile;
+        public required Border Face;
+        public required Grid Square;
+        public TextBlock? Name;
+        public NameLine? Line;
+        public Border? Fresh;
+        public Ellipse? Dot;
+        public Grid? Glyph;
+        /// <summary>The faces drawn on the open row: the element, what it says and its tip.</summary>
+        public List<(FrameworkElement Part, string Label, bool Online, string Txt, string Tip)> Faces = [];
+    }
+
     FrameworkElement MakeTile(string id, string name, int? count, ProjectStripDrop.Tile kind, ProjectStripCount.Row? row, bool on, int? people = null)
     {
         var face = new Border { Width = Tile, Height = Tile };
+        Grid? glyph = null;
         switch (kind)
         {
             case ProjectStripDrop.Tile.Plus:
                 face.CornerRadius = new CornerRadius(Tile / 3.75);
-                face.BorderBrush = Theme.B(theme.Hairline);
-                face.BorderThickness = new Thickness(1);
-                face.Child = Sidebar.Glyph("\uE710", theme.Label, 18);
+                glyph = HeavyGlyph("\uE710", Quiet(theme), 18);
+                face.Child = new Grid
+                {
+                    Children =
+                    {
+                        new Rectangle
+                        {
+                            RadiusX = Tile / 3.75, RadiusY = Tile / 3.75, StrokeThickness = 1.2, StrokeDashArray = [3, 2.5],
+                            Stroke = Theme.B(Quiet(theme)), IsHitTestVisible = false,
+                        },
+                        glyph,
+                    },
+                };
                 break;
             case ProjectStripDrop.Tile.All:
                 face.CornerRadius = new CornerRadius(Tile / 3.75);
@@ -388,87 +562,114 @@ internal sealed class ProjectStrip : DockPanel
             case ProjectStripDrop.Tile.Archive:
                 face.CornerRadius = new CornerRadius(Tile / 3.75);
                 face.Background = Theme.B(theme.Row);
-                face.Child = Sidebar.Glyph("\uE7B8", theme.Label, 20);
+                face.Child = glyph = HeavyGlyph("\uE7B8", Quiet(theme), 20);
                 break;
             case ProjectStripDrop.Tile.Trash:
                 face.CornerRadius = new CornerRadius(Tile / 3.75);
                 face.Background = Theme.B(theme.Row);
-                face.Child = Sidebar.Glyph("\uE74D", theme.Label, 20);
+                face.Child = glyph = HeavyGlyph("\uE74D", Quiet(theme), 20);
                 break;
             default:
                 if (row == ProjectStripCount.Row.Feedback) FeedbackFace(face, theme.Dark);
                 else Face(face, id, name, ProjectImages.Image(id), Tile / 3.75);
                 break;
         }
-        var grid = new Grid { Width = Tile, Height = Tile };
-        grid.Children.Add(face);
+        var square = new Grid { Width = Tile, Height = Tile };
+        square.Children.Add(face);
         var text = ProjectStripCount.Text(count ?? 0, row);
-        var circle = new Border
-        {
-            MinWidth = 20, Height = 20, CornerRadius = new CornerRadius(10), Padding = new Thickness(5, 0, 5, 0),
-            Background = Theme.B(theme.Dark ? Color.FromRgb(0x3A, 0x3A, 0x3D) : Colors.White),
-            BorderBrush = Theme.B(theme.Hairline), BorderThickness = new Thickness(0.5),
-            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, -6, -6, 0),
-            Visibility = text is null || Expanded ? Visibility.Collapsed : Visibility.Visible,
-        };
-        var countText = new TextBlock { Tag = "count", Text = text ?? "", FontFamily = Theme.Ui, FontSize = 11, Foreground = Theme.B(theme.Label),
-            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        var row_ = new DockPanel { LastChildFill = true };
-        var tileBody = new Border { Child = grid, Margin = new Thickness(0) };
-        DockPanel.SetDock(tileBody, Dock.Left);
-        row_.Children.Add(tileBody);
-        if (Expanded)
-        {
-            var side = new TextBlock { Text = text ?? "", FontFamily = Theme.Ui, FontSize = 12, Foreground = Theme.B(theme.Secondary),
-                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0), Tag = "count" };
-            DockPanel.SetDock(side, Dock.Right);
-            row_.Children.Add(side);
-            row_.Children.Add(new TextBlock { Tag = "name", Text = name, FontFamily = Theme.Ui, FontSize = 13, Foreground = Theme.B(theme.Label),
-                TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
-        }
-        else
-        {
-            circle.Child = countText;
-            grid.Children.Add(circle);
-        }
         var tile = new Border
         {
-            Tag = id, Child = row_, Padding = new Thickness(6), Margin = new Thickness(14, 0, 14, Step - Tile - 12),
-            CornerRadius = new CornerRadius(SidebarLook.CardCorner), Cursor = Cursors.Hand, Focusable = true,
+            Tag = picking is not null && kind == ProjectStripDrop.Tile.All ? AllKey : id,
+            Padding = new Thickness(6), Margin = new Thickness(14, 0, 14, Step - Tile - 12),
+            CornerRadius = new CornerRadius(SidebarLook.CardCorner), Cursor = Cursors.Hand,
             Background = on ? Theme.B(theme.RowHot) : Brushes.Transparent,
             AllowDrop = picking is null,
         };
-        AutomationProperties.SetName(tile, kind == ProjectStripDrop.Tile.Plus ? name : ProjectStripCount.Spoken(name, count ?? 0, people));
-        tile.ToolTip = kind switch
+        var tileParts = new TileParts { Id = id, Kind = kind, Row = row, Tile = tile, Face = face, Square = square, Glyph = glyph };
+        if (Expanded)
         {
-            ProjectStripDrop.Tile.Plus => "New project: drop shots here to start one with them",
-            ProjectStripDrop.Tile.Trash => "Drag shots here, or press Ctrl+Delete. They wait here " + TrashList.Days + " days.",
-            ProjectStripDrop.Tile.Archive => "Drag shots here to keep them out of the way",
-            _ => name,
-        };
+            // The open row: the square, its name with the project's people, the count at the end.
+            var line = new DockPanel { LastChildFill = true };
+            DockPanel.SetDock(square, Dock.Left);
+            line.Children.Add(square);
+            if (text is not null)
+            {
+                var side = new TextBlock { Tag = "count", Text = text, FontFamily = Theme.Ui, FontSize = 12, Foreground = Theme.B(theme.Secondary),
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) };
+                DockPanel.SetDock(side, Dock.Right);
+                line.Children.Add(side);
+            }
+            var nameText = new TextBlock { Tag = "name", Text = name, FontFamily = Theme.Ui, FontSize = 13, Foreground = Theme.B(theme.Label),
+                TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.None };
+            var nameLine = new NameLine(nameText) { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            line.Children.Add(nameLine);
+            tileParts.Name = nameText;
+            tileParts.Line = nameLine;
+            tile.Child = line;
+        }
+        else
+        {
+            if (text is not null)
+                square.Children.Add(new Border
+                {
+                    MinWidth = 16, Height = 16, CornerRadius = new CornerRadius(8), Padding = new Thickness(4, 0, 4, 0),
+                    Background = Theme.B(RailLook.Pill(theme)), BorderBrush = Theme.B(RailLook.PillEdge(theme)), BorderThickness = new Thickness(0.5),
+                    HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, -5, -6, 0),
+                    Child = new TextBlock { Tag = "count", Text = text, FontFamily = Theme.Ui, FontSize = 10, Foreground = Theme.B(theme.Label),
+                        HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+                });
+            tile.Child = square;
+        }
+        if (kind == ProjectStripDrop.Tile.Project)
+        {
+            // The red number: what is new in a shared project, or sent to the feedback team.
+            tileParts.Fresh = new Border
+            {
+                Tag = "new", MinWidth = 18, Height = 18, CornerRadius = new CornerRadius(9), Padding = new Thickness(5, 0, 5, 0),
+                Background = Theme.B(Color.FromRgb(0xFF, 0x3B, 0x30)), BorderBrush = Theme.B(RailLook.Window(theme)), BorderThickness = new Thickness(1.5),
+                HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(-6, -6, 0, 0),
+                Visibility = Visibility.Collapsed, IsHitTestVisible = false,
+                Child = new TextBlock { FontFamily = Theme.Ui, FontSize = 10.5, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White,
+                    HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+            };
+            square.Children.Add(tileParts.Fresh);
+            tileParts.Dot = new Ellipse
+            {
+                Tag = "online", Width = 12, Height = 12, Fill = Theme.B(theme.Done), Stroke = Theme.B(RailLook.Window(theme)), StrokeThickness = 2,
+                HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, -3, -3),
+                Visibility = Visibility.Collapsed, IsHitTestVisible = false,
+            };
+            square.Children.Add(tileParts.Dot);
+        }
+        var spoken = picking is not null && kind == ProjectStripDrop.Tile.All ? "All shots, no project"
+            : kind == ProjectStripDrop.Tile.Plus ? name : ProjectStripCount.Spoken(name, count ?? 0, people);
+        AutomationProperties.SetName(tile, spoken);
+        if (picking is null)
+            tile.ToolTip = kind switch
+            {
+                ProjectStripDrop.Tile.Plus => "New project: drop shots here to start one with them",
+                ProjectStripDrop.Tile.Trash => "Drag shots here, or press Ctrl+Delete. They wait here " + TrashList.Days + " days.",
+                ProjectStripDrop.Tile.Archive => "Drag shots here to keep them out of the way",
+                ProjectStripDrop.Tile.All => name,
+                _ when row == ProjectStripCount.Row.Feedback => TileTip.Make(name, FeedbackWords.Tip(Sharing.Store?.IsFeedbackTeam ?? false)),
+                _ => TileTip.Make(name, ProjectImageRules.ShotCount(count ?? 0)),
+            };
         var view = kind switch
         {
             ProjectStripDrop.Tile.Archive => ShelfStore.View.Archive,
             ProjectStripDrop.Tile.Trash => ShelfStore.View.Trash,
             _ => ShelfStore.View.Shots,
         };
-        tile.MouseLeftButtonUp += (_, e) =>
+        void Activate()
         {
-            e.Handled = true;
-            if (picking is not null) { SetPicked(tile); return; }
+            if (picking is not null) { SetPicked(tile); picking(kind == ProjectStripDrop.Tile.All ? null! : id); return; }
             if (kind == ProjectStripDrop.Tile.Plus) { Add?.Invoke(); return; }
             Pick(kind is ProjectStripDrop.Tile.Project ? id : null, view);
-        };
-        tile.KeyDown += (_, e) =>
-        {
-            if (e.Key is not (Key.Enter or Key.Space)) return;
-            e.Handled = true;
-            if (picking is not null) { picking(id); return; }
-            if (kind == ProjectStripDrop.Tile.Plus) Add?.Invoke();
-            else Pick(kind is ProjectStripDrop.Tile.Project ? id : null, view);
-        };
-        if (picking is not null && kind == ProjectStripDrop.Tile.Project)
-            tile.MouseLeftButtonUp += (_, e) => { if (e.ClickCount >= 2) picking(id); };
+        }
+        KeyboardReach.Press(tile, Activate, spoken, SidebarLook.CardCorner);
+        tile.MouseLeftButtonUp += (_, e) => { e.Handled = true; Activate(); };
+        tile.MouseEnter += (_, _) => Hover(tileParts, true, on);
+        tile.MouseLeave += (_, _) => Hover(tileParts, false, on);
         if (picking is null)
         {
             tile.DragOver += (_, e) =>
@@ -498,38 +699,23 @@ internal sealed class ProjectStrip : DockPanel
         }
         column.Children.Add(tile);
         tiles.Add(tile);
-        byId[id] = tile;
+        byId[(string)tile.Tag] = tile;
+        parts[(string)tile.Tag] = tileParts;
+        if (kind == ProjectStripDrop.Tile.Project)
+        {
+            DressFresh(tileParts);
+            DressPeople(tileParts);
+        }
         return tile;
     }
 
-    ContextMenu? MenuFor(string id, ProjectStripDrop.Tile kind, ProjectStripCount.Row? row)
+    /// <summary>The pointer over a tile: its plate lights and its glyph takes the full ink.</summary>
+    void Hover(TileParts tile, bool over, bool on)
     {
-        var menu = new ContextMenu();
-        void Item(string title, Action act) { var m = Sidebar.Item(title, menu); m.Click += (_, _) => act(); }
-        switch (kind)
-        {
-            case ProjectStripDrop.Tile.Trash:
-                Item("Empty Trash…", () => EmptyTrash?.Invoke());
-                break;
-            case ProjectStripDrop.Tile.Project when row == ProjectStripCount.Row.Feedback:
-                Item("Hide TormeTec Feedback", () => HideFeedbackAsked?.Invoke());
-                break;
-            case ProjectStripDrop.Tile.Project:
-                var shared = Sharing.IsShared(id);
-                if (!shared) Item("Rename…", () => RenameAsked?.Invoke(id));
-                if (Sharing.On) Item("Share Project…", () => ShareAsked?.Invoke(id));
-                if (shared) Item("Copy Invite Link", () => CopyLinkAsked?.Invoke(id));
-                Item("Move to Top", () => { PutFirst(id); Redraw(); });
-                if (!shared)
-                {
-                    Item("Archive Project", () => { ShelfStore.RemoveProject(id, archiving: true); Show?.Invoke(); });
-                    Item("Remove Project", () => { ShelfStore.RemoveProject(id); Show?.Invoke(); });
-                }
-                break;
-            default:
-                return null;
-        }
-        return menu;
+        if (tile.Tile != picked && !on)
+            tile.Tile.Background = over ? Theme.B(theme.Row) : Brushes.Transparent;
+        if (tile.Glyph?.Children.OfType<TextBlock>().FirstOrDefault() is { } words)
+            words.Foreground = Theme.B(over ? theme.Label : Quiet(theme));
     }
 
     /// <summary>Show the shelf a tile stands for: a project's shots, All, the Archive or the Trash.</summary>
@@ -541,14 +727,6 @@ internal sealed class ProjectStrip : DockPanel
         if (project is not null) Sharing.Store?.MarkSeen(project);
         Redraw();
         Show?.Invoke();
-    }
-
-    void SetPicked(FrameworkElement tile)
-    {
-        if (picked is Border old) old.Background = Brushes.Transparent;
-        picked = tile;
-        if (tile is Border b) b.Background = Theme.B(theme.RowHot);
-        if (tile.Tag is string id) PickMoved?.Invoke(id);
     }
 
     // ---- Dragging over and reordering ----

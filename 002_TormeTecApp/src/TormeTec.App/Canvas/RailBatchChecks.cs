@@ -114,8 +114,8 @@ internal static class RailBatchChecks
         Check($"projects dash: the Archive and Trash rows show nothing when empty, not a dash ({archiveCount ?? "none"}, {trashCount ?? "none"})",
             () => archiveCount == null && trashCount == null);
         Check("projects dash: All shots with none would show it too, and \"+\" never (Core ProjectStripCount)",
-            () => ProjectStripCount.Text(0, ProjectStripCount.Row.AllShots) == "–"
-                && ProjectStripCount.Text(0, ProjectStripCount.Row.New) == null);
+            () => ProjectStripCount.Text(0, ProjectStripCount.Row.All) == "–"
+                && ProjectStripCount.Text(0, ProjectStripCount.Row.Add) == null);
         TextBlock? dashTile = strip.TileOf(none.Id) is { } dashFe ? ProjectStrip.CountOfForTest(dashFe) : null;
         TextBlock? threeTile = strip.TileOf(design.Id) is { } threeFe ? ProjectStrip.CountOfForTest(threeFe) : null;
         Rect Nrect(FrameworkElement e) => new(e.TranslatePoint(new System.Windows.Point(0, 0), strip),

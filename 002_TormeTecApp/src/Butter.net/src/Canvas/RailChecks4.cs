@@ -132,13 +132,13 @@ internal static class RailChecks4
             window.DropOnTile([a], null, ShelfStore.View.Shots);
             check($"rail4: dropped on All shots, a shot leaves its project: \"{Said}\"",
                 () => !ShelfStore.Filed.ContainsKey(Name(a)) && ShelfStore.Filed.GetValueOrDefault(Name(b)) == project.Id && Said == "Out of its project");
-            ShelfStore.RemoveProject(project.Id, archiveShots: false);
+            ShelfStore.RemoveProject(project.Id, archiving: false);
 
             // "Archive shots" archives them now instead of leaving them in All shots.
             var kept = ShelfStore.AddProject("Archive on delete", null);
             ShelfStore.File([Name(c)], kept.Id);
             var inIt = ShelfStore.ShotNames(kept.Id);
-            ShelfStore.RemoveProject(kept.Id, archiveShots: true);
+            ShelfStore.RemoveProject(kept.Id, archiving: true);
             check($"rail4: deleting a project with Archive Shots archives its shots ({inIt.Count})",
                 () => inIt.SequenceEqual([Name(c)]) && ShelfStore.Archived.Contains(Name(c))
                       && !ShelfStore.Filed.ContainsKey(Name(c)) && ShelfStore.Projects.All(x => x.Id != kept.Id));
@@ -168,7 +168,7 @@ internal static class RailChecks4
                 () => ShelfStore.Archived.Contains(Name(c)));
 
             ShelfStore.File([Name(c)], null);
-            ShelfStore.RemoveProject(banana.Id, archiveShots: false);
+            ShelfStore.RemoveProject(banana.Id, archiving: false);
             ShelfStore.Showing = ShelfStore.View.Shots; ShelfStore.Archive([Name(c)], false);
         }
         finally { window.Close(); }

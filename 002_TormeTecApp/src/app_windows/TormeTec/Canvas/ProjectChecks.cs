@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -274,7 +275,7 @@ internal static class ProjectChecks
         var shot = new Shot(Guid.NewGuid(), Pt.Zero, new Sz(100, 100), new Rct(0, 0, 100, 100));
         ShotSources.Set(shot.Id, source);
         return Recents.Save(new Markup([shot], 1, []),
-                            new() { [shot.Id] = new ShotImage(background, 2) }, background);
+                            new Dictionary<Guid, ShotImage> { [shot.Id] = new ShotImage(background, 2) }, background);
     }
 
     /// <summary>What TormeTec says from inside an action; null when nothing is

@@ -46,7 +46,7 @@ internal static class SidebarCardsChecks
             // Share link showing, so its card stands where Replies does: the same width, the same left, the same distance down
             if (card is not null)
             {
-                if (card.Link is null) card.Link = ShareLink.Make(isTeamApp: true);
+                if (card.Link is null) card.Link = ShareLink.Make(on: true);
                 card.Visibility = Visibility.Visible;
             }
 
@@ -60,7 +60,7 @@ internal static class SidebarCardsChecks
                     {
                         w.ApplyTheme(dark ? Theme.DarkTheme : Theme.Light);
                         Planning.Notes.Forget();
-                        Planning.Stage(PlanSamples.Personal(onNote ? 0.83 : 0.2, needsReview: false, comments: 0, connected: true, started: true), standIn, visible: true);
+                        Planning.Stage(PlanSamples.Personal(onNote ? 0.83 : 0.2, evicting: false, evicted: 0, canBuy: true, live: true), standIn, signedIn: true);
                         note.Refresh();
                         w.DragSidebarForTest(sidebarWidth, done: true);
                         w.LayoutForTest(WindowWidth, WindowHeight);
@@ -96,7 +96,7 @@ internal static class SidebarCardsChecks
         finally
         {
             Planning.Notes.Forget();
-            Planning.Stage(PlanSamples.Personal(0.2, needsReview: false, comments: 0, connected: true, started: true), standIn, visible: true);
+            Planning.Stage(PlanSamples.Personal(0.2, evicting: false, evicted: 0, canBuy: true, live: true), standIn, signedIn: true);
             note.Refresh();
             Planning.Unstage();
             w.ApplyTheme(theme);

@@ -277,7 +277,7 @@ internal sealed class SuggestButton : Border
         Child = label;
         Cursor = Cursors.Hand;
         AutomationProperties.SetName(this, "Send the suggestion");
-        KeyboardReach.Press(this, () => { if (ready) Click?.Invoke(); }, corner: 13);
+        KeyboardReach.Press(this, () => { if (ready) Click?.Invoke(); }, radius: 13);
         MouseEnter += (_, _) => Paint();
         MouseLeave += (_, _) => { pressed = false; Paint(); };
         MouseLeftButtonDown += (_, e) => { pressed = ready; Paint(); e.Handled = true; };
@@ -369,7 +369,7 @@ internal sealed class InviteButton : Border
         Background = Brushes.Transparent;
         AutomationProperties.SetName(this, Title);
         AutomationProperties.SetHelpText(this, "Invites people to the open project");
-        KeyboardReach.Press(this, () => Click?.Invoke(), corner: 17);
+        KeyboardReach.Press(this, () => Click?.Invoke(), radius: 17);
         var row = new Grid { HorizontalAlignment = HorizontalAlignment.Center,
                              VerticalAlignment = VerticalAlignment.Center,
                              Margin = new Thickness(12, 4, 12, 5) };

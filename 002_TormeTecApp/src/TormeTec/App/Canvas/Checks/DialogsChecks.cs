@@ -6,7 +6,7 @@ using System.Windows.Media;
 using TormeTec.App.Capture;
 using TormeTec.App.Projects.Shared;
 using TormeTec.Core;
-using TormeTec.Core.InviteRows;
+using static TormeTec.Core.InviteRows;
 
 namespace TormeTec.App.Canvas;
 
@@ -99,12 +99,12 @@ static class DialogsChecks
     // A wizard with its rows, for the picture and every check.
     private static ProjectWizardModel People(params Row[] rows)
     {
-        ProjectWizardModel model = new(create: true, ProjectWizardModel.Start.Create)
+        ProjectWizardModel model = new(forPictures: true, ProjectWizardModel.Start.Create)
         {
             SignedInOverride = true,
             Name = "Checkout redesign"
         };
-        model.ShowForPicture(ProjectWizardModel.Steps.People, ProjectWizardModel.Icons.None, "");
+        model.ShowForPicture(ProjectWizardModel.Steps.People, ProjectWizardModel.Icons.None, "", null);
         model.SetRows(rows);
         return model;
     }
@@ -117,7 +117,7 @@ static class DialogsChecks
     /// </summary>
     private static void Swap()
     {
-        ProjectWizardModel model = People(new("dana@studio.example", ""));
+        ProjectWizardModel model = People(new Row("dana@studio.example", ""));
         ProjectWizardView view = new(model, dark: false);
         model.MoveTo(ProjectWizardModel.Focus.RowName(0));
         model.MoveTo(ProjectWizardModel.Focus.RowEmail(0));
@@ -128,7 +128,7 @@ static class DialogsChecks
                 && view.RowName(0).Text == "" && view.RowEmail(0).Text == "dana@studio.example");
         model.SetRows([new("", "Dana Levi")]);
         model.MoveTo(ProjectWizardModel.Focus.RowEmail(0));
-        model.Tab();
+        model.Tab(forward: true);
         Check("swap: a name typed in Email moves to Name as the keyboard leaves (Tab), and the keyboard goes back to Email ("
             + model.Rows[0] + ", on " + model.Current + ")",
             () => model.Rows[0] == new Row("Dana Levi", "")
