@@ -6,8 +6,8 @@ using System.Windows.Threading;
 using TormeTec.Core;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
-using TormeTec.App.Shelves;
-using TormeTec.App.Markup;
+using static TormeTec.Core.Shelves;
+using static TormeTec.Core.Markup;
 using TormeTec.App.Native;
 using SkiaSharp;
 

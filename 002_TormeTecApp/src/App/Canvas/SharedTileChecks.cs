@@ -340,8 +340,8 @@ internal static class SharedTileChecks
     private sealed class Flaky(ISyncTransport real) : ISyncTransport
     {
         public bool FailGets;
-        public Task<(int status, System.Text.Json.Nodes.JsonObject json)> Call(System.Text.Json.Nodes.JsonObject body) => real.Call(body);
-        public Task<byte[]> Get(string url) => FailGets ? Task.FromException<byte[]>(new HttpRequestException("lost")) : real.Get(url);
+        public Task<(int Status, System.Text.Json.Nodes.JsonObject? Body)> Call(System.Text.Json.Nodes.JsonObject body) => real.Call(body);
+        public Task<byte[]> Get(string url) => FailGets ? Task.FromException<byte[]>(new System.Net.Http.HttpRequestException("lost")) : real.Get(url);
         public Task<int> Put(string url, IReadOnlyDictionary<string, string> headers, byte[] data) => real.Put(url, headers, data);
     }
 
