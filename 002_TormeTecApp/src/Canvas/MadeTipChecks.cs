@@ -6,6 +6,8 @@ using System.Windows.Threading;
 using TormeTec.Core;
 using TormeTec.App.Capture;
 using TormeTec.App.History;
+using static TormeTec.Core.Shelves;
+using static TormeTec.Core.Markup;
 using TormeTec.App.Native;
 using SkiaSharp;
 
