@@ -110,20 +110,6 @@ internal sealed partial class ProjectWizardModel
     public string CreateNote { get; init; }
     public ProjectWizard.Moving Moving { get; set; }
 
-    /// <summary>A wizard opening where <paramref name="start"/> says. One made
-    /// for pictures checks no link and looks up no icon. <paramref name="link"/>
-    /// is a join link found for it: the join step opens with it filled in, and
-    /// the choice step puts Join first.</summary>
-    public ProjectWizardModel(bool forPictures, Start start, string? link = null)
-    {
-        ForPictures = forPictures;
-        StartedAt = start;
-        ClipboardLink = string.IsNullOrWhiteSpace(link) ? null : link.Trim();
-        Step = FirstStep;
-        if (start == Start.Join && ClipboardLink is { } given) Link = given;
-        Current = start == Start.Choice && ClipboardLink is not null ? Focus.ChoiceJoin : FirstFocus;
-    }
-
     // A pasted link is checked with PeekAt, so the invitation's own words show
     // before anyone has to join.
     public enum Joining { None, Invalid, Checking, Found, Problem }
