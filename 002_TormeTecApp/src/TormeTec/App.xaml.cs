@@ -56,6 +56,10 @@ public partial class App : Application
             Shutdown(0);
             return;
         }
+        MacScroll.Install(Resources);
+        MacToolTip.Install(Resources);
+        StripMenu.Install(Resources);
+        KeyboardReach.NoMouseFocusInCanvasAndPopups();
         if (args is ["--autopilot", ..])
         {
             var folder = args.Length > 1 ? args[1] : "autopilot";
@@ -86,6 +90,7 @@ public partial class App : Application
         HangWatch.Start(Dispatcher);
         ShellEntry.Refresh();
         WelcomeWindow.Finished += AfterGuide;
+        SettingsWindow.ShowTour = ShowTourAsked;
 
         StartHotKeys();
         StartTray();
@@ -96,6 +101,7 @@ public partial class App : Application
             Toast(note, VersionNote.DevToastLasting);
         FirstRunSteps(args);
         Handle(args, true);
+        CanvasWarmUp.Soon();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -447,6 +453,7 @@ public partial class App : Application
     void StartUpdates()
     {
         Updates.Channel = Prefs.BetaUpdates ? "beta" : "stable";
+        SettingsWindow.CheckForUpdates = CheckForUpdatesAsked;
         Updates.Changed += () => Dispatcher.BeginInvoke(() =>
         {
             updateSince = Updates.Available is null ? null : updateSince ?? DateTime.UtcNow;

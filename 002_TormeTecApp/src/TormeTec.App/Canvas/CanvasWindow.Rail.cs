@@ -18,6 +18,8 @@ internal sealed partial class CanvasWindow
         rail.Delete += ids => TrashEntries(ids);
         RailComing.Changed += ShowComing;
         Closed += (_, _) => RailComing.Changed -= ShowComing;
+        Sharing.Changed += ComingSoonFor;
+        Closed += (_, _) => Sharing.Changed -= ComingSoonFor;
     }
 
     /// <summary>The placeholders at the head of the rail: the user's own captures being kept, and
@@ -38,10 +40,8 @@ internal sealed partial class CanvasWindow
     /// terminal that has several.</summary>
     private void PickSend(SendTo choice, TerminalWindows.Window? window)
     {
-        Paste.Choice = choice;
-        if (window is not null) PreviousApp = window.Handle;
+        ChooseSendTo(choice, window);
         AppLog.Write($"send: now to {choice}{(window is null ? "" : " (one window of it)")}");
-        RefreshSendButton();
     }
 
     // What each store this window watches says when it changes. Stores may say so from another

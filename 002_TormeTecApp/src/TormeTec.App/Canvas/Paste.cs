@@ -287,5 +287,6 @@ internal static partial class Paste
         bool terminal = IsTerminal(program) && !many;
         Press(terminal);
         AppLog.Write($"send: pasted into {name} with {(terminal ? "Alt+V" : "Ctrl+V")}{(many ? ", several files" : "")}");
+        SiteHistory.Pasted(window, program);
     }
 }

@@ -156,6 +156,7 @@ internal sealed partial class CaptureSession
             sendTo = sendTo,
         };
         Current = session;
+        TormeTec.App.Projects.Shared.MentionToast.Quiet = true;   // no mention card over the overlay
         session.windowsAtStart = windows;                       // what was on screen before the overlay came up, for the shot's info line
         session.frontAtStart = Win32.GetForegroundWindow();
 
@@ -182,6 +183,7 @@ internal sealed partial class CaptureSession
         CaptureLog.Record(frozenAt, begun.Elapsed.TotalMilliseconds, screens.Select(x => (x.Image.Width, x.Image.Height)).ToList());
         AppLog.Write($"capture {mode}{(target is null ? "" : " (add a shot)")}{(toClaude ? " (send to Claude)" : "")}{(fake ? " demo" : "")}: {screens.Count} screen(s) frozen and shown in {begun.ElapsedMilliseconds} ms");
         Perf.Record("overlay shown", begun.Elapsed.TotalMilliseconds);
+        CaptureSound.Prepare();
     }
 
     // For the tests: what a capture froze, showed and found on screen, and its finish.
@@ -207,6 +209,7 @@ internal sealed partial class CaptureSession
         if (done) return;
         done = true;
         Current = null;
+        TormeTec.App.Projects.Shared.MentionToast.Quiet = false;
         foreach (var o in overlays) o.Close();
 
         AppLog.Write(selection is null ? "capture cancelled" : $"capture took {selection.How} {selection.Pixels.Width}x{selection.Pixels.Height} px");

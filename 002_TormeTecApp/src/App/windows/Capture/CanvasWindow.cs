@@ -153,11 +153,13 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         };
         Syncing.DevicesChanged += OnDevicesChanged;
         Syncing.Changed += OnSyncChanged;
+        Syncing.Changed += OnDevicesSeen;
         Syncing.ArchivedElsewhere += OnArchivedElsewhere;
         Closed += (_, _) =>
         {
             Syncing.DevicesChanged -= OnDevicesChanged;
             Syncing.Changed -= OnSyncChanged;
+            Syncing.Changed -= OnDevicesSeen;
             Syncing.ArchivedElsewhere -= OnArchivedElsewhere;
         };
         return row;
@@ -343,11 +345,11 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
 
             limitNote?.Refresh();
         };
-        Sharing.Changed += SharedProjectsChanged;
+        Sharing.Changed += OnLimitsChanged;
         ShelfStore.Changed += ProjectsChanged;
         Closed += (_, _) =>
         {
-            Sharing.Changed -= SharedProjectsChanged;
+            Sharing.Changed -= OnLimitsChanged;
             ShelfStore.Changed -= ProjectsChanged;
         };
         planNote.Refreshed = () =>
