@@ -14,6 +14,9 @@ public static class AppLinkRules
 
         /// <summary>Show the sign-in card: tormetec://sign-in-card.</summary>
         SignInCard,
+
+        /// <summary>Join a shared project: tormetec://join/&lt;code&gt;, the invitation's code in <see cref="Link.Code"/>.</summary>
+        Join,
     }
 
     /// <summary>A link this version knows: what it asks for, and the step it names where it names one.</summary>
@@ -36,6 +39,7 @@ public static class AppLinkRules
         {
             "plan" when PlanSteps.Contains(path, StringComparer.OrdinalIgnoreCase) => new Link(Kind.Plan, path.ToLowerInvariant()),
             "sign-in-card" when path.Length == 0 => new Link(Kind.SignInCard),
+            "join" when SharedMerge.JoinCode(path) is { } code && code == path => new Link(Kind.Join, code),
             _ => null,
         };
     }

@@ -408,6 +408,7 @@ internal sealed partial class CanvasWindow
     {
         // Keep the drop targets in step with the shelf the rail shows.
         rail.Reload(EntryId);
+        Sharing.SeeRail(ShelfStore.Current);
         RefreshTiles();
     }
 

@@ -171,7 +171,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Opens a tormetec:// link: back from the plan pages, or the sign-in card. Only the links this version
+    /// Opens a tormetec:// link: back from the plan pages, the sign-in card, or a join link. Only the links this version
     /// knows do anything. <paramref name="visible"/> puts what it opens on the screen; without, it is made
     /// and not shown. Returns whether the link was one it knows.
     /// </summary>
@@ -190,6 +190,9 @@ public partial class App : Application
                 break;
             case AppLinkRules.Kind.SignInCard:
                 SignInNudge.ShowWhenUp(CanvasWindow.Open() ?? (visible ? OpenCanvas() : null), visible);
+                break;
+            case AppLinkRules.Kind.Join:
+                (CanvasWindow.Open() ?? (visible ? OpenCanvas() : null))?.JoinFromLink(link.Code!);
                 break;
         }
         return true;

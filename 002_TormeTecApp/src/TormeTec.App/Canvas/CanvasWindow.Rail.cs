@@ -18,6 +18,9 @@ internal sealed partial class CanvasWindow
         rail.Delete += ids => TrashEntries(ids);
         RailComing.Changed += ShowComing;
         Closed += (_, _) => RailComing.Changed -= ShowComing;
+        rail.Listed += ComingSoon;
+        Sharing.Changed += ComingSoonFor;
+        Closed += (_, _) => Sharing.Changed -= ComingSoonFor;
     }
 
     /// <summary>The placeholders at the head of the rail: the user's own captures being kept, and

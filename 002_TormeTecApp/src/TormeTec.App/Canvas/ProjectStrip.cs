@@ -96,6 +96,7 @@ internal sealed partial class ProjectStrip : DockPanel
         Children.Add(scroll);
         ProjectImages.Changed += Redrawn;
         ShelfStore.Changed += Redraw;
+        Sharing.SeenChanged += Redraw;
         MemberPhotos.Arrived += FacesLater;
         Sharing.Live.PresenceChanged += FacesLater;
         Unloaded += (_, _) => Unhook();
@@ -104,6 +105,7 @@ internal sealed partial class ProjectStrip : DockPanel
             Unhook();
             ProjectImages.Changed += Redrawn;
             ShelfStore.Changed += Redraw;
+            Sharing.SeenChanged += Redraw;
             MemberPhotos.Arrived += FacesLater;
             Sharing.Live.PresenceChanged += FacesLater;
         };
@@ -114,6 +116,7 @@ internal sealed partial class ProjectStrip : DockPanel
     {
         ProjectImages.Changed -= Redrawn;
         ShelfStore.Changed -= Redraw;
+        Sharing.SeenChanged -= Redraw;
         MemberPhotos.Arrived -= FacesLater;
         Sharing.Live.PresenceChanged -= FacesLater;
     }

@@ -558,6 +558,7 @@ internal sealed partial class CaptureSession
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException)
                 { AppLog.Write($"shot context: failed ({ex.GetType().Name}: {ex.Message})"); }
+                ShotTexts.Index(filed, filedId, first: false);
             }
             // Don't leak the other shots' decoded pictures.
             var count = controller.Markup.Shots.Count;   // what is on the canvas now, including the shot that joined
@@ -622,6 +623,8 @@ internal sealed partial class CaptureSession
             }
             if (filed is not null)
                 LeaveArchive();                             // what is on screen is what is about to be filed
+            if (filed is not null)
+                ShotTexts.Index(filed, markup.Shots[0].Id, first: false);
             var shotsFolder = filed is null ? null : FileIntoShown(markup.Shots[0].Id);
             if (own)
                 image.Image.Dispose();
