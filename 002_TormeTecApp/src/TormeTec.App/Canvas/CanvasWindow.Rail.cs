@@ -18,6 +18,7 @@ internal sealed partial class CanvasWindow
         rail.Delete += ids => TrashEntries(ids);
         RailComing.Changed += ShowComing;
         Closed += (_, _) => RailComing.Changed -= ShowComing;
+        rail.Listed += ComingSoon;
         Sharing.Changed += ComingSoonFor;
         Closed += (_, _) => Sharing.Changed -= ComingSoonFor;
     }
