@@ -42,4 +42,15 @@ public class SignInTests
         Assert.Equal((null, "bad code"), GoogleAuth.ParseToken(400, "{\"error\":\"invalid_grant\",\"error_description\":\"bad code\"}"));
         Assert.Equal((null, "HTTP 502"), GoogleAuth.ParseToken(502, "<html>"));
     }
+
+    [Fact]
+    public void OnlyTheAppLinksThisVersionKnowsAreRead()
+    {
+        Assert.Equal(new AppLinkRules.Link(AppLinkRules.Kind.Plan, "done"), AppLinkRules.Parse("tormetec://plan/done?s=cs_test"));
+        Assert.Equal(new AppLinkRules.Link(AppLinkRules.Kind.SignInCard), AppLinkRules.Parse("TORMETEC://sign-in-card"));
+        Assert.Null(AppLinkRules.Parse("tormetec://plan/elsewhere"));
+        Assert.Null(AppLinkRules.Parse("tormetec://format-c"));
+        Assert.Null(AppLinkRules.Parse("https://plan/done"));
+        Assert.Equal("\"C:\\TormeTec.exe\" \"%1\"", AppLinkRules.Command(@"C:\TormeTec.exe"));
+    }
 }
