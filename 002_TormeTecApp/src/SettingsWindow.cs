@@ -254,7 +254,7 @@ sealed partial class SettingsWindow : Window
         page.Children.Add(Note("Smaller pictures, for chat tools."));
         if (Butter.Enabled)
         {
-            page.Children.Add(Link("Buy Us Butter…", "https://tormetec.example/butter/"));
+            page.Children.Add(Link("Buy Us Butter…", Butter.Page));
             page.Children.Add(Note("TormeTec™ is free. If you like it, you can pay a little toward it: $3, $5, $10 or $100."));
         }
     }

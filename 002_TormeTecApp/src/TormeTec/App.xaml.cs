@@ -83,9 +83,13 @@ public partial class App : Application
 
         started = true;
         Reports.Start();
+        // What an earlier run left: the rescue after launches that kept dying, else the kept crash reports to ask about.
+        if (Telemetry.KeepsDyingAtLaunch) ReportWindow.ShowRescue();
+        else if (!Telemetry.SendCrashReports) ReportWindow.ShowPending();
         HangWatch.Start(Dispatcher);
         ShellEntry.Refresh();
         WelcomeWindow.Finished += AfterGuide;
+        SettingsWindow.ShowTour = ShowTourAsked;
 
         StartHotKeys();
         StartTray();
@@ -447,6 +451,7 @@ public partial class App : Application
     void StartUpdates()
     {
         Updates.Channel = Prefs.BetaUpdates ? "beta" : "stable";
+        SettingsWindow.CheckForUpdates = CheckForUpdatesAsked;
         Updates.Changed += () => Dispatcher.BeginInvoke(() =>
         {
             updateSince = Updates.Available is null ? null : updateSince ?? DateTime.UtcNow;

@@ -37,7 +37,7 @@ internal sealed class ButterPopup : Window
 
     // Run in every document; it does nothing outside our own page.
     public const string Bridge = "(function () {\n" +
-        "  if (window !== window.top || location.protocol !== 'https:' || location.hostname !== 'site.example') return;\n" +
+        "  if (window !== window.top || location.protocol !== 'https:' || location.hostname !== '" + ButterOffer.Site + "') return;\n" +
         // Something has to hand a message host to the page. The site expects an Apple bridge.
         "  var send = function (m) { try { window.chrome.webview.postMessage(m); } catch (e) {} };\n" +
         "  window.webkit = { messageHandlers: { butter: { postMessage: send } } };\n" +
@@ -177,7 +177,7 @@ internal sealed class ButterPopup : Window
                 if (e.IsSuccess || closing) return;
                 AppLog.Write($"butter: the page did not load ({e.WebErrorStatus})");
                 Close();
-                toast?.Invoke("Could not reach site.example. Please try again.");
+                toast?.Invoke("Could not reach " + ButterOffer.Site + ". Please try again.");
             };
             core.WebMessageReceived += (_, e) => Message(e.Source, e.WebMessageAsJson);
             core.Navigate(page.AbsoluteUri);
@@ -204,7 +204,7 @@ internal sealed class ButterPopup : Window
         // Nothing but our own page sends the window anything.
         if (ButterOffer.PlaceOf(source) != ButterOffer.Place.Inside
             || !Uri.TryCreate(source, UriKind.Absolute, out var origin)
-            || origin.Host != "site.example")
+            || origin.Host != ButterOffer.Site)
         {
             return;
         }

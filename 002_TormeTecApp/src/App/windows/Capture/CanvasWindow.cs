@@ -153,11 +153,13 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         };
         Syncing.DevicesChanged += OnDevicesChanged;
         Syncing.Changed += OnSyncChanged;
+        Syncing.Changed += OnDevicesSeen;
         Syncing.ArchivedElsewhere += OnArchivedElsewhere;
         Closed += (_, _) =>
         {
             Syncing.DevicesChanged -= OnDevicesChanged;
             Syncing.Changed -= OnSyncChanged;
+            Syncing.Changed -= OnDevicesSeen;
             Syncing.ArchivedElsewhere -= OnArchivedElsewhere;
         };
         return row;
@@ -237,7 +239,8 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
                 Size = Controller.Size,
             };
             Controller.Changed += ControllerChanged;
-            SharedControllerHooked();
+            HookController();
+            TalkControllerChanged();
             share?.Follows(1.2);
             Refresh();
             AppLog.Write("sync: the open capture changed on another computer, read again");
