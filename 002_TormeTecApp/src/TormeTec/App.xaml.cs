@@ -87,6 +87,9 @@ public partial class App : Application
 
         started = true;
         Reports.Start();
+        // What an earlier run left: the rescue after launches that kept dying, else the kept crash reports to ask about.
+        if (Telemetry.KeepsDyingAtLaunch) ReportWindow.ShowRescue();
+        else if (!Telemetry.SendCrashReports) ReportWindow.ShowPending();
         HangWatch.Start(Dispatcher);
         ShellEntry.Refresh();
         WelcomeWindow.Finished += AfterGuide;

@@ -239,7 +239,8 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
                 Size = Controller.Size,
             };
             Controller.Changed += ControllerChanged;
-            SharedControllerHooked();
+            HookController();
+            TalkControllerChanged();
             share?.Follows(1.2);
             Refresh();
             AppLog.Write("sync: the open capture changed on another computer, read again");
