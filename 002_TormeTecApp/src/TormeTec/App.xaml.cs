@@ -211,28 +211,18 @@ public partial class App : Application
     /// pictures onto the canvas that is open, else a new one.</summary>
     static void OpenFiles(List<string> files)
     {
+        AppLog.Write($"start: {files.Count} file(s) to open");
+        if (CanvasWindow.Open() is not { } open)
+        {
+            Importer.OpenFiles(files);
+            return;
+        }
         var documents = Pdf.PdfImport.Pdfs(files);
         if (documents.Count > 0) Pdf.PdfImport.Ask(documents);
         var pictures = files.Except(documents).ToList();
         if (pictures.Count == 0) return;
-        AppLog.Write($"start: {pictures.Count} file(s) to open");
-        if (CanvasWindow.Open() is { } open)
-        {
-            open.ShowAgain();
-            open.DropFiles(pictures);
-            return;
-        }
-        var (found, unreadable) = Importer.FromFiles(pictures);
-        if (found.Count == 0)
-        {
-            Say(unreadable == 1 ? "TormeTec™ cannot read that image" : "TormeTec™ cannot read those images");
-            return;
-        }
-        var first = found[0];
-        var (markup, images) = CaptureSession.Document(new ShotImage(first.Image, first.PixelScale),
-            new Rct(0, 0, first.Size.Width, first.Size.Height));
-        var window = CaptureSession.OpenOnPointerScreen(markup, images);
-        if (pictures.Count > 1) window.DropFiles(pictures.Skip(1));
+        open.ShowAgain();
+        open.DropFiles(pictures);
     }
 
     /// <summary><c>--claude-send</c>: the picture named goes to Claude as Send to Claude sends a shot, the
