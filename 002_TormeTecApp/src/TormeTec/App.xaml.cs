@@ -109,17 +109,30 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        if (started) Updates.ApplyOnExit();
+        EndCleanly();
+        AppLog.Write($"exit {e.ApplicationExitCode}");
+        base.OnExit(e);
+    }
+
+    /// <summary>A clean end: the timers, the second-launch server, the tray icon and the hotkeys let go,
+    /// and the run marked clean so the next start does not count it as a quit.</summary>
+    void EndCleanly()
+    {
         installWhenIdle?.Stop();
         serving?.Cancel();
         tray?.Dispose();
         hotkeys?.Dispose();
-        if (started)
-        {
-            Updates.ApplyOnExit();
-            Reports.MarkClean();
-        }
-        AppLog.Write($"exit {e.ApplicationExitCode}");
-        base.OnExit(e);
+        if (started) Reports.MarkClean();
+    }
+
+    /// <summary>Into the downloaded update, which ends this process at once, after the clean end
+    /// <see cref="OnExit"/> would make. False when no update waits to go in.</summary>
+    bool RestartIntoUpdate()
+    {
+        if (!Updates.Pending) return false;
+        EndCleanly();
+        return Updates.RestartToApply(["--background"]);
     }
 
     /// <summary>Whether Windows started this copy at sign-in (the Store build's Startup task).</summary>
@@ -159,6 +172,11 @@ public partial class App : Application
                 asked = true;
                 var picture = i + 1 < args.Count && !args[i + 1].StartsWith("--", StringComparison.Ordinal) ? args[++i] : null;
                 SendToClaude(picture);
+            }
+            else if (arg == "--update-card")
+            {
+                // UpdateCard reads it, and the version after it, from the command line itself.
+                if (i + 1 < args.Count && !args[i + 1].StartsWith('-')) i++;
             }
             else if (arg.StartsWith("--", StringComparison.Ordinal))
                 AppLog.Write($"start: {arg} is not an argument this version knows");
@@ -327,7 +345,7 @@ public partial class App : Application
     {
         if (Current is not App app) return;
         app.KeepForRestart();
-        if (Updates.RestartToApply(["--background"])) return;
+        if (app.RestartIntoUpdate()) return;
         app.serving?.Cancel();
         SingleInstance.Release();
         try
@@ -357,7 +375,7 @@ public partial class App : Application
             return;
         }
         KeepForRestart();
-        if (!Updates.RestartToApply(["--background"]))
+        if (!RestartIntoUpdate())
             AppLog.Write("update: the update could not be applied now; it goes in on Quit or at the next start");
     }
 

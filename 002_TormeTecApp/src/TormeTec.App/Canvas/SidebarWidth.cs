@@ -4,7 +4,7 @@ namespace TormeTec.App.Canvas;
 /// drag folds it away, and how much of a window it can have beside the rail and the canvas.</summary>
 internal static class SidebarWidth
 {
-    public const double Narrowest = 196, Widest = 480, Default = Theme.SidebarWidth;
+    public const double Narrowest = 196, Widest = 440, Default = Theme.SidebarWidth;
 
     /// <summary>How far short of its narrowest a drag may go before the sidebar folds away.</summary>
     public const double Snap = 50;

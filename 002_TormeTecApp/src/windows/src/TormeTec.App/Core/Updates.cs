@@ -291,6 +291,9 @@ namespace TormeTec.App
             finally { Interlocked.Exchange(ref checking, 0); }
         }
 
+        // Whether a downloaded update is staged, ready to restart into.
+        public static bool Pending => Manager()?.UpdatePendingRestart is not null;
+
         // True when a staged update was found and the app restarts into it.
         // False when nothing is staged or there is no update manager.
         public static bool RestartToApply(string[] restartArgs = null)
