@@ -20,9 +20,10 @@ internal sealed partial class CanvasWindow
 
     private void BuildToolbar()
     {
-        // The tools, each with its key and what it is for.
+        // The tools in the Mac's order, the pencil beside the arrow, each with its key and what it is for.
         ToolButton(CanvasTool.Select, SelectIcon, "Select: pick marks and shots, drag to move them. Press V");
         ToolButton(CanvasTool.Arrow, c => Sidebar.CurvedArrow(c), "Arrow: drag from where the note goes to what it points at. Press A");
+        ToolButton(CanvasTool.Pencil, c => Drawn("M3.5,13 C5.5,9 7,14.5 9,10.5 S12.5,6 14.5,9", c, false), "Pencil: draw freehand. Press P");
         ToolButton(CanvasTool.Text, TextIcon, "Text: click where the comment goes and type. Press T");
         ToolButton(CanvasTool.Box, c => Sidebar.BoxIcon(c), "Box: drag round something. Ctrl-drag draws one any time. Press B");
         ToolButton(CanvasTool.Redaction, c => Sidebar.RedactIcon(c), "Redact: drag over what is private to pixelate it. Alt-drag does it any time. Press R");
@@ -30,9 +31,7 @@ internal sealed partial class CanvasWindow
         ToolButton(CanvasTool.Magnifier, c => Sidebar.MagnifierIcon(c), "Magnifier: drag out a circle that enlarges what is under it. Press M");
         ToolButton(CanvasTool.Highlighter, c => Drawn("M4,13.5 L10.5,7 L13,9.5 L6.5,16 H4 Z M11.5,6 L13,4.5 L15.5,7 L14,8.5 Z", c, true),
             "Highlighter: drag along a line, like a marker pen. Press H");
-        ToolButton(CanvasTool.Pencil, c => Drawn("M3.5,13 C5.5,9 7,14.5 9,10.5 S12.5,6 14.5,9", c, false), "Pencil: draw freehand. Press P");
-        foreach (CanvasTool tool in Enum.GetValues<CanvasTool>())
-            if (toolButtons.TryGetValue(tool.ToString(), out var b)) barRow.Children.Add(b);
+        foreach (var b in toolButtons.Values) barRow.Children.Add(b);   // in the order made: the Mac's
         barRow.Children.Add(Divider());
 
         // Colour and size-and-font, each opening its pop-out above the bar.
