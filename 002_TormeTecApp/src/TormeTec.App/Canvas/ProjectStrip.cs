@@ -204,7 +204,7 @@ internal sealed partial class ProjectStrip : DockPanel
         return face;
     }
 
-    static Color Argb(uint c) => Color.FromArgb((byte)(c >> 24 == 0 ? 255 : c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c);
+    internal static Color Argb(uint c) => Color.FromArgb((byte)(c >> 24 == 0 ? 255 : c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c);
 
     /// <summary>How much of the square a project's letters may take, across and down.</summary>
     const double LettersShare = 0.85;
