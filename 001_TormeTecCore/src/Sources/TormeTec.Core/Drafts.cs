@@ -31,7 +31,7 @@ public static class DraftTiles
     /// A canvas of any other shape has none.
     /// </summary>
     public static bool HasMarks(string canvasJson)
-        => JsonNode.Parse(canvasJson) is JsonObject root && root["markup"]?["items"] is JsonArray items && items.Count > 0;
+        => JsonNode.Parse(canvasJson) is JsonObject root && root["markup"] is JsonObject markup && markup["items"] is JsonArray items && items.Count > 0;
 
     /// <summary>
     /// What the Drawings filter has learned, per file: each answer is kept with
