@@ -77,6 +77,7 @@ public class ShareLinkTests
         var file = ShareLinkFile.Write(new Dictionary<string, ShareLink> { ["b"] = link, ["a"] = link with { On = false } });
         Assert.Equal(link with { On = false }, ShareLinkFile.Parse(file)["a"]);
         Assert.Empty(ShareLinkFile.Parse("[]"));
+        Assert.Equal(["a", "b"], ShareLinkFile.Parse("{\"0\":{\"id\":5,\"key\":\"k\"}," + file[1..]).Keys.Order());
         Assert.Null(ShareEncoding.Next(ShareEncoding.First, 100));
         Assert.IsType<ShareEncoding.Jpeg>(ShareEncoding.Next(ShareEncoding.First, ShareLink.MaxBytes + 1));
     }

@@ -88,7 +88,8 @@ public static class ShareLinkFile
             if (JsonNode.Parse(json) is not JsonObject o) return links;
             foreach (var (k, v) in o)
             {
-                if (ShareLink.FromJson(v) is { } l) links[k] = l;
+                try { if (ShareLink.FromJson(v) is { } l) links[k] = l; }
+                catch (InvalidOperationException) { }
             }
         }
         catch (JsonException) { }
