@@ -58,11 +58,11 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 		double overshoot;
 		if (d > 0 && want < got - Px)
 		{
-			overshoot = low + Margin - got;
+			overshoot = high - Margin - got;
 		}
 		else if (d < 0 && want > got + Px)
 		{
-			overshoot = got - (high - Margin);
+			overshoot = got - (low + Margin);
 		}
 		else
 		{
