@@ -322,7 +322,7 @@ public static class Formulas
                     return Arithmetic(args[0], args.Count == 2 ? args[1] : 0d, (a, b) =>
                     {
                         var k = Math.Pow(10, Math.Truncate(b));
-                        var scaled = a * k;
+                        var scaled = double.Parse((a * k).ToString("G15", CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture);
                         var r = name == "ROUND" ? Math.Round(scaled, MidpointRounding.AwayFromZero)
                             : name == "ROUNDUP" ? Math.Sign(scaled) * Math.Ceiling(Math.Abs(scaled))
                             : Math.Truncate(scaled);
