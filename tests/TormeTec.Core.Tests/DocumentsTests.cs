@@ -40,6 +40,16 @@ public class DocumentsTests
             "<text:p>Minutes</text:p></office:text></office:body></office:document-content>")));
         Assert.Contains("Minutes", odt.Text);
 
+        // A list inside a list item, and a table inside a cell, each read once.
+        var nested = OfficeXml.ReadOdt(Zip(("content.xml",
+            "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" " +
+            "xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\">" +
+            "<office:body><office:text><text:list><text:list-item><text:list><text:list-item><text:p>Inner</text:p></text:list-item></text:list>" +
+            "</text:list-item></text:list><table:table><table:table-row><table:table-cell><table:table><table:table-row><table:table-cell>" +
+            "<text:p>Cell</text:p></table:table-cell></table:table-row></table:table></table:table-cell></table:table-row></table:table>" +
+            "</office:text></office:body></office:document-content>")));
+        Assert.Equal("•  Inner\nCell", nested.Text);
+
         var slides = OfficeXml.ReadPptx(Zip(
             ("ppt/presentation.xml", $"<p:presentation xmlns:p=\"{P}\" xmlns:r=\"{R}\"><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId2\"/>" +
                 "<p:sldId id=\"257\" r:id=\"rId3\" show=\"0\"/></p:sldIdLst><p:sldSz cx=\"12192000\" cy=\"6858000\"/></p:presentation>"),

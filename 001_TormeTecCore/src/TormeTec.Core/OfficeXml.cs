@@ -297,13 +297,13 @@ public static class OfficeXml
                     var before = into.Count;
                     OdtBlock(c, into, zip, looks);
                     // An ODF list item is paragraphs, not a glyph run — prefix the item's first block as a bullet
-                    if (into.Count > before && into[before] is DocParagraph p)
+                    if (c.Name != TextNs + "list" && into.Count > before && into[before] is DocParagraph p)
                         into[before] = p with { Inlines = new List<DocInline> { new DocRun("•  ", false, false, false, null, null, null) }.Concat(p.Inlines).ToList() };
                 }
         else if (e.Name == TableNs + "table")
         {
             var rows = new List<List<List<DocBlock>>>();
-            foreach (var tr in e.Descendants(TableNs + "table-row"))
+            foreach (var tr in e.Descendants(TableNs + "table-row").Where(r => r.Ancestors(TableNs + "table").First() == e))
             {
                 var cells = new List<List<DocBlock>>();
                 foreach (var tc in tr.Elements(TableNs + "table-cell"))
