@@ -180,7 +180,7 @@ public static partial class SharedMerge
 
     public static ShotSource? Shareable(ShotSource? s, bool includeContext)
     {
-        if (!includeContext) return null;
+        if (!includeContext || s is null) return null;
         var copy = s! with { Url = CleanUrl(s!.Url) };
         if (s.IsPrivate == true)
             copy = copy with { Url = null, Page = null, Window = null, About = null };
