@@ -124,7 +124,7 @@ public sealed class ShareUploader
         // The pack runs on a worker; the upload then resumes through the post callback.
         if (PacksInline) Upload(link, Pack(pack));
         else _ = System.Threading.Tasks.Task.Run(() => Pack(pack)).ContinueWith(
-            t => afv(() => Upload(link, t.Result)),
+            t => afv(() => Upload(link, t.IsFaulted ? null : t.Result)),
             System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
     }
 
