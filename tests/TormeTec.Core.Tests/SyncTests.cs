@@ -59,6 +59,27 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task AHalfWrittenCanvasWaitsWhileTheRestGoesUp()
+    {
+        var (pc, pcHost) = await SignIn("pc-1");
+        var (half, whole) = ("20260101-120000-half", "20260101-120100-whole");
+        var json = new CanvasFile(new Markup([], 1, []), 2, null, CanvasFile.ToCreated(DateTime.UtcNow), null, null).ToJson();
+        foreach (var id in new[] { half, whole }) Directory.CreateDirectory(Path.Combine(pcHost.HistoryFolder, id));
+        File.WriteAllText(Canvas(pcHost, half), json[..(json.Length / 2)]);
+        File.WriteAllText(Canvas(pcHost, whole), json);
+
+        await pc.Run();
+        Assert.Equal(SyncClient.Status.Idle, pc.Now);
+        Assert.True(server.Entries.ContainsKey(whole));
+        Assert.False(server.Entries.ContainsKey(half));
+
+        File.WriteAllText(Canvas(pcHost, half), json);
+        pc.Saved(half);
+        await pc.Run();
+        Assert.True(server.Entries.ContainsKey(half));
+    }
+
+    [Fact]
     public async Task ASignedOutTokenIsRefused()
     {
         var (pc, _) = await SignIn("pc-1");

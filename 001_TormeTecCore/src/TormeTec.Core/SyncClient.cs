@@ -920,7 +920,15 @@ public sealed partial class SyncClient
 			if (!files.TryGetValue("canvas.json", out var canvas)) continue;
 			var text = await File.ReadAllTextAsync(canvas.FullPath).ConfigureAwait(false);
 			texts[id] = text;
-			var key = ContentKey.Of(text);
+			string key;
+			try { key = ContentKey.Of(text); }
+			catch (Exception bad) when (bad is JsonException or InvalidOperationException)
+			{
+				// Half written: nothing is sent, and it stays dirty for a round that reads it whole.
+				read.Remove(id);
+				dirty.RemoveAll(d => d.Key == id);
+				continue;
+			}
 			keys[id] = key;
 			// Same content as last sent, and no other file changed: nothing to upload.
 			if (State.Entries.TryGetValue(id, out var e) && e.Rev > 0 && e.Content == key
