@@ -57,6 +57,27 @@ public class SharedProjectsTests : IDisposable
     }
 
     [Fact]
+    public async Task ACaptureWaitsOutItsUndoWindowBeforeItGoesUp()
+    {
+        var (allon, allonHost, _) = Person("Allon", "allon@example.com");
+        var project = await allon.Create("Checkout");
+        var now = DateTime.UtcNow;
+        allon.Now = () => now;
+        var entry = "20261126-090000-E2";
+        Directory.CreateDirectory(Path.Combine(allonHost.HistoryFolder, entry));
+        File.WriteAllText(Path.Combine(allonHost.HistoryFolder, entry, "canvas.json"), "{\"markup\":{\"unit\":1,\"items\":[],\"shots\":[]},\"pixelScale\":2,\"created\":800000000}");
+        allon.Captured("shot-two", project!.Id);
+        allon.Saved(entry, "shot-two");
+
+        await allon.Run();
+        Assert.Equal(0, allon.Entries[entry].Rev);
+
+        now = now.AddSeconds(SharedProjects.UndoSeconds + 1);
+        await allon.Run();
+        Assert.True(allon.Entries[entry].Rev > 0);
+    }
+
+    [Fact]
     public void MentionsAreTypedAndCompletedByName()
     {
         Assert.Equal("Di", SharedWork.TypingMention("Thanks @Di"));

@@ -15,7 +15,7 @@ public sealed partial class SharedProjects
         var now = Now();
 
         // Everything waiting to be sent.
-        var todo = Entries.Where(e => e.Value.Dirty).ToList();
+        var todo = Entries.Where(e => e.Value.Dirty && !(e.Value.Name is { } name && pending.TryGetValue(name, out var at) && at > now)).ToList();
 
         // A back-off that reached time is over.
         foreach (var id in pending.Where(x => x.Value <= now).Select(x => x.Key).ToList()) pending.Remove(id);
