@@ -117,6 +117,7 @@ sealed class AccountPanel
         bool motion = Animate;
         k = motion ? 0 : 1;
         Apply();
+        closing = false;
         popup.IsOpen = true;
         card.Opacity = 0; // the growing face is the only face on the screen while it grows
         OpenChanged?.Invoke(true);
