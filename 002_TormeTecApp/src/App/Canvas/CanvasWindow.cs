@@ -74,7 +74,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
             column.Children.Insert(column.Children.IndexOf(rail), timing);
         }
 
-        // The status message is a quiet white pill floating just above the toolbar.
+        // The status message is a quiet pill floating just above the toolbar.
         bottomStack.Children.Insert(0, statusPill);
         statusPill.Child = status;
         status.Margin = new Thickness(0);
@@ -198,8 +198,8 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         // The floating pill shows only while there is a message.
         string statusText = status.Text;
         statusPill.Visibility = string.IsNullOrEmpty(statusText) ? Visibility.Collapsed : Visibility.Visible;
-        statusPill.Background = Theme.B(Color.FromArgb(0xEB, 0xF6, 0xF6, 0xF8));
-        statusPill.BorderBrush = Theme.B(Color.FromArgb(0x1F, 0, 0, 0));
+        statusPill.Background = Theme.B(theme.Dark ? Color.FromArgb(0xEB, 0x3A, 0x3A, 0x3C) : Color.FromArgb(0xEB, 0xF6, 0xF6, 0xF8));
+        statusPill.BorderBrush = Theme.B(theme.Dark ? Color.FromArgb(0x29, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x1F, 0, 0, 0));
         statusPill.BorderThickness = new Thickness(1);
         status.Foreground = Theme.B(theme.Label);
     }
