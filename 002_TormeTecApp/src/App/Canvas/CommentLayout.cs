@@ -98,11 +98,11 @@ internal sealed class CommentLayout {
 			int lineAt = hard;
 			foreach (var (word, wordAt) in SplitWords(hardLine)) {
 				string next = line + word;
-				if (line.Length == 0 || Measure(next.TrimEnd(), font) <= width) {
+				if (Measure(next.TrimEnd(), font) <= width) {
 					line.Append(word);
 					continue;
 				}
-				all.Add(Shape(line.ToString().TrimEnd(), font, lineAt));
+				if (line.Length > 0) { all.Add(Shape(line.ToString().TrimEnd(), font, lineAt)); }
 				line.Clear();
 				string rest = word.TrimStart();
 				int restAt = hard + wordAt + (word.Length - rest.Length);
@@ -116,7 +116,7 @@ internal sealed class CommentLayout {
 				lineAt = restAt;
 			}
 			all.Add(Shape(line.ToString().TrimEnd(), font, lineAt));
-			hard += hardLine.Length + 1;
+			hard += hardLine.Length + (hard + hardLine.Length < text.Length && text[hard + hardLine.Length] == '\r' ? 2 : 1);
 		}
 		return all;
 	}
