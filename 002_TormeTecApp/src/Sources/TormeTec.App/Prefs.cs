@@ -103,7 +103,7 @@ internal static class Prefs
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(FilePath, Data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
     public static string FilePath => Path.Combine(Recents.Root, "settings.json");
 
@@ -117,7 +117,7 @@ internal static class Prefs
                 ? JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject
                 : null;
         }
-        catch (Exception e) when (e is IOException or JsonException)
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
             return null;
         }
