@@ -127,7 +127,7 @@ static class SpeechModel
         }
         finally
         {
-            lock (gate) Downloading = null;
+            lock (gate) if (stop is not null && stop.Token == token) Downloading = null;
             Changed?.Invoke();
         }
     }
