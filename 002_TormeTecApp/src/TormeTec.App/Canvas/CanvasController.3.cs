@@ -224,9 +224,10 @@ internal sealed partial class CanvasController
         var scale = Scale(it);
         var gap = Style.TextGap(Markup.Unit);
         var below = new CommentLayout(it with { String = EditText }, scale).Words;
+        var moved = new HashSet<Guid> { id };
         for (int pushed = 0; pushed < 12; pushed++)
         {
-            var (other, rect) = Markup.Items.Where(o => o.Kind == ItemKind.Text && o.Id != id && !string.IsNullOrWhiteSpace(o.String))
+            var (other, rect) = Markup.Items.Where(o => o.Kind == ItemKind.Text && !moved.Contains(o.Id) && !string.IsNullOrWhiteSpace(o.String))
                 .Select(o => (o, rect: new CommentLayout(o, Scale(o)).Words))
                 .Where(o => o.rect.MaxX > below.MinX && o.rect.MinX < below.MaxX &&
                             o.rect.MaxY > below.MinY - gap / 2 && o.rect.MinY < below.MaxY)
@@ -235,6 +236,7 @@ internal sealed partial class CanvasController
             // Whole points, so the comment's wrapped lines keep landing on the same pixels.
             var dy = Math.Floor(below.MinY - gap - rect.MaxY);
             MoveComment(other, dy);
+            moved.Add(other.Id);
             below = rect.Offset(0, dy);
         }
     }
