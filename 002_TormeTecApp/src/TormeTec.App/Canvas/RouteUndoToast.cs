@@ -123,8 +123,13 @@ internal static class RouteUndoToast
         {
             if (canvas is not null && canvas.IsVisible && canvas.WindowState != WindowState.Minimized)
             {
-                host.Left = canvas.Left + (canvas.ActualWidth - host.ActualWidth) / 2;
-                host.Top = canvas.Top + canvas.ActualHeight - host.ActualHeight - 16;
+                // when maximized, Left/Top hold the restore bounds, so read the on-screen origin
+                var cd = VisualTreeHelper.GetDpi(canvas);
+                var o = canvas.WindowState == WindowState.Maximized
+                    ? canvas.PointToScreen(new Point(0, 0))
+                    : new Point(canvas.Left * cd.DpiScaleX, canvas.Top * cd.DpiScaleY);
+                host.Left = o.X / cd.DpiScaleX + (canvas.ActualWidth - host.ActualWidth) / 2;
+                host.Top = o.Y / cd.DpiScaleY + canvas.ActualHeight - host.ActualHeight - 16;
             }
             else
             {
