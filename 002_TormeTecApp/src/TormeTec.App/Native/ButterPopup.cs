@@ -174,7 +174,7 @@ internal sealed class ButterPopup : Window
             };
             core.NavigationCompleted += (_, e) =>
             {
-                if (e.IsSuccess || closing) return;
+                if (e.IsSuccess || closing || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 AppLog.Write($"butter: the page did not load ({e.WebErrorStatus})");
                 Close();
                 toast?.Invoke("Could not reach " + ButterOffer.Site + ". Please try again.");
@@ -184,6 +184,10 @@ internal sealed class ButterPopup : Window
         }
         catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or COMException or InvalidOperationException or UnauthorizedAccessException or IOException)
         {
+            if (closing)
+            {
+                return; // the window closed while the runtime was starting
+            }
             // The runtime can still be absent (a stripped image, or Wine). Open the browser instead.
             AppLog.Write($"butter: WebView2 could not start ({ex.GetType().Name}), the page opens in the browser");
             Close();
