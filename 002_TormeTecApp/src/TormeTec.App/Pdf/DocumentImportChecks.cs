@@ -81,7 +81,7 @@ internal static class DocumentImportChecks
         check($"document import: a .pptx dragged over the window is one the overlay takes, and the hint names it ({PdfDropHint.Carried(drag)})", () =>
             PdfDropHint.Carried(drag) is not null && PdfDropHint.Carried(drag) == ImportKind.Slides);
         check("document import: Open Image… and Open with list the document types", () =>
-            PdfImport.Imports("C:\\x\\link.odp") &&
+            PdfImport.Imports("C:\\x\\link.pptx") &&
             WindowsDefaults.Media().Any(k => k.EndsWith("\\.docx\\shell\\TormeTec", StringComparison.Ordinal)));
 
         var deck = default(IImportPages);
