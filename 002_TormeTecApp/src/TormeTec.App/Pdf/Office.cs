@@ -150,6 +150,18 @@ internal static class OfficePdf
                 }
             }
         }
+        catch
+        {
+            // A document that failed to open or save must not leave the app running.
+            try
+            {
+                if (app == "Word") { if ((int)application.Documents.Count == 0) application.Quit(0); }
+                else if (app == "PowerPoint") { if (!running && (int)application.Presentations.Count == 0) application.Quit(); }
+                else if ((int)application.Workbooks.Count == 0) application.Quit();
+            }
+            catch { }
+            throw;
+        }
         finally { Marshal.FinalReleaseComObject(application); }
         return made;
     }
