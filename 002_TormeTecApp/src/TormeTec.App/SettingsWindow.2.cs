@@ -248,10 +248,17 @@ internal sealed partial class SettingsWindow : Window
             if (models.SelectedItem is ComboBoxItem { Tag: TalkModel model }) App.TalkModel = model;
             SpeechModelSettings.Refresh(state, get);
         };
-        // Unhooked when the button leaves, so the model's event doesn't hold a closed window.
+        // Unhooked when the button leaves and hooked again when it returns, so the model's
+        // event doesn't hold a closed window.
         Action refresh = () => SpeechModelSettings.Refresh(state, get);
         Talk.SpeechModel.Changed += refresh;
         get.Unloaded += (_, _) => Talk.SpeechModel.Changed -= refresh;
+        get.Loaded += (_, _) =>
+        {
+            Talk.SpeechModel.Changed -= refresh;
+            Talk.SpeechModel.Changed += refresh;
+            refresh();
+        };
         SpeechModelSettings.Refresh(state, get);
         details.Children.Add(TalkRow("Speech model", models));
         details.Children.Add(TalkSmall("Most accurate needs a fast processor; Standard suits most PCs, " +
