@@ -78,7 +78,7 @@ internal static class Freezer
             if (h == shell || !Win32.IsWindowVisible(h) || Win32.IsIconic(h) || (skip?.Contains(h) ?? false))
                 return true;
             int ex = Win32.GetWindowLong(h, Win32.GWL_EXSTYLE);
-            if ((ex & Win32.WS_EX_TOOLWINDOW) != 0 && (ex & 0x80000) == 0)
+            if ((ex & Win32.WS_EX_TOOLWINDOW) != 0 && (ex & 0x40000) == 0) // WS_EX_APPWINDOW
                 return true;
             if (Win32.DwmGetWindowAttribute(h, Win32.DWMWA_CLOAKED, out int cloaked, 4) == 0 && cloaked != 0)
                 return true;
