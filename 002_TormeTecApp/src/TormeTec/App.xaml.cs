@@ -132,7 +132,12 @@ public partial class App : Application
     {
         if (!Updates.Pending) return false;
         EndCleanly();
-        return Updates.RestartToApply(["--background"]);
+        if (Updates.RestartToApply(["--background"])) return true;
+        serving = SingleInstance.Serve(handed => Dispatcher.BeginInvoke(() => Handle(handed, false)));
+        StartHotKeys();
+        StartTray();
+        installWhenIdle?.Start();
+        return false;
     }
 
     /// <summary>Whether Windows started this copy at sign-in (the Store build's Startup task).</summary>
