@@ -71,6 +71,7 @@ internal sealed class CanvasLayer : IDisposable
 
         var sc = surface.Canvas;
         sc.ResetMatrix();
+        sc.Clear(SKColors.Transparent);
         sc.SetMatrix(c.TotalMatrix);
         under(sc);
         sc.ResetMatrix();
