@@ -18,10 +18,12 @@ namespace TormeTec.App.Canvas;
 
 sealed partial class CanvasWindow : Window, ITalkView
 {
+    bool saveFailed;
     /// <summary>Keeps the page in the recents. Nothing is kept from the welcome page, or while text is being
     ///   typed, unless it is only waiting for the first key.</summary>
     public void SaveToHistory(bool relist = true)
     {
+        saveFailed = false;
         if (IsWelcome || (Controller.Editing is not null && !Controller.WaitingToType)) return;
         try
         {
@@ -51,6 +53,7 @@ sealed partial class CanvasWindow : Window, ITalkView
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
+            saveFailed = true;
             AppLog.Write($"history: could not save ({e.GetType().Name}: {e.Message})");
         }
     }
@@ -61,10 +64,20 @@ sealed partial class CanvasWindow : Window, ITalkView
     {
         if (id == EntryId) return;
         using var span = Perf.Begin("open earlier capture");
+        Controller.FinishText();
+        if (!trashedOpen)
+        {
+            SaveToHistory(false);
+            if (saveFailed)
+            {
+                SystemSounds.Beep.Play();
+                App.Say("Could not save this shot, so it stays open");
+                rail.Reload(EntryId);
+                return;
+            }
+        }
         share?.Leaving();
         autosave.Stop();
-        Controller.FinishText();
-        if (!trashedOpen) SaveToHistory(false);
         if (Recents.Open(id) is not { } opened)
         {
             AppLog.Write("history: " + id + " would not open");
