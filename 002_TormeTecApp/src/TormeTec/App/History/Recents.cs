@@ -187,10 +187,10 @@ internal static partial class Recents
     /// </summary>
     public static readonly IComparer<string> NewestFirst = Comparer<string>.Create((a, b) =>
     {
-        var same = string.CompareOrdinal(a, 0, b, 0, 15);
+        var same = string.CompareOrdinal(b, 0, a, 0, 15);
         if (same != 0) return same;
-        var byTime = Taken(a).CompareTo(Taken(b));
-        return byTime != 0 ? byTime : string.CompareOrdinal(a, b);
+        var byTime = Taken(b).CompareTo(Taken(a));
+        return byTime != 0 ? byTime : string.CompareOrdinal(b, a);
     });
 
     public static CanvasFile? Load(string id)
