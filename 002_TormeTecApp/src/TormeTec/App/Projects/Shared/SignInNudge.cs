@@ -60,6 +60,7 @@ internal static class SignInNudge
     static void ShowSoon(Window? over, TimeSpan after)
     {
         var began = DateTime.UtcNow;
+        waiting?.Stop();
         waiting = new DispatcherTimer { Interval = after };
         waiting.Tick += (_, _) =>
         {
