@@ -889,7 +889,7 @@ internal sealed class InviteCard : Window
             DoneButton = done;
             bar.Children.Add(done);
             SendButton = PrimaryButton(InviteCardModel.PrimaryTitle(Rows.Invitees.Count, busy), "Sends the invitations",
-                () => _ = Invite());
+                () => { if (!busy) _ = Invite(); });
         }
         else
         {
