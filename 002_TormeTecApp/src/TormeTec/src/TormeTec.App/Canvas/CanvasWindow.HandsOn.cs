@@ -81,7 +81,7 @@ internal sealed partial class CanvasWindow
                         () => projectStrip, () => !projectStrip.Expanded),
                     new("Now click it again to open it out. Your projects live here: make one with + and drag shots onto it. "
                         + "Drag the edge of the rail or of the right sidebar to make either wider or narrower.",
-                        () => sidebarRows, () => !projectStrip.Expanded || History.Recents.Paged),
+                        () => sidebarRows, () => tourStage > 0 && projectStrip.Expanded || History.Recents.Paged),
                 ]
             },
         };
