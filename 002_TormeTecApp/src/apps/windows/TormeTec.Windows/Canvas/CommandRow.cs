@@ -113,7 +113,7 @@ namespace TormeTec.App.Canvas
         public void Flash(string words, bool hold = false)
         {
             unflash.Stop();
-            if (flashed == words) return;
+            if (flashed == words) { if (!hold) unflash.Start(); return; }
             flashed = words;
             if (!hold) unflash.Start();
             Refresh();
