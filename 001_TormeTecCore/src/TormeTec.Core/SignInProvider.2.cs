@@ -1,7 +1,0 @@
-namespace TormeTec.Core;
-
-public enum SignInProvider
-{
-    Google,
-    Microsoft,
-}
