@@ -1,44 +1,60 @@
 namespace TormeTec.Core;
 
-/// <summary>sRGB in 0–1. Carries just enough colour science for readability decisions: perceptual distance and WCAG contrast.</summary>
-public readonly record struct Rgb(double R, double G, double B)
+/// Decides when an annotation has to mark itself, and how.
+///
+/// A mark whose colour clashes with what lies under it gets an outline in white or ink, whichever stays
+/// further from both. When the ground behind the mark is busy, or much of it fades against the mark, a
+/// pad in white or ink is drawn behind it instead.
+public static class Contrast
 {
-    public static readonly Rgb White = new(1, 1, 1);
-    public static readonly Rgb Ink = new(0.07, 0.07, 0.09);
-
-    static double Linear(double c) => c <= 0.04045 ? c / 12.92 : Math.Pow((c + 0.055) / 1.055, 2.4);
-
-    /// <summary>Oklab. In it, red–green and yellow–blue are their own axes and distance tracks how different colours look.</summary>
-    public (double L, double A, double B) Oklab
+    /// Two colours drawn over one another cannot be told apart when they are closer than 0.22 outright,
+    /// or closer than 0.3 with a contrast ratio under 1.7:1.
+    public static bool Clashes(Rgb a, Rgb b)
     {
-        get
-        {
-            var r = Linear(R);
-            var g = Linear(G);
-            var b = Linear(B);
-            var l = Math.Cbrt(0.4122214708 * r + 0.5363325363 * g + 0.0514459929 * b);
-            var m = Math.Cbrt(0.2119034982 * r + 0.6806995451 * g + 0.1073969566 * b);
-            var s = Math.Cbrt(0.0883024619 * r + 0.2817188376 * g + 0.6299787005 * b);
-            return (
-                0.2104542553 * l + 0.7936177850 * m - 0.0040720468 * s,
-                1.9779984951 * l - 2.4285922050 * m + 0.4505937099 * s,
-                0.0259040371 * l + 0.7827717662 * m - 0.8086757660 * s);
-        }
+        var hueDelta = a.Distance(b);
+        return hueDelta < 0.22 || hueDelta < 0.3 && a.ContrastRatio(b) < 1.7;
     }
 
-    public double Luminance => 0.2126 * Linear(R) + 0.7152 * Linear(G) + 0.0722 * Linear(B);
-
-    public double Distance(Rgb o)
+    public static Rgb? Outline(Rgb color, IReadOnlyList<Rgb> samples)
     {
-        var (l1, a1, b1) = Oklab;
-        var (l2, a2, b2) = o.Oklab;
-        return Math.Sqrt(Math.Pow(l1 - l2, 2) + Math.Pow(a1 - a2, 2) + Math.Pow(b1 - b2, 2));
+        var clashing = samples.Where(s => Clashes(color, s)).ToList();
+
+        // One clashing sample is a matter of chance; an outline is drawn only from two on.
+        if (clashing.Count < 2) return null;
+
+        double KeepsAway(Rgb candidate) => Math.Min(candidate.Distance(color), clashing.Min(candidate.Distance));
+        return KeepsAway(Rgb.White) >= 0.6 * KeepsAway(Rgb.Ink) ? Rgb.White : Rgb.Ink;
     }
 
-    /// <summary>WCAG contrast ratio, 1–21.</summary>
-    public double ContrastRatio(Rgb o)
+    /// How spread out the colours along the mark are: the mean distance in Oklab of each sample from their
+    /// average. Above 0.09 the ground counts as busy.
+    public static double Detail(IReadOnlyList<Rgb> samples)
     {
-        var (hi, lo) = Luminance >= o.Luminance ? (Luminance, o.Luminance) : (o.Luminance, Luminance);
-        return (hi + 0.05) / (lo + 0.05);
+        if (samples.Count <= 1) return 0;
+        var lab = samples.Select(s => s.Oklab).ToList();
+        double n = lab.Count;
+        double meanL = lab.Sum(x => x.L) / n, meanA = lab.Sum(x => x.A) / n, meanB = lab.Sum(x => x.B) / n;
+        return lab.Sum(x => Math.Sqrt(Math.Pow(x.L - meanL, 2) + Math.Pow(x.A - meanA, 2) + Math.Pow(x.B - meanB, 2))) / n;
+    }
+
+    /// The pad to draw behind a mark, and the ink for it, or null for none.
+    ///
+    /// Two signals, either of which is enough:
+    ///   - the ground under the mark is busy (<see cref="Detail"/> above 0.09);
+    ///   - 15% or more of the samples clash with the mark, or read against it at under 3:1.
+    ///
+    /// Under three samples there is nothing to measure, and no pad.
+    public static Rgb? Plate(Rgb color, IReadOnlyList<Rgb> samples)
+    {
+        if (samples.Count < 3) return null;
+        int clashing = samples.Count(s => Clashes(color, s));
+        bool busy = Detail(samples) > 0.09;
+        int fading = samples.Count(s => color.ContrastRatio(s) < 3);
+        double fadingShare = (double)Math.Max(clashing, fading) / samples.Count;
+
+        if (!busy && fadingShare < 0.15) return null;
+
+        // White when the mark reads against it at 3:1 or better, ink otherwise.
+        return color.ContrastRatio(Rgb.White) >= 3 ? Rgb.White : Rgb.Ink;
     }
 }
