@@ -19,9 +19,9 @@ public sealed class ShareUploader
 
     public delegate Func<SharePicture?> Render();
 
-    private IShareClient aft;
-    private Func<TimeSpan, Action, IDisposable> afu;
-    private Action<Action> afv;
+    private IShareClient client;
+    private Func<TimeSpan, Action, IDisposable> later;
+    private Action<Action> post;
     private readonly Dictionary<string, State> states = new Dictionary<string, State>();
     private readonly Dictionary<string, Render> renderers = new Dictionary<string, Render>();
     private readonly Dictionary<string, IDisposable> due = new Dictionary<string, IDisposable>();
@@ -34,9 +34,9 @@ public sealed class ShareUploader
 
     public ShareUploader(IShareClient client, Func<TimeSpan, Action, IDisposable> later, Action<Action> post)
     {
-        aft = client;
-        afu = later;
-        afv = post;
+        this.client = client;
+        this.later = later;
+        this.post = post;
     }
 
     /// <summary>Every lifecycle movement.</summary>
@@ -66,7 +66,7 @@ public sealed class ShareUploader
         if (held.ContainsKey(link.Id) && due.ContainsKey(link.Id)) return;
         Cancel(link.Id);
         var id = link.Id;
-        due[id] = afu(delay, () => { if (due.Remove(id)) Start(id); });
+        due[id] = later(delay, () => { if (due.Remove(id)) Start(id); });
         if (StateOf(id) != State.Live) Set(State.Uploading, id);
     }
 
@@ -124,7 +124,7 @@ public sealed class ShareUploader
         // The pack runs on a worker; the upload then resumes through the post callback.
         if (PacksInline) Upload(link, Pack(pack));
         else _ = System.Threading.Tasks.Task.Run(() => Pack(pack)).ContinueWith(
-            t => afv(() => Upload(link, t.IsFaulted ? null : t.Result)),
+            t => post(() => Upload(link, t.IsFaulted ? null : t.Result)),
             System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
     }
 
@@ -156,8 +156,8 @@ public sealed class ShareUploader
                 reply["v"] is not JsonValue { } ver || !ver.TryGetValue(out int v))
             { Finished(link.Id, ok: false); return; }
             // The bytes go to the URL the reply names, then "done" confirms the version.
-            aft.Put(url, file.Type == "png" ? "image/png" : "image/jpeg", file.Data)
-                .ContinueWith(t => afv(() =>
+            client.Put(url, file.Type == "png" ? "image/png" : "image/jpeg", file.Data)
+                .ContinueWith(t => post(() =>
                 {
                     if (t.IsFaulted || t.Result != 200 || StateOf(link.Id) == State.Off)
                     { Finished(link.Id, ok: false); return; }
@@ -182,7 +182,7 @@ public sealed class ShareUploader
             if (links.TryGetValue(id, out var l) && renderers.TryGetValue(id, out var r))
             {
                 Cancel(id);
-                due[id] = afu(h == 1 ? LaterFirst : LaterEvery, () =>
+                due[id] = later(h == 1 ? LaterFirst : LaterEvery, () =>
                 {
                     if (due.Remove(id)) Start(id);
                 });
@@ -199,7 +199,7 @@ public sealed class ShareUploader
     private void Send(JsonObject body, Action<int, JsonObject?> done)
     {
         Sent.Add($"{body["op"]} {body["id"]}");
-        aft.Post(body).ContinueWith(t => afv(() =>
+        client.Post(body).ContinueWith(t => post(() =>
         {
             if (t.IsFaulted) done(0, null); else done(t.Result.Status, t.Result.Body);
         }), System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
