@@ -17,13 +17,13 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 	public const double Pull = 12;
 
 	/// <summary>A pan step shorter than this is no step at all.</summary>
-	private const double StillInButter = 0.5;
+	private const double LeastStep = 0.5;
 
 	/// <summary>How close to the wanted place counts as resting at the stop.</summary>
 	private const double AtStopReach = 4;
 
 	/// <summary>The slack allowed at the view's edges.</summary>
-	private const double Px = 1;
+	private const double EdgeSlack = 1;
 
 	/// <summary>What drives one axis's pull.</summary>
 	private enum Kind { None, AtStop, OutOfSight, Past }
@@ -56,11 +56,11 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 		// Only a step away from the wanted place is limited, and then by the
 		// room left up to the margin.
 		double overshoot;
-		if (d > 0 && want < got - Px)
+		if (d > 0 && want < got - EdgeSlack)
 		{
 			overshoot = high - Margin - got;
 		}
-		else if (d < 0 && want > got + Px)
+		else if (d < 0 && want > got + EdgeSlack)
 		{
 			overshoot = got - (low + Margin);
 		}
@@ -70,7 +70,7 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 		}
 
 		var pull = System.Math.Min(System.Math.Abs(d), overshoot);
-		return pull < StillInButter ? 0 : (d > 0 ? pull : -pull);
+		return pull < LeastStep ? 0 : (d > 0 ? pull : -pull);
 	}
 
 	/// <summary>
@@ -81,15 +81,15 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 	/// </summary>
 	public readonly Pt Jolt(Rct view, ref Armed armed, bool panning = false)
 	{
-		var (kx, X) = MovesX ? PullOf(Want.X, Got.X, view.MinX, view.MaxX) : (Kind.None, 0d);
-		var (ky, Y) = MovesY ? PullOf(Want.Y, Got.Y, view.MinY, view.MaxY) : (Kind.None, 0d);
+		var (kindX, pullX) = MovesX ? PullOf(Want.X, Got.X, view.MinX, view.MaxX) : (Kind.None, 0d);
+		var (kindY, pullY) = MovesY ? PullOf(Want.Y, Got.Y, view.MinY, view.MaxY) : (Kind.None, 0d);
 
 		// Re-armed before the pan checks, so resting at the stop counts even
 		// while a pan owns the frame.
-		if (kx == Kind.AtStop) { armed.X = true; }
-		if (ky == Kind.AtStop) { armed.Y = true; }
+		if (kindX == Kind.AtStop) { armed.X = true; }
+		if (kindY == Kind.AtStop) { armed.Y = true; }
 
-		if (panning || kx == Kind.OutOfSight || ky == Kind.OutOfSight)
+		if (panning || kindX == Kind.OutOfSight || kindY == Kind.OutOfSight)
 		{
 			return Pt.Zero;
 		}
@@ -97,14 +97,14 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 		var dx = 0d;
 		var dy = 0d;
 
-		if (kx == Kind.Past && armed.X)
+		if (kindX == Kind.Past && armed.X)
 		{
-			dx = X;
+			dx = pullX;
 			armed.X = false;
 		}
-		if (ky == Kind.Past && armed.Y)
+		if (kindY == Kind.Past && armed.Y)
 		{
-			dy = Y;
+			dy = pullY;
 			armed.Y = false;
 		}
 
@@ -123,7 +123,7 @@ public record struct CropStop(Pt Want, Pt Got, bool MovesX, bool MovesY)
 			return (Kind.None, 0);
 		}
 		// The region is past the view's margin on the side it would move to.
-		if (off < 0 ? got < low + Margin - Px : got > high - Margin + Px)
+		if (off < 0 ? got < low + Margin - EdgeSlack : got > high - Margin + EdgeSlack)
 		{
 			return (Kind.OutOfSight, 0);
 		}
