@@ -6,12 +6,12 @@ public sealed partial class SharedProjects
 {
     public sealed partial record Coming
     {
-        readonly DateTime caf = At;
+        readonly DateTime at = At;
 
         public DateTime At
         {
-            get => caf;
-            init => caf = value;
+            get => at;
+            init => at = value;
         }
     }
 
