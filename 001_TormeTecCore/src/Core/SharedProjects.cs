@@ -109,7 +109,7 @@ public sealed partial class SharedProjects
       var w = new JsonObject();
       foreach (var (id, acct) in who) w[id] = acct;
       o["who"] = w;
-      o["told2"] = IntsJson(told2);
+      o["told2"] = IntsJson(toldUpTo);
       o["draftsIn"] = new JsonArray(draftsIn.Select(x => (JsonNode)x).ToArray());
       o["drafts"] = new JsonArray(drafts.Select(x => (JsonNode)x).ToArray());
       SaveFresh(o);
@@ -124,7 +124,7 @@ public sealed partial class SharedProjects
          if ((string?)to is { } raw) filters[id] = raw;
       foreach (var (id, acct) in o["who"] as JsonObject ?? [])
          if ((string?)acct is { } whose) who[id] = whose;
-      Ints(o["told2"], told2);
+      Ints(o["told2"], toldUpTo);
       draftsIn.AddRange((o["draftsIn"] as JsonArray ?? []).Select(x => (string?)x).OfType<string>());
       drafts.AddRange((o["drafts"] as JsonArray ?? []).Select(x => (string?)x).OfType<string>());
       LoadFresh(o);

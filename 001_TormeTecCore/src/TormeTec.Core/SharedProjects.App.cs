@@ -171,5 +171,5 @@ public sealed partial class SharedProjects
         activity.GetValueOrDefault(project) ?? [];
 
     /// <summary>How far a project's notices were told, for the self-checks.</summary>
-    public int ToldUpToForTest(string project) => told2.GetValueOrDefault(project);
+    public int ToldUpToForTest(string project) => toldUpTo.GetValueOrDefault(project);
 }

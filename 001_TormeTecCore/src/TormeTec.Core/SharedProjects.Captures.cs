@@ -90,7 +90,7 @@ public sealed partial class SharedProjects
 
     private readonly System.Collections.Generic.Dictionary<string, string> who = new();
 
-    private readonly System.Collections.Generic.Dictionary<string, int> told2 = new();
+    private readonly System.Collections.Generic.Dictionary<string, int> toldUpTo = new();
 
     private readonly System.Collections.Generic.List<string> draftsIn = new();
     private readonly System.Collections.Generic.List<string> drafts = new();
@@ -314,9 +314,9 @@ public sealed partial class SharedProjects
 
         // One that went away while held (a project left meanwhile) is the shot again: the
         // evening's work comes back with it. Deleted for the project, only from here.
-        if (!names.ContainsKey(firstShot) && wasIn.TryGetValue(firstShot, out var lb) && IsShared(lb))
+        if (!names.ContainsKey(firstShot) && wasIn.TryGetValue(firstShot, out var wasProject) && IsShared(wasProject))
         {
-            names[firstShot] = lb;
+            names[firstShot] = wasProject;
             wasIn.Remove(firstShot);
             if (Entries.TryGetValue(id, out var g) && g.Deleted && !moving.ContainsKey(firstShot))
             {
@@ -334,20 +334,19 @@ public sealed partial class SharedProjects
         if (!names.TryGetValue(firstShot, out var into)) return false;
         if (IsLeaving(id)) return back;
         var entry = Entries.GetValueOrDefault(id) ?? new Entry { Project = into };
-        var e = entry;
-        var now = CanvasHash(id);
+        var hash = CanvasHash(id);
 
         // Every flatten writes canvas.json again, so writing it IS the edit signal. A sketch
         // the server already has renders to the same bytes, and skipping the call is the point:
         // it is what stops a rail tap from looking like an edit. What advances the rev is the
         // layer changing, and that arrives as a call of its own.
-        if (e.Rev > 0 && now != null && e.Base != null && now == SyncText.Sha(e.Base)) return back;
-        e.Project = into;
-        e.Dirty = true;
-        e.Deleted = false;
-        e.Name = firstShot;
+        if (entry.Rev > 0 && hash != null && entry.Base != null && hash == SyncText.Sha(entry.Base)) return back;
+        entry.Project = into;
+        entry.Dirty = true;
+        entry.Deleted = false;
+        entry.Name = firstShot;
 
-        Entries[id] = e;
+        Entries[id] = entry;
         Save();
         return true;
     }
@@ -383,7 +382,7 @@ public sealed partial class SharedProjects
 
     // Each project's last-seen rev per device, for this device's own opened projects: a device
     // that has never opened a project sends no "seen" from the pings above, so it is omitted here
-    // and that project's block reads an absent soul (no entry at all for the opener's own pill on
+    // and that project's block reads an absent entry (no entry at all for the opener's own pill on
     // that project, rule 8, since this map comes from the same account fetch as "projects" itself).
     public IReadOnlyDictionary<string, IReadOnlyDictionary<string, System.DateTimeOffset>> LastSeen => lastSeen;
     public event System.Action? SeenChanged;
@@ -393,9 +392,9 @@ public sealed partial class SharedProjects
         var to = new System.Collections.Generic.Dictionary<string, IReadOnlyDictionary<string, System.DateTimeOffset>>();
         foreach (var (id, node) in seen)
         {
-            if (node is not JsonObject souls) continue;
+            if (node is not JsonObject byAccount) continue;
             var read = new System.Collections.Generic.Dictionary<string, System.DateTimeOffset>();
-            foreach (var (account, stamp) in souls)
+            foreach (var (account, stamp) in byAccount)
                 if (stamp is JsonValue v && v.TryGetValue<string>(out var s)
                     && System.DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.AssumeUniversal, out var when))

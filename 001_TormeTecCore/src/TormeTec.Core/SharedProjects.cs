@@ -461,8 +461,8 @@ public sealed partial class SharedProjects
     /// </summary>
     private void Tell(List<Notice> events, string pid, int newRev)
     {
-        var upTo = told2.GetValueOrDefault(pid);
-        if (newRev > upTo) told2[pid] = newRev;
+        var upTo = toldUpTo.GetValueOrDefault(pid);
+        if (newRev > upTo) toldUpTo[pid] = newRev;
         if (ProjectById(pid) is not { } p) return;
         var me = p.You?.Acct;
         var told = events.Where(n => n.Rev > upTo && InFollow(p, n, me)).ToList();
