@@ -22,8 +22,8 @@ public sealed partial class SharedProjects
 			pending[key] = SyncText.Iso(at);
 		document["pending"] = pending;
 		var snoozed = new JsonObject();
-		foreach(var (acct, was) in this.snoozed)
-			snoozed[acct] = was;
+		foreach(var (project, until) in this.snoozed)
+			snoozed[project] = until;
 		document["snoozed"] = snoozed;
 		var folks = new JsonObject();
 		foreach(var (acct, member) in people)
@@ -31,13 +31,13 @@ public sealed partial class SharedProjects
 		document["people"] = folks;
 
 		var entries = new JsonObject();
-		foreach(var (acct, entry) in Entries)
+		foreach(var (id, entry) in Entries)
 		{
 			var files = new JsonObject();
-			foreach(var (id, file) in entry.Files)
-				files[id] = file;
-			entries[acct] = new JsonObject { ["project"] = entry.Project, ["rev"] = entry.Rev, ["files"] = files, ["base"] = entry.Base, ["by"] = entry.By, ["dirty"] = entry.Dirty, ["deleted"] = entry.Deleted, ["at"] = entry.At, ["name"] = entry.Name, ["status"] = entry.Status, ["assignee"] = entry.Assignee, ["sby"] = entry.Sby, ["sat"] = entry.Sat, ["srev"] = entry.Srev };
-			if(entry.Fresh) entries[acct]!["fresh"] = true;
+			foreach(var (name, hash) in entry.Files)
+				files[name] = hash;
+			entries[id] = new JsonObject { ["project"] = entry.Project, ["rev"] = entry.Rev, ["files"] = files, ["base"] = entry.Base, ["by"] = entry.By, ["dirty"] = entry.Dirty, ["deleted"] = entry.Deleted, ["at"] = entry.At, ["name"] = entry.Name, ["status"] = entry.Status, ["assignee"] = entry.Assignee, ["sby"] = entry.Sby, ["sat"] = entry.Sat, ["srev"] = entry.Srev };
+			if(entry.Fresh) entries[id]!["fresh"] = true;
 		}
 		document["entries"] = entries;
 		var all = new JsonObject();
@@ -116,8 +116,8 @@ public sealed partial class SharedProjects
 	/// <summary>The count on the feedback button: the server's count for the team, otherwise the feedback project's notifications.</summary>
 	public int FeedbackBadge(Func<string, Entry, bool>? shown = null)
 	{
-		if(FeedbackProject is not { } default_) return 0;
-		return default_.Feedback?.Admin ?? false ? feedbackBadge ?? default_.Feedback!.Badge ?? 0 : Notifications(default_.Id, shown);
+		if(FeedbackProject is not { } feedback) return 0;
+		return feedback.Feedback?.Admin ?? false ? feedbackBadge ?? feedback.Feedback!.Badge ?? 0 : Notifications(feedback.Id, shown);
 	}
 
 	/// <summary>Takes the feedback count the server pushed, so the button needn't wait for the poll.</summary>
@@ -151,13 +151,13 @@ public sealed partial class SharedProjects
 	static JsonObject FilesOf(IEnumerable<JsonObject> list, IEnumerable<string> chunk)
 	{
 		var wanted = chunk.ToHashSet();
-		var owner = new JsonObject();
-		foreach(var project in list)
-			if((string?)project["id"] is { } id)
-				foreach(var (_, value) in project["files"] as JsonObject ?? [])
+		var entryOfFile = new JsonObject();
+		foreach(var entry in list)
+			if((string?)entry["id"] is { } id)
+				foreach(var (_, value) in entry["files"] as JsonObject ?? [])
 					if((string?)value is { } sha && wanted.Contains(sha))
-						owner[sha] = id;
-		return owner;
+						entryOfFile[sha] = id;
+		return entryOfFile;
 	}
 
 
@@ -165,10 +165,10 @@ public sealed partial class SharedProjects
 	public List<SharedWork.Person> MentionPeople(string entry)
 	{
 		static SharedWork.Person As(Member m) => new(m.Acct, m.Name, m.Email, m.Picture);
-		if(Entries.GetValueOrDefault(entry)?.Project is not { } pid || ProjectById(pid) is not { } track) return [];
-		if(!track.IsFeedback) return PeopleIn(pid);
+		if(Entries.GetValueOrDefault(entry)?.Project is not { } pid || ProjectById(pid) is not { } project) return [];
+		if(!project.IsFeedback) return PeopleIn(pid);
 		var by = ByOf(entry);
-		return SharedWork.FeedbackMentions(by is not null ? As(by) : null, CommentsOf(entry).Select(c => Person(c.By, pid)).OfType<Member>().Select(As).ToList(), track.You?.Acct ?? "", track.Feedback?.Admin ?? false);
+		return SharedWork.FeedbackMentions(by is not null ? As(by) : null, CommentsOf(entry).Select(c => Person(c.By, pid)).OfType<Member>().Select(As).ToList(), project.You?.Acct ?? "", project.Feedback?.Admin ?? false);
 	}
 
 	/// <summary>A project's people as a comment names them: every member, you too.</summary>
@@ -189,8 +189,8 @@ public sealed partial class SharedProjects
 		foreach(var project in projects.Where(p => p.IsFeedback))
 			set.UnionWith(project.Members.Where(m => !m.You).Select(m => m.Acct));
 		foreach(var shot in Entries.Values.Where(e => IsFeedback(e.Project)))
-			if(shot.By is { } By)
-				set.Add(By);
+			if(shot.By is { } by)
+				set.Add(by);
 		foreach(var p in projects.Where(p => !p.IsFeedback))
 			set.ExceptWith(p.Members.Select(m => m.Acct));
 		return set;
