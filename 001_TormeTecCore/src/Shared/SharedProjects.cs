@@ -99,11 +99,11 @@ public sealed partial class SharedProjects
         if (HoldOn(pid) is not { } hold || ProjectById(pid) is not { } p) return null;
         if (hold.Kind == LimitKind.Shots)
             return new LimitNotice(LimitWords.ShotsFull((int?)hold.Limit), false);
-        string shot = LimitWords.StorageFull(hold.Limit);
+        string full = LimitWords.StorageFull(hold.Limit);
         if (hold.Owner)
-            return new LimitNotice(shot, LimitWords.OffersMoreRoom(true, hold.Plan));
+            return new LimitNotice(full, LimitWords.OffersMoreRoom(true, hold.Plan));
         string owner = LimitWords.FirstName(p.Members.FirstOrDefault(m => m.Acct == p.Owner)?.Name);
-        return new LimitNotice(shot + " " + LimitWords.StorageFullMember(owner), false);
+        return new LimitNotice(full + " " + LimitWords.StorageFullMember(owner), false);
     }
 
     public string? ShotNotice(string entryId)
