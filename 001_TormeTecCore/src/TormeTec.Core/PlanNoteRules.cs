@@ -29,7 +29,7 @@ public sealed class PlanNoteRules
 		if (info == null || !visible)
 			return null;
 		var cloud = info.CloudRoom;
-		var reissue = cloud != null && cloud.Evicting;
+		var evicting = cloud != null && cloud.Evicting;
 		var getPro = info.IsFree ? "Get Pro" : "See plans";
 
 		// Once the cloud has turned things away, that is the note to give, and it trumps the other three.
@@ -55,16 +55,16 @@ public sealed class PlanNoteRules
 			{
 				var percent = Math.Min(89, Math.Max(80, (int)(info.Fraction * 100)));
 				return Make(PlanNote.Kinds.HeadsUp, $"Your cloud is {percent}% full",
-					Join(UsedLine(percent, info), reissue ? "When it’s full, your oldest shots are removed from the cloud." : info.ProPitch ?? ""));
+					Join(UsedLine(percent, info), evicting ? "When it’s full, your oldest shots are removed from the cloud." : info.ProPitch ?? ""));
 			}
 			case "nearly":
 			{
 				var percent = Math.Min(99, Math.Max(90, (int)(info.Fraction * 100)));
 				return Make(PlanNote.Kinds.Nearly, $"Your cloud is {percent}% full",
-					Join(UsedLine(percent, info), reissue ? "When it’s full, your oldest shots are removed from the cloud." : info.ProPitch ?? ""));
+					Join(UsedLine(percent, info), evicting ? "When it’s full, your oldest shots are removed from the cloud." : info.ProPitch ?? ""));
 			}
 			default:
-				if (reissue)
+				if (evicting)
 				{
 					var from = info.CloudRoom == null || info.CloudRoom.EvictFrom == null ? "Your" : "From " + PlanInfo.ShortDay(info.CloudRoom.EvictFrom.Value) + ", your";
 					return Make(PlanNote.Kinds.Full, "Your cloud is full",
