@@ -19,10 +19,10 @@ public sealed partial class SharedProjects
 
     private async Task<List<string>> DownloadSome(List<JsonObject> list, string pid, string t)
     {
-        var where = list.SelectMany(r => (r["files"] as JsonObject ?? []).Select(v => v.Value is JsonValue s && s.TryGetValue<string>(out var x) ? x : null))
+        var hashes = list.SelectMany(r => (r["files"] as JsonObject ?? []).Select(v => v.Value is JsonValue s && s.TryGetValue<string>(out var x) ? x : null))
             .OfType<string>().Distinct().ToList();
         var urls = new Dictionary<string, string>();
-        foreach (var k in where.Chunk(300))
+        foreach (var k in hashes.Chunk(300))
         {
             var q = new JsonObject
             {
@@ -80,11 +80,11 @@ public sealed partial class SharedProjects
             var server = f.TryGetValue("canvas.json", out var ph) && fetched.TryGetValue(ph, out var pb)
                 ? Encoding.UTF8.GetString(pb) : null;
             // a local copy with changes of its own is merged with what came in
-            var local_picture = Path.Combine(here, "canvas.json");
+            var localCanvas = Path.Combine(here, "canvas.json");
             var took = false;
-            if (local is { Dirty: true, Deleted: false } && local.Base is not null && server is not null && File.Exists(local_picture))
+            if (local is { Dirty: true, Deleted: false } && local.Base is not null && server is not null && File.Exists(localCanvas))
             {
-                var merged = MergeCanvas(local.Base, File.ReadAllText(local_picture), server);
+                var merged = MergeCanvas(local.Base, File.ReadAllText(localCanvas), server);
                 if (merged is not null)
                 {
                     File.WriteAllText(Path.Combine(dir, "canvas.json"), merged);
@@ -101,10 +101,10 @@ public sealed partial class SharedProjects
 
             host.Put(dir, id);
             var meta = r["meta"] as JsonObject ?? [];
-            var fn = (string?)meta["firstShot"];
-            if (fn is not null) names[fn] = pid;
+            var firstShot = (string?)meta["firstShot"];
+            if (firstShot is not null) names[firstShot] = pid;
             var changed = local ?? new Entry { Fresh = IsFresh(r, pid) };
-            changed.Name = fn ?? changed.Name;
+            changed.Name = firstShot ?? changed.Name;
             changed.Project = pid;
             changed.Rev = Int(r["rev"]) ?? changed.Rev;
             changed.Files = f;
