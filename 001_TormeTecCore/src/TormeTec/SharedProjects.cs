@@ -107,8 +107,7 @@ public sealed partial class SharedProjects
                 }
                 catch (ProjectsFailure e) when (e.Code == 413)
                 {
-                    var projectId = pid;
-                    HoldProject(projectId, new Hold(LimitKind.Storage, e.Limit, (string?)e.Answer?["plan"], (e.Answer?["owner"] as JsonValue)?.TryGetValue<bool>(out var o) == true && o, Now(), RevOf(projectId)));
+                    HoldProject(pid, new Hold(LimitKind.Storage, e.Limit, (string?)e.Answer?["plan"], (e.Answer?["owner"] as JsonValue)?.TryGetValue<bool>(out var o) == true && o, Now(), RevOf(pid)));
                     commits.RemoveAll(c => (bool?)c["deleted"] != true);
                     foreach (var id in prepared.Keys) inFlight.Remove(id); // their bytes are back
                     prepared.Clear();
@@ -157,7 +156,7 @@ public sealed partial class SharedProjects
                 ["project"] = pid, ["entries"] = new JsonArray(commits.Select(c => (JsonNode)c).ToArray()), ["v"] = 2,
             }, t);
 
-            var rev = (int)(Int(json["rev"]) ?? 0);
+            var rev = Int(json["rev"]) ?? 0;
             var held = new List<string>();
             var trashed = new List<string>(); // entries the server already holds as another entry; they go to the Trash
             foreach (var (id, res) in json["results"] as JsonObject ?? [])
@@ -224,9 +223,9 @@ public sealed partial class SharedProjects
                     case "missing":
                         break;
                     default:
-                        if ((string?)res is { } arg && arg.StartsWith("same:", System.StringComparison.Ordinal))
+                        if ((string?)res is { } result && result.StartsWith("same:", System.StringComparison.Ordinal))
                         {
-                            var app = arg["same:".Length..];
+                            var sameAs = result["same:".Length..];
                             // The shot is in the project already as another entry: this
                             // copy is removed and put in the Trash.
                             Log.Invoke("projects: a shot sent up is in the project already as another entry; this copy goes to the Trash");
@@ -235,7 +234,7 @@ public sealed partial class SharedProjects
                             backAt.Remove(id);
                             host.Trash(id);
                             trashed.Add(id);
-                            if (!Entries.ContainsKey(app)) since[pid] = 0; // the other entry is not here yet: ask everything
+                            if (!Entries.ContainsKey(sameAs)) since[pid] = 0; // the other entry is not here yet: ask everything
                             again = true;
                         }
                         break;
