@@ -89,14 +89,14 @@ public sealed partial class SyncClient
 
 	public static string Bytes(long bytes, bool gbOnly = false)
 	{
-		var us = CultureInfo.InvariantCulture;
+		var invariant = CultureInfo.InvariantCulture;
 		return gbOnly || bytes >= 1_000_000_000
 			? gbOnly || bytes < 1_000_000_000_000
-				? (bytes / 1e9).ToString("0.##", us) + " GB"
-				: (bytes / 1e12).ToString("0.##", us) + " TB"
+				? (bytes / 1e9).ToString("0.##", invariant) + " GB"
+				: (bytes / 1e12).ToString("0.##", invariant) + " TB"
 			: bytes >= 1_000_000
-				? (bytes / 1e6).ToString("0.#", us) + " MB"
-				: bytes >= 1_000 ? (bytes / 1e3).ToString("0", us) + " KB" : bytes == 1 ? "1 byte" : $"{bytes} bytes";
+				? (bytes / 1e6).ToString("0.#", invariant) + " MB"
+				: bytes >= 1_000 ? (bytes / 1e3).ToString("0", invariant) + " KB" : bytes == 1 ? "1 byte" : $"{bytes} bytes";
 	}
 
 	public static string CountLine(int n, int computers)
