@@ -24,7 +24,7 @@ public sealed class UploadAllowance
 
     public bool Waits(string hash)
     {
-        lock (gate) return waiting.TryGetValue(hash, out var since) && Now() < since;
+        lock (gate) return waiting.TryGetValue(hash, out var until) && Now() < until;
     }
 
     public void Sent(IEnumerable<string> hashes)
