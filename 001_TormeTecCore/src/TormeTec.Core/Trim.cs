@@ -14,14 +14,14 @@ public static class Trim
         double left = shot.MinX, top = shot.MinY, right = shot.MaxX, bottom = shot.MaxY;
         if (cuts.Count > 0)
         {
-            double least = cuts.Min(b => b.MinX);
-            if (least < shot.MinX - Slack) left = least - margin;
-            double tallest = cuts.Min(b => b.MinY);
-            if (tallest < shot.MinY - Slack) top = tallest - margin;
-            double most = cuts.Max(b => b.MaxX);
-            if (most > shot.MaxX + Slack) right = most + margin;
-            double lowest = cuts.Max(b => b.MaxY);
-            if (lowest > shot.MaxY + Slack) bottom = lowest + margin;
+            double leftmost = cuts.Min(b => b.MinX);
+            if (leftmost < shot.MinX - Slack) left = leftmost - margin;
+            double topmost = cuts.Min(b => b.MinY);
+            if (topmost < shot.MinY - Slack) top = topmost - margin;
+            double rightmost = cuts.Max(b => b.MaxX);
+            if (rightmost > shot.MaxX + Slack) right = rightmost + margin;
+            double bottommost = cuts.Max(b => b.MaxY);
+            if (bottommost > shot.MaxY + Slack) bottom = bottommost + margin;
         }
         foreach (var b in cuts.Where(b => b.MinY < shot.MinY - Slack || b.MaxY > shot.MaxY + Slack))
         {
