@@ -89,23 +89,23 @@ public static partial class SharedMerge
             return dict;
         }
         var b = Map(@base); var l = Map(local); var r = Map(remote);
-        var out_ = new List<Item>();
+        var merged = new List<Item>();
         var placed = new HashSet<Guid>();
         // An item's Id is the whole join — two items sharing one is a corrupt file.
         // Keep the first, once, where merges put it.
-        void Put(Item item) { if (placed.Add(item.Id)) out_.Add(item); }
+        void Put(Item item) { if (placed.Add(item.Id)) merged.Add(item); }
         foreach (var t in remote)
         {
-            if (l.TryGetValue(t.Id, out var t2))
+            if (l.TryGetValue(t.Id, out var mine))
             {
-                if (b.TryGetValue(t.Id, out var base_) && t2.Equals(base_))
+                if (b.TryGetValue(t.Id, out var original) && mine.Equals(original))
                     Put(t); // remote changed, local didn't: take remote's version
                 else
-                    Put(t2); // local changed, or it's new on both sides: keep local
+                    Put(mine); // local changed, or it's new on both sides: keep local
             }
             else
             {
-                if (b.TryGetValue(t.Id, out var base_) && t.Equals(base_))
+                if (b.TryGetValue(t.Id, out var original) && t.Equals(original))
                 {
                     // Local deleted this and remote didn't change it: the deletion stands.
                 }
@@ -115,13 +115,13 @@ public static partial class SharedMerge
         foreach (var t in local)
             if (!r.ContainsKey(t.Id))
             {
-                if (b.TryGetValue(t.Id, out var base_) && t.Equals(base_))
+                if (b.TryGetValue(t.Id, out var original) && t.Equals(original))
                 {
                     // Remote deleted this and local didn't change it: the deletion stands.
                 }
                 else Put(t);
             }
-        return out_;
+        return merged;
     }
 
     /// Whether `me` may change or remove an item: the owner may, the reporter may, and
