@@ -11,7 +11,7 @@ namespace TormeTec.Core;
 /// visible sheet. Throws InvalidDataException when a required part is missing.</summary>
 public static class OfficeXml
 {
-    private const double Emu = 12700.0;
+    private const double EmuPerPoint = 12700.0;
 
     private static readonly XNamespace
         W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main",
@@ -230,8 +230,8 @@ public static class OfficeXml
         var rid = (string?)drawing.Descendants(A + "blip").FirstOrDefault()?.Attribute(R + "embed");
         if (rid is null || !rels.TryGetValue(rid, out var path) || Bytes(zip, path) is not { } data) return null;
         var ext = drawing.Descendants(WP + "extent").FirstOrDefault();
-        var w = Num((string?)ext?.Attribute("cx")) / Emu;
-        var h = Num((string?)ext?.Attribute("cy")) / Emu;
+        var w = Num((string?)ext?.Attribute("cx")) / EmuPerPoint;
+        var h = Num((string?)ext?.Attribute("cy")) / EmuPerPoint;
         return w > 0 && h > 0 ? new DocPicture(data, w, h) : null;
     }
 
@@ -357,8 +357,8 @@ public static class OfficeXml
         var present = "ppt/presentation.xml";
         var root = Xml(zip, present)?.Root ?? throw new InvalidDataException("no ppt/presentation.xml");
         var sz = root.Element(P + "sldSz");
-        var slideW = Num((string?)sz?.Attribute("cx"), 9144000) / Emu;
-        var slideH = Num((string?)sz?.Attribute("cy"), 6858000) / Emu;
+        var slideW = Num((string?)sz?.Attribute("cx"), 9144000) / EmuPerPoint;
+        var slideH = Num((string?)sz?.Attribute("cy"), 6858000) / EmuPerPoint;
         var rels = Rels(zip, present);
 
         var slides = new List<Slide>();
@@ -446,7 +446,7 @@ public static class OfficeXml
     private static SlideTable? Table(XElement tbl, double sx, double sy)
     {
         var cols = tbl.Element(A + "tblGrid")?.Elements(A + "gridCol")
-            .Select(c => Num((string?)c.Attribute("w")) / Emu * sx).ToList() ?? new();
+            .Select(c => Num((string?)c.Attribute("w")) / EmuPerPoint * sx).ToList() ?? new();
         if (cols.Count == 0) return null;
         var rows = new List<SlideRow>();
         foreach (var tr in tbl.Elements(A + "tr"))
@@ -474,7 +474,7 @@ public static class OfficeXml
                         ? null : Color(ln.Element(A + "solidFill"));
                 }
             }
-            rows.Add(new SlideRow(Num((string?)tr.Attribute("h")) / Emu * sy, cells));
+            rows.Add(new SlideRow(Num((string?)tr.Attribute("h")) / EmuPerPoint * sy, cells));
         }
         return rows.Count == 0 ? null : new SlideTable(cols, rows);
     }
@@ -487,8 +487,8 @@ public static class OfficeXml
         var off = xfrm?.Element(A + "off");
         var ext = xfrm?.Element(A + "ext");
         if (off is null || ext is null) return null;
-        return (Num((string?)off.Attribute("x")) / Emu, Num((string?)off.Attribute("y")) / Emu,
-            Num((string?)ext.Attribute("cx")) / Emu, Num((string?)ext.Attribute("cy")) / Emu);
+        return (Num((string?)off.Attribute("x")) / EmuPerPoint, Num((string?)off.Attribute("y")) / EmuPerPoint,
+            Num((string?)ext.Attribute("cx")) / EmuPerPoint, Num((string?)ext.Attribute("cy")) / EmuPerPoint);
     }
 
     /// <summary>The layout's or master's placeholder shape for ph: same type (title ≡ ctrTitle)
@@ -530,14 +530,14 @@ public static class OfficeXml
                 var chext = groupXfrm?.Element(A + "chExt");
                 if (off is null || ext is null || choff is null || chext is null)
                 { SlideShapes(e, items, zip, rels, layout, master, dx, dy, sx, sy); continue; }
-                var groupX = Num((string?)off.Attribute("x")) / Emu;
-                var groupY = Num((string?)off.Attribute("y")) / Emu;
-                var groupW = Num((string?)ext.Attribute("cx")) / Emu;
-                var groupH = Num((string?)ext.Attribute("cy")) / Emu;
-                var childX = Num((string?)choff.Attribute("x")) / Emu;
-                var childY = Num((string?)choff.Attribute("y")) / Emu;
-                var childW = Num((string?)chext.Attribute("cx")) / Emu;
-                var childH = Num((string?)chext.Attribute("cy")) / Emu;
+                var groupX = Num((string?)off.Attribute("x")) / EmuPerPoint;
+                var groupY = Num((string?)off.Attribute("y")) / EmuPerPoint;
+                var groupW = Num((string?)ext.Attribute("cx")) / EmuPerPoint;
+                var groupH = Num((string?)ext.Attribute("cy")) / EmuPerPoint;
+                var childX = Num((string?)choff.Attribute("x")) / EmuPerPoint;
+                var childY = Num((string?)choff.Attribute("y")) / EmuPerPoint;
+                var childW = Num((string?)chext.Attribute("cx")) / EmuPerPoint;
+                var childH = Num((string?)chext.Attribute("cy")) / EmuPerPoint;
                 var childSx = childW > 0 ? groupW / childW : 1;
                 var childSy = childH > 0 ? groupH / childH : 1;
                 var gx = dx + sx * (groupX - childX * childSx);
