@@ -387,7 +387,7 @@ public static class OfficeXml
             if (background is null && backgroundFill is null && masterPath is not null)
                 (background, backgroundFill) = Background(master, Rels(zip, masterPath), zip);
             slides.Add(new Slide(slideW, slideH, items, background, backgroundFill));
-            if (slides.Count >= 300) break;
+            if (slides.Count >= DocumentRules.MaxPages) break;
         }
         return slides;
     }
