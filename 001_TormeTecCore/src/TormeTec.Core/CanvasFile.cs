@@ -4,10 +4,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 /// <summary>
-/// One entry on the shared canvas board (ARCH §8). Carries the markup and the
+/// One entry on the shared canvas board. Carries the markup and the
 /// canvas geometry only: where the board sits stays on the marking's own
-/// origin. Import must reproduce this untouched (§5.1, Precedence 1), and the
-/// content key ignores <see cref="Group"/> and <see cref="Order"/> (§8).
+/// origin. Import must reproduce this untouched, and the
+/// content key ignores <see cref="Group"/> and <see cref="Order"/>.
 /// </summary>
 public sealed record CanvasFile(
     Markup Markup,

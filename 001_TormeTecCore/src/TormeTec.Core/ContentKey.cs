@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 /// <summary>
 /// One item's content key: SHA-256 of the canonical canvas JSON with
-/// <c>group</c> and <c>order</c> stripped (ARCH §8), lower-case hex.
+/// <c>group</c> and <c>order</c> stripped, lower-case hex.
 /// </summary>
 public static class ContentKey
 {

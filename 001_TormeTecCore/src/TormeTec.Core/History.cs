@@ -1,12 +1,12 @@
 namespace TormeTec.Core;
 
 /// <summary>
-/// Undo and redo over «new markup is undoable» (SPEC #08): every change to the
+/// Undo and redo over «new markup is undoable»: every change to the
 /// screenshot's markup entry is one step, and new work forgets what you had
 /// undone. A step is the whole before/after; one drag is one step (the caller
 /// records when it begins and when it lets go). Tools keep separate histories:
 /// the screenshot's marking is itself a step of the Screenshot tool, so
-/// switching tools does not undo it (FUTURE #5). The screenshot's own history
+/// switching tools does not undo it. The screenshot's own history
 /// is this same class over <c>Markup.Entry?</c>.
 /// </summary>
 public sealed class History<T>

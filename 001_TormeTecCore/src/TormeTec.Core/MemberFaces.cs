@@ -4,7 +4,7 @@ using static SharedProjects;
 
 /// <summary>
 /// The people on a shared project: every member but yourself, green-dot ones
-/// first, at most four shown and the fifth being «+N» (PRODUCT §8). Pure logic.
+/// first, at most four shown and the fifth being «+N». Pure logic.
 /// </summary>
 public static class MemberFaces
 {
@@ -17,16 +17,16 @@ public static class MemberFaces
         bool Online,
         DateTimeOffset? Seen);
 
-    /// <summary>Diameter of one face with its ring (PRODUCT §8), and how far apart they sit.</summary>
+    /// <summary>Diameter of one face with its ring, and how far apart they sit.</summary>
     public const double Face = 22, Step = 15;
 
     /// <summary>The green ring's thickness, and the extra space before the «+N».</summary>
     public const double Ring = 2, Gap = 8;
 
-    /// <summary>How far under the toolbar's edge the faces sit (PRODUCT §8).</summary>
+    /// <summary>How far under the toolbar's edge the faces sit.</summary>
     public const double BelowGap = 4;
 
-    /// <summary>How many faces show before the «+N» (PRODUCT §8: at most four).</summary>
+    /// <summary>How many faces show before the «+N»: at most four.</summary>
     public const int Most = 4;
 
     /// <summary>
@@ -51,15 +51,15 @@ public static class MemberFaces
     }
 
     /// <summary>
-    /// How many faces show: all of them, or four and the «+N» for the rest (PRODUCT
-    /// §8). <c>0</c> with nobody else, which draws no «+N» either.
+    /// How many faces show: all of them, or four and the «+N» for the rest.
+    /// <c>0</c> with nobody else, which draws no «+N» either.
     /// </summary>
     public static int Shown(int n) => n <= Most ? n : Most + 1;
 
-    /// <summary>How wide the whole cluster reaches: from nothing with nobody there, a face with one, then a <see cref="Step"/> for each more (PRODUCT §8).</summary>
+    /// <summary>How wide the whole cluster reaches: from nothing with nobody there, a face with one, then a <see cref="Step"/> for each more.</summary>
     public static double Width(int n) => Shown(n) == 0 ? 0 : Face + Step * (Shown(n) - 1);
 
-    /// <summary>One person's name or email, then its state: «Online», «Offline», or «Last seen a time ago» (PRODUCT §8).</summary>
+    /// <summary>One person's name or email, then its state: «Online», «Offline», or «Last seen a time ago».</summary>
     public static (string Who, string State) Tip(Person m, DateTimeOffset now)
     {
         var who = m.Name.Length > 0 ? m.Name : m.Email;
@@ -68,7 +68,7 @@ public static class MemberFaces
         return (who, "Last seen " + Ago(now - at));
     }
 
-    /// <summary>The +N face's tooltip: how many more, then the rest's name or email (PRODUCT §8).</summary>
+    /// <summary>The +N face's tooltip: how many more, then the rest's name or email.</summary>
     public static (string More, string Others) MoreTip(IReadOnlyList<Person> all) =>
         ($"{all.Count - Most} more",
             string.Join(", ", all.Skip(Most).Select(m => m.Name.Length > 0 ? m.Name : m.Email)));

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
-/// The downloaded member photos, on disk and in memory (PRODUCT §13, ARCH AppData):
+/// The downloaded member photos, on disk and in memory:
 /// keyed on the picture URL, so a changed URL is a different photo, and kept a day,
 /// after which the next visit fetches again. Failures wait ten minutes. The folder,
 /// the fetch, and the clock are parameters so a test supplies them.
@@ -17,7 +17,7 @@ public sealed partial class MemberPhotoCache
         Fetch = fetch;
     }
 
-    /// <summary>One day: the TTL every photo shares (PRODUCT §13, ARCH AppData).</summary>
+    /// <summary>One day: the TTL every photo shares.</summary>
     public static readonly TimeSpan KeptFor = TimeSpan.FromDays(1);
 
     /// <summary>How long a failed download waits before being tried again.</summary>
@@ -62,7 +62,7 @@ public sealed partial class MemberPhotoCache
 
     /// <summary>
     /// PNG, JPEG, GIF, or WEBP by its bytes: a bound on what an image host may serve
-    /// (PRODUCT §13's no-SVG).
+    /// (no SVG).
     /// </summary>
     public static bool LooksLikePhoto(byte[]? d)
     {

@@ -2,7 +2,7 @@ namespace TormeTec.Core;
 
 /// <summary>
 /// For each saved item, at most one pending tell, which runs after
-/// <see cref="Delay"/> (PRODUCT §8, PRODUCT §12). Scheduling again replaces the
+/// <see cref="Delay"/>. Scheduling again replaces the
 /// whole wait: never two at once. An item reopened by the time the wait ends is
 /// not told.
 /// </summary>
@@ -49,7 +49,7 @@ public sealed class PendingTells
         await tell();
     }
 
-    /// <summary>Sign out: a pending tell cannot outlive the signed-in hub (PRODUCT §12).</summary>
+    /// <summary>Sign out: a pending tell cannot outlive the signed-in hub.</summary>
     public void CancelAll()
     {
         lock (gate)
