@@ -123,7 +123,7 @@ public sealed partial class SharedProjects
     public Project? ProjectById(string id) => projects.FirstOrDefault(p => p.Id == id);
     public bool IsMember(string id) => ProjectById(id) is { You: not null };
 
-    // For the reaching-out pane's own background loop (app-concepts-1): the first invitation this
+    // For the reaching-out pane's own background loop: the first invitation this
     // device has not yet been shown AND is not yet a member of (a stale invitation the device is
     // already a member of would otherwise be re-offered every poll); marks it shown only, not
     // accepted. Returns null when there is nothing new.
@@ -149,7 +149,7 @@ public sealed partial class SharedProjects
     public string? ProjectOfShot(string name) => names.GetValueOrDefault(name);
 
     // This device's captures by name, for one more project list: the server's rows cover only those
-    // SHARED with the caller, so `mine` is this machine's names per project (shared-projects-1).
+    // SHARED with the caller, so `mine` is this machine's names per project.
     public IReadOnlyDictionary<string, string> Names => names;
     public string? EntryOfShot(string name) =>
         !names.ContainsKey(name) ? null
@@ -383,7 +383,7 @@ public sealed partial class SharedProjects
     // Each project's last-seen rev per device, for this device's own opened projects: a device
     // that has never opened a project sends no "seen" from the pings above, so it is omitted here
     // and that project's block reads an absent entry (no entry at all for the opener's own pill on
-    // that project, rule 8, since this map comes from the same account fetch as "projects" itself).
+    // that project, since this map comes from the same account fetch as "projects" itself).
     public IReadOnlyDictionary<string, IReadOnlyDictionary<string, System.DateTimeOffset>> LastSeen => lastSeen;
     public event System.Action? SeenChanged;
 
@@ -416,7 +416,7 @@ public sealed partial class SharedProjects
                 ["token"] = key,
                 ["projects"] = new JsonArray(Projects.Select(p => (JsonNode?)p.Id).ToArray()),
             };
-            // shown once every window (concepts-2 seen-24): named outright at most this often, and
+            // shown once every window: named outright at most this often, and
             // only while some shared project actually has more than just the caller in it; a
             // truthy "seen": true just gets the globally-latest read, rather than asking about
             // anyone specifically.
@@ -440,8 +440,8 @@ public sealed partial class SharedProjects
             var revs = reply["revs"] as JsonObject ?? new JsonObject();
             var gone = reply["gone"] as JsonArray ?? new JsonArray();
 
-            // A device that never opened a project learns nothing about it otherwise (concepts-10
-            // rule 15): "revs" covers only projects something changed somewhere, so this is the one
+            // A device that never opened a project learns nothing about it otherwise:
+            // "revs" covers only projects something changed somewhere, so this is the one
             // place a device with invitations outstanding finds out about them at all, and a `since`
             // it keeps unchanged otherwise.
             var v = Int(reply["v"]) ?? this.v;

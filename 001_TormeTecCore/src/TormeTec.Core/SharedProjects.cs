@@ -6,14 +6,14 @@ using System.Text.Json.Nodes;
 namespace TormeTec.Core;
 
 /// <summary>
-/// Shared Projects on this computer (SharedProjects-Plan.md): the merge of the server's own
+/// Shared Projects on this computer: the merge of the server's own
 /// record into ours, the rounds that call the server, and the folders on disk.  The UI
 /// reads <see cref="Projects"/> and asks for <see cref="Call"/>; it does not parse, rank, or
 /// answer for the server.  Nothing here knows AppKit or WinForms.
 /// </summary>
 public sealed partial class SharedProjects
 {
-    // ------------------------------------------------------------------ Watchfolder (WatchFolder-Spec.md)
+    // ------------------------------------------------------------------ Watchfolder
 
     public async Task Run()
     {
@@ -30,14 +30,14 @@ public sealed partial class SharedProjects
         try
         {
             await List(t);
-            await SendPendingIcons(t);              // projects-ux-spec.md «What can be removed»: waiting icons now, pushed as before
+            await SendPendingIcons(t);              // waiting icons now, pushed as before
             foreach (var p in Projects.ToList())
             {
                 try
                 {
                     await Pull(p.Id, t);
                 }
-                // Per-project isolation (properties-2026-07-05.md D9): a project that fails says its line
+                // Per-project isolation: a project that fails says its line
                 // and the others go on.
                 catch (ProjectsFailure e) when (e.Code != 401 && !ServerPause.Holds(e.Code))
                 {
@@ -68,7 +68,7 @@ public sealed partial class SharedProjects
         catch (Exception e) when (e is UnauthorizedAccessException or InvalidOperationException or ArgumentException
                                   or FormatException or NullReferenceException or InvalidCastException or KeyNotFoundException)
         {
-            // A programming fault must not be called a network fault (WatchFolder-Spec.md: «say what
+            // A programming fault must not be called a network fault («say what
             // happened, then hold still»), and must not take down the rounds that run after it.
             LastError = e.Message;
             Log($"projects: the round stopped ({e.GetType().Name}: {e.Message})");
@@ -127,9 +127,9 @@ public sealed partial class SharedProjects
             seen.TryAdd(p!.Id, 0);
             Remember(p);
             Reconcile(p);
-            // properties-2026-07-05.md D2: a role that goes UP reopens the shots this person can now
+            // A role that goes UP reopens the shots this person can now
             // change — every held shot not yet saved or whose own change record says they made it.
-            // D1: Dirty is kept, so the next push goes up.  Otherwise a promoted person can edit but nothing goes up.
+            // Dirty is kept, so the next push goes up.  Otherwise a promoted person can edit but nothing goes up.
             var previous = projects.FirstOrDefault(x => x.Id == p.Id);
             if (previous != null && previous.Role == SharedMerge.Role.Viewer && p.Role != SharedMerge.Role.Viewer)
                 foreach (var e in Entries.Values.Where(e => e.Project == p.Id && !e.Deleted && (e.Rev == 0 || e.By == p.You?.Acct)))
@@ -167,7 +167,7 @@ public sealed partial class SharedProjects
         Invited?.Invoke(invitation);
     }
 
-    /// <summary>«Not now» on Watching's ask: hold its sentence silent for a day (WatchFolder-Spec.md).</summary>
+    /// <summary>«Not now» on Watching's ask: hold its sentence silent for a day.</summary>
     public void Snooze(string project)
     {
         snoozed[project] = (Now() - DateTime.UnixEpoch).TotalSeconds + 86_400;
@@ -243,7 +243,7 @@ public sealed partial class SharedProjects
     public void RemoveLocal(string id)
     {
         var ids = new List<string>();
-        // A gap in the row must never delete the account's own shots (file-moves.md §4 slice 4).
+        // A gap in the row must never delete the account's own shots.
         var me = ProjectById(id)?.You?.Acct;
         var kept = 0;
         foreach (var (eid, e) in Entries.Where(p => p.Value.Project == id).ToList())
@@ -254,7 +254,7 @@ public sealed partial class SharedProjects
             else
                 host.Trash(eid);
             Entries.Remove(eid);
-            comments.Remove(eid);                  // RD13: a shot taken off this computer takes its thread with it
+            comments.Remove(eid);                  // a shot taken off this computer takes its thread with it
         }
         if (kept > 0) Log($"projects: {kept} of your own shot(s) kept here as private shots");
         foreach (var n in names.Where(p => p.Value == id).Select(p => p.Key).ToList())
@@ -276,7 +276,7 @@ public sealed partial class SharedProjects
         Log($"projects: a shared project's {ids.Count} shot(s) taken off this computer");
     }
 
-    /// <summary>Whether a removed shot stays here as a private shot: one never saved to the server, one changed here and not sent yet, or one this account made (SharedChangesNotice-Plan D1); only another person's saved shot comes away with its project.</summary>
+    /// <summary>Whether a removed shot stays here as a private shot: one never saved to the server, one changed here and not sent yet, or one this account made; only another person's saved shot comes away with its project.</summary>
     public static bool KeepsOnRemoval(Entry e, string? me) =>
         !e.Deleted && (e.Rev == 0 || e.Dirty || (me != null && e.By == me));
 
@@ -297,7 +297,7 @@ public sealed partial class SharedProjects
         {
             if ((string?)e["id"] is not { } eid || Int(e["rev"]) is not { } rev || !SafeName.Id(eid)) continue;
             // This name belongs to another project or loose folder: do not adopt someone else's shot
-            // into the folder the author is watching (file-moves.md §4 slice 4).
+            // into the folder the author is watching.
             var held = Entries.GetValueOrDefault(eid);
             if (held != null && held.Project != pid)
             {
@@ -332,7 +332,7 @@ public sealed partial class SharedProjects
                     touched.Add(eid);   // not wanted in this folder; its own round names it
                     continue;
                 }
-                // RD4/RD6: a deleted row must not erase a person's own unsaved work.
+                // A deleted row must not erase a person's own unsaved work.
                 if (held != null && held.Dirty && !held.Deleted)
                 {
                     // Kept only when the edit here came after the removal there.
@@ -380,7 +380,7 @@ public sealed partial class SharedProjects
                     .Select(c =>
                     {
                         var body = (string?)c["text"] ?? "";
-                        // MentionsNoYou-Plan L3: the server's entity block reads back as a name when the
+                        // The server's entity block reads back as a name when the
                         // address is set; stored words and substring checks elsewhere still hold the truth.
                         string? who = known.TryGetValue((string?)c["id"] ?? "", out var was) ? was.Who : null;
                         if (who == null && c["eb"] is JsonObject n
@@ -396,7 +396,7 @@ public sealed partial class SharedProjects
                             (c["mentions"] as JsonArray ?? []).Select(m => (string?)m).OfType<string>().ToList())
                         { Who = who };
                     }).ToList();
-                // Notices within the scope (Messages-Spec.md): other people's comments and edits, newly seen.
+                // Notices within the scope: other people's comments and edits, newly seen.
                 if (from > 0) CommentNotices(k, comments[k], prior, me, events);
                 touched.Add(k);                  // marks move with comments too
             }
@@ -419,7 +419,7 @@ public sealed partial class SharedProjects
         e.Srev = Int(r["srev"]);
     }
 
-    // ------------------------------------------------------------------ notices (Messages-Spec.md)
+    // ------------------------------------------------------------------ notices
 
     /// <summary>
     /// Another person's change to a shot's work, newer than the last pull: its status moved, or it
