@@ -2,7 +2,7 @@ namespace TormeTec.Core;
 
 // Words for the cancel flow, in one place so the wording is tested and so a plan that pauses or comes off
 // half price sounds like itself rather than like "Pro".
-// NOTE id="cancel-words" desc="One place for the cancel-flow wording; names the plan in the copy" module="Shottie.Core"
+// One place for the cancel-flow wording; names the plan in the copy
 public static class CancelWords
 {
 	// The words of the first page and of the offers page.
@@ -13,7 +13,7 @@ public static class CancelWords
 
 	// What an offer says, naming the plan (Pro when unknown). Half price lasts a year on a yearly plan and
 	// three months otherwise.
-	// NOTE id="cancel-offers" desc="The offers wall: pause, a free burst, or half price (month or year)" module="Shottie.Core"
+	// The offers wall: pause, a free burst, or half price (month or year)
 	public static (string Head, string Note) Offer(string id, PlanInfo info)
 	{
 		var plan = info?.Name ?? "Pro";
@@ -37,7 +37,7 @@ public static class CancelWords
 
 	// The line after a cancel: the plan runs to the given day, or to the end of what was paid for when there
 	// is no day, and then the member is on Personal.
-	// NOTE id="cancel-line" desc="The line after a cancel (Personal, nothing deleted)" module="Shottie.Core"
+	// The line after a cancel (Personal, nothing deleted)
 	public static string ConfirmLine(string plan, string day) => day == null
 		? "Your " + plan + " stays until the end of what you paid for. After that you’re on Personal; nothing is deleted."
 		: $"Your {plan} stays until {day}. After that you’re on Personal; nothing is deleted.";
@@ -49,7 +49,7 @@ public static class CancelWords
 		: $"Cancelled. Your {plan} trial carries on until {until}, and you won’t be charged. Then you’re on Personal; nothing is deleted.";
 
 	// A cancelled paid plan: it carries to the end, and nothing is deleted.
-	// NOTE id="cancel-carries" desc="A paid plan left open on the last page: it carries to the end, nothing is deleted" module="Shottie.Core"
+	// A paid plan left open on the last page: it carries to the end, nothing is deleted
 	public static string Cancelled(string plan, string until) => until == null
 		? "Cancelled. " + plan + " stays until the end of what you paid for, then you’re on Personal. Nothing is deleted."
 		: $"Cancelled. {plan} stays until {until}, then you’re on Personal. Nothing is deleted.";

@@ -23,7 +23,7 @@ public sealed class PlanNoteRules
 
 	// The note that applies to this plan now, or null for silence. One at a time, the most serious that is
 	// due and not closed.
-	// NOTE id="storage-note" desc="The single storage note: one at a time, most serious that is due and unclosed" module="Shottie.Core"
+	// The single storage note: one at a time, most serious that is due and unclosed
 	public PlanNote Current(PlanInfo info, bool visible, DateTimeOffset now)
 	{
 		if (info == null || !visible)
@@ -128,7 +128,7 @@ public sealed class PlanNoteRules
 
 	// Whether to close it the moment the member asks, without waiting to see a changed limit. The nearly-full
 	// and full notes go: they asked, so asking again is the point of having offered.
-	// NOTE id="getpro-closes" desc="Asking for Pro closes the storage note straight away" module="Shottie.Core"
+	// Asking for Pro closes the storage note straight away
 	public static bool ClosesOnGetPro(PlanNote note) => note.Kind is not (PlanNote.Kinds.HeadsUp or PlanNote.Kinds.Evicted);
 
 	// When the cloud falls back well below a line, the once-only notes for that line may show again.
@@ -149,7 +149,7 @@ public sealed class PlanNoteRules
 	}
 
 	// Shown once, when the cloud first reaches full and the sheet has not been shown yet.
-	// NOTE id="full-sheet" desc="The once-only sheet when the free cloud first reaches full" module="Shottie.Core"
+	// The once-only sheet when the free cloud first reaches full
 	public bool FullSheetDue(PlanInfo info, bool visible) =>
 		info != null && Level(info, visible) == "full" && !FullSheetShown;
 
@@ -161,7 +161,7 @@ public sealed class PlanNoteRules
 	}
 
 	// Words the full sheet needs, out of the rules so one test can read them.
-	// NOTE id="full-sheet-copy" desc="What the full sheet says" module="Shottie.Core"
+	// What the full sheet says
 	public static string FullSheetText(PlanInfo info) =>
 		info.CloudRoom?.Evicting == true
 			? "Everything keeps syncing. " + (info.CloudRoom.EvictFrom is { } d ? "From " + PlanInfo.ShortDay(d) + ", your" : "Soon, your")
@@ -185,7 +185,7 @@ public sealed class PlanNoteRules
 		var limit = info.LimitProjects ?? 3;
 		return ($"{Math.Min(info.UsedProjects, limit)} of {limit} projects", $"{info.Name} has {limit} projects. Pro has as many as you like.");
 	}
-	// NOTE id="plus-projects-tip" desc="Settings tells a Plus member the project count is gone" module="Shottie.Core"
+	// Settings tells a Plus member the project count is gone
 	public static string PlusTip(PlanInfo info, bool visible) =>
 		visible && info is { ProjectsFull: true } && info.LimitProjects is { } limit
 			? $"{Math.Min(info.UsedProjects, limit)} of {limit} projects. Pro has as many as you like." : null;
