@@ -374,17 +374,16 @@ public sealed record Markup(IReadOnlyList<Shot> Shots, double Unit, IReadOnlyLis
         {
             // Each item takes the size whose scale here is nearest to the scale it had, and
             // its width is scaled by what remains of the difference.
-            double was = other.ScaleOf(i), unit = Unit;
-            var shotMap = shotIds;
+            double was = other.ScaleOf(i);
             var item = i with
             {
                 Id = itemMap.TryGetValue(i.Id, out var n) ? n : Guid.NewGuid(),
                 ArrowId = i.ArrowId is { } a && itemMap.TryGetValue(a, out var na) ? na : null,
-                ShotId = i.ShotId is { } s && shotMap.TryGetValue(s, out var ns) ? ns : null,
+                ShotId = i.ShotId is { } s && shotIds.TryGetValue(s, out var ns) ? ns : null,
             };
             var size = TormeTec.Core.Num.FirstMin(Enumerable.Range(0, SizeFactors.Length),
-                (x, y) => Math.Abs(Math.Log(unit * SizeFactors[x] / was)) <
-                    Math.Abs(Math.Log(unit * SizeFactors[y] / was))) ?? item.Size;
+                (x, y) => Math.Abs(Math.Log(Unit * SizeFactors[x] / was)) <
+                    Math.Abs(Math.Log(Unit * SizeFactors[y] / was))) ?? item.Size;
             item = item with { Size = size };
             item = item with { Width = item.Width * (ScaleOf(item) / Math.Max(was, 1e-4)) };
             items.Add(item.Translate(d));

@@ -150,14 +150,13 @@ public static class ProjectImageRules {
             return null;
         }
         int cw = right - left + 1, ch = bottom - top + 1;
-        int side = cw;
-        if (side > w * 0.96 && ch > h * 0.96) {
+        if (cw > w * 0.96 && ch > h * 0.96) {
             return null;
         }
-        if (side < w * 0.2 || ch < h * 0.2) {
+        if (cw < w * 0.2 || ch < h * 0.2) {
             return null;
         }
-        return (left, top, side, ch);
+        return (left, top, cw, ch);
     }
 
     /// <summary>The square, in an image's pixels, centred on a box given in work-area units.</summary>

@@ -106,13 +106,12 @@ public static class PlanMomentWords
     var fromTrial = upgrading && info!.CardTrial
       && info.TrialInfo?.End is { } trialEnd && trialEnd - now >= TimeSpan.FromHours(49);
     var applied = fromTrial ? info!.TrialInfo!.End!.Value : now;
-    var oD = applied;
     var when2 = p.Interval == "year"
-      ? "then once a year on " + Local(oD).ToString("d MMMM", PlanInfo.Culture)
-      : "then every month on the " + Ordinal(Local(oD).Day);
+      ? "then once a year on " + Local(applied).ToString("d MMMM", PlanInfo.Culture)
+      : "then every month on the " + Ordinal(Local(applied).Day);
 
     var first = fromTrial
-      ? $"On {PlanInfo.Day(oD)}, when your free trial ends, {when2}. Nothing is charged today."
+      ? $"On {PlanInfo.Day(applied)}, when your free trial ends, {when2}. Nothing is charged today."
       : upgrading
         ? $"Today, and {when2}. {name} carries straight on as a paid plan, in place of the rest of your free trial."
         : $"Today, and {when2}.";

@@ -44,31 +44,28 @@ public static partial class NoteLayout
     /// A selection's rectangle scaled down to fit the area, allowing for the layout's gaps, the bars and the note.
     public static Rct Place(Rct sel, Rct area, double bars = 60, double text = 1)
     {
-        double f = text;
-        double areaW = area.Width;
-        double areaH = area.Height;
-        var (asNote, asSide) = Fits(sel.Size, area.Size, bars, f);
-        var side = Side(sel.Size, area.Size, bars, f);
+        var (asNote, asSide) = Fits(sel.Size, area.Size, bars, text);
+        var side = Side(sel.Size, area.Size, bars, text);
         var scale = side == Placement.Beside ? asNote : asSide;
         var size = new Sz(sel.Width * scale, sel.Height * scale);
         // what is left over above or below once the shot is in it
-        double beyond = Math.Max(areaH - bars - size.Height, 0);
+        double beyond = Math.Max(area.Height - bars - size.Height, 0);
         double at = sel.MidY - area.MinY - (size.Height / 2);
         double x, y;
         if (side == Placement.Beside)
         {
-            double gap = Gap * Math.Max(f, 1);
-            double room = Math.Min(MaxWidth * f, areaW - size.Width - (104 * Math.Max(f, 1)));
-            x = Math.Floor((areaW - size.Width - gap - room) / 2);
+            double gap = Gap * Math.Max(text, 1);
+            double room = Math.Min(MaxWidth * text, area.Width - size.Width - (104 * Math.Max(text, 1)));
+            x = Math.Floor((area.Width - size.Width - gap - room) / 2);
             // at most 260 from either edge, less where there is little room
             double flat = Math.Min(260, beyond / 2);
             y = Math.Min(Math.Max(at, flat), beyond - flat);
         }
         else
         {
-            x = Num.Round((areaW - size.Width) / 2);
+            x = Num.Round((area.Width - size.Width) / 2);
             // room above for the note: RoomAbove, but never more than 60% of what is left over
-            double above = Math.Min(RoomAbove * f, beyond * 0.6);
+            double above = Math.Min(RoomAbove * text, beyond * 0.6);
             // below, RoomAbove from the bottom where there is room for it, 0.4 of what is left over where there is not
             double below = Math.Min(RoomAbove, beyond * 0.4);
             y = Math.Min(Math.Max(at, above), Math.Max(above, beyond - below));
