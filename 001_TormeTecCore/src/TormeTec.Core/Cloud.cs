@@ -159,7 +159,7 @@ public sealed record PlanInfo {
     {
         var m = PriceOf(plan, "month"); var y = PriceOf(plan, "year");
         if (m is not { Amount: > 0 } || y is null) return null;
-        int s = (int)((1 - (double)y.Amount / (m.Amount * 12.0)) * 100);
+        int s = (int)((1 - y.Amount / (m.Amount * 12.0)) * 100);
         return s > 0 ? s : null;
     }
 
@@ -168,8 +168,8 @@ public sealed record PlanInfo {
     {
         get
         {
-            if (CloudRoom is { } cr && cr.Limit is > 0 and var ccl)
-                return cr.Fraction > 0 ? cr.Fraction : cr.Bytes / (double)ccl;
+            if (CloudRoom is { } cr && cr.Limit is > 0 and var limit)
+                return cr.Fraction > 0 ? cr.Fraction : cr.Bytes / (double)limit;
             return LimitBytes is > 0 and var l ? UsedBytes / (double)l : 0;
         }
     }
