@@ -586,7 +586,7 @@ public sealed class PlanClient
         _ when what.StartsWith("checkout-", StringComparison.Ordinal) => FormDidNotOpen,
         "portal" => BillingDidNotOpen,
         "resume" => PlanWasNotResumed,
-        _ => ThatdidntWork
+        _ => ThatDidntWork
     };
 
     /// <summary>
@@ -616,5 +616,5 @@ public sealed class PlanClient
     const string FormDidNotOpen = "The payment form didn’t open";
     const string BillingDidNotOpen = "Billing didn’t open";
     const string PlanWasNotResumed = "Your plan wasn’t resumed";
-    const string ThatdidntWork = "That didn’t work";
+    const string ThatDidntWork = "That didn’t work";
 }
