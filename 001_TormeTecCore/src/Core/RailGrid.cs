@@ -106,18 +106,18 @@ public static class RailGrid
         var n = Math.Max(columns, 1);
         var row = n * thumb + (n - 1) * Gap;
         var left = ThumbInset + Math.Floor(Math.Max(0, ((width is { } w ? Inner(w) : row) - row) / 2));
-        var shots = new List<Rct>();
+        var cells = new List<Rct>();
         var y = ThumbInset;
         for (var start = 0; start < heights.Count; start += n)
         {
             var rowCells = heights.Skip(start).Take(n).ToList();
             var tallest = rowCells.Max();
             for (var c = 0; c < rowCells.Count; c++)
-                shots.Add(new Rct(left + c * (thumb + Gap),
+                cells.Add(new Rct(left + c * (thumb + Gap),
                     y + Math.Floor((tallest - rowCells[c]) / 2), thumb, rowCells[c]));
             y += tallest + Gap;
         }
-        return (shots, y);
+        return (cells, y);
     }
 
     /// <summary>
