@@ -384,10 +384,10 @@ public sealed partial class SharedProjects
                         // address is set; stored words and substring checks elsewhere still hold the truth.
                         string? who = known.TryGetValue((string?)c["id"] ?? "", out var was) ? was.Who : null;
                         if (who == null && c["eb"] is JsonObject n
-                            && ((string?)n["account"] ?? (string?)n["email"]) is { } idc && idc != "")
+                            && ((string?)n["account"] ?? (string?)n["email"]) is { } address && address != "")
                         {
                             contacts ??= new SharedContacts(Path.Combine(Path.GetDirectoryName(stateFile)!, "contacts.json"));   // lazy at first block, fast when none
-                            who = contacts.NameOf(idc);
+                            who = contacts.NameOf(address);
                         }
                         return new SharedProjects.Comment(
                             (string?)c["id"] ?? "", (string?)c["by"] ?? "",
