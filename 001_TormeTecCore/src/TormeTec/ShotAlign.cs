@@ -133,7 +133,7 @@ public static class ShotAlign
     {
         var all = others.Append(r).ToList();
         var ws = GapsDown(all);
-        var all2 = ws.Select(g =>
+        var gaps = ws.Select(g =>
         {
             var a = all[g.Item1];
             var b = all[g.Item2];
@@ -143,7 +143,7 @@ public static class ShotAlign
         var drawn = new List<Gap>();
         foreach (var w in equal)
         {
-            var m = all2.Where(g => Math.Abs(g.To - g.From - w) <= Slack).ToList();
+            var m = gaps.Where(g => Math.Abs(g.To - g.From - w) <= Slack).ToList();
             if (m.Count >= 2)
             {
                 foreach (var g in m)
