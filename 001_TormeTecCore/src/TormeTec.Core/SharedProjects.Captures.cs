@@ -90,7 +90,7 @@ public sealed partial class SharedProjects
 
     private readonly System.Collections.Generic.Dictionary<string, string> who = new();
 
-    private readonly System.Collections.Generic.Dictionary<string, int> told2 = new();
+    private readonly System.Collections.Generic.Dictionary<string, int> toldUpTo = new();
 
     private readonly System.Collections.Generic.List<string> draftsIn = new();
     private readonly System.Collections.Generic.List<string> drafts = new();
@@ -123,7 +123,7 @@ public sealed partial class SharedProjects
     public Project? ProjectById(string id) => projects.FirstOrDefault(p => p.Id == id);
     public bool IsMember(string id) => ProjectById(id) is { You: not null };
 
-    // For the reaching-out pane's own background loop (app-concepts-1): the first invitation this
+    // For the reaching-out pane's own background loop: the first invitation this
     // device has not yet been shown AND is not yet a member of (a stale invitation the device is
     // already a member of would otherwise be re-offered every poll); marks it shown only, not
     // accepted. Returns null when there is nothing new.
@@ -149,7 +149,7 @@ public sealed partial class SharedProjects
     public string? ProjectOfShot(string name) => names.GetValueOrDefault(name);
 
     // This device's captures by name, for one more project list: the server's rows cover only those
-    // SHARED with the caller, so `mine` is this machine's names per project (shared-projects-1).
+    // SHARED with the caller, so `mine` is this machine's names per project.
     public IReadOnlyDictionary<string, string> Names => names;
     public string? EntryOfShot(string name) =>
         !names.ContainsKey(name) ? null
@@ -314,9 +314,9 @@ public sealed partial class SharedProjects
 
         // One that went away while held (a project left meanwhile) is the shot again: the
         // evening's work comes back with it. Deleted for the project, only from here.
-        if (!names.ContainsKey(firstShot) && wasIn.TryGetValue(firstShot, out var lb) && IsShared(lb))
+        if (!names.ContainsKey(firstShot) && wasIn.TryGetValue(firstShot, out var wasProject) && IsShared(wasProject))
         {
-            names[firstShot] = lb;
+            names[firstShot] = wasProject;
             wasIn.Remove(firstShot);
             if (Entries.TryGetValue(id, out var g) && g.Deleted && !moving.ContainsKey(firstShot))
             {
@@ -334,20 +334,19 @@ public sealed partial class SharedProjects
         if (!names.TryGetValue(firstShot, out var into)) return false;
         if (IsLeaving(id)) return back;
         var entry = Entries.GetValueOrDefault(id) ?? new Entry { Project = into };
-        var e = entry;
-        var now = CanvasHash(id);
+        var hash = CanvasHash(id);
 
         // Every flatten writes canvas.json again, so writing it IS the edit signal. A sketch
         // the server already has renders to the same bytes, and skipping the call is the point:
         // it is what stops a rail tap from looking like an edit. What advances the rev is the
         // layer changing, and that arrives as a call of its own.
-        if (e.Rev > 0 && now != null && e.Base != null && now == SyncText.Sha(e.Base)) return back;
-        e.Project = into;
-        e.Dirty = true;
-        e.Deleted = false;
-        e.Name = firstShot;
+        if (entry.Rev > 0 && hash != null && entry.Base != null && hash == SyncText.Sha(entry.Base)) return back;
+        entry.Project = into;
+        entry.Dirty = true;
+        entry.Deleted = false;
+        entry.Name = firstShot;
 
-        Entries[id] = e;
+        Entries[id] = entry;
         Save();
         return true;
     }
@@ -383,8 +382,8 @@ public sealed partial class SharedProjects
 
     // Each project's last-seen rev per device, for this device's own opened projects: a device
     // that has never opened a project sends no "seen" from the pings above, so it is omitted here
-    // and that project's block reads an absent soul (no entry at all for the opener's own pill on
-    // that project, rule 8, since this map comes from the same account fetch as "projects" itself).
+    // and that project's block reads an absent entry (no entry at all for the opener's own pill on
+    // that project, since this map comes from the same account fetch as "projects" itself).
     public IReadOnlyDictionary<string, IReadOnlyDictionary<string, System.DateTimeOffset>> LastSeen => lastSeen;
     public event System.Action? SeenChanged;
 
@@ -393,9 +392,9 @@ public sealed partial class SharedProjects
         var to = new System.Collections.Generic.Dictionary<string, IReadOnlyDictionary<string, System.DateTimeOffset>>();
         foreach (var (id, node) in seen)
         {
-            if (node is not JsonObject souls) continue;
+            if (node is not JsonObject byAccount) continue;
             var read = new System.Collections.Generic.Dictionary<string, System.DateTimeOffset>();
-            foreach (var (account, stamp) in souls)
+            foreach (var (account, stamp) in byAccount)
                 if (stamp is JsonValue v && v.TryGetValue<string>(out var s)
                     && System.DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.AssumeUniversal, out var when))
@@ -417,7 +416,7 @@ public sealed partial class SharedProjects
                 ["token"] = key,
                 ["projects"] = new JsonArray(Projects.Select(p => (JsonNode?)p.Id).ToArray()),
             };
-            // shown once every window (concepts-2 seen-24): named outright at most this often, and
+            // shown once every window: named outright at most this often, and
             // only while some shared project actually has more than just the caller in it; a
             // truthy "seen": true just gets the globally-latest read, rather than asking about
             // anyone specifically.
@@ -441,8 +440,8 @@ public sealed partial class SharedProjects
             var revs = reply["revs"] as JsonObject ?? new JsonObject();
             var gone = reply["gone"] as JsonArray ?? new JsonArray();
 
-            // A device that never opened a project learns nothing about it otherwise (concepts-10
-            // rule 15): "revs" covers only projects something changed somewhere, so this is the one
+            // A device that never opened a project learns nothing about it otherwise:
+            // "revs" covers only projects something changed somewhere, so this is the one
             // place a device with invitations outstanding finds out about them at all, and a `since`
             // it keeps unchanged otherwise.
             var v = Int(reply["v"]) ?? this.v;
