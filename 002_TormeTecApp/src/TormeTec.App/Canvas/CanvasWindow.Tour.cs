@@ -67,7 +67,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         if (handsOn && rail.Items.Count > 0) steps[0] = RailShotsStep();
         if (handsOn) steps.Remove(RailTourSteps[2]);
         if (projectStrip.FeedbackTileForTest is not null) steps.Add(FeedbackStep);
-        // A church with its devices shown gets the tip for them (Devices.cs).
+        // A person with their devices shown gets the tip for them (Devices.cs).
         if (!handsOn && devices.Visibility == Visibility.Visible) steps.Add(DevicesStep);
         if (!handsOn && rail.Items.Count >= 2) steps.Add(RailTourSteps[4]);
         if (accountCard is not null)
@@ -94,7 +94,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
     }
 
     // ------------------------------------------------------------------
-    // The Feedback step alone, for a church that took the tour before the tile existed.
+    // The Feedback step alone, for a person that took the tour before the tile existed.
     public void TellAboutFeedback()
     {
         // Only once, only while no tour is playing, and only when the feedback tile is shown.
@@ -177,7 +177,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         LoadTourStep();
     }
 
-    /// <summary>Say a line for the church: through TourAnnounce, and as a
+    /// <summary>Say a line for the person: through TourAnnounce, and as a
     /// screen-reader notification raised from the tour card.</summary>
     private void Announce(string text)
     {
@@ -211,7 +211,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
                 return;
             }
             Announce("Done: " + tourSteps[step0].Title);
-            // The autopilot moves on at once; a church gets a moment to see the step done.
+            // The autopilot moves on at once; a person gets a moment to see the step done.
             if (Updates.IsAutopilot) { TourAdvance(); return; }
             var later = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
             later.Tick += (_, _) =>
@@ -259,7 +259,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
             tourStage = 0; tourStepDone = false;
             tourWatch?.Stop(); tourWatch = null;
             step.OnEnter?.Invoke();
-            // A step that checks the church's own doing watches from the start.
+            // A step that checks the person's own doing watches from the start.
             if (step.Task is not null)
             {
                 tourWatch = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
