@@ -14,8 +14,8 @@ internal sealed partial class CanvasController
 	{
 		if (!this.Editing.HasValue || this.EditText.Length == 0)
 				return;
-		int[] array = StringInfo.ParseCombiningCharacters(this.EditText);
-		this.EditText = this.EditText.Substring(0, array[array.Length - 1]);
+		int[] starts = StringInfo.ParseCombiningCharacters(this.EditText);
+		this.EditText = this.EditText.Substring(0, starts[starts.Length - 1]);
 		this.Changed?.Invoke();
 	}
 
@@ -109,10 +109,10 @@ internal sealed partial class CanvasController
 		{
 			if (this.Editing.HasValue)
 				return null;
-			List<Item> source = (from i in this.Markup.Items
+			List<Item> boxes = (from i in this.Markup.Items
 								 where this.Selected.Contains(i.Id) && i.Kind == TormeTec.Core.ItemKind.Box
 								 select i).ToList();
-			return source.Count > 0 ? source.All(i => i.IsFilled) : this.Selected.Count == 0 && this.Tool == TormeTec.Core.ItemKind.Box ? Prefs.BoxFill && !this.OutlineBoxes : null;
+			return boxes.Count > 0 ? boxes.All(i => i.IsFilled) : this.Selected.Count == 0 && this.Tool == TormeTec.Core.ItemKind.Box ? Prefs.BoxFill && !this.OutlineBoxes : null;
 		}
 	}
 
@@ -302,18 +302,18 @@ internal sealed partial class CanvasController
 	/// </summary>
 	private bool OpenOnDoubleClick(Item item, Pt p)
 	{
-		Guid? nullable;
+		Guid? commentId;
 		if (item.Kind == TormeTec.Core.ItemKind.Text)
-				nullable = item.Id;
+				commentId = item.Id;
 		else if (item.Kind == TormeTec.Core.ItemKind.Arrow)
 		{
 			Item comment = this.CommentOf(item.Id);
-			nullable = comment is null ? null : comment.Id;
+			commentId = comment is null ? null : comment.Id;
 		}
 		else
-				nullable = null;
+				commentId = null;
 		Guid guid;
-		if (nullable is Guid g)
+		if (commentId is Guid g)
 				guid = g;
 		else
 				return false;
@@ -395,8 +395,8 @@ internal sealed partial class CanvasController
 		if (this.Selected.Count == 0)
 				return false;
 		Markup before = this.Markup;
-		double num = 16.0 * this.Markup.Unit;
-		this.CopySelection(new Pt(num, num));
+		double offset = 16.0 * this.Markup.Unit;
+		this.CopySelection(new Pt(offset, offset));
 		this.Commit(before);
 		return true;
 	}
@@ -493,16 +493,16 @@ internal sealed partial class CanvasController
 		Rct r = item.Rect.Standardized;
 		if (item.Kind == TormeTec.Core.ItemKind.Magnifier)
 		{
-			double num = r.Width / 2.0 + slack;
-			double num1 = r.Height / 2.0 + slack;
-			if (num <= 0.0 || num1 <= 0.0)
+			double radiusX = r.Width / 2.0 + slack;
+			double radiusY = r.Height / 2.0 + slack;
+			if (radiusX <= 0.0 || radiusY <= 0.0)
 				return false;
-			double num2 = (p.X - r.MidX) / num;
-			double num3 = (p.Y - r.MidY) / num1;
-			return num2 * num2 + num3 * num3 <= 1.0;
+			double nx = (p.X - r.MidX) / radiusX;
+			double ny = (p.Y - r.MidY) / radiusY;
+			return nx * nx + ny * ny <= 1.0;
 		}
-		double num4 = Math.Max(Style.BoxWidth(this.Scale(item)), 10.0 * this.Scale(item)) / 2.0 + slack;
-		return r.Inset(-num4, -num4).Contains(p) && !r.Inset(num4, num4).Contains(p);
+		double halfBand = Math.Max(Style.BoxWidth(this.Scale(item)), 10.0 * this.Scale(item)) / 2.0 + slack;
+		return r.Inset(-halfBand, -halfBand).Contains(p) && !r.Inset(halfBand, halfBand).Contains(p);
 	}
 
 	public bool HasSpotlight => this.Markup.Items.Any(i => i.Kind == TormeTec.Core.ItemKind.Spotlight);
@@ -570,26 +570,26 @@ internal sealed partial class CanvasController
 		Pt View(Pt q) => (q - this.ViewArea.Origin) * this.ViewZoom;
 		bool minX = (this.cropEdges & 1) != 0;
 		bool minY = (this.cropEdges & 2) != 0;
-		bool moves = minX | (this.cropEdges & 4) != 0;
-		bool moves1 = minY | (this.cropEdges & 8) != 0;
-		Pt pt = new Pt(minX ? got.MinX : got.MaxX, minY ? got.MinY : got.MaxY);
-		Pt pointer1 = new Pt(moves ? pointer.X : pt.X, moves1 ? pointer.Y : pt.Y);
-		CropStop stop = new CropStop(View(pointer1), View(pt), moves, moves1);
+		bool movesX = minX | (this.cropEdges & 4) != 0;
+		bool movesY = minY | (this.cropEdges & 8) != 0;
+		Pt corner = new Pt(minX ? got.MinX : got.MaxX, minY ? got.MinY : got.MaxY);
+		Pt held = new Pt(movesX ? pointer.X : corner.X, movesY ? pointer.Y : corner.Y);
+		CropStop stop = new CropStop(View(held), View(corner), movesX, movesY);
 		this.cropStop = stop;
-		Rct shot = new Rct(0.0, 0.0, this.ViewArea.Width * this.ViewZoom, this.ViewArea.Height * this.ViewZoom);
-		Pt pt1 = stop.Jolt(shot, ref this.joltArmed, false);
-		if (pt1 == Pt.Zero)
+		Rct viewBounds = new Rct(0.0, 0.0, this.ViewArea.Width * this.ViewZoom, this.ViewArea.Height * this.ViewZoom);
+		Pt jolt = stop.Jolt(viewBounds, ref this.joltArmed, false);
+		if (jolt == Pt.Zero)
 			return;
 		this.Jolts++;
-		this.Jolted?.Invoke(new Pt(pt1.X == 0.0 ? 0.0 : (double)(pointer1.X < pt.X ? -1 : 1), (double)(pt1.Y == 0.0 ? 0 : (pointer1.Y < pt.Y ? -1 : 1))));
+		this.Jolted?.Invoke(new Pt(jolt.X == 0.0 ? 0.0 : (held.X < corner.X ? -1 : 1), jolt.Y == 0.0 ? 0 : (held.Y < corner.Y ? -1 : 1)));
 	}
 
 	/// <summary>Smallest any crop can be — 24 screen points, in the picture's own
 	/// measure, and never more than the shot itself.</summary>
 	private (double W, double H) LeastCrop(Rct r)
 	{
-		double num = Math.Max(24.0 / Math.Max(this.ViewZoom, 0.01), 1.0);
-		return (Math.Min(num, r.Width), Math.Min(num, r.Height));
+		double least = Math.Max(24.0 / Math.Max(this.ViewZoom, 0.01), 1.0);
+		return (Math.Min(least, r.Width), Math.Min(least, r.Height));
 	}
 
 	private Pt SnapToPixel(Pt p, Shot shot)
@@ -609,37 +609,37 @@ internal sealed partial class CanvasController
 	{
 		if (this.LastCrop is not { } crop)
 				return false;
-		List<Shot> val = this.Markup.Shots.ToList<Shot>();
-		int num = val.FindIndex(s => s.Id == crop.Item1);
-		if (num < 0)
+		List<Shot> shots = this.Markup.Shots.ToList<Shot>();
+		int index = shots.FindIndex(s => s.Id == crop.Shot);
+		if (index < 0)
 		{
 			this.LastCrop = null;
 			return false;
 		}
-		Shot shot = val[num];
-		double num1 = large ? 10 : 1;
+		Shot shot = shots[index];
+		double step = large ? 10 : 1;
 		double sc = this.Images.TryGetValue(shot.Id, out ShotImage img) ? img.PixelScale : 1.0;
-		double num2 = num1 / sc;
+		double stepInPicture = step / sc;
 		Rct rect = shot.Rect;
-		Rct rct = new Rct(shot.Origin, shot.ImageSize);
-		ValueTuple<double, double> sum = this.LeastCrop(rect);
-		double item = sum.Item1;
-		double item1 = sum.Item2;
-		double num3 = rect.MinX;
-		double num4 = rect.MinY;
-		double num5 = rect.MaxX;
-		double num6 = rect.MaxY;
-		if ((crop.Item2 & 1) != 0)
-				num3 = Math.Clamp(num3 + (dx * num2), rct.MinX, Math.Max(rct.MinX, num5 - item));
-		if ((crop.Item2 & 4) != 0)
-				num5 = Math.Clamp(num5 + (dx * num2), Math.Min(rct.MaxX, num3 + item), rct.MaxX);
-		if ((crop.Item2 & 2) != 0)
-				num4 = Math.Clamp(num4 + (dy * num2), rct.MinY, Math.Max(rct.MinY, num6 - item1));
-		if ((crop.Item2 & 8) != 0)
-				num6 = Math.Clamp(num6 + (dy * num2), Math.Min(rct.MaxY, num4 + item1), rct.MaxY);
+		Rct limits = new Rct(shot.Origin, shot.ImageSize);
+		ValueTuple<double, double> least = this.LeastCrop(rect);
+		double leastWidth = least.Item1;
+		double leastHeight = least.Item2;
+		double left = rect.MinX;
+		double top = rect.MinY;
+		double right = rect.MaxX;
+		double bottom = rect.MaxY;
+		if ((crop.Edges & 1) != 0)
+				left = Math.Clamp(left + (dx * stepInPicture), limits.MinX, Math.Max(limits.MinX, right - leastWidth));
+		if ((crop.Edges & 4) != 0)
+				right = Math.Clamp(right + (dx * stepInPicture), Math.Min(limits.MaxX, left + leastWidth), limits.MaxX);
+		if ((crop.Edges & 2) != 0)
+				top = Math.Clamp(top + (dy * stepInPicture), limits.MinY, Math.Max(limits.MinY, bottom - leastHeight));
+		if ((crop.Edges & 8) != 0)
+				bottom = Math.Clamp(bottom + (dy * stepInPicture), Math.Min(limits.MaxY, top + leastHeight), limits.MaxY);
 		Markup before = this.Markup;
-		val[num] = shot with{Rect=Rct.FromCorners(this.SnapToPixel(new Pt(num3, num4), shot), this.SnapToPixel(new Pt(num5, num6), shot))};
-		this.Markup = this.Markup with{Shots=val};
+		shots[index] = shot with{Rect=Rct.FromCorners(this.SnapToPixel(new Pt(left, top), shot), this.SnapToPixel(new Pt(right, bottom), shot))};
+		this.Markup = this.Markup with{Shots=shots};
 		this.Commit(before);
 		this.Changed?.Invoke();
 		return true;
