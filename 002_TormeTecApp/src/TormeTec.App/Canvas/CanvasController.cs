@@ -21,10 +21,7 @@ internal sealed partial class CanvasController
 
 	public void FinishText()
 	{
-		Guid guid;
-		if (this.Editing is Guid g)
-				guid = g;
-		else
+		if (this.Editing is not Guid guid)
 				return;
 		this.Editing = null;
 		Item item = this.Find(guid);
@@ -56,7 +53,7 @@ internal sealed partial class CanvasController
 		else
 		{
 			Markup before = this.Markup;
-			this.Remove(this.Markup.WithPartners((IEnumerable<Guid>)this.Selected));
+			this.Remove(this.Markup.WithPartners(this.Selected));
 			this.Selected.Clear();
 			this.Commit(before);
 		}
@@ -147,7 +144,7 @@ internal sealed partial class CanvasController
 			}
 		}
 		Markup before = this.Markup;
-		HashSet<Guid> ids = this.Markup.WithPartners((IEnumerable<Guid>)this.Selected);
+		HashSet<Guid> ids = this.Markup.WithPartners(this.Selected);
 		Guid? editing1 = this.Editing;
 		if (editing1.HasValue)
 		{
@@ -193,7 +190,7 @@ internal sealed partial class CanvasController
 	public void SelectAll()
 	{
 		this.Selected.Clear();
-		foreach (Item item in (IEnumerable<Item>)this.Markup.Items)
+		foreach (Item item in this.Markup.Items)
 				this.Selected.Add(item.Id);
 		this.Changed?.Invoke();
 	}
@@ -312,10 +309,7 @@ internal sealed partial class CanvasController
 		}
 		else
 				commentId = null;
-		Guid guid;
-		if (commentId is Guid g)
-				guid = g;
-		else
+		if (commentId is not Guid guid)
 				return false;
 		this.drag = CanvasController.DragKind.None;
 		this.Selected.Clear();
@@ -367,7 +361,7 @@ internal sealed partial class CanvasController
 	{
 		HashSet<Guid> ids;
 		Markup = Markup.Duplicate(
-			this.Markup.WithPartners((IEnumerable<Guid>)this.Selected),
+			this.Markup.WithPartners(this.Selected),
 			d,
 			out ids);
 		this.Selected.Clear();
@@ -381,10 +375,8 @@ internal sealed partial class CanvasController
 	/// </summary>
 	public bool DuplicateSelection()
 	{
-		Guid guid;
-		if (this.Editing is Guid g)
+		if (this.Editing is Guid guid)
 		{
-			guid = g;
 			this.FinishText();
 			if (this.Find(guid) is not null)
 			{
@@ -405,7 +397,7 @@ internal sealed partial class CanvasController
 	/// The middle of an arrow: on the curve when there is one, the line's
 	/// midpoint when it is straight.
 	/// </summary>
-	public static Pt CurveMiddle(Item a) => ArrowCurve.Middle(a.Tail, a.Head, ArrowCurve.IsStraight(a.Bend) ? (Pt?)null : (Pt?)a.Bend);
+	public static Pt CurveMiddle(Item a) => ArrowCurve.Middle(a.Tail, a.Head, ArrowCurve.IsStraight(a.Bend) ? null : a.Bend);
 
 	/// <summary>
 	/// Bends an arrow towards the pointer; dragged back near the straight
@@ -417,8 +409,8 @@ internal sealed partial class CanvasController
 		bool seat = p.Distance((a.Tail + a.Head) * 0.5) < 8.0 / this.ViewZoom;
 		this.Replace(a with
 		{
-			Bend = seat ? (Pt?)null : (Pt?)ArrowCurve.Bend(a.Tail, a.Head, p),
-			BendByHand = new bool?(true)
+			Bend = seat ? null : ArrowCurve.Bend(a.Tail, a.Head, p),
+			BendByHand = true
 		});
 	}
 
@@ -434,7 +426,7 @@ internal sealed partial class CanvasController
 		double side = ArrowCurve.Side(item.Tail, item.Head, item.Bend?.Y, 40.0);
 		this.Replace(item with
 		{
-			Bend = this.Geometry().AutoBend(item.Tail, item.Head, Style.Arrow(factor).Shaft * 2.0, 60.0 * factor, new double?(side))
+			Bend = this.Geometry().AutoBend(item.Tail, item.Head, Style.Arrow(factor).Shaft * 2.0, 60.0 * factor, side)
 		});
 		this.MoveCommentWithTail(id);
 	}
@@ -462,9 +454,9 @@ internal sealed partial class CanvasController
 			};
 		}
 		if (kind == TormeTec.Core.ItemKind.Magnifier)
-				item = item with{Zoom=(double?)Lights.Zoom(this.Markup)};
+				item = item with{Zoom=Lights.Zoom(this.Markup)};
 		if (kind == TormeTec.Core.ItemKind.Box && Prefs.BoxFill && !this.OutlineBoxes)
-				item = item with{Filled=new bool?(true)};
+				item = item with{Filled=true};
 		if (kind is TormeTec.Core.ItemKind.Spotlight or TormeTec.Core.ItemKind.Magnifier)
 				item = item with{Rect=CanvasController.ShapeRect(kind, this.pressAt, this.lastAt, false)};
 		return item;
