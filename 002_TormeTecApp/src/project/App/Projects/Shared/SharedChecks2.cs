@@ -74,14 +74,14 @@ namespace TormeTec.App.Projects.Shared
       {
       Prefs.ShowMarksByPersonCard                = true;
       Prefs.ShowCommentsCard                     = true;
-      Func<string, ISyncTransport>                prog0 = Sharing.MakeTransport;
-      Func<string>                                prog1 = Sharing.Token;
-      bool                                        pos = Prefs.HistoryPaused;
-      LiveClient                                  prog2 = Sharing.Live;
-      Func<Uri>                                   prog3 = prog2.Url;
-      Func<string>                                prog4 = prog2.Token;
-      Func<ILiveSocket>                           prog5 = prog2.MakeSocket;
-      Action<Action>                              prog6 = prog2.Post;
+      Func<string, ISyncTransport>                savedTransport = Sharing.MakeTransport;
+      Func<string>                                savedToken = Sharing.Token;
+      bool                                        wasPaused = Prefs.HistoryPaused;
+      LiveClient                                  live = Sharing.Live;
+      Func<Uri>                                   savedUrl = live.Url;
+      Func<string>                                savedLiveToken = live.Token;
+      Func<ILiveSocket>                           savedMakeSocket = live.MakeSocket;
+      Action<Action>                              savedPost = live.Post;
       List<CanvasWindow>                          canvases  = new List<CanvasWindow>();
       List<LiveClient>                            openLive  = new List<LiveClient>();
       Prefs.HistoryPaused                        = false;
@@ -105,19 +105,19 @@ namespace TormeTec.App.Projects.Shared
           {
           w.Close();
           }
-        prog2.Close();
-        prog2.Url                                = prog3;
-        prog2.Token                              = prog4;
-        prog2.MakeSocket                         = prog5;
-        prog2.Post                               = prog6;
+        live.Close();
+        live.Url                                 = savedUrl;
+        live.Token                               = savedLiveToken;
+        live.MakeSocket                          = savedMakeSocket;
+        live.Post                                = savedPost;
         GoogleSignIn.ClientOverride              = null;
-        Sharing.MakeTransport                    = prog0;
-        Sharing.Token                            = prog1;
+        Sharing.MakeTransport                    = savedTransport;
+        Sharing.Token                            = savedToken;
         Sharing.ForTest (false);
         Sharing.Restart();
         ShelfStore.Current                       = null;
         ShelfStore.Showing                       = ShelfStore.View.Shots;
-        Prefs.HistoryPaused                      = pos;
+        Prefs.HistoryPaused                      = wasPaused;
         }
       }
 
