@@ -291,30 +291,30 @@ internal static class PlanMomentChecks
         var view = laid.Item2;
         var close = view.CloseButton;
         var words = new List<string>();
-        void inc(DependencyObject d)
+        void CollectWords(DependencyObject d)
         {
             if (d is TextBlock t) words.Add(t.Text);
             for (var c = 0; c < VisualTreeHelper.GetChildrenCount(d); ++c)
-                inc(VisualTreeHelper.GetChild(d, c));
+                CollectWords(VisualTreeHelper.GetChild(d, c));
         }
-        inc(close);
+        CollectWords(close);
         var face = close.Content as Border;
-        bool ind() => words.SequenceEqual(["\uE711", "Close", "esc"])
+        bool CloseLooksRight() => words.SequenceEqual(["\uE711", "Close", "esc"])
             && face?.Background is SolidColorBrush { Color: { } back }
             && back == Colors.White
             && close.ActualHeight >= 44
             && AutomationProperties.GetName(close) == "Close"
             && AutomationProperties.GetHelpText(close).Contains("Esc does too", StringComparison.Ordinal)
             && close.FocusVisualStyle is not null && close.Focusable && !close.IsCancel;
-        check($"plan moments: Close is a white pill {close.ActualWidth:0}x{close.ActualHeight:0} with ✕, Close and esc ({string.Join(" ", words)})", ind);
+        check($"plan moments: Close is a white pill {close.ActualWidth:0}x{close.ActualHeight:0} with ✕, Close and esc ({string.Join(" ", words)})", CloseLooksRight);
         var at = close.TranslatePoint(new Point(0, 0), frame);
-        bool ine() => at.X + close.ActualWidth
-                      > view.Card.TranslatePoint(new Point(view.Card.ActualWidth - 60, 0), frame).X
-                      && at.Y < 60
-                      + view.Card.TranslatePoint(new Point(0, 0), frame).Y
-                      && view.TitleText.TranslatePoint(new Point(view.TitleText.ActualWidth, 0), frame).X
-                      < at.X;
-        check($"plan moments: Close sits at the top right of the plans, clear of the title ({at.X:0},{at.Y:0})", ine);
+        bool CloseSitsTopRight() => at.X + close.ActualWidth
+                                    > view.Card.TranslatePoint(new Point(view.Card.ActualWidth - 60, 0), frame).X
+                                    && at.Y < 60
+                                    + view.Card.TranslatePoint(new Point(0, 0), frame).Y
+                                    && view.TitleText.TranslatePoint(new Point(view.TitleText.ActualWidth, 0), frame).X
+                                    < at.X;
+        check($"plan moments: Close sits at the top right of the plans, clear of the title ({at.X:0},{at.Y:0})", CloseSitsTopRight);
         Save(frame, 1280, 800, Path.Combine(dir, "54-plans-close.png"));
     }
 
@@ -435,15 +435,15 @@ internal static class PlanMomentChecks
         //not Cancel plan.
         var view2 = PlansOverlayChecks.Lay(1280, 800).Item2;
         var header = new List<string>();
-        void inw(DependencyObject d)
+        void CollectHeader(DependencyObject d)
         {
             if (d is TextBlock t) header.Add(t.Text);
             else if (d is Button b && b.Tag is string tag) header.Add("[" + tag + "]");
             else
                 foreach (var c in LogicalTreeHelper.GetChildren(d).OfType<DependencyObject>())
-                    inw(c);
+                    CollectHeader(c);
         }
-        inw(view2.Pane.HeaderSummary);
+        CollectHeader(view2.Pane.HeaderSummary);
         check("card trial: on it, billing can be managed and the trial cancelled, in Settings and the plans' header ("
               + string.Join(" | ", header.Where(h => h.StartsWith('['))) + ")",
             () => settings.Contains("[Manage billing]") && settings.Contains("[Cancel trial]")
