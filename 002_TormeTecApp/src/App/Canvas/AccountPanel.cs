@@ -443,11 +443,11 @@ sealed class AccountPanel
             rows.Children.Add(Wrap(mine));
         }
 
-        var idsrv = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 2, 0, 0) };
-        idsrv.Children.Add(Link("Privacy", "https://shots.example/privacy/"));
-        idsrv.Children.Add(new TextBlock { Text = "·", Foreground = Theme.B(Dim), FontSize = Outer, Margin = new(6, 0, 6, 0) });
-        idsrv.Children.Add(Link("Terms", "https://shots.example/terms/"));
-        rows.Children.Add(idsrv);
+        var legalLinks = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 2, 0, 0) };
+        legalLinks.Children.Add(Link("Privacy", "https://shots.example/privacy/"));
+        legalLinks.Children.Add(new TextBlock { Text = "·", Foreground = Theme.B(Dim), FontSize = Outer, Margin = new(6, 0, 6, 0) });
+        legalLinks.Children.Add(Link("Terms", "https://shots.example/terms/"));
+        rows.Children.Add(legalLinks);
 
         col.Children.Add(rows);
         menu = rows;

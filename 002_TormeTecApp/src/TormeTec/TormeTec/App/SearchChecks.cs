@@ -652,13 +652,13 @@ internal static class SearchChecks
         // And Windows' own wallpapers: how many come out as scenery,
         // written to the log folder.
         var lines = new List<string>();
-        var sceneries = new[]
+        var wallpaperFolders = new[]
         {
             @"C:\Windows\Web\Screen", @"C:\Windows\Web\Wallpaper",
             @"C:\Windows\Web\4K",
         };
         int scenic = 0;
-        foreach (string folder in sceneries)
+        foreach (string folder in wallpaperFolders)
         {
             if (!Directory.Exists(folder)) continue;
             foreach (string file in Directory.EnumerateFiles(folder, "*.jpg", SearchOption.AllDirectories).Take(30))

@@ -144,10 +144,10 @@ internal static class ShellChecks2
 		// is injected, so this reads the host's software not at all.
 		check("guide: Slack, Teams, WhatsApp and the other work apps are offered when installed (the Mac's Brand.all work)", () =>
 		{
-			List<AICoders.Coder> werk = AICoders.WorkApps(p => p.EndsWith(@"Programs\Notion\Notion.exe", StringComparison.OrdinalIgnoreCase),
+			List<AICoders.Coder> workApps = AICoders.WorkApps(p => p.EndsWith(@"Programs\Notion\Notion.exe", StringComparison.OrdinalIgnoreCase),
 				[@"C:\Program Files\WindowsApps\MSTeams_1\ms-teams.exe", @"C:\Users\a\AppData\Local\slack\slack.exe", @"C:\x\Code.exe"]);
-			return werk.Select(c => c.Name).SequenceEqual(new[] { "Slack", "Microsoft Teams", "Notion" })
-				&& werk[1].Destination.EndsWith("ms-teams.exe") && werk[2].Mark == "notion";
+			return workApps.Select(c => c.Name).SequenceEqual(new[] { "Slack", "Microsoft Teams", "Notion" })
+				&& workApps[1].Destination.EndsWith("ms-teams.exe") && workApps[2].Mark == "notion";
 		});
 		check("guide: the work apps' marks are in the app", () => new[] { "whatsapp", "discord", "telegram", "linear", "notion", "figma" }.All(AICoders.HasMark));
 		// "Use <Coder>" picks the coder, pastes into it, and the step ticks once you Confirm.
