@@ -388,6 +388,9 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         }
     }
 
+    // How long, in seconds, a collaborator's pointer stays shown after it last moved.
+    private const double PointerFreshSeconds = 10;
+
     /// <summary>An arrow in each collaborator's colour with their name on a tag beside it,
     /// for every pointer that has moved recently.</summary>
     private void DrawLivePointers(SKCanvas c)
@@ -398,7 +401,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         double k = 1 / zoom;
         foreach (var (_, (person, at, seen)) in livePointers)
         {
-            if ((DateTime.UtcNow - seen).TotalSeconds > CardInset)
+            if ((DateTime.UtcNow - seen).TotalSeconds > PointerFreshSeconds)
                 continue;
 
             SKPoint P(double x, double y) => new((float)(at.X + x * k), (float)(at.Y + y * k));
@@ -429,7 +432,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     }
 
     public List<string> LivePointersForTest => livePointers.Values
-        .Where(v => (DateTime.UtcNow - v.Item3).TotalSeconds <= CardInset)
+        .Where(v => (DateTime.UtcNow - v.Item3).TotalSeconds <= PointerFreshSeconds)
         .Select(v => v.Item1.Name)
         .Order()
         .ToList();

@@ -72,7 +72,7 @@ internal sealed partial class CanvasWindow
         };
         dimSlider = SliderFor(0, 0.9, 90, "Darkness outside the spotlight",
             ended => Controller.SetSpotlight(dimSlider.Value, blurSlider.Value, ended));
-        blurSlider = SliderFor(0, ChevronWidth, 90, "Blur outside the spotlight",
+        blurSlider = SliderFor(0, 30, 90, "Blur outside the spotlight",
             ended => Controller.SetSpotlight(dimSlider.Value, blurSlider.Value, ended));
         spotlightPanel.Children.Add(Label("Darkness"));
         spotlightPanel.Children.Add(dimSlider);
