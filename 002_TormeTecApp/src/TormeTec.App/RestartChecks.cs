@@ -26,7 +26,7 @@ internal static class RestartChecks
         window.SaveToHistory(true);
 
         nint hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
-        Native.Win32.SetWindowPos(hwnd, 0, 130, 90, 1000, 700, 20);
+        Native.Win32.SetWindowPos(hwnd, 0, 130, 90, 1000, 700, Native.Win32.SWP_NOZORDER | Native.Win32.SWP_NOACTIVATE);
         Native.Win32.GetWindowRect(hwnd, out Native.Win32.RECT before);
         string why = a.AutoInstallBlocker() ?? "nothing";
         check($"update: an open canvas does not hold a waiting update (now: {why})",

@@ -159,7 +159,7 @@ internal static partial class MentionToast
         {
             nint h = new WindowInteropHelper(w).Handle;
             int style = Win32.GetWindowLong(h, Win32.GWL_EXSTYLE);
-            SetWindowLong(h, Win32.GWL_EXSTYLE, style | Win32.WS_EX_NOACTIVATE | 0x80);
+            SetWindowLong(h, Win32.GWL_EXSTYLE, style | Win32.WS_EX_NOACTIVATE | Win32.WS_EX_TOOLWINDOW);
         };
         frame.MouseEnter += (_, _) => close.Visibility = System.Windows.Visibility.Visible;
         frame.MouseLeave += (_, _) => close.Visibility = System.Windows.Visibility.Hidden;

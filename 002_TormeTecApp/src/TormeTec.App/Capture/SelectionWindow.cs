@@ -48,7 +48,7 @@ internal sealed partial class SelectionWindow : Window
         {
             var h = new WindowInteropHelper(this).Handle;
             var b = screen.Bounds;
-            Win32.SetWindowPos(h, Win32.HWND_TOPMOST, b.Left, b.Top, b.Width, b.Height, 0x0040);
+            Win32.SetWindowPos(h, Win32.HWND_TOPMOST, b.Left, b.Top, b.Width, b.Height, Win32.SWP_SHOWWINDOW);
         };
         MouseMove += (_, e) => Moved(ToPixels(e.GetPosition(view)));
         MouseLeftButtonDown += (_, e) => { CaptureMouse(); Pressed(ToPixels(e.GetPosition(view))); };

@@ -234,6 +234,6 @@ internal static class Capsule
         var room = (int)Math.Round(Room * scale);
         var (x, y) = Place(pointer, width, height, info.rcWork, scale);
         Native.Win32.SetWindowPos(hwnd, Native.Win32.HWND_TOPMOST, x - room, y - room, width + 2 * room, height + 2 * room,
-            0x0010 | 0x0040); // SWP_NOACTIVATE | SWP_SHOWWINDOW
+            Native.Win32.SWP_NOACTIVATE | Native.Win32.SWP_SHOWWINDOW);
     }
 }

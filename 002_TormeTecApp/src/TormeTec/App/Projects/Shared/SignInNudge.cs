@@ -188,7 +188,7 @@ internal sealed class SignInShade : Window
         var win = new System.Windows.Interop.WindowInteropHelper(over).Handle;
         if (me == IntPtr.Zero || win == IntPtr.Zero) { return; }
         // The window's visible frame, or its plain rect where that can't be had.
-        if (Native.Win32.DwmGetWindowAttribute(win, 9, out var frame,
+        if (Native.Win32.DwmGetWindowAttribute(win, Native.Win32.DWMWA_EXTENDED_FRAME_BOUNDS, out var frame,
             System.Runtime.InteropServices.Marshal.SizeOf<Native.Win32.RECT>()) != 0
             && !Native.Win32.GetWindowRect(win, out frame)) { return; }
         Native.Win32.SetWindowPos(me, IntPtr.Zero, frame.Left, frame.Top,
