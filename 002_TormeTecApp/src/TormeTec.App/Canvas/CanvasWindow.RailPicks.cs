@@ -225,7 +225,7 @@ internal sealed partial class CanvasWindow
         foreach (var id in cp) {
             if (History.Recents.Open(id) is not ({ Shots.Count: > 0 } markup, var images)) continue;
             if (used.Count == 0) merged = merged with { Unit = markup.Unit };
-            double gap = System.Math.Round(56 * merged.Unit);           // about the same breathing room whatever the photos' size
+            double gap = System.Math.Round(CanvasController.JoinGap * merged.Unit);           // about the same breathing room whatever the photos' size
             var bounds = new CanvasController(markup, images).AnnotationBounds().Where(r => !r.IsNull).ToList();
             var picture = bounds.Aggregate(Rct.UnionAll(markup.Shots.Select(x => x.Rect)), (a, b) => a.Union(b)).Integral();  // one body: the drawn junk never shows on its own
             var free = used.Count == 0 ? new Pt(picture.MinX, picture.MinY)     // the first one stays put

@@ -239,9 +239,9 @@ internal sealed partial class ProjectStrip : DockPanel
     /// <summary>TormeTec Feedback's face: the app's glyph on its gradient square.</summary>
     public static void FeedbackFace(Border square, bool dark)
     {
-        square.CornerRadius = new CornerRadius((double.IsNaN(square.Width) ? 52 : square.Width) / 3.75);
+        square.CornerRadius = new CornerRadius((double.IsNaN(square.Width) ? Tile : square.Width) / 3.75);
         square.Background = new LinearGradientBrush(Color.FromRgb(0x5E, 0x5C, 0xE6), dark ? Color.FromRgb(0x0A, 0x5C, 0xD6) : Color.FromRgb(0x0A, 0x84, 0xFF), 45);
-        square.Child = Sidebar.Glyph("\uED15", Colors.White, Math.Round((double.IsNaN(square.Width) ? 52 : square.Width) * 0.45));
+        square.Child = Sidebar.Glyph("\uED15", Colors.White, Math.Round((double.IsNaN(square.Width) ? Tile : square.Width) * 0.45));
         AutomationProperties.SetName(square, "TormeTec Feedback");
     }
 

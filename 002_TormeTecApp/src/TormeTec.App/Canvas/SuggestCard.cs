@@ -93,7 +93,7 @@ internal sealed class SuggestCard : Border
         box.Children.Add(Field);
         mark.Children.Add(promptText);
         box.Children.Add(mark);
-        Send.Margin = new Thickness(0, 8, 0, 0);
+        Send.Margin = new Thickness(0, Gap, 0, 0);
         Child = new StackPanel { Children = { box, Send } };
 
         AutomationProperties.SetName(Field, "Suggest a feature or report a bug");
