@@ -5,7 +5,7 @@ using TormeTec.App.Capture;
 namespace TormeTec.App.Shell;
 
 /// <summary>
-/// Keeps the <c>tormetec</c> scheme registered to this exe (§2.3).
+/// Keeps the <c>tormetec</c> scheme registered to this exe.
 /// </summary>
 static class LinkScheme
 {
@@ -19,7 +19,7 @@ static class LinkScheme
     }
 
     /// <summary>Whether this exe still owns the scheme — Windows stops honouring it if another
-    /// program takes the handler back (§2.3), so the launch checks, not the preference alone.</summary>
+    /// program takes the handler back, so the launch checks, not the preference alone.</summary>
     public static bool IsScheme()
     {
         using var k = Registry.CurrentUser.OpenSubKey(Key);

@@ -21,10 +21,10 @@ static class Syncing
     static bool launched;
 
     /// <summary>A beat asks for another at once — how a backlog drains. A run of those stops at a cap, on
-    /// another's schedule: without it two followers keep a beat while they each refuse the other's (§6).</summary>
+    /// another's schedule: without it two followers keep a beat while they each refuse the other's.</summary>
     static int againInRow;
 
-    /// <summary>The time-only pulls a beat in ten times does anyway (§8) — when it next rebuilds.</summary>
+    /// <summary>The time-only pulls a beat in ten times does anyway — when it next rebuilds.</summary>
     static DateTime nextFull;
 
     public static SyncClient? Client { get; private set; }
@@ -32,13 +32,13 @@ static class Syncing
     public static string MachineName => Environment.MachineName;
     public static string MachineModel => "Windows";
 
-    /// <summary>A change a beat made here — the picture, plan, settings and folder lists redraw (§9).</summary>
+    /// <summary>A change a beat made here — the picture, plan, settings and folder lists redraw.</summary>
     public static event Action? Changed;
 
     /// <summary>The device list or a name changed — only the Devices manager cares.</summary>
     public static event Action? DevicesChanged;
 
-    /// <summary>A round learned a shot was taken away elsewhere (§3) — a window on one is told and asks.</summary>
+    /// <summary>A round learned a shot was taken away elsewhere — a window on one is told and asks.</summary>
     public static event Action<IReadOnlyList<string>, string>? ArchivedElsewhere;
 
     /// <summary>The app's start of sync, called once at launch: the accounts on this computer are read, the
@@ -121,7 +121,7 @@ static class Syncing
         soon.Tick += async (_, _) =>
         {
             soon?.Stop();
-            var c = Client;                                  // the account as it WAS: the round ends, quiet, after a switch (§10)
+            var c = Client;                                  // the account as it WAS: the round ends, quiet, after a switch
             if (c == null) return;
             try { await c.Run(); }
             catch (Exception e) when (e is not OutOfMemoryException)
@@ -131,7 +131,7 @@ static class Syncing
                 return;
             }
             if (Client != c) return;                         // the account changed while it ran — nothing to carry on
-            if (c.RetrySoon) { againInRow = 0; Nudge(Math.Max(c.RetryIn.TotalSeconds, 1)); }       // a hiccup — the backoff it set (§12)
+            if (c.RetrySoon) { againInRow = 0; Nudge(Math.Max(c.RetryIn.TotalSeconds, 1)); }       // a hiccup — the backoff it set
             else if (c.AgainSoon) Nudge(Math.Max(1, ServerPause.Again(++againInRow).TotalSeconds)); // what remains — soon, but capped
             else againInRow = 0;
         };
@@ -156,7 +156,7 @@ static class Syncing
 
 /// <summary>
 /// The sync engine's seam into the app: marking a shot for trash without the owner — the same
-/// path the window uses (§11) — and asking whether a window has it open.
+/// path the window uses — and asking whether a window has it open.
 /// </summary>
 sealed class SyncHost(string root) : ISyncHost
 {
@@ -174,11 +174,11 @@ sealed class SyncHost(string root) : ISyncHost
     public string HistoryFolder => Path.Combine(root, "History");
 
     /// <summary>A reconcile's change reaching every window of this program as one group, in its
-    /// order (§13.2c) — what ApplyChanges lists, read once its part of the pass is done.
+    /// order — what ApplyChanges lists, read once its part of the pass is done.
     /// Empty is a group too: a beat's whole carry is the marks.</summary>
     public static IReadOnlyList<string> LastChanged { get; private set; } = [];
 
-    /// <summary>A shot moved to the trash at the server's say (§11) — the same path the window
+    /// <summary>A shot moved to the trash at the server's say — the same path the window
     /// uses, quietly, and only for a shot of this account: another's beat never takes a shot
     /// of the open one.</summary>
     public void Trash(string id) => Syncing.OnMain(() =>
@@ -198,7 +198,7 @@ sealed class SyncHost(string root) : ISyncHost
 
     public void Changed(IReadOnlyList<string> ids) => Syncing.OnMain(() =>
     {
-        if (!Current) return;            // the account this beat was for is not the current one any more (§10)
+        if (!Current) return;            // the account this beat was for is not the current one any more
         LastChanged = ids;
         if (Inline) return;              // a test reads LastChanged itself — no window is open there
         foreach (var w in Application.Current?.Windows.OfType<CanvasWindow>().ToList() ?? [])
@@ -208,7 +208,7 @@ sealed class SyncHost(string root) : ISyncHost
     public ShareLink? Link(string firstShot) => ShareStore.Existing(firstShot);
     public void AdoptLink(string firstShot, ShareLink link)
     {
-        // Another account's beat never writes this one's record (§10).
+        // Another account's beat never writes this one's record.
         if (Current) ShareStore.Set(link, firstShot);
     }
 
@@ -218,7 +218,7 @@ sealed class SyncHost(string root) : ISyncHost
     public void SetPref(string key, System.Text.Json.Nodes.JsonNode value)
     {
         // The account a beat serves is gone: its carried change drains into nothing, watermarks
-        // and all — never Prefs.Raw, which now means Elsewhere (§10).
+        // and all — never Prefs.Raw, which now means Elsewhere.
         if (!Current) { if (AccountPrefs.Keys.Contains(key)) AccountSettings.Put(root, key, value); return; }
         Prefs.SetRaw(key, value);
         if (key is "rail.icons" or "rail.order" or "rail.projects")
@@ -228,11 +228,11 @@ sealed class SyncHost(string root) : ISyncHost
     public IReadOnlySet<string> Held => MarkStore.Held;
 }
 
-/// <summary>The access token in this Windows profile, protected with DPAPI (§A), bound to the
+/// <summary>The access token in this Windows profile, protected with DPAPI, bound to the
 /// local user; a directory per Windows profile so none can read another's.</summary>
 static class TokenStore
 {
-    /// <summary>A run where file work is unwanted — lists and tests (§13.2c).</summary>
+    /// <summary>A run where file work is unwanted — lists and tests.</summary>
     public static bool InMemory { get; set; }
     static readonly Dictionary<string, string?> memory = [];
 
@@ -265,7 +265,7 @@ static class TokenStore
     }
 
     struct Blob { public int Size; public nint Data; }
-    // CRYPTPROTECT_UI_FORBIDDEN: the call fails at once rather than open a prompt the sign-in does not expect (§A).
+    // CRYPTPROTECT_UI_FORBIDDEN: the call fails at once rather than open a prompt the sign-in does not expect.
     const int UiForbidden = 1;
 
     [System.Runtime.InteropServices.DllImport("crypt32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
