@@ -10,7 +10,7 @@ using SkiaSharp;
 namespace TormeTec.App.Canvas;
 
 /// <summary>
-/// Phase 1.64 checks 11-14, about what rides with a shot from the rail : the
+/// Checks about what rides with a shot from the rail : the
 /// projects dash where an empty project used to stand and a new project had a
 /// space in its count, saving the picked thumbnails where Ctrl+S used to save
 /// one shot, combine keeping the project it was in, and a project's Archive

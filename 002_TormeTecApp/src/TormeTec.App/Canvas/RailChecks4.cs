@@ -17,7 +17,7 @@ using SkiaSharp.Views.WPF;
 
 namespace TormeTec.App.Canvas;
 
-// Chapter 4's work inside canvas windows: the menu over selected thumbnails and the shelf's two
+// Inside canvas windows: the menu over selected thumbnails and the shelf's two
 // Delete behaviours, checked against their own History so the real one never sees them.
 internal static class RailChecks4
 {
@@ -108,7 +108,7 @@ internal static class RailChecks4
             check($"rail4: two picked: \"Remove 2 Shots from GIF Creator\" ({string.Join(" | ", two.Where(t => t.StartsWith("Remove") || t.StartsWith("Move")))})",
                 () => two.Contains("Remove 2 Shots from GIF Creator") && two.Contains("Move 2 Shots to Project"));
 
-            // Chapter 6's rounded card, saved as rail-menu.png.
+            // The rounded card, saved as rail-menu.png.
             var railMenu = rail.MenuFor([a]);
             check("rail4: the thumbnails' menu is the Mac's rounded card (rail-menu.png)",
                 () => StripMenu.Card(railMenu) is { } card && card.CornerRadius.TopLeft == 8);
@@ -128,7 +128,7 @@ internal static class RailChecks4
             check("rail4: one Ctrl+Z puts them back in their project",
                 () => ShelfStore.Filed.GetValueOrDefault(Name(a)) == project.Id && ShelfStore.Filed.GetValueOrDefault(Name(b)) == project.Id);
 
-            // Chapter 6: dragging into All shots takes the shot out of its project.
+            // Dragging into All shots takes the shot out of its project.
             window.DropOnTile([a], null, ShelfStore.View.Shots);
             check($"rail4: dropped on All shots, a shot leaves its project: \"{Said}\"",
                 () => !ShelfStore.Filed.ContainsKey(Name(a)) && ShelfStore.Filed.GetValueOrDefault(Name(b)) == project.Id && Said == "Out of its project");
@@ -143,7 +143,7 @@ internal static class RailChecks4
                 () => inIt.SequenceEqual([Name(c)]) && ShelfStore.Archived.Contains(Name(c))
                       && !ShelfStore.Filed.ContainsKey(Name(c)) && ShelfStore.Projects.All(x => x.Id != kept.Id));
 
-            // Chapter 6: dragging a shot out of the Archive onto a project tile files it there.
+            // Dragging a shot out of the Archive onto a project tile files it there.
             var banana = ShelfStore.AddProject("Banana", null);
             ShelfStore.Showing = ShelfStore.View.Archive; rail.Reload();
             window.DropOnTile([c], banana.Id, ShelfStore.View.Shots);
@@ -174,7 +174,7 @@ internal static class RailChecks4
         finally { window.Close(); }
     }
 
-    // Chapter 5's work inside the canvas windows, against one server.
+    // Shared projects inside the canvas windows, against one server.
     static void Shared(Action<string, Func<bool>> check, string folder)
     {
         var server = new ProjectsStandIn();
@@ -262,7 +262,7 @@ internal static class RailChecks4
                       && !ShelfStore.Filed.ContainsKey(Name(dropShot)));
             Pump(mine.Run());
 
-            // Chapter 6: another shared project in that submenu moves the shot there.
+            // Another shared project in that submenu moves the shot there.
             string other2 = Pump(mine.Create("Other"))!.Id;
             Prefs.SetFlag("projects.dropAsked." + other2, true);
             Rail.ClickMenuForTest(rail.MenuFor([dropShot]), "Move to Project", "Other");
@@ -284,7 +284,7 @@ internal static class RailChecks4
             foreach (var d in All(c)) yield return d;
     }
 
-    // Chapter 20's warm-up: the parts of a canvas window build and lay out offscreen,
+    // The warm-up: the parts of a canvas window build and lay out offscreen,
     // with no canvas window made and nothing saved to History.
     static void WarmUps(Action<string, Func<bool>> check)
     {
