@@ -114,7 +114,7 @@ static class LookChecks
                 && w.AddRowForTest.Keys.SequenceEqual(new[] { "Ctrl", "N" }));
 
         // Every control on the bar answers a click, and arms what it shows. Copy and Send are the
-        // look's two commands (Copy and Share, 8bf7217), in the Mac's circles.
+        // look's two commands (Copy and Share), in the Mac's circles.
         var toolControls = w.ToolButtonsForTest.Select(t => ((string Key, UIElement Element))(t.Key, t.Value));
         var circles = new List<(string Name, UIElement Element)>
         {
@@ -214,7 +214,7 @@ static class LookChecks
         Check($"the timing ({timingBox}) and the key line ({keyBox}) do not overlap, nor the key line and the bar ({toolBox})",
             () => timingBox.Width > 0 && keyBox.Width > 0 && !timingBox.IntersectsWith(keyBox) && !keyBox.IntersectsWith(toolBox));
         var send = w.SendRowForTest;
-        // A title never wraps: the row widens for the sentence instead (03501e8).
+        // A title never wraps: the row widens for the sentence instead.
         Check($"no command title wraps: Copy {w.CopyRowForTest.TitleLines} line, Send ({send.Title}) {send.TitleLines}; another shot {w.AddRowForTest.TitleLines} (two on the Mac, up to three in Segoe UI)",
             () => w.CopyRowForTest.TitleLines == 1
                 && (send.TitleLines == 1
@@ -229,7 +229,7 @@ static class LookChecks
         bool box = c.Tool is ItemKind.Box;
         Click(w.ToolButtonsForTest["Arrow"]);
         Check("the tools arm: Box, then Arrow", () => box && c.Tool is null);
-        // One colour across every tool (7ac8b9e): the swatch in the bar recolours the marks.
+        // One colour across every tool: the swatch in the bar recolours the marks.
         Click(w.SwatchesForTest[3]);
         Check("a swatch picks its colour (blue)", () => c.Color == 3);
         Click(w.SwatchesForTest[0]);
@@ -303,7 +303,7 @@ static class LookChecks
         Check($"the tips wait {HoverTips.Rest.TotalSeconds} s, and the next comes at once within {HoverTips.Warm.TotalSeconds} s",
             () => HoverTips.Rest.TotalMilliseconds == 450 && HoverTips.Warm.TotalMilliseconds == 700);
 
-        // The key line names the three gestures for a canvas' first openings (97c36a3),
+        // The key line names the three gestures for a canvas' first openings,
         // then only ? for more.
         Prefs.CanvasesOpened = 1;
         w.UpdateKeyLineForTest();
@@ -317,7 +317,7 @@ static class LookChecks
         Prefs.CanvasesOpened = 0;
         w.UpdateKeyLineForTest();
 
-        // The corner keeps the capture's timing, as one compact line (1f58d6a).
+        // The corner keeps the capture's timing, as one compact line.
         w.CaptureTiming = CanvasWindow.TimingText(38.2, 71.6);
         Check($"the window's corner shows the capture's timing ({w.CaptureTiming})",
             () => w.CaptureTiming == "frozen in 38 ms, overlay up in 72 ms");
@@ -436,7 +436,7 @@ static class LookChecks
 
     /// <summary>The script fonts: a comment lays out in the maps, and falls back on Hebrew,
     /// Arabic, Thai, Korean, Japanese and kanji. Each fallback must be the expected family, bold,
-    /// and the one the comment's runs actually use (707bfd6).</summary>
+    /// and the one the comment's runs actually use.</summary>
     static void Fonts()
     {
         var primary = FontMap.Typeface("Menlo-Bold");
@@ -466,7 +466,7 @@ static class LookChecks
             top += 48;
         }
         // Kanji by themselves, in a font that cannot form them: Yu Gothic UI has some kanji glyphs
-        // but leaves 感じ, 川 and 府 blank, and only kana count as evidence (cdbf91d).
+        // but leaves 感じ, 川 and 府 blank, and only kana count as evidence.
         var kanji = FontMap.Fallback(primary, '漢', "漢字");
         Check("kanji without kana is not set in Yu Gothic UI (" + kanji.FamilyName + ")",
             () => kanji.FamilyName != "Yu Gothic UI");
