@@ -364,7 +364,7 @@ internal sealed partial class CanvasWindow
                 trashCheckedThisRun = true;
                 Recents.EmptyExpiredTrash();
                 // A long-open window never fires Loaded twice, so the emptying above
-                // would run once per run of the app (#869) — and shots put in the
+                // would run once per run of the app — and shots put in the
                 // trash after it would sit there until the next one.
                 trashPurge = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(3) };
                 trashPurge.Tick += (_, _) => Recents.EmptyExpiredTrash();
@@ -457,7 +457,7 @@ internal sealed partial class CanvasWindow
 
     /// <summary>
     /// The plus tile's menu: make one the way the rail always has, or — where an
-    /// account is available — join one that was made elsewhere (#768). Without an
+    /// account is available — join one that was made elsewhere. Without an
     /// account the plus tile keeps the old straight-to-the-naming-step behaviour.
     /// </summary>
     private void NewOrJoin()

@@ -3,7 +3,7 @@ using Windows.Management.Deployment;
 
 namespace TormeTec.App.Canvas;
 
-/// "Send to" targets (#73): the AI assistants and chat apps that are actually installed, as
+/// "Send to" targets: the AI assistants and chat apps that are actually installed, as
 /// drop zones a screenshot can be sent to.
 ///
 ///   • PACKAGED apps (Claude, ChatGPT, Copilot, …) are found among the user's packages by name prefix.
@@ -58,7 +58,7 @@ internal static class KnownApps {
     public static string? AumidOf(string? exe) =>
         exe is null ? null : Installed().FirstOrDefault(f => string.Equals(f.Exe, exe, StringComparison.OrdinalIgnoreCase))?.Aumid;
 
-    /// A packaged app's exe path changes with every version (#117). Given a stale path under WindowsApps,
+    /// A packaged app's exe path changes with every version. Given a stale path under WindowsApps,
     /// this returns the current exe of the installed app with the same package name, or null.
     public static string? Moved(string exe) {
         if (!exe.Contains(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase)) return null;

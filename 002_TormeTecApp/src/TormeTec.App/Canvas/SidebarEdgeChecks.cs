@@ -62,7 +62,7 @@ internal static class SidebarEdgeChecks
                       && upd.Update.Visibility == Visibility.Collapsed);
             PopupPictures.Save(bar, "sidebar-version-light.png");
 
-            // The edge raises it (#55, #57): dragged left it widens, and past its narrowest it
+            // The edge raises it: dragged left it widens, and past its narrowest it
             // holds there until it is let go short of the snap, where it folds away.
             w.DragSidebarForTest(308, done: false);
             w.LayoutForTest(1440, 900);
@@ -72,7 +72,7 @@ internal static class SidebarEdgeChecks
             Check($"past its narrowest it holds there, short of the snap ({bar.ActualWidth})",
                 () => bar.ActualWidth == 196 && bar.Visibility == Visibility.Visible);
 
-            // The drawn width must fit (#61): at its narrowest the suggest card's prompt sits
+            // The drawn width must fit: at its narrowest the suggest card's prompt sits
             // inside its box and no text in the sidebar is cut.
             w.LayoutForTest(1440, 900);
             var cut = SidebarPolishChecks.Cut(bar, w.SidebarPanelForTest);
@@ -123,7 +123,7 @@ internal static class SidebarEdgeChecks
                 () => bar.ActualWidth == 300 && Prefs.Number("canvas.sidebarWidth") == 300);
 
             // While it is away, a short pull leaves it away and a longer one brings it back out;
-            // the tab is clicked to fold it and dragged like the edge (#57).
+            // the tab is clicked to fold it and dragged like the edge.
             w.ToggleSidebar(); w.LayoutForTest(1440, 900);
             w.DragSidebarForTest(40, done: false); w.LayoutForTest(1440, 900);
             Check($"away, a short pull on the tab leaves it away ({bar.Visibility})",
@@ -148,7 +148,7 @@ internal static class SidebarEdgeChecks
                 () => pulled && !w.SidebarCollapsedForTest && bar.Visibility == Visibility.Visible
                       && bar.ActualWidth == 300);
 
-            // Dragged by the tab while it is open, it works the same way the edge does (#57).
+            // Dragged by the tab while it is open, it works the same way the edge does.
             w.TabForTest(new[] { bar.ActualWidth + 5, bar.ActualWidth + 25, bar.ActualWidth + 45 });
             w.LayoutForTest(1440, 900);
             Check($"dragged by the tab, the open sidebar widens with it ({bar.ActualWidth})",
