@@ -5,7 +5,7 @@ using TormeTec.Core;
 
 namespace TormeTec.App.Canvas;
 
-/// Opens the "new collection" card once, from wherever the UI is (see CONTEXT.md "project wizard").
+/// Opens the "new collection" card once, from wherever the UI is.
 /// There's one per process: a second request while it's open just brings it to the front.
 internal static class ProjectWizard
 {

@@ -16,7 +16,7 @@ using Brushes = System.Windows.Media.Brushes;
 
 namespace TormeTec.App.Projects.Shared;
 
-/// <summary>The share card's sheet, its keys and Tab's round (people.md).</summary>
+/// <summary>The share card's sheet, its keys and Tab's round.</summary>
 internal static class InviteCardChecks
 {
     /// <summary>The people the typeahead can offer: two with a name that starts the way the check
@@ -52,7 +52,7 @@ internal static class InviteCardChecks
             Suggestable(check, store, pid);
 
             // The card belongs over a window — for the purple to be somewhere — and floats there, free to be
-            // dragged from (people.md).
+            // dragged from.
             base_ = new Window
             {
                 Title = "TormeTec™ share card check",
@@ -129,7 +129,7 @@ internal static class InviteCardChecks
             + string.Join(" | ", tm.Take(4)) + ")", () => tm.Count == 0);
     }
 
-    /// <summary>Who the dialog can offer to a project with people in it already (people.md): everyone who
+    /// <summary>Who the dialog can offer to a project with people in it already: everyone who
     /// worked with them, and never someone already inside.</summary>
     private static void Suggestable(Action<string, Func<bool>> check, SharedProjects store, string pid)
     {
@@ -142,7 +142,7 @@ internal static class InviteCardChecks
                 && !offered.Any(o => inside.Contains(o.Email.ToLowerInvariant())) && offered.Any(o => o.Email == "dina@studio.co"));
     }
 
-    /// <summary>The dialog's own keys: focus on the name, Tab's round over each control once,
+    /// <summary>The dialog's own keys: focus on the name, Tab's round over each control once,
     /// focus there made visible (the screenshot), and Esc closing it without a message or a key down.</summary>
     private static void Keys(Action<string, Func<bool>> check, string folder, Window parent, string pid)
     {
@@ -177,7 +177,7 @@ internal static class InviteCardChecks
             && names[^2] == "Done" && names[^1] == "Send invitations"
             && all.Distinct().Count() == all.Count);
 
-        // The keys reach every element (chrome/section.md). The ring comes on where it should and the
+        // The keys reach every element. The ring comes on where it should and the
         // element is where Tab lands on: a control drawn past the pane's bottom or right edge gets Tab
         // focus with nothing on screen.
         bool walked = all.Count > 0;
@@ -228,7 +228,7 @@ internal static class InviteCardChecks
             () => !card.IsVisible && InviteCard.Showing is null && shade is not null && !shade.IsVisible);
     }
 
-    /// <summary>Choosing one of the names a row is offered (people.md): the row is built once the mail
+    /// <summary>Choosing one of the names a row is offered: the row is built once the mail
     /// is down and not once a key is pressed, the list folds away either way, and nothing is sent — the
     /// dialog is where the invitations go out.</summary>
     private static void Typeahead(Action<string, Func<bool>> check, Window parent, string pid, ProjectsStandIn server, int mails)
@@ -262,7 +262,7 @@ internal static class InviteCardChecks
         check($"suggestions: Tab takes the one picked too ({m.Rows[0]})",
             () => m.Rows[0].Email == "orly@tormetec.example" && card.IsVisible);
 
-        // Esc closes the list first — it doesn't close the card — and is then Esc again.
+        // Esc closes the list first — it doesn't close the card — and is then Esc again.
         card.RowEmail(0).Text = "";
         card.RowName(0).Text = "le";
         Keyboard.Focus(card.RowName(0));
@@ -278,14 +278,14 @@ internal static class InviteCardChecks
             () => !card.IsVisible && server.Mail.Count == mails);
     }
 
-    /// <summary>Done (C-3): at the card's left, small and grey, not a Cancel — nothing to give up —
+    /// <summary>Done: at the card's left, small and grey, not a Cancel — nothing to give up —
     /// and it ends the dialog like Esc, touching neither the key nor a message.</summary>
     private static void Done(Action<string, Func<bool>> check, Window parent, string pid, ProjectsStandIn server,
         SharedProjects store, int mails, int invites)
     {
         var card = InviteCard.Open(parent, pid, dark: false);
         Settle(); Settle();
-        // Mail typed but not yet sent (D-5): Done ends the dialog with it all the same.
+        // Mail typed but not yet sent: Done ends the dialog with it all the same.
         card.RowEmail(0).Text = "typed@tormetec.example";
         Keyboard.Focus(card.RowName(0));
         Settle();
@@ -301,7 +301,7 @@ internal static class InviteCardChecks
     }
 
     /// <summary>Whether the control would be drawn entirely inside the dialog's pane — every Tab stop
-    /// must be visible, or it is a focus sink with nothing on screen .</summary>
+    /// must be visible, or it is a focus sink with nothing on screen.</summary>
     private static bool InViewWithRing(FrameworkElement? f)
     {
         if (f is null) return false;

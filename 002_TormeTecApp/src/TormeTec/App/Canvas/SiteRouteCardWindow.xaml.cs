@@ -21,7 +21,7 @@ using WebView = Microsoft.Web.WebView2.Wpf.WebView2;
 
 /// <summary>
 /// The card that asks, once per site, whether a screenshot belongs in the project
-/// it was just filed in (SITE_ROUTING.md), drawn as the quick card: a pulled bow tile
+/// it was just filed in, drawn as the quick card: a pulled bow tile
 /// holding the site's own picture or its project's tile, rising quietly off the top
 /// edge, a plain sentence for a question, and a little switch that answers for every
 /// later screenshot from that site. It is Amphetamine's Keep awake card again, one
@@ -75,8 +75,8 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     /// <param name="project">Where to move the screenshot, its Id.</param>
     /// <param name="current">The project it is in, its Id, when it is a filed project rather than the Inbox or a folder.</param>
     /// <param name="dark">How to draw it.</param>
-    /// <param name="feedback">When set, the same card speaks for TormeTec Feedback
-    /// (CRASH_REPORTING.md): the app's own icon takes the site's place, the wording names
+    /// <param name="feedback">When set, the same card speaks for TormeTec Feedback:
+    /// the app's own icon takes the site's place, the wording names
     /// the app, and the switches answer to the feedback rule instead of the site route.</param>
     public bool IsFeedback { get; }
 
@@ -85,8 +85,8 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     public string MoveTitle { get; }
     public string KeepTitle { get; }
 
-    /// <summary>The wording of the card being spoken, for the checks that no window opens
-    /// (VOICEOVER.md): <see cref="Announce"/> records it, the window never shows in a
+    /// <summary>The wording of the card being spoken, for the checks that no window opens:
+    /// <see cref="Announce"/> records it, the window never shows in a
     /// check.</summary>
     public static string AnnouncedForChecks { get; private set; }
 
@@ -116,7 +116,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         TextElement.SetFontFamily(this, Theme.Ui);
 
-        // The sky and the picture it holds (CAPTURE_CARD_ILLUSTRATIONS.md), a pulled bow
+        // The sky and the picture it holds, a pulled bow
         // above a soft cream card, a ghost capsule pinned top-left (the quick card's own
         // draw).
         var art = new Grid { Height = 184 };
@@ -148,12 +148,11 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         var head = new TextBlock { Text = feedback ? "Send it to TormeTec Feedback?" : $"Put it in {ProjectName}?", FontSize = 22, FontWeight = FontWeights.Bold,
             Foreground = Theme.B(ink), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         var ask = new StackPanel { Margin = new Thickness(0, 6, 0, 0), Children = { line, head } };
-        // The heading speaks the sentence whole (VOICEOVER.md, Settings, Text made to be
-        // heard, Reading).
+        // The heading speaks the sentence whole.
         AutomationProperties.SetName(ask, Question);
         AutomationProperties.SetHeadingLevel(ask, System.Windows.Automation.AutomationHeadingLevel.Level1);
 
-        // The little switch, declaring the rule (SITE_ROUTING.md, Always): off, this
+        // The little switch, declaring the rule: off, this
         // screenshot's route only; on, every later one from this site, then every computer.
         // Feedback's switch toggles the one feedback rule instead, named after what it does.
         AlwaysSwitch = new MacSwitch { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -194,7 +193,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         MoveButton.MouseLeave += (_, _) => moveFace.Background = new SolidColorBrush(ButtonFill);
 
         // A wider site name keeps both answers on a line column of their own instead of
-        // squeezing the labels into one row (SITE_ROUTING.md, names up to 38).
+        // squeezing the labels into one row.
         Stacked = TooLongForOneRow(keep, move);
         FrameworkElement capsules;
         if (Stacked)
@@ -232,20 +231,20 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
             ((StackPanel)inside.Children[1]).Children.Add(QuietBox);
         }
 
-        // The shape of the face, reported after it has one (BIG_APP_FACES.md).
+        // The shape of the face, reported after it has one.
         inside.SizeChanged += (_, e) => inside.Clip = new RectangleGeometry(new Rect(e.NewSize), Corner, Corner);
         Card = new Border { Width = CardWidth, CornerRadius = new CornerRadius(Corner), Background = Theme.B(surface), Child = inside };
         // Tab visits the switch, KeepButton, MoveButton, and the box when it is
-        // offered, independent of the focus rule (SITE_ROUTING.md, Keyboard).
+        // offered, independent of the focus rule.
         KeyboardNavigation.SetTabNavigation(Card, KeyboardNavigationMode.Cycle);
-        // What the card is, to the blind (VOICEOVER.md, Dialogs): its whole name, and its
+        // What the card is, to the blind: its whole name, and its
         // whole question as its help line; every control inside announces itself.
         Content = new Border { Margin = new Thickness(14), Child = Card, RenderTransform = rise,
             Effect = new DropShadowEffect { Color = Night, BlurRadius = 24, ShadowDepth = 4, Opacity = 0.3, Direction = 270 } };
         AutomationProperties.SetName(this, Title);
         AutomationProperties.SetHelpText(this, Question);
 
-        // A single key answers (SITE_ROUTING.md, Keyboard): Escape leaves the shot where
+        // A single key answers: Escape leaves the shot where
         // it is, Enter answers Move unless Keep has focus, Tab steps through the switch,
         // the answers and the box, and Space works the focused control. All of them ride
         // the bare keys only, so the Alt, Ctrl and Windows shortcuts of the window beneath
@@ -258,16 +257,15 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         Closed += (_, _) => { closed = true; Answer(false); };
     }
 
-    /// <summary>The card closes if something else has it first, the wizard over it
-    /// (SITE_PICKER.md wizard step), or the project vanished under it (SITE_ROUTING.md,
-    /// Projects). The answer stays where the shot is (false); the outline row beneath
-    /// stays for next time.</summary>
+    /// <summary>The card closes if something else has it first, the wizard over it,
+    /// or the project vanished under it. The answer stays where the shot is (false);
+    /// the outline row beneath stays for next time.</summary>
     internal void CloseCard()
     {
         if (!closed && IsLoaded) Close();
     }
 
-    /// <summary>The tab order (SITE_ROUTING.md, Keyboard): the switch, the left answer,
+    /// <summary>The tab order: the switch, the left answer,
     /// the right answer, and the box when this card offers it.</summary>
     public IReadOnlyList<System.Windows.Controls.Control> FocusOrder => QuietBox == null
         ? new System.Windows.Controls.Control[] { AlwaysSwitch, KeepButton, MoveButton }
@@ -314,8 +312,8 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
         CloseCard();
     }
 
-    /// <summary>The card speaks its question the moment it appears (VOICEOVER.md,
-    /// Announcements): focus alone announces the control, and a card that opens without
+    /// <summary>The card speaks its question the moment it appears:
+    /// focus alone announces the control, and a card that opens without
     /// taking focus, or one a window in front of it leaves unfocused, would say nothing.</summary>
     internal void Announce()
     {
@@ -332,7 +330,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     }
 
     /// <summary>The card rises quietly off the top edge, the quick card's, a decelerating
-    /// 12-point travel (CAPTURE_CARD_ILLUSTRATIONS.md).</summary>
+    /// 12-point travel.</summary>
     internal void Rise()
     {
         rise.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(12, 0, TimeSpan.FromSeconds(0.22))
@@ -364,8 +362,8 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     }
 
     /// <summary>The face for TormeTec Feedback: the app's own icon, glyph on its gradient
-    /// square, standing in the site's place while TormeTec Feedback stays the name that
-    /// SITE_ROUTING.md names elsewhere (KEEPING_THEM_HONEST.md, Names).</summary>
+    /// square, standing in the site's place while TormeTec Feedback stays the name
+    /// it goes by elsewhere.</summary>
     void DrawFeedbackFace(bool dark)
     {
         tile.Background = Brushes.White;
@@ -377,8 +375,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     }
 
     /// <summary>Fetch the site's own icon, scale it in with a small spring when it
-    /// arrives, and leave today's tile when it does not (SITE_ROUTING.md, Taking the
-    /// name).</summary>
+    /// arrives, and leave today's tile when it does not.</summary>
     internal async System.Threading.Tasks.Task FetchIcon(string origin)
     {
         try
@@ -405,7 +402,7 @@ internal sealed class SiteRouteCardWindow : Window, IOutsideCancel
     }
 
     /// <summary>Whether the two answers must stack beside a wider name instead of
-    /// crowding one straight row (SITE_ROUTING.md): the reserved keep gap editorial's
+    /// crowding one straight row: the reserved keep gap editorial's
     /// answer skeleton holds, measured at the type the answers are set in plus the
     /// move face's padding.</summary>
     static bool TooLongForOneRow(string keep, string move)
