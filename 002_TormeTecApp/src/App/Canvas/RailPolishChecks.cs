@@ -12,12 +12,11 @@ namespace TormeTec.App.Canvas;
 
 /// <summary>
 /// Checks for the rail, judged in the window as it is seen: the Mac's placement — the panel inset
-/// and rounded (gtk_canvas_editor.rs:1343,1346), the title 24 in from it at 15pt (1226), the
-/// search pill 10 in, 38 tall, round (1247), its text 15 — the wording that fits, which is
-/// Appearance's — or the Mac's 310pt (532), the thumbnails 16 in (1278,1290,1298), the titles
-/// reaching the panel's edge (670-683), the Mac's measures of the empty line (698, 63), the
-/// project column's tiles 28 wide at 52 (767-768, 711), the source strip 16 round, 14 in (1549,
-/// 1553, 1658), and its line 12 — and the rule that no text is whole in the rail or cut.
+/// and rounded, the title 24 in from it at 15pt, the search pill 10 in, 38 tall, round, its
+/// text 15 — the wording that fits, which is Appearance's — or the Mac's 310pt, the thumbnails
+/// 16 in, the titles reaching the panel's edge, the Mac's measures of the empty line, the
+/// project column's tiles 28 wide at 52, the source strip 16 round, 14 in, and its line 12 —
+/// and the rule that no text is whole in the rail or cut.
 /// </summary>
 internal static class RailPolishChecks
 {
@@ -83,28 +82,27 @@ internal static class RailPolishChecks
             Check($"{suffix}: the rail sits in the Mac's inset rounded panel", () => host is not null && host.PanelRect.X == 10 && host.PanelRect.Y == 10);
             if (host is null) return;
             var panel = host.PanelRect;
-            // The title, 24 in from it and higher (gtk_canvas_editor.rs:1226) — measured off
-            // the centre the packing draws it on. Its words are the Mac's (670).
+            // The title, 24 in from it and higher — measured off
+            // the centre the packing draws it on. Its words are the Mac's.
             var title = w.RailTitleForTest;
             var tr = Box(title, host);
             Check($"{suffix}: the title reads as the Mac's ({title.Text}), 15 semibold", () => title.Text == $"All shots ({w.RailView.MatchingIds.Count})" && title.FontSize == 15 && title.FontWeight == FontWeights.SemiBold);
             Check($"{suffix}: the title is 24 in from the rail and 20 down ({tr.X:0.#}, {tr.Y:0.#})", () => Near(tr.X, 24) && tr.Y is >= 19.5 and <= 24);
-            // The search pill, under it and 10 in from the panel
-            // (gtk_canvas_editor.rs:1247,1257) — measured by the same centre.
+            // The search pill, under it and 10 in from the panel — measured by the same centre.
             var pill = w.SearchPillForTest;
             var pr = Box(pill, host);
             Check($"{suffix}: the search is the Mac's round pill, 38 tall, 10 in from the panel ({pr.X:0.#}, {pr.Width:0.#}×{pr.Height:0.#})", () => Near(pr.Height, 38) && Near(pr.X, panel.X + 10) && Near(pr.Right, panel.Right - 10) && pill is Border { CornerRadius.TopLeft: 19, BorderThickness.Left: 1 });
             Check($"{suffix}: the search is under the title, 8 below it ({pr.Y - tr.Bottom:0.#})", () => pr.Y >= tr.Bottom + 6 && pr.Y <= tr.Bottom + 12);
             // Its placeholder, whole and inside its pill: the longest of our families the width
-            // takes (532), which at a 310 is the one short enough, written in full.
+            // takes, which at a 310 is the one short enough, written in full.
             var hint = w.SearchHintForTestBlock;
             var room = pr.Width - 38 - 12;
             Check($"{suffix}: the placeholder is the longest that fits, whole (\"{hint.Text}\", {Wide(hint):0.#} of {room:0.#})", () => CanvasWindow.SearchHints.Contains(hint.Text) && hint.FontSize == 15 && Wide(hint) <= room);
             Check($"{suffix}: a wider rail says \"Search screenshots (Ctrl+K)\"", () => Wide(hint, CanvasWindow.SearchHints[0]) <= 310);
             w.FocusSearchForTest();
             Check($"{suffix}: typing in it, the accent outline is thick", () => !w.SearchPillForTest.IsKeyboardFocusWithin || ((Border)pill).BorderThickness.Left == 2.5);
-            // The thumbnails: 16 in each way inside their pane (gtk_canvas_editor.rs:1278,
-            // 1290), their titles filling the tile with a seam to the panel's edge (670-683).
+            // The thumbnails: 16 in each way inside their pane, their titles filling the tile
+            // with a seam to the panel's edge.
             var first = ((System.Windows.Controls.ItemsControl)w.RailView).Items.OfType<System.Windows.Controls.ListBoxItem>().FirstOrDefault(i => i.Tag as string == shots[0]);
             var fr = first is null ? Rect.Empty : Box(first, host);
             Check($"{suffix}: the thumbnails are 16 in from the panel's side ({fr.X + first?.Padding.Left - panel.X:0.#})", () => first is not null && Near(fr.X + first.Padding.Left - panel.X, 16));
@@ -114,7 +112,7 @@ internal static class RailPolishChecks
                 Check($"{suffix}: \"{text}\" is whole in the rail ({why})", () => false);
             Check($"{suffix}: every text in the rail is whole, none cut", () => !Unwhole(host).Any());
             Save(w.Content as FrameworkElement, 1200, 760, Path.Combine(folder, $"rail-polish-{suffix}.png"), RailLook.Window(t));
-            // A project with nothing in it: its line from the Mac (698), its height from checking.
+            // A project with nothing in it: its line from the Mac, its height from checking.
             History.ShelfStore.Current = named;
             w.RailView.Reload(null);
             w.LayoutForTest(1200, 760);
@@ -127,7 +125,7 @@ internal static class RailPolishChecks
             History.ShelfStore.Current = null;
             w.RailView.Reload(shots[0]);
             // The project column: its window colour and the Mac's pitch — 52 down, 69 apart
-            // (gtk_canvas_editor.rs:767-768) — its tiles being the Mac's 28 square (711).
+            // — its tiles being the Mac's 28 square.
             var strip = w.Projects;
             var all = strip.TileOf(named) as FrameworkElement;
             var tilesApp = strip.TilesForTest;
@@ -136,8 +134,8 @@ internal static class RailPolishChecks
             Check($"{suffix}: the project column is the window's colour", () => ((System.Windows.Controls.Panel)strip).Background is SolidColorBrush { Color: var pc } && pc == RailLook.Window(t));
             Check($"{suffix}: the first tile is 52 down ({t0.Y + 4:0.#}), the next 69 under it ({t1.Y - t0.Y:0.#})", () => !t0.IsEmpty && Near(t0.Y + 4, 52) && Near(t1.Y - t0.Y, 69));
             // A project with its own picture shows it, on the Mac's round corners with its
-            // count badge pinned above the corner (gtk_canvas_editor.rs:774, 308,
-            // 284-286): 5 above the tile and 6 past its corner, on its shape of 25.
+            // count badge pinned above the corner: 5 above the tile and 6 past its corner, on
+            // its shape of 25.
             Check($"{suffix}: a project with a picture shows it on its tile", () => strip.ShowsPicture(pictured));
             Check($"{suffix}: its badge is the Mac's, 5 above and 6 past the tile's corner", () =>
                 strip.TileOf(pictured) is Border tile && tile.Child is Grid grid &&
@@ -147,7 +145,7 @@ internal static class RailPolishChecks
             Check($"{suffix}: a project without one shows its two letters", () => strip.TileNames.Contains("Bu") && all is not null);
             Check($"{suffix}: the dashed \"+\" tile comes first, above All", () => strip.TileNames.FirstOrDefault() == "+");
             SaveAlone(strip, 92, 760, Path.Combine(folder, dark ? "projects-polish-dark.png" : "projects-polish.png"), RailLook.Window(t));
-            // Its expanded render (gtk_canvas_editor.rs:1166-1237): closed it shows a right
+            // Its expanded render: closed it shows a right
             // chevron on the Mac's 24-square tile; open it widens to 272 with its rows beside
             // the pictures, the chevron turning left.
             strip.SetExpanded(true);
@@ -198,7 +196,7 @@ internal static class RailPolishChecks
                 CanvasWindow.SendColor(@"C:\x\claude.exe") == 0xD97757 &&
                 CanvasWindow.SendColor(@"C:\x\WhatsApp.Root.exe") == 0x25D366 &&
                 (!File.Exists(notepad) || np == CanvasWindow.SendColor(notepad)));
-            // The source strip (SourceStrip.cs; capture_source_strip.rs): closed it is the
+            // The source strip (SourceStrip.cs): closed it is the
             // Mac's pill — 16 round, 34 tall, 14 in, at most 900 wide — sitting above the
             // bottom strip, with the icon, the page and the app on one line.
             var src = w.Sources;
@@ -262,17 +260,16 @@ internal static class RailPolishChecks
         new Typeface(t.FontFamily, t.FontStyle, t.FontWeight, t.FontStretch), t.FontSize, Brushes.Black, 1).WidthIncludingTrailingWhitespace;
 
     /// <summary>Every rendered line in the rail that is wider than its box or reaches past the
-    /// rail's edge — testing.md's "every element/control must be fully visible", measured: a
+    /// rail's edge — "every element/control must be fully visible", measured: a
     /// single line must fit its width, a line that can wrap only between words must fit off
-    /// cut in two (titles.rs:142-147's ellipsis would invent words, so it may cut one — and
-    /// then only with the whole reading a tooltip under it, which is the Mac's behaviour
-    /// (document.rs:624-630)).</summary>
+    /// cut in two (the Mac's ellipsis would invent words, so it may cut one — and
+    /// then only with the whole reading a tooltip under it, which is the Mac's behaviour).</summary>
     static IEnumerable<(string, string)> Unwhole(FrameworkElement root)
     {
         foreach (var t in Descendants(root).OfType<TextBlock>())
         {
             if ((!t.IsVisible && t.Visibility != Visibility.Visible) || t.ActualWidth <= 0 || string.IsNullOrEmpty(t.Text)) continue;
-            // Half an emoji is not a cut (Apple is the Mac's own glyph for macOS, titles.rs:15-18).
+            // Half an emoji is not a cut (Apple is the Mac's own glyph for macOS).
             if (t.Text.Length == 1 && char.IsSurrogate(t.Text[0])) continue;
             if (Ancestors(t).Any(a => a is UIElement u && u.Visibility != Visibility.Visible)) continue;
             if (t.FontFamily.Source.Contains("Icons", StringComparison.Ordinal) || t.FontFamily.Source.Contains("MDL2", StringComparison.Ordinal)) continue;

@@ -19,7 +19,7 @@ internal static partial class RailChecks3
     // ---------- Send to an application ----------
 
     /// <summary>
-    /// Send the rows to the chosen application the Mac's way (Export.sendTo in ExportExtention.swift): an app
+    /// Send the rows to the chosen application the Mac's way: an app
     /// gets a PNG file per shot; a terminal — Windows Terminal included — gets the paths typed into a window
     /// it's sure of, where a terminal's File > Open file refuses more than one.
     /// </summary>

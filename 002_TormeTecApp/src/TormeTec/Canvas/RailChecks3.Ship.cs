@@ -63,7 +63,7 @@ internal static partial class RailChecks3
     }
 
     /// <summary>
-    /// What a new comment does (Export+Comments.swift): a typed one opens <c>"Enter text"</c> on a plain
+    /// What a new comment does: a typed one opens <c>"Enter text"</c> on a plain
     /// white box beside its shot, nothing is committed until it is typed in, and a drag elsewhere drops the
     /// box and draws an arrow instead.
     /// </summary>
