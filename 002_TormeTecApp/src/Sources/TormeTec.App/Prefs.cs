@@ -306,7 +306,7 @@ internal static class Prefs
     public static string SettingsSection { get => Get("settings.section", "Shortcuts"); set => Set("settings.section", value); }
 
     // Talk: hold a modifier and speak where the caret is (Core.TalkRules). On by default; the model
-    // is the runtime download (Settings > Talk), which the ballon's confirm asks before running.
+    // is the runtime download (Settings > Talk), which the balloon's confirm asks before running.
     public static bool TalkEnabled { get => Get("talk.enabled", true); set => Set("talk.enabled", value); }
     public static Core.TalkKey TalkKey { get => Core.TalkKeys.FromRaw(Get("talk.key", "rightCtrl")); set => Set("talk.key", Core.TalkKeys.Raw(value)); }
     public static string TalkLanguage { get => Get("talk.language", "") is var l && Core.TalkLanguages.Knows(l) ? l : ""; set => Set("talk.language", value); }
