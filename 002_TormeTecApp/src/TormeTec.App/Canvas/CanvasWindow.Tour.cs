@@ -199,23 +199,23 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         if (tour is null || tourStepDone) return;
         var step = tourSteps[tourStep];
         if (step.Task is not { Count: > 0 }) return;
-        int step0 = tourStep;
+        int doneStep = tourStep;
         if (step.Task[^1].Done())
         {
             tourStepDone = true;
             tourWatch?.Stop();
             LoadTourStep(fresh: false);
-            if (tourSteps[step0].WaitsForNext)
+            if (tourSteps[doneStep].WaitsForNext)
             {
-                Announce("Done: " + tourSteps[step0].Title + ". Next when you’re ready");
+                Announce("Done: " + tourSteps[doneStep].Title + ". Next when you’re ready");
                 return;
             }
-            Announce("Done: " + tourSteps[step0].Title);
+            Announce("Done: " + tourSteps[doneStep].Title);
             // The autopilot moves on at once; a person gets a moment to see the step done.
             if (Updates.IsAutopilot) { TourAdvance(); return; }
             var later = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
             later.Tick += (_, _) =>
-            { later.Stop(); if (tour is not null && tourStep == step0) TourAdvance(); };
+            { later.Stop(); if (tour is not null && tourStep == doneStep) TourAdvance(); };
             later.Start();
             return;
         }
@@ -321,9 +321,8 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
                 Margin = new Thickness(upNow ? 8 : 0, 0, upNow ? 0 : 8, 0),
                 FocusVisualStyle = KeyboardReach.Ring(6) };
             AutomationProperties.SetHelpText(skip, "Passes this step");
-            var skipKeys = skip;
             skip.Click += (_, _) => {
-                bool had = skipKeys.IsKeyboardFocusWithin;
+                bool had = skip.IsKeyboardFocusWithin;
                 TourAdvance();
                 if (had && TourNext is { } then) Dispatcher.BeginInvoke(DispatcherPriority.Input,
                     () => { if (tour is { IsOpen: true }) System.Windows.Input.Keyboard.Focus(then); });
