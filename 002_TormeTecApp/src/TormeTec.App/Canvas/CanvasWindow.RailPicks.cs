@@ -178,8 +178,8 @@ internal sealed partial class CanvasWindow
                 continue;
             }
             if (History.Recents.ShelfName(orig) is { } sourceName && History.Recents.ShelfName(newId) is { } madeName) {
-                if (History.ShelfStore.Filed.TryGetValue(sourceName, out var notebook))
-                    History.ShelfStore.File([madeName], notebook);         // kept with the notebook it was cut from
+                if (History.ShelfStore.Filed.TryGetValue(sourceName, out var project))
+                    History.ShelfStore.File([madeName], project);          // kept with the project it was cut from
                 // the project it was taken from, when that is known
                 if (Sharing.ProjectForCopy([orig]) is { } at) Sharing.Carry(newId, at);
                 if (History.ShelfStore.Showing == History.ShelfStore.View.Archive && History.ShelfStore.Archived.Contains(sourceName))
@@ -257,7 +257,7 @@ internal sealed partial class CanvasWindow
         if (project != null) Sharing.Carry(made, project);   // all from one, or the combined one is not part of it
         string madeName = Markup.Uuid(merged.Shots[0].Id);   // the record key the new shot files under: Save's own
         string? combinedInto = project == null ? History.ShelfStore.ProjectForCombined(used.Select(id => History.Recents.ShelfName(id)).OfType<string>()) : null;
-        if (combinedInto != null) History.ShelfStore.File([madeName], combinedInto);   // all from one notebook: the new one joins it
+        if (combinedInto != null) History.ShelfStore.File([madeName], combinedInto);   // all from one project: the new one joins it
         var going = used.Where(Sharing.CombineMayRemove).ToList();   // the ones a project is shared through stay, for everyone else's contact sheet
         OpenEntry(made);
         ShareDeleting(going);
@@ -269,7 +269,7 @@ internal sealed partial class CanvasWindow
             }
             if (EntryId == made) OpenEntry(used[0]);
             if (combinedInto != null && History.ShelfStore.Filed.ContainsKey(madeName))
-                History.ShelfStore.File([madeName], null);   // the shot is back in the trash, so this takes nothing off the notebook
+                History.ShelfStore.File([madeName], null);   // the shot is back in the trash, so this takes nothing off the project
             History.Recents.Trash(made);
             History.Recents.Discard(made);
         });
