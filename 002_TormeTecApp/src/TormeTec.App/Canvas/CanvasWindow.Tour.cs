@@ -67,7 +67,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         if (handsOn && rail.Items.Count > 0) steps[0] = RailShotsStep();
         if (handsOn) steps.Remove(RailTourSteps[2]);
         if (projectStrip.FeedbackTileForTest is not null) steps.Add(FeedbackStep);
-        // A church with its devices shown gets the tip for them (Devices.cs).
+        // A person with their devices shown gets the tip for them (Devices.cs).
         if (!handsOn && devices.Visibility == Visibility.Visible) steps.Add(DevicesStep);
         if (!handsOn && rail.Items.Count >= 2) steps.Add(RailTourSteps[4]);
         if (accountCard is not null)
@@ -94,7 +94,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
     }
 
     // ------------------------------------------------------------------
-    // The Feedback step alone, for a church that took the tour before the tile existed.
+    // The Feedback step alone, for a person that took the tour before the tile existed.
     public void TellAboutFeedback()
     {
         // Only once, only while no tour is playing, and only when the feedback tile is shown.
@@ -177,7 +177,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         LoadTourStep();
     }
 
-    /// <summary>Say a line for the church: through TourAnnounce, and as a
+    /// <summary>Say a line for the person: through TourAnnounce, and as a
     /// screen-reader notification raised from the tour card.</summary>
     private void Announce(string text)
     {
@@ -199,23 +199,23 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
         if (tour is null || tourStepDone) return;
         var step = tourSteps[tourStep];
         if (step.Task is not { Count: > 0 }) return;
-        int step0 = tourStep;
+        int doneStep = tourStep;
         if (step.Task[^1].Done())
         {
             tourStepDone = true;
             tourWatch?.Stop();
             LoadTourStep(fresh: false);
-            if (tourSteps[step0].WaitsForNext)
+            if (tourSteps[doneStep].WaitsForNext)
             {
-                Announce("Done: " + tourSteps[step0].Title + ". Next when you’re ready");
+                Announce("Done: " + tourSteps[doneStep].Title + ". Next when you’re ready");
                 return;
             }
-            Announce("Done: " + tourSteps[step0].Title);
-            // The autopilot moves on at once; a church gets a moment to see the step done.
+            Announce("Done: " + tourSteps[doneStep].Title);
+            // The autopilot moves on at once; a person gets a moment to see the step done.
             if (Updates.IsAutopilot) { TourAdvance(); return; }
             var later = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
             later.Tick += (_, _) =>
-            { later.Stop(); if (tour is not null && tourStep == step0) TourAdvance(); };
+            { later.Stop(); if (tour is not null && tourStep == doneStep) TourAdvance(); };
             later.Start();
             return;
         }
@@ -259,7 +259,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
             tourStage = 0; tourStepDone = false;
             tourWatch?.Stop(); tourWatch = null;
             step.OnEnter?.Invoke();
-            // A step that checks the church's own doing watches from the start.
+            // A step that checks the person's own doing watches from the start.
             if (step.Task is not null)
             {
                 tourWatch = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
@@ -321,9 +321,8 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
                 Margin = new Thickness(upNow ? 8 : 0, 0, upNow ? 0 : 8, 0),
                 FocusVisualStyle = KeyboardReach.Ring(6) };
             AutomationProperties.SetHelpText(skip, "Passes this step");
-            var skipKeys = skip;
             skip.Click += (_, _) => {
-                bool had = skipKeys.IsKeyboardFocusWithin;
+                bool had = skip.IsKeyboardFocusWithin;
                 TourAdvance();
                 if (had && TourNext is { } then) Dispatcher.BeginInvoke(DispatcherPriority.Input,
                     () => { if (tour is { IsOpen: true }) System.Windows.Input.Keyboard.Focus(then); });
