@@ -27,7 +27,7 @@ internal sealed partial class CanvasWindow
         {
             Text = "Open after capture",
             FontFamily = Theme.Ui,
-            FontSize = CardPadY,
+            FontSize = 13,
             FontWeight = FontWeights.SemiBold,
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center

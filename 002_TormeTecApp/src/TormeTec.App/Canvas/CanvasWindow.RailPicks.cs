@@ -306,10 +306,10 @@ internal sealed partial class CanvasWindow
         // The lens, as the icon font's own glyph
         searchGlass.Text = "\uE721"; searchGlass.FontFamily = Theme.Icons; searchGlass.FontSize = 15;
         searchGlass.IsHitTestVisible = false; searchGlass.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; searchGlass.VerticalAlignment = VerticalAlignment.Center;
-        searchGlass.Margin = new Thickness(CardPadY, 0, 0, 0);            // aligned with the chip's own side margin
+        searchGlass.Margin = new Thickness(13, 0, 0, 0);                  // aligned with the chip's own side margin
         searchClear.Width = searchClear.Height = 16; searchClear.CornerRadius = new CornerRadius(8);
         searchClear.HorizontalAlignment = System.Windows.HorizontalAlignment.Right; searchClear.VerticalAlignment = VerticalAlignment.Center;
-        searchClear.Margin = new Thickness(0, 0, CardPadY, 0); searchClear.Cursor = System.Windows.Input.Cursors.Arrow; searchClear.Visibility = Visibility.Collapsed;
+        searchClear.Margin = new Thickness(0, 0, 13, 0); searchClear.Cursor = System.Windows.Input.Cursors.Arrow; searchClear.Visibility = Visibility.Collapsed;
         searchClear.ToolTip = "Clear the search";   // the pill's frame has one cursor for its whole area: told apart with the name every button has
         // The x of the system's own clear button, not a drawn circle over a magnifier
         searchClear.Child = new System.Windows.Controls.TextBlock {

@@ -447,7 +447,7 @@ internal sealed partial class CanvasWindow : SWin.Window, ITalkView
             typed.Children.Add(new TextBlock
             {
                 Text = person.Name.Length == 0 ? person.Email : person.Name,
-                FontSize = CardPadY,
+                FontSize = 13,
                 FontWeight = SWin.FontWeights.SemiBold,
                 Foreground = nameColor,
             });

@@ -248,7 +248,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         HideNote();
         if (editor.Parent is not System.Windows.Controls.Canvas page) return;
-        var message = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.White, FontSize = CardPadY, MaxWidth = 420 };
+        var message = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.White, FontSize = 13, MaxWidth = 420 };
         var column = new StackPanel();
         column.Children.Add(message);
         if (buttons.Length > 0)

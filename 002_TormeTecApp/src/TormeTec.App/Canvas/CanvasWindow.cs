@@ -22,7 +22,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         body.CornerRadius = new CornerRadius(18);
         body.BorderThickness = new Thickness(1);
         body.Effect = null;
-        words.FontSize = CardPadY;
+        words.FontSize = 13;
         words.FontWeight = FontWeights.SemiBold;
         words.FontFamily = Theme.Ui;
         words.VerticalAlignment = VerticalAlignment.Center;
@@ -296,7 +296,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         Color ink = BarTheme.Accent;
         var badge = new Grid
         {
-            Width = CardPadY, Height = CardPadY,
+            Width = 13, Height = 13,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 1, 1),
