@@ -328,7 +328,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         accountCard = new PressBorder
         {
             BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(CardName),
+            CornerRadius = new CornerRadius(14),
             Padding = new Thickness(CardInset),
             Margin = new Thickness(0, 0, 0, CardInset),
             Cursor = Cursors.Hand,
@@ -338,7 +338,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         accountCard.MouseEnter += CompactHover;
         accountCard.MouseLeave += CompactLeave;
         accountCard.MouseLeftButtonUp += (_, e) => { e.Handled = true; CardClicked(); };
-        KeyboardReach.Press(accountCard, CardClicked, "Account", CardName);
+        KeyboardReach.Press(accountCard, CardClicked, "Account", 14);
 
         Sync.Syncing.Changed += RefillAccountCard;
         Closed += (_, _) => Sync.Syncing.Changed -= RefillAccountCard;

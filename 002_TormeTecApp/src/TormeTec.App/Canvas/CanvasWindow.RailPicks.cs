@@ -319,7 +319,7 @@ internal sealed partial class CanvasWindow
         KeyboardReach.Press(searchClear, () => { railSearch.Text = ""; railSearch.Focus(); }, "Clear the search", 8);
         searchPill.Height = 38; searchPill.CornerRadius = new CornerRadius(19);
         searchPill.Cursor = System.Windows.Input.Cursors.IBeam;           // the whole pill is the field
-        searchPill.Margin = new Thickness(20, 8, CardName, 0);            // the chips' own column
+        searchPill.Margin = new Thickness(20, 8, 14, 0);                  // the chips' own column
         searchPill.Child = new Grid { Children = { searchGlass, searchHint, railSearch, searchClear } };
         searchPill.MouseLeftButtonDown += (_, e) => { if (!railSearch.IsKeyboardFocusWithin) { railSearch.Focus(); e.Handled = true; } };
         railSearch.TextChanged += (_, _) => ShowSearchState();

@@ -194,7 +194,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         if (badge.Visibility != Visibility.Visible || Controller.TalkAnchor() is not { } anchor) return;
         var p = ToView(anchor.At);
-        var x = anchor.After ? p.X : p.X + CardName;
+        var x = anchor.After ? p.X : p.X + 14;
         var y = anchor.After ? p.Y - badge.Height - 6 : p.Y + 16;
         x = Math.Min(Math.Max(x, 8), Math.Max(view.ActualWidth - badge.Width - 8, 8));
         y = Math.Min(Math.Max(y, 8), Math.Max(view.ActualHeight - badge.Height - 8, 8));
@@ -214,12 +214,14 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         }
     }
 
+    private const double NoteButtonPad = 14;   // the side padding of the buttons on a note
+
     /// <summary>Offers to download the speech model, saying what it is and where it comes from.</summary>
     private void OfferModel()
     {
         var model = Prefs.TalkModel;
-        var download = new WpfButton { Content = "Download (" + model.SizeText + ")", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, true), Margin = new Thickness(0, 0, 8, 0) };
-        var later = new WpfButton { Content = "Not now", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
+        var download = new WpfButton { Content = "Download (" + model.SizeText + ")", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, true), Margin = new Thickness(0, 0, 8, 0) };
+        var later = new WpfButton { Content = "Not now", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
         download.Click += (_, _) => { SpeechModel.Download(model); ShowProgress(); };
         later.Click += (_, _) => HideNote();
         Note("Talk to annotate turns your speech into text on this PC, so nothing you say is sent anywhere. It needs Whisper's speech model once: " + model.SizeText + ", downloaded from Hugging Face into your user folder.", download, later);
@@ -228,7 +230,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     private void ShowProgress()
     {
         var progress = (int)(SpeechModel.Progress * 100);
-        var stop = new WpfButton { Content = "Stop", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
+        var stop = new WpfButton { Content = "Stop", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
         stop.Click += (_, _) => SpeechModel.Cancel();
         Note("Getting the speech model… " + progress + "% of " + Prefs.TalkModel.SizeText, stop);
     }

@@ -278,7 +278,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
                    : DoneWords + " " + (step.Again ?? "Try it again if you like, then click Next.");
         TourBodyForTest = body;
 
-        var panel = new StackPanel { Margin = new Thickness(18, CardName, 18, CardName), MaxWidth = 300 };
+        var panel = new StackPanel { Margin = new Thickness(18, 14, 18, 14), MaxWidth = 300 };
         panel.Children.Add(new TextBlock { Text = $"{tourStep + 1} OF {tourSteps.Count}",
             FontSize = 11, FontWeight = FontWeights.SemiBold,
             Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0xCC, 0x5C)) });
@@ -345,7 +345,7 @@ internal sealed partial class CanvasWindow : Window, Talk.ITalkView
             actions.Children.Add(next);
         panel.Children.Add(row);
 
-        var card = new Border { Child = panel, CornerRadius = new CornerRadius(CardName),
+        var card = new Border { Child = panel, CornerRadius = new CornerRadius(14),
             Background = new SolidColorBrush(Color.FromRgb(0x22, 0x22, 0x26)),
             Margin = new Thickness(8), Effect = new DropShadowEffect { BlurRadius = 16, Opacity = 0.35, ShadowDepth = 3 } };
         KeyboardNavigation.SetTabNavigation(card, KeyboardNavigationMode.Cycle);
