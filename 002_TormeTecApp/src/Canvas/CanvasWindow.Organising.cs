@@ -19,6 +19,8 @@ namespace TormeTec.App.Canvas;
 
 internal sealed partial class CanvasWindow
 {
+    private const double RailIndent = 24;   // how far the rail's title, chips, people and timing sit in from its left edge
+
     private void StyleRailTitle()
     {
         // The words are meant to read: heading above, guidance underneath.
@@ -28,12 +30,12 @@ internal sealed partial class CanvasWindow
         railTitle.TextWrapping = TextWrapping.Wrap;
         railTitle.VerticalAlignment = VerticalAlignment.Center;
         railTitleRow.MinHeight = 22;
-        railTitleRow.Margin = new(PrintMargin, 20, 18, 0);
+        railTitleRow.Margin = new(RailIndent, 20, 18, 0);
         railEmpty.FontSize = 12;
         railEmpty.FontFamily = Theme.Ui;
-        railEmpty.Margin = new(PrintMargin + 2, 34, 20, 0);
-        tagChips.Margin = new(PrintMargin, CardInset, 18, 0);
-        railPeople.Margin = new(PrintMargin, 4, 18, 0);
+        railEmpty.Margin = new(RailIndent + 2, 34, 20, 0);
+        tagChips.Margin = new(RailIndent, CardInset, 18, 0);
+        railPeople.Margin = new(RailIndent, 4, 18, 0);
         rail.Margin = new(CardInset, CardInset, 4, CardInset);
     }
 
@@ -77,7 +79,7 @@ internal sealed partial class CanvasWindow
         tagChips.Dark = t.Dark;
         projectStrip.Background = glass;
         sourceStrip.Apply(t);
-        timing.Margin = new(PrintMargin, 4, 18, 16);
+        timing.Margin = new(RailIndent, 4, 18, 16);
         ShowSearchState();
     }
 

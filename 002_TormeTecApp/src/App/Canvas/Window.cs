@@ -62,7 +62,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         var (top, bottom) = FreeBand();
         var tl = ToDoc(new Point(0, top));
         var br = ToDoc(new Point(view.ActualWidth, bottom));
-        Controller.Visible = Rct.FromCorners(tl, br).Inset(PrintMargin / zoom, 0);
+        Controller.Visible = Rct.FromCorners(tl, br).Inset(24 / zoom, 0);
         Controller.FreeArea = Rct.FromCorners(tl, br);
         Controller.ViewZoom = zoom;
         Controller.ChromeUnit = uiScale / zoom;

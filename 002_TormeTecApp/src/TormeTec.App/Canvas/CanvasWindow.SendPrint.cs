@@ -440,7 +440,7 @@ internal sealed partial class CanvasWindow : SWin.Window, ITalkView
             bool current = i == mentionChosen;
             var nameColor = current ? SWinMedia.Brushes.White : Theme.B(t.Label);
             var detailColor = current ? new SWinMedia.SolidColorBrush(SWinMedia.Color.FromArgb(217, 255, 255, 255)) : Theme.B(t.Secondary);
-            var face = ProjectStrip.PersonFace(person.Acct, person.Name, person.Email, PrintMargin, 0, person.Picture);
+            var face = ProjectStrip.PersonFace(person.Acct, person.Name, person.Email, 24, 0, person.Picture);
             face.BorderThickness = new SWin.Thickness(0);
             face.Margin = new SWin.Thickness(0, 0, 8, 0);
             var typed = new StackPanel { VerticalAlignment = SWin.VerticalAlignment.Center };

@@ -263,7 +263,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         page.Children.Add(talkNote);
         talkNote.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         System.Windows.Controls.Canvas.SetLeft(talkNote, Math.Max(8, (view.ActualWidth - talkNote.DesiredSize.Width) / 2));
-        System.Windows.Controls.Canvas.SetTop(talkNote, Math.Max(8, view.ActualHeight - talkNote.DesiredSize.Height - PrintMargin));
+        System.Windows.Controls.Canvas.SetTop(talkNote, Math.Max(8, view.ActualHeight - talkNote.DesiredSize.Height - 24));
         if (buttons.Length == 0) { noteGone.Stop(); noteGone.Start(); }
         else noteGone.Stop();
     }
