@@ -105,7 +105,7 @@ internal sealed partial class CanvasWindow : Window, TormeTec.App.Talk.ITalkView
         using var grip = new SKPaint
         {
             Color = new SKColor(10, 132, 255), IsStroke = true,
-            StrokeWidth = (float)(GripGrowth / zoom), IsAntialias = true
+            StrokeWidth = (float)(1.5 / zoom), IsAntialias = true
         };
         using var fill = new SKPaint { Color = SKColors.White, IsAntialias = true };
         var layouts = Controller.Layouts();

@@ -39,7 +39,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         Data = System.Windows.Media.Geometry.Parse("M3.5,3.5 H14.5 A2,2 0 0 1 16.5,5.5 V13.5 A2,2 0 0 1 14.5,15.5 H3.5 A2,2 0 0 1 1.5,13.5 V5.5 A2,2 0 0 1 3.5,3.5 Z M1.5,7 H16.5"),
         Stroke = Theme.B(ink),
-        StrokeThickness = GripGrowth,
+        StrokeThickness = 1.5,
         Width = 18,
         Height = 18,
         Stretch = Stretch.None,
