@@ -445,7 +445,7 @@ sealed class AccountPanel
 
         var legalLinks = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 2, 0, 0) };
         legalLinks.Children.Add(Link("Privacy", "https://shots.example/privacy/"));
-        legalLinks.Children.Add(new TextBlock { Text = "·", Foreground = Theme.B(Dim), FontSize = Outer, Margin = new(6, 0, 6, 0) });
+        legalLinks.Children.Add(new TextBlock { Text = "·", Foreground = Theme.B(Dim), FontSize = 11, Margin = new(6, 0, 6, 0) });
         legalLinks.Children.Add(Link("Terms", "https://shots.example/terms/"));
         rows.Children.Add(legalLinks);
 
@@ -481,7 +481,7 @@ sealed class AccountPanel
         top.Children.Add(photo);
 
         var who = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(ShadowRoom, 0, 8, 0) };
-        name = new TextBlock { Text = me.Name.Length > 0 ? me.Name : me.Email, FontFamily = Theme.Ui, FontSize = Outer + 5,
+        name = new TextBlock { Text = me.Name.Length > 0 ? me.Name : me.Email, FontFamily = Theme.Ui, FontSize = 16,
             FontWeight = FontWeights.SemiBold, Foreground = Theme.B(Ink), TextWrapping = TextWrapping.Wrap,
             RenderTransform = nameScale, RenderTransformOrigin = new(0, .5) };
         who.Children.Add(name);
@@ -494,7 +494,7 @@ sealed class AccountPanel
 
         // The status line, with a tick when synced or a spinner while working.
         var status = new DockPanel { Margin = new(0, ShadowRoom, 0, 0) };
-        var reach = new TextBlock { Text = "Sync now", FontFamily = Theme.Ui, FontSize = ShadowRoom, FontWeight = FontWeights.SemiBold,
+        var reach = new TextBlock { Text = "Sync now", FontFamily = Theme.Ui, FontSize = 12, FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, Foreground = Theme.B(on ? theme.Accent : Dim),
             Cursor = on ? Cursors.Hand : Cursors.Arrow, Margin = new(ShadowRoom - 4, 0, 0, 0) };
         if (on)
@@ -548,7 +548,7 @@ sealed class AccountPanel
         photo.VerticalAlignment = VerticalAlignment.Top;
         DockPanel.SetDock(photo, Dock.Left);
         top.Children.Add(photo);
-        name = new TextBlock { Text = "This computer only", FontFamily = Theme.Ui, FontSize = Outer + 5,
+        name = new TextBlock { Text = "This computer only", FontFamily = Theme.Ui, FontSize = 16,
             FontWeight = FontWeights.SemiBold, Foreground = Theme.B(Ink),
             RenderTransform = nameScale, RenderTransformOrigin = new(0, .5) };
         top.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(ShadowRoom, 0, 8, 0),
@@ -585,7 +585,7 @@ sealed class AccountPanel
         var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(ShadowRoom, 0, 0, 0) };
         words.Children.Add(new TextBlock { Text = top, FontFamily = Theme.Ui, FontSize = 13.5, FontWeight = FontWeights.Medium, Foreground = Theme.B(ink), TextWrapping = TextWrapping.Wrap });
         if (bottom is not null)
-            words.Children.Add(new TextBlock { Text = bottom, FontFamily = Theme.Ui, FontSize = Outer + 1, Foreground = Theme.B(Dim), TextWrapping = TextWrapping.Wrap, Margin = new(0, 1, 0, 0) });
+            words.Children.Add(new TextBlock { Text = bottom, FontFamily = Theme.Ui, FontSize = 12, Foreground = Theme.B(Dim), TextWrapping = TextWrapping.Wrap, Margin = new(0, 1, 0, 0) });
         var body = new DockPanel { Children = { icon, words } };
         DockPanel.SetDock(icon, Dock.Left);
 
@@ -625,7 +625,7 @@ sealed class AccountPanel
     {
         var b = new PressBorder { Width = 30, Height = 30, CornerRadius = new(15), VerticalAlignment = VerticalAlignment.Top, Cursor = Cursors.Hand };
         b.Background = Theme.B(theme.Dark ? Color.FromRgb(69, 69, 74) : Color.FromRgb(237, 237, 237));
-        b.Child = new TextBlock { Text = "\uE70E", FontFamily = Theme.Icons, FontSize = Outer, Foreground = Theme.B(Dim), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        b.Child = new TextBlock { Text = "\uE70E", FontFamily = Theme.Icons, FontSize = 11, Foreground = Theme.B(Dim), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         b.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); };
         KeyboardReach.Press(b, Close, null, 15);
         AutomationProperties.SetName(b, "Close");
@@ -635,7 +635,7 @@ sealed class AccountPanel
     /// <summary>A link word that closes the panel and opens the page.</summary>
     TextBlock Link(string words, string url)
     {
-        var t = new TextBlock { Text = words, FontFamily = Theme.Ui, FontSize = Outer, Foreground = Theme.B(theme.Accent), Cursor = Cursors.Hand };
+        var t = new TextBlock { Text = words, FontFamily = Theme.Ui, FontSize = 11, Foreground = Theme.B(theme.Accent), Cursor = Cursors.Hand };
         t.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); App.OpenLink(url); };
         KeyboardReach.Press(t, () => { Close(); App.OpenLink(url); }, words, 3);
         return t;
