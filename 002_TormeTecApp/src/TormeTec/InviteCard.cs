@@ -27,7 +27,8 @@ internal sealed class InviteCard : Window
     /// <summary>The width; height adapts to what is showing, up to the screen.</summary>
     public const double CardWidth = 500, Tallest = 760, Shortest = 460;
     public const double Avatar = 80, Hills = 112, Corner = 26;
-    public const double RowIndent = Corner + 8;
+    private const double FaceSize = 26;   // a person's face, in the invite rows and the roster
+    public const double RowIndent = FaceSize + 8;
     readonly string projectId;
     public bool Dark { get; }
     public System.Windows.Controls.Border Card { get; }
@@ -453,12 +454,12 @@ internal sealed class InviteCard : Window
     RowView MakeRow(int index)
     {
         var root = new System.Windows.Controls.Grid();
-        foreach (var width in new[] { Corner, 8, -1, 6, 32 })
+        foreach (var width in new[] { FaceSize, 8, -1, 6, 32 })
             root.ColumnDefinitions.Add(new ColumnDefinition
                 { Width = width < 0 ? new GridLength(1, GridUnitType.Star) : new GridLength(width) });
         for (var n = 0; n < 3; n++) root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var faceHost = new System.Windows.Controls.Border { Width = Corner, Height = Corner,
-            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, Corner, 0, 0) };
+        var faceHost = new System.Windows.Controls.Border { Width = FaceSize, Height = FaceSize,
+            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 26, 0, 0) };
         root.Children.Add(faceHost);
         var fields = new System.Windows.Controls.StackPanel();
         Grid.SetColumn(fields, 2);
@@ -486,7 +487,7 @@ internal sealed class InviteCard : Window
         name.LostKeyboardFocus += left;
         email.LostKeyboardFocus += left;
         var remove = new Button { Style = buttonStyle, Width = 32, Height = 30, Padding = new Thickness(0), ToolTip = "Remove",
-            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, Corner, 0, 0),
+            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 26, 0, 0),
             Content = new TextBlock { Text = "\uE738", FontFamily = Theme.Icons, FontSize = 12, Foreground = Theme.B(soft) } };
         remove.Click += (_, _) => Rows.RemoveRow(index);
         Grid.SetColumn(remove, 4);
@@ -559,7 +560,7 @@ internal sealed class InviteCard : Window
         if (r.FaceKey != faceKey)
         {
             r.FaceKey = faceKey;
-            var face = ProjectStrip.PersonFace(who, nameFor, item.Email, Corner);
+            var face = ProjectStrip.PersonFace(who, nameFor, item.Email, FaceSize);
             // Until a name is there, the face is pale: the row has no person yet.
             face.Opacity = nameFor.Length == 0 ? 0.45 : 1;
             face.ToolTip = null;
@@ -686,7 +687,7 @@ internal sealed class InviteCard : Window
     System.Windows.UIElement MemberRow(TormeTec.Core.SharedProjects.Member m, TormeTec.Core.SharedProjects.Project p)
     {
         var row = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
-        var face = ProjectStrip.PersonFace(m.Acct, m.Name, m.Email, Corner);
+        var face = ProjectStrip.PersonFace(m.Acct, m.Name, m.Email, FaceSize);
         face.Margin = new Thickness(0, 0, 10, 0);
         DockPanel.SetDock(face, Dock.Left);
         row.Children.Add(face);
@@ -744,7 +745,7 @@ internal sealed class InviteCard : Window
     System.Windows.UIElement InviteeRow(TormeTec.Core.SharedProjects.Invitee i, TormeTec.Core.SharedProjects.Project p)
     {
         var row = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
-        var face = ProjectStrip.PersonFace(i.Email, "", i.Email, Corner);
+        var face = ProjectStrip.PersonFace(i.Email, "", i.Email, FaceSize);
         face.Opacity = 0.45;
         face.Margin = new Thickness(0, 0, 10, 0);
         face.VerticalAlignment = VerticalAlignment.Top;
