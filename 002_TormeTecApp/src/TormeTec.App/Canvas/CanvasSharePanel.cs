@@ -189,7 +189,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
             byte grey = (byte)(hot ? 77 : 153);
             using var dots = new SKPaint { Color = new SKColor(grey, grey, grey), IsAntialias = true };
             const float d = 3.2f;
-            float x = (float)(content - d - 5) / 2, y = (float)(content - d - CardInset) / 2;
+            float x = (float)(content - d - 5) / 2, y = (float)(content - d - 10) / 2;
             for (int col = 0; col < 2; col++)
             for (int row = 0; row < 3; row++)
                 c.DrawOval(new SKRect(x + col * 5, y + row * 5, x + col * 5 + d, y + row * 5 + d), dots);
@@ -413,8 +413,8 @@ internal sealed partial class CanvasWindow : Window, ITalkView
             arrow.LineTo(P(4.5, 11));
             arrow.LineTo(P(8, 18));
             arrow.LineTo(P(10.5, 17));
-            arrow.LineTo(P(7, CardInset));
-            arrow.LineTo(P(12.5, CardInset));
+            arrow.LineTo(P(7, 10));
+            arrow.LineTo(P(12.5, 10));
             arrow.Close();
             using var fill = new SKPaint { Color = color, IsAntialias = true };
             using var outline = new SKPaint { Color = SKColors.White, IsStroke = true, StrokeWidth = (float)(1.2 * k), IsAntialias = true };
@@ -424,8 +424,8 @@ internal sealed partial class CanvasWindow : Window, ITalkView
             using var font = new SKFont(SKTypeface.FromFamilyName("Segoe UI", SKFontStyle.Bold), (float)(12 * k), 1, 0);
             using var text = new SKPaint { Color = SKColors.White, IsAntialias = true };
             float width = font.MeasureText(person.Name);
-            var tag = new SKRect((float)(at.X + CardName * k), (float)(at.Y + CardName * k),
-                (float)(at.X + CardName * k + width + 8 * k), (float)(at.Y + ChevronWidth * k));
+            var tag = new SKRect((float)(at.X + 14 * k), (float)(at.Y + 14 * k),
+                (float)(at.X + 14 * k + width + 8 * k), (float)(at.Y + 30 * k));
             c.DrawRoundRect(tag, (float)(4 * k), (float)(4 * k), fill);
             c.DrawText(person.Name, tag.Left + (float)(4 * k), tag.Bottom - (float)(4.5 * k), font, text);
         }
