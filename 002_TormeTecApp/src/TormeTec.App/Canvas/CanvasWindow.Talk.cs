@@ -194,7 +194,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         if (badge.Visibility != Visibility.Visible || Controller.TalkAnchor() is not { } anchor) return;
         var p = ToView(anchor.At);
-        var x = anchor.After ? p.X : p.X + CardName;
+        var x = anchor.After ? p.X : p.X + 14;
         var y = anchor.After ? p.Y - badge.Height - 6 : p.Y + 16;
         x = Math.Min(Math.Max(x, 8), Math.Max(view.ActualWidth - badge.Width - 8, 8));
         y = Math.Min(Math.Max(y, 8), Math.Max(view.ActualHeight - badge.Height - 8, 8));
@@ -214,12 +214,14 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         }
     }
 
+    private const double NoteButtonPad = 14;   // the side padding of the buttons on a note
+
     /// <summary>Offers to download the speech model, saying what it is and where it comes from.</summary>
     private void OfferModel()
     {
         var model = Prefs.TalkModel;
-        var download = new WpfButton { Content = "Download (" + model.SizeText + ")", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, true), Margin = new Thickness(0, 0, 8, 0) };
-        var later = new WpfButton { Content = "Not now", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
+        var download = new WpfButton { Content = "Download (" + model.SizeText + ")", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, true), Margin = new Thickness(0, 0, 8, 0) };
+        var later = new WpfButton { Content = "Not now", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
         download.Click += (_, _) => { SpeechModel.Download(model); ShowProgress(); };
         later.Click += (_, _) => HideNote();
         Note("Talk to annotate turns your speech into text on this PC, so nothing you say is sent anywhere. It needs Whisper's speech model once: " + model.SizeText + ", downloaded from Hugging Face into your user folder.", download, later);
@@ -228,7 +230,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     private void ShowProgress()
     {
         var progress = (int)(SpeechModel.Progress * 100);
-        var stop = new WpfButton { Content = "Stop", Padding = new Thickness(CardName, 5, CardName, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
+        var stop = new WpfButton { Content = "Stop", Padding = new Thickness(NoteButtonPad, 5, NoteButtonPad, 5), Style = SettingsWindow.PillFor(SettingsWindow.Palette.DarkLook, false) };
         stop.Click += (_, _) => SpeechModel.Cancel();
         Note("Getting the speech model… " + progress + "% of " + Prefs.TalkModel.SizeText, stop);
     }
@@ -248,7 +250,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
     {
         HideNote();
         if (editor.Parent is not System.Windows.Controls.Canvas page) return;
-        var message = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.White, FontSize = CardPadY, MaxWidth = 420 };
+        var message = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.White, FontSize = 13, MaxWidth = 420 };
         var column = new StackPanel();
         column.Children.Add(message);
         if (buttons.Length > 0)
@@ -261,7 +263,7 @@ internal sealed partial class CanvasWindow : Window, ITalkView
         page.Children.Add(talkNote);
         talkNote.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         System.Windows.Controls.Canvas.SetLeft(talkNote, Math.Max(8, (view.ActualWidth - talkNote.DesiredSize.Width) / 2));
-        System.Windows.Controls.Canvas.SetTop(talkNote, Math.Max(8, view.ActualHeight - talkNote.DesiredSize.Height - PrintMargin));
+        System.Windows.Controls.Canvas.SetTop(talkNote, Math.Max(8, view.ActualHeight - talkNote.DesiredSize.Height - 24));
         if (buttons.Length == 0) { noteGone.Stop(); noteGone.Start(); }
         else noteGone.Stop();
     }
