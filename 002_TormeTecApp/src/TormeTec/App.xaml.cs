@@ -83,7 +83,7 @@ public partial class App : Application
             Shutdown(0);
             return;
         }
-        serving = SingleInstance.Serve(handed => Dispatcher.BeginInvoke(() => Handle(handed, false)));
+        Serve();
 
         started = true;
         Reports.Start();
@@ -115,6 +115,9 @@ public partial class App : Application
         base.OnExit(e);
     }
 
+    /// <summary>Answers a second launch: what it hands over is handled here.</summary>
+    void Serve() => serving = SingleInstance.Serve(handed => Dispatcher.BeginInvoke(() => Handle(handed, false)));
+
     /// <summary>A clean end: the timers, the second-launch server, the tray icon and the hotkeys let go,
     /// and the run marked clean so the next start does not count it as a quit.</summary>
     void EndCleanly()
@@ -133,7 +136,7 @@ public partial class App : Application
         if (!Updates.Pending) return false;
         EndCleanly();
         if (Updates.RestartToApply(["--background"])) return true;
-        serving = SingleInstance.Serve(handed => Dispatcher.BeginInvoke(() => Handle(handed, false)));
+        Serve();
         StartHotKeys();
         StartTray();
         installWhenIdle?.Start();
@@ -362,7 +365,7 @@ public partial class App : Application
         {
             AppLog.Write($"restart: the new copy did not start ({e.GetType().Name}), this one stays");
             SingleInstance.Claim();
-            app.serving = SingleInstance.Serve(handed => app.Dispatcher.BeginInvoke(() => app.Handle(handed, false)));
+            app.Serve();
             return;
         }
         app.Shutdown(0);
