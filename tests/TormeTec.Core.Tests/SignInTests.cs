@@ -14,6 +14,9 @@ public class SignInTests
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var waiting = receiver.Wait(state, cts.Token);
 
+        // A connection opened ahead that never sends a request keeps no one waiting.
+        using var idle = new System.Net.Sockets.TcpClient();
+        await idle.ConnectAsync(System.Net.IPAddress.Loopback, receiver.Port, cts.Token);
         using var http = new HttpClient();
         var stray = await http.GetAsync(receiver.Redirect + "favicon.ico", cts.Token);
         var page = await http.GetStringAsync($"{receiver.Redirect}?state={Uri.EscapeDataString(state)}&code=4%2Fcheck", cts.Token);

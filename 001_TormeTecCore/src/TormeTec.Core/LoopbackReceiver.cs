@@ -13,6 +13,9 @@ public sealed class LoopbackReceiver : IDisposable
 
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
 
+    /// <summary>How long a connection may stay silent before it is dropped for the next one.</summary>
+    private static readonly TimeSpan IdleWait = TimeSpan.FromSeconds(2);
+
     public LoopbackReceiver() => listener.Start();
 
     public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -27,7 +30,12 @@ public sealed class LoopbackReceiver : IDisposable
         {
             using var conn = await listener.AcceptTcpClientAsync(ct).ConfigureAwait(false);
             await using var stream = conn.GetStream();
-            var target = await ReadTarget(stream, ct).ConfigureAwait(false);
+            using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            idle.CancelAfter(IdleWait);
+            string? target;
+            try { target = await ReadTarget(stream, idle.Token).ConfigureAwait(false); }
+            // A connection the browser opened ahead and sent nothing on is dropped, so the redirect behind it is answered.
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
             var got = target is null ? (GoogleAuth.Callback)new GoogleAuth.Callback.Stray()
                 : GoogleAuth.ParseCallback(target, state);
             var page = got switch
