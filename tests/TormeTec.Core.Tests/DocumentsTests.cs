@@ -69,10 +69,10 @@ public class DocumentsTests
             ("xl/sharedStrings.xml", $"<sst xmlns=\"{S}\"><si><t>Item</t></si><si><t>Total</t></si></sst>"),
             ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{S}\"><sheetData>" +
                 "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\"><v>2.5</v></c></row>" +
-                "<row r=\"3\"><c r=\"A3\" t=\"s\"><v>1</v></c><c r=\"B3\"><f>B1*4</f></c></row></sheetData></worksheet>")));
+                "<row r=\"3\"><c r=\"A3\" t=\"s\"><v>1</v></c><c r=\"B3\"><f>B1*4</f></c><c r=\"C3\"><f>SUM(A3, B1)</f></c></row></sheetData></worksheet>")));
         var sheet = Assert.Single(sheets);
         Assert.Equal("Costs", sheet.Name);
-        Assert.Equal([["Item", "2.5"], ["", ""], ["Total", "10"]], sheet.Rows);
+        Assert.Equal([["Item", "2.5", ""], ["", "", ""], ["Total", "10", "2.5"]], sheet.Rows);
     }
 
     [Fact]

@@ -202,7 +202,7 @@ public static class Formulas
                 if (Take("("))
                 {
                     var name = word.ToUpperInvariant();
-                    return Call(name.StartsWith("_XLFN.", StringComparison.Ordinal) ? name[6..] : name, Arguments());
+                    return Call(name.StartsWith("_XLFN.", StringComparison.Ordinal) ? name[6..] : name, Arguments(name));
                 }
                 if (Reference(word) is { } first)
                 {
@@ -222,11 +222,21 @@ public static class Formulas
             throw new Unknown();
         }
 
-        List<object> Arguments()
+        /// <summary>The arguments; for a function that takes ranges, a lone reference is a range of one cell, so its
+        /// text and truths are left out as the spreadsheet leaves them out.</summary>
+        List<object> Arguments(string name)
         {
             var args = new List<object>();
             if (Take(")")) return args;
-            do args.Add(Compare()); while (Take(","));
+            var ranges = name is "SUM" or "PRODUCT" or "AVERAGE" or "MIN" or "MAX" or "COUNTA" or "AND" or "OR";
+            do
+            {
+                Space();
+                var from = at;
+                var arg = Compare();
+                args.Add(ranges && Reference(text[from..at].TrimEnd()) is not null ? new Range([arg]) : arg);
+            }
+            while (Take(","));
             return Take(")") ? args : throw new Unknown();
         }
 
