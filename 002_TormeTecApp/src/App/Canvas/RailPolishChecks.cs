@@ -142,7 +142,7 @@ internal static class RailPolishChecks
                 grid.Children.OfType<Border>().FirstOrDefault(x => ((Border)x).Child is TextBlock) is { } badge
                 && badge.Margin == new Thickness(0, -5, -6, 0) && badge.Height == 16
                 && strip.BadgeOf(pictured) == "2");
-            Check($"{suffix}: a project without one shows its two letters", () => strip.TileNames.Contains("Bu") && all is not null);
+            Check($"{suffix}: a project without one shows its two letters", () => strip.TileNames.Contains("To") && all is not null);
             Check($"{suffix}: the dashed \"+\" tile comes first, above All", () => strip.TileNames.FirstOrDefault() == "+");
             SaveAlone(strip, 92, 760, Path.Combine(folder, dark ? "projects-polish-dark.png" : "projects-polish.png"), RailLook.Window(t));
             // Its expanded render: closed it shows a right
