@@ -256,13 +256,13 @@ sealed partial class CanvasWindow : Window, Talk.ITalkView
     public void Send()
     {
         if (rail.Picked.Count > 1) { Controller.FinishText(); SendRows(rail.Picked); return; }
-        if (!Copy()) return;
         (nint window, string? exe) = Paste.Target(Paste.Choice, PreviousApp);
         if (RouteFor(window, exe) == Core.SubmitAfterPaste.Route.PasteAndSubmit)
         {
             SendAndSubmit(TargetExe(window, exe)!);
             return;
         }
+        if (!Copy()) return;
         AppLog.Write($"send: {Paste.Choice.How}{(window == 0 && exe is null ? ", copy only" : "")}");
         if (window == 0 && exe is null)
             App.Toast(CopiedFresh);
