@@ -44,8 +44,9 @@ internal static class SignInNudge
         var client = TormeTec.App.Sync.Syncing.Client;
         if (!SignInNudgeRules.Shows(captures, SignInNudgeRules.IsDue(LastShown, Now()),
             client?.IsSignedIn ?? false, Accounts.Available)) { return; }
-        // At once when asked for or under autopilot; otherwise after a short wait.
-        if (now || Environment.GetCommandLineArgs().Contains("--autopilot")) { Show(over, false); }
+        // At once when asked for or under autopilot, where it is made but not put up; otherwise after a short wait.
+        var autopilot = Environment.GetCommandLineArgs().Contains("--autopilot");
+        if (now || autopilot) { Show(over, !autopilot); }
         else { ShowSoon(over, TimeSpan.FromSeconds(1.2)); }
     }
 
