@@ -56,11 +56,11 @@ internal static class GoogleSignIn
         Interlocked.Exchange(ref waiting, limit)?.Cancel();
         limit.CancelAfter(Wait);
         AppLog.Write($"sign-in: waiting on {receiver.Redirect} for up to {Wait.TotalMinutes:0} min: {url}");
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
         GoogleAuth.Callback answer;
         try
         {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             answer = await receiver.Wait(state, limit.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

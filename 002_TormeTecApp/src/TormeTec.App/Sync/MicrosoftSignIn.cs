@@ -58,11 +58,11 @@ internal static class MicrosoftSignIn
         Interlocked.Exchange(ref waiting, limit)?.Cancel();
         limit.CancelAfter(GoogleSignIn.Wait);
         AppLog.Write($"sign-in (Microsoft): waiting on {receiver.Redirect} for up to {GoogleSignIn.Wait.TotalMinutes:0} min");
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
         GoogleAuth.Callback got;
         try
         {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             got = await receiver.Wait(state, limit.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
