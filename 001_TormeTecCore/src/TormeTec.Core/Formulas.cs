@@ -202,7 +202,8 @@ public static class Formulas
                 if (Take("("))
                 {
                     var name = word.ToUpperInvariant();
-                    return Call(name.StartsWith("_XLFN.", StringComparison.Ordinal) ? name[6..] : name, Arguments(name));
+                    if (name.StartsWith("_XLFN.", StringComparison.Ordinal)) name = name[6..];
+                    return Call(name, Arguments(name));
                 }
                 if (Reference(word) is { } first)
                 {
@@ -231,10 +232,9 @@ public static class Formulas
             var ranges = name is "SUM" or "PRODUCT" or "AVERAGE" or "MIN" or "MAX" or "COUNTA" or "AND" or "OR";
             do
             {
-                Space();
                 var from = at;
                 var arg = Compare();
-                args.Add(ranges && Reference(text[from..at].TrimEnd()) is not null ? new Range([arg]) : arg);
+                args.Add(ranges && Reference(text[from..at].Trim()) is not null ? new Range([arg]) : arg);
             }
             while (Take(","));
             return Take(")") ? args : throw new Unknown();
