@@ -45,7 +45,7 @@ internal static class SignInNudge
         if (!SignInNudgeRules.Shows(captures, SignInNudgeRules.IsDue(LastShown, Now()),
             client?.IsSignedIn ?? false, Accounts.Available)) { return; }
         // At once when asked for or under autopilot, where it is made but not put up; otherwise after a short wait.
-        var autopilot = Environment.GetCommandLineArgs().Contains("--autopilot");
+        var autopilot = Updates.IsAutopilot;
         if (now || autopilot) { Show(over, !autopilot); }
         else { ShowSoon(over, TimeSpan.FromSeconds(1.2)); }
     }
